@@ -1,0 +1,12 @@
+using Dapper;
+using Npgsql;
+using Melvavel.LocalApi.Auth;
+using Melvavel.LocalApi.Common;
+using Melvavel.LocalApi.Display;
+
+namespace Melvavel.LocalApi.Cash;
+
+/// <summary>
+/// OpeningFloat is the cash placed in the drawer when the session opens.
+/// </summary>
+public sealed record OpenSessionRequest(Guid CashRegisterId, decimal OpeningFloat);

@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+
+namespace Melvavel.LocalApi.Settings;
+
+/// <summary>
+/// Cuerpo de <c>PUT /api/settings</c>. <see cref="ExpectedVersion"/> hace cumplir el
+/// control optimista de DT-18 contra el <c>version</c> de N1.
+/// </summary>
+public sealed record UpdateSettingsRequest(
+    string Name,
+    string BusinessType,
+    ReceiptSettings Receipt,
+    bool PreparationAutoPrint,
+    long ExpectedVersion,
+    TaxSettings? Tax = null);
+
+/// <summary>Body de <c>POST /api/areas</c> y <c>POST /api/tables</c>.</summary>
+public sealed record RegisterRequest(string Name, bool IsActive = true);
+
+/// <summary>Colores de marca — formato CSS hex (<c>#1A2B3C</c>).</summary>
+public sealed record BrandSettings(string Name, string Primary, string Accent);
+
+/// <summary>Branding efectivo: marca configurada fusionada con los defaults de plataforma.</summary>
+public sealed record BrandView(
+    string Name,
+    string Primary,
+    string Accent,
+    string LogoUrl,
+    string[]? Modules = null);
+
+/// <summary>Cuerpo de <c>PUT /api/settings/modules</c>.</summary>
+public sealed record ModulesRequest(List<string> Modules);
