@@ -477,6 +477,92 @@ public sealed partial class CatalogService(NpgsqlDataSource dataSource, IOptions
     private static readonly string[] Stations = ["none", "kitchen", "bar"];
     private static readonly string[] Types = ["simple", "service", "ingredient"];
 
+    /// <summary>
+    /// Imports products from CSV text. A row whose SKU is already known updates that product, and
+    /// an empty or missing cell keeps its current value; any other row creates a product, and an
+    /// unknown category name creates the category. Each row is checked with the product rules;
+    /// with preview nothing is written, otherwise the good rows go through CreateAsync or
+    /// UpdateAsync (price history included) and the bad ones are reported.
+    /// </summary>
+    public async Task<Outcome<ImportResult>> ImportAsync(CurrentUser user, ImportRequest request, bool preview)
+    {
+        var lines = (request.Csv ?? "").TrimStart('\uFEFF').ReplaceLineEndings("\n").Split('\n');
+        if (string.IsNullOrWhiteSpace(lines[0])) return Outcome<ImportResult>.BadRequest("Fichier CSV vide.");
+        var separator = lines[0].Contains(';') ? ';' : lines[0].Contains('\t') ? '\t' : ',';
+        var columns = SplitCsv(lines[0], separator).Select(h => ImportColumn(Normalize(h))).ToList();
+        if (!columns.Contains("name")) return Outcome<ImportResult>.BadRequest("Colonne « nom » obligatoire.");
+
+        var bySku = (await ListAsync(user)).Where(p => p.Sku is not null).ToDictionary(p => p.Sku!);
+        var categories = (await CategoriesAsync(user)).ToList();
+        var seen = new HashSet<string>();
+        var report = new List<ImportLine>();
+        for (var i = 1; i < lines.Length; i++)
+        {
+            if (string.IsNullOrWhiteSpace(lines[i])) continue;
+            var cells = SplitCsv(lines[i], separator);
+            string? Cell(string column) => columns.IndexOf(column) is var k and >= 0 && k < cells.Count ? Blank(cells[k]) : null;
+            string? error = null;
+            decimal? Number(string column, string label)
+            {
+                if (Cell(column) is not { } text) return null;
+                if (TryDecimal(text, out var value)) return value;
+                error ??= label + " illisible : " + text;
+                return null;
+            }
+
+            var sku = Cell("sku");
+            var current = sku is null ? null : bySku.GetValueOrDefault(sku);
+            var type = Cell("type")?.ToLowerInvariant() ?? current?.ProductType ?? "simple";
+            var categoryName = Cell("category");
+            var input = new ProductInput(
+                Name: Cell("name") ?? current?.Name ?? "",
+                Price: Number("price", "Prix") ?? current?.Price,
+                Sku: sku,
+                CategoryId: categoryName is null ? current?.CategoryId
+                    : categories.FirstOrDefault(c => string.Equals(c.Name, categoryName, StringComparison.OrdinalIgnoreCase))?.Id,
+                ProductType: type,
+                BaseUnit: Cell("unit") ?? current?.BaseUnit ?? "unit",
+                TrackStock: Cell("type") is null && current is not null ? current.TrackStock : type != "service",
+                Station: Cell("station")?.ToLowerInvariant() ?? current?.Station ?? "none",
+                Description: Cell("description") ?? current?.Description,
+                Barcodes: [.. (Cell("barcodes") ?? current?.Barcodes ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries)],
+                AlertThreshold: Number("threshold", "Seuil") ?? current?.AlertThreshold,
+                IsActive: current?.IsActive ?? true,
+                ExpectedVersion: current?.Version);
+            if (sku is not null && !seen.Add(sku)) error ??= "SKU en double dans le fichier.";
+            error ??= Validate(input);
+            if (error is null && !preview)
+            {
+                if (categoryName is not null && input.CategoryId is null)
+                {
+                    var category = await SaveCategoryAsync(user, null, new CategoryInput(categoryName));
+                    if (category.Value is { } created) categories.Add(created);
+                    input = input with { CategoryId = category.Value?.Id };
+                    error = category.Error;
+                }
+                if (error is null)
+                    error = (current is null ? await CreateAsync(user, input) : await UpdateAsync(user, current.Id, input)).Error;
+            }
+            report.Add(new ImportLine(i + 1, input.Name, error is not null ? "error" : current is null ? "create" : "update", error));
+        }
+        return Outcome<ImportResult>.Ok(new ImportResult(preview, report.Count(l => l.Action == "create"),
+            report.Count(l => l.Action == "update"), report.Count(l => l.Action == "error"), report));
+    }
+
+    /// <summary>Maps a folded CSV header to its import column; other headers are ignored.</summary>
+    private static string ImportColumn(string header) => header switch
+    {
+        "nom" or "name" or "produit" => "name",
+        "sku" or "reference" => "sku",
+        "prix" or "prix_ttc" or "price" => "price",
+        "categorie" or "category" => "category",
+        "poste" or "station" => "station",
+        "unite" or "unit" => "unit",
+        "code_barre" or "codes_barres" or "barcode" or "barcodes" => "barcodes",
+        "seuil" or "seuil_alerte" or "alert_threshold" => "threshold",
+        _ => header,
+    };
+
     /// Découpage CSV minimal avec guillemets (séparateur simple caractère).
     private static List<string> SplitCsv(string line, char separator)
     {

@@ -85,7 +85,7 @@ public sealed class PromotionService
     /// Runs inside the caller's transaction so pricing sees the same snapshot as the rest of that
     /// work.
     /// </summary>
-    internal static async Task<List<ActivePromotion>> ActiveAsync(NpgsqlConnection db, NpgsqlTransaction tx, Guid establishmentId)
+    internal static async Task<List<ActivePromotion>> ActiveAsync(NpgsqlConnection db, NpgsqlTransaction? tx, Guid establishmentId)
         => (await db.QueryAsync<ActivePromotion>(new CommandDefinition(
             "select p.id as Id, p.name as Name, p.kind as Kind, p.value as Value, p.scope as Scope,\n" +
             "       p.category_id as CategoryId, p.product_ids as ProductIds\n" +
