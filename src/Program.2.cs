@@ -658,114 +658,123 @@ settings.MapPut("/tables/{id:guid}", (Guid id, TableUpdateRequest request, Claim
     svc.UpdateTableAsync(user.EstablishmentId(), id, request));
 
 // ----- Catalogue, stock -----
-app.MapGet("/api/v1/products", (Guid? categoryId, ClaimsPrincipal user, CatalogService svc, AuditWriter audit,
-        HttpContext http) => svc.ProductsAsync(user.EstablishmentId(), categoryId, user, audit, http))
+app.MapGet("/api/v1/products", async (Guid? categoryId, ClaimsPrincipal user, CatalogService svc) =>
+        Results.Ok((await svc.PosCatalogAsync(CurrentUser.From(user))).Where(p => categoryId is null || p.CategoryId == categoryId)))
     .RequirePermission("catalog.read").WithTags("Catalogue");
 var catalog = app.MapGroup("/api/v1/catalog").WithTags("Catalogue");
-catalog.MapGet("/products", (ClaimsPrincipal user, CatalogService svc) =>
-    svc.ListAsync(user.EstablishmentId())).RequirePermission("catalog.read");
-catalog.MapPost("/products", (ProductInput input, ClaimsPrincipal user, CatalogService svc) =>
-    svc.SaveAsync(user.EstablishmentId(), null, input)).RequirePermission("catalog.manage");
-catalog.MapPut("/products/{id:guid}", (Guid id, ProductInput input, ClaimsPrincipal user, CatalogService svc) =>
-    svc.SaveAsync(user.EstablishmentId(), id, input)).RequirePermission("catalog.manage");
-catalog.MapGet("/products/{id:guid}/prices", (Guid id, ClaimsPrincipal user, CatalogService svc) =>
-    svc.GetPricesAsync(user.EstablishmentId(), id)).RequirePermission("catalog.read");
-catalog.MapPost("/products/{id:guid}/image", (Guid id, IFormFile? image, ClaimsPrincipal user,
-    CatalogService svc) => svc.UploadImageAsync(user.EstablishmentId(), id, image))
+catalog.MapGet("/products", async (ClaimsPrincipal user, CatalogService svc) =>
+    Results.Ok(await svc.ListAsync(CurrentUser.From(user)))).RequirePermission("catalog.read");
+catalog.MapPost("/products", async (ProductInput input, ClaimsPrincipal user, CatalogService svc) =>
+{
+    var outcome = await svc.CreateAsync(CurrentUser.From(user), input);
+    return outcome.ToResult($"/api/v1/catalog/products/{outcome.Value?.Id}");
+}).RequirePermission("catalog.manage");
+catalog.MapPut("/products/{id:guid}", async (Guid id, ProductInput input, ClaimsPrincipal user, CatalogService svc) =>
+    (await svc.UpdateAsync(CurrentUser.From(user), id, input)).ToResult()).RequirePermission("catalog.manage");
+catalog.MapGet("/products/{id:guid}/prices", async (Guid id, ClaimsPrincipal user, CatalogService svc) =>
+    Results.Ok(await svc.PriceHistoryAsync(CurrentUser.From(user), id))).RequirePermission("catalog.read");
+catalog.MapPost("/products/{id:guid}/image", async (Guid id, IFormFile? image, ClaimsPrincipal user,
+    CatalogService svc) => (await svc.SaveImageAsync(CurrentUser.From(user), id, image)).ToResult())
     .RequirePermission("catalog.manage").DisableAntiforgery();
-catalog.MapGet("/products/{id:guid}/recipe", (Guid id, ClaimsPrincipal user, CatalogService svc) =>
-    svc.RecipeAsync(user.EstablishmentId(), id)).RequirePermission("catalog.read");
-catalog.MapPut("/products/{id:guid}/recipe", (Guid id, RecipeInput input, ClaimsPrincipal user,
-    CatalogService svc) => svc.SaveRecipeAsync(user.EstablishmentId(), id, input))
+catalog.MapGet("/products/{id:guid}/recipe", async (Guid id, ClaimsPrincipal user, CatalogService svc) =>
+    (await svc.RecipeAsync(CurrentUser.From(user), id)).ToResult()).RequirePermission("catalog.read");
+catalog.MapPut("/products/{id:guid}/recipe", async (Guid id, RecipeInput input, ClaimsPrincipal user,
+    CatalogService svc) => (await svc.SaveRecipeAsync(CurrentUser.From(user), id, input)).ToResult())
     .RequirePermission("catalog.manage");
-catalog.MapGet("/promotions", (ClaimsPrincipal user, PromotionService svc) =>
-    svc.ListAsync(user.EstablishmentId())).RequirePermission("catalog.read");
-catalog.MapPost("/promotions", (PromotionInput input, ClaimsPrincipal user, PromotionService svc) =>
-    svc.CreateAsync(user.EstablishmentId(), input)).RequirePermission("catalog.manage");
-catalog.MapPut("/promotions/{id:guid}", (Guid id, PromotionInput input, ClaimsPrincipal user, PromotionService svc) =>
-    svc.UpdateAsync(user.EstablishmentId(), id, input)).RequirePermission("catalog.manage");
-catalog.MapGet("/categories", (ClaimsPrincipal user, CatalogService svc) =>
-    svc.CategoriesAsync(user.EstablishmentId())).RequirePermission("catalog.read");
-catalog.MapPost("/categories", (CategoryInput input, ClaimsPrincipal user, CatalogService svc) =>
-    svc.SaveCategoryAsync(user.EstablishmentId(), null, input)).RequirePermission("catalog.manage");
-catalog.MapPut("/categories/{id:guid}", (Guid id, CategoryInput input, ClaimsPrincipal user, CatalogService svc) =>
-    svc.SaveCategoryAsync(user.EstablishmentId(), id, input)).RequirePermission("catalog.manage");
-catalog.MapPost("/import/preview", (ImportRequest request, ClaimsPrincipal user, CatalogService svc) =>
-    svc.ImportAsync(user.EstablishmentId(), request, true)).RequirePermission("catalog.manage");
-catalog.MapPost("/import/commit", (ImportRequest request, ClaimsPrincipal user, CatalogService svc) =>
-    svc.ImportAsync(user.EstablishmentId(), request, false)).RequirePermission("catalog.manage");
+catalog.MapGet("/promotions", async (ClaimsPrincipal user, PromotionService svc) =>
+    Results.Ok(await svc.ListAsync(CurrentUser.From(user)))).RequirePermission("catalog.read");
+catalog.MapPost("/promotions", async (PromotionInput input, ClaimsPrincipal user, PromotionService svc) =>
+    (await svc.SaveAsync(CurrentUser.From(user), null, input)).ToResult("/api/v1/catalog/promotions")).RequirePermission("catalog.manage");
+catalog.MapPut("/promotions/{id:guid}", async (Guid id, PromotionInput input, ClaimsPrincipal user, PromotionService svc) =>
+    (await svc.SaveAsync(CurrentUser.From(user), id, input)).ToResult()).RequirePermission("catalog.manage");
+catalog.MapGet("/categories", async (ClaimsPrincipal user, CatalogService svc) =>
+    Results.Ok(await svc.CategoriesAsync(CurrentUser.From(user)))).RequirePermission("catalog.read");
+catalog.MapPost("/categories", async (CategoryInput input, ClaimsPrincipal user, CatalogService svc) =>
+    (await svc.SaveCategoryAsync(CurrentUser.From(user), null, input)).ToResult("/api/v1/catalog/categories")).RequirePermission("catalog.manage");
+catalog.MapPut("/categories/{id:guid}", async (Guid id, CategoryInput input, ClaimsPrincipal user, CatalogService svc) =>
+    (await svc.SaveCategoryAsync(CurrentUser.From(user), id, input)).ToResult()).RequirePermission("catalog.manage");
+catalog.MapPost("/import/preview", async (ImportRequest request, ClaimsPrincipal user, CatalogService svc) =>
+    (await svc.ImportAsync(CurrentUser.From(user), request, true)).ToResult()).RequirePermission("catalog.manage");
+catalog.MapPost("/import/commit", async (ImportRequest request, ClaimsPrincipal user, CatalogService svc) =>
+    (await svc.ImportAsync(CurrentUser.From(user), request, false)).ToResult()).RequirePermission("catalog.manage");
 // Anonymous so that product images load as plain image URLs, with no Authorization header.
 app.MapGet("/api/v1/products/{id:guid}/image", (Guid id, CatalogService svc) =>
-    svc.ImageAsync(id)).WithTags("Catalogue").AllowAnonymous();
+    svc.GetImageAsync(id)).WithTags("Catalogue").AllowAnonymous();
 
 var stock = app.MapGroup("/api/v1/inventory").WithTags("Stock");
-stock.MapGet("/balances", (ClaimsPrincipal user, StockService svc) =>
-    svc.BalancesAsync(user.EstablishmentId())).RequirePermission("stock.read");
-stock.MapGet("/products/{id:guid}/movements", (Guid id, ClaimsPrincipal user, StockService svc) =>
-    svc.MovementsAsync(user.EstablishmentId(), id)).RequirePermission("stock.read");
-stock.MapPost("/movements", (StockMovementRequest request, ClaimsPrincipal user, StockService svc) =>
-    svc.CreateMovementAsync(user.EstablishmentId(), user.UserId(), request)).RequirePermission("stock.manage");
-stock.MapGet("/establishments", (ClaimsPrincipal user, StockService svc) =>
-    svc.UserSitesAsync(user.EstablishmentId(), user.DepartmentId())).RequirePermission("stock.read");
-stock.MapGet("/transfers", (ClaimsPrincipal user, StockService svc) =>
-    svc.TransfersAsync(user.EstablishmentId())).RequirePermission("stock.read");
-stock.MapPost("/transfers", (StockTransferRequest request, ClaimsPrincipal user, StockService svc) =>
-    svc.CreateTransferAsync(user.EstablishmentId(), user.UserId(), request)).RequirePermission("stock.manage");
-stock.MapGet("/suppliers", (ClaimsPrincipal user, PurchaseService svc) =>
-    svc.SuppliersAsync(user.EstablishmentId())).RequirePermission("stock.read");
-stock.MapPost("/suppliers", (SupplierInput input, ClaimsPrincipal user, PurchaseService svc) =>
-    svc.SaveSupplierAsync(user.EstablishmentId(), null, input)).RequirePermission("stock.manage");
-stock.MapPut("/suppliers/{id:guid}", (Guid id, SupplierInput input, ClaimsPrincipal user, PurchaseService svc) =>
-    svc.SaveSupplierAsync(user.EstablishmentId(), id, input)).RequirePermission("stock.manage");
-stock.MapGet("/purchase-orders", (ClaimsPrincipal user, PurchaseService svc) =>
-    svc.OrdersAsync(user.EstablishmentId())).RequirePermission("stock.read");
-stock.MapGet("/purchase-orders/{id:guid}", (Guid id, ClaimsPrincipal user, PurchaseService svc) =>
-    svc.GetOrderAsync(user.EstablishmentId(), id)).RequirePermission("stock.read");
-stock.MapPost("/purchase-orders", (PurchaseOrderInput input, ClaimsPrincipal user, PurchaseService svc) =>
-    svc.SaveOrderAsync(user.EstablishmentId(), null, input)).RequirePermission("stock.manage");
-stock.MapPut("/purchase-orders/{id:guid}", (Guid id, PurchaseOrderInput input, ClaimsPrincipal user,
-    PurchaseService svc) => svc.SaveOrderAsync(user.EstablishmentId(), id, input)).RequirePermission("stock.manage");
-stock.MapPost("/purchase-orders/{id:guid}/send", (Guid id, PurchaseActionInput input, ClaimsPrincipal user,
-    PurchaseService svc) => svc.SendAsync(user.EstablishmentId(), id, user.UserId(), input)).RequirePermission("stock.manage");
-stock.MapPost("/purchase-orders/{id:guid}/cancel", (Guid id, PurchaseActionInput input, ClaimsPrincipal user,
-    PurchaseService svc) => svc.CancelAsync(user.EstablishmentId(), id, user.UserId(), input)).RequirePermission("stock.manage");
-stock.MapPost("/purchase-orders/{id:guid}/receive", (Guid id, ReceiveInput input, ClaimsPrincipal user,
-    PurchaseService svc) => svc.ReceiveAsync(user.EstablishmentId(), id, user.UserId(), input)).RequirePermission("stock.manage");
-stock.MapGet("/policy", (ClaimsPrincipal user, StockService svc) =>
-    svc.PolicyAsync(user.EstablishmentId())).RequirePermission("stock.read");
-stock.MapPut("/policy", (StockPolicyRequest request, ClaimsPrincipal user, StockService svc) =>
-    svc.SetPolicyAsync(user.EstablishmentId(), request)).RequirePermission("establishment.manage");
+stock.MapGet("/balances", async (ClaimsPrincipal user, StockService svc) =>
+    Results.Ok(await svc.BalancesAsync(CurrentUser.From(user)))).RequirePermission("stock.read");
+stock.MapGet("/products/{id:guid}/movements", async (Guid id, ClaimsPrincipal user, StockService svc) =>
+    Results.Ok(await svc.MovementsAsync(CurrentUser.From(user), id))).RequirePermission("stock.read");
+stock.MapPost("/movements", async (StockMovementRequest request, ClaimsPrincipal user, StockService svc) =>
+    (await svc.RecordAsync(CurrentUser.From(user), request)).ToResult("/api/v1/inventory/balances")).RequirePermission("stock.manage");
+stock.MapGet("/establishments", async (ClaimsPrincipal user, StockService svc) =>
+    Results.Ok(await svc.OtherEstablishmentsAsync(CurrentUser.From(user)))).RequirePermission("stock.read");
+stock.MapGet("/transfers", async (ClaimsPrincipal user, StockService svc) =>
+    Results.Ok(await svc.TransfersAsync(CurrentUser.From(user)))).RequirePermission("stock.read");
+stock.MapPost("/transfers", async (StockTransferRequest request, ClaimsPrincipal user, StockService svc) =>
+    (await svc.TransferAsync(CurrentUser.From(user), request)).ToResult("/api/v1/inventory/transfers")).RequirePermission("stock.manage");
+stock.MapGet("/suppliers", async (ClaimsPrincipal user, PurchaseService svc) =>
+    Results.Ok(await svc.SuppliersAsync(CurrentUser.From(user)))).RequirePermission("stock.read");
+stock.MapPost("/suppliers", async (SupplierInput input, ClaimsPrincipal user, PurchaseService svc) =>
+    (await svc.SaveSupplierAsync(CurrentUser.From(user), null, input)).ToResult("/api/v1/inventory/suppliers")).RequirePermission("stock.manage");
+stock.MapPut("/suppliers/{id:guid}", async (Guid id, SupplierInput input, ClaimsPrincipal user, PurchaseService svc) =>
+    (await svc.SaveSupplierAsync(CurrentUser.From(user), id, input)).ToResult()).RequirePermission("stock.manage");
+stock.MapGet("/purchase-orders", async (ClaimsPrincipal user, PurchaseService svc) =>
+    Results.Ok(await svc.OrdersAsync(CurrentUser.From(user)))).RequirePermission("stock.read");
+stock.MapGet("/purchase-orders/{id:guid}", async (Guid id, ClaimsPrincipal user, PurchaseService svc) =>
+    (await svc.OrderAsync(CurrentUser.From(user), id)).ToResult()).RequirePermission("stock.read");
+stock.MapPost("/purchase-orders", async (PurchaseOrderInput input, ClaimsPrincipal user, PurchaseService svc) =>
+{
+    var outcome = await svc.SaveOrderAsync(CurrentUser.From(user), null, input);
+    return outcome.ToResult($"/api/v1/inventory/purchase-orders/{outcome.Value?.Id}");
+}).RequirePermission("stock.manage");
+stock.MapPut("/purchase-orders/{id:guid}", async (Guid id, PurchaseOrderInput input, ClaimsPrincipal user,
+    PurchaseService svc) => (await svc.SaveOrderAsync(CurrentUser.From(user), id, input)).ToResult()).RequirePermission("stock.manage");
+stock.MapPost("/purchase-orders/{id:guid}/send", async (Guid id, PurchaseActionInput input, ClaimsPrincipal user,
+    PurchaseService svc) => (await svc.ChangeStatusAsync(CurrentUser.From(user), id, "send", input)).ToResult()).RequirePermission("stock.manage");
+stock.MapPost("/purchase-orders/{id:guid}/cancel", async (Guid id, PurchaseActionInput input, ClaimsPrincipal user,
+    PurchaseService svc) => (await svc.ChangeStatusAsync(CurrentUser.From(user), id, "cancel", input)).ToResult()).RequirePermission("stock.manage");
+stock.MapPost("/purchase-orders/{id:guid}/receive", async (Guid id, ReceiveInput input, ClaimsPrincipal user,
+    PurchaseService svc) => (await svc.ReceiveAsync(CurrentUser.From(user), id, input)).ToResult($"/api/v1/inventory/purchase-orders/{id}")).RequirePermission("stock.manage");
+stock.MapGet("/policy", async (ClaimsPrincipal user, StockService svc) =>
+    Results.Ok(new { negativePolicy = await svc.GetPolicyAsync(CurrentUser.From(user)) })).RequirePermission("stock.read");
+stock.MapPut("/policy", async (StockPolicyRequest request, ClaimsPrincipal user, StockService svc) =>
+    (await svc.SetPolicyAsync(CurrentUser.From(user), request)).ToResult()).RequirePermission("establishment.manage");
 
 // ----- Clients, fidélité, coupons -----
 var customers = app.MapGroup("/api/v1/customers").WithTags("Clients");
-customers.MapGet("", (string? search, bool? inactive, ClaimsPrincipal user, CustomerService s) =>
-    s.ListAsync(user.EstablishmentId(), search, inactive)).RequirePermission("customer.read");
-customers.MapGet("/{id:guid}", (Guid id, ClaimsPrincipal user, CustomerService s) =>
-    s.DetailAsync(user.EstablishmentId(), id)).RequirePermission("customer.read");
-customers.MapPost("", (CustomerInput input, ClaimsPrincipal user, CustomerService s) =>
-    s.SaveAsync(user.EstablishmentId(), null, input)).RequirePermission("customer.manage");
-customers.MapPut("/{id:guid}", (Guid id, CustomerInput input, ClaimsPrincipal user, CustomerService s) =>
-    s.SaveAsync(user.EstablishmentId(), id, input)).RequirePermission("customer.manage");
-customers.MapPost("/{id:guid}/settlements", (Guid id, SettlementRequest request, ClaimsPrincipal user, CustomerService s) =>
-    s.SettleAsync(user.EstablishmentId(), id, user.UserId(), request)).RequirePermission("payment.record");
-customers.MapGet("/{id:guid}/loyalty", (Guid id, ClaimsPrincipal user, LoyaltyService s) =>
-    s.CustomerAsync(user.EstablishmentId(), id)).RequirePermission("customer.read");
-customers.MapPost("/{id:guid}/loyalty/adjust", (Guid id, LoyaltyAdjustRequest request,
-    ClaimsPrincipal user, LoyaltyService s) => s.AdjustCustomerAsync(user.EstablishmentId(), id, user.UserId(), request))
+customers.MapGet("", async (string? search, bool? debt, ClaimsPrincipal user, CustomerService s) =>
+    Results.Ok(await s.ListAsync(CurrentUser.From(user), search, debt == true))).RequirePermission("customer.read");
+customers.MapGet("/{id:guid}", async (Guid id, ClaimsPrincipal user, CustomerService s) =>
+    (await s.GetAsync(CurrentUser.From(user), id)).ToResult()).RequirePermission("customer.read");
+customers.MapPost("", async (CustomerInput input, ClaimsPrincipal user, CustomerService s) =>
+{
+    var outcome = await s.CreateAsync(CurrentUser.From(user), PermsOf(user), input);
+    return outcome.ToResult($"/api/v1/customers/{outcome.Value?.Id}");
+}).RequirePermission("customer.manage");
+customers.MapPut("/{id:guid}", async (Guid id, CustomerInput input, ClaimsPrincipal user, CustomerService s) =>
+    (await s.UpdateAsync(CurrentUser.From(user), PermsOf(user), id, input)).ToResult()).RequirePermission("customer.manage");
+customers.MapPost("/{id:guid}/settlements", async (Guid id, SettlementRequest request, ClaimsPrincipal user, CustomerService s) =>
+    (await s.SettleAsync(CurrentUser.From(user), id, request)).ToResult($"/api/v1/customers/{id}")).RequirePermission("payment.record");
+customers.MapGet("/{id:guid}/loyalty", async (Guid id, ClaimsPrincipal user, LoyaltyService s) =>
+    (await s.MovementsAsync(CurrentUser.From(user), id)).ToResult()).RequirePermission("customer.read");
+customers.MapPost("/{id:guid}/loyalty/adjust", async (Guid id, LoyaltyAdjustRequest request,
+    ClaimsPrincipal user, LoyaltyService s) => (await s.AdjustAsync(CurrentUser.From(user), id, request)).ToResult())
     .RequirePermission("customer.credit");
-app.MapGet("/api/v1/loyalty/rules", (ClaimsPrincipal user, LoyaltyService s) =>
-    s.RulesAsync(user.EstablishmentId())).WithTags("Fidélité").RequireAuthorization();
-app.MapPut("/api/v1/loyalty/rules", (LoyaltyRulesInput input, ClaimsPrincipal user, LoyaltyService s) =>
-    s.SaveRulesAsync(user.EstablishmentId(), input))
+app.MapGet("/api/v1/loyalty/rules", async (ClaimsPrincipal user, LoyaltyService s) =>
+    Results.Ok(await s.GetRulesAsync(CurrentUser.From(user)))).WithTags("Fidélité").RequireAuthorization();
+app.MapPut("/api/v1/loyalty/rules", async (LoyaltyRulesInput input, ClaimsPrincipal user, LoyaltyService s) =>
+    (await s.SetRulesAsync(CurrentUser.From(user), input)).ToResult())
     .WithTags("Fidélité").RequirePermission("establishment.manage");
-app.MapGet("/api/v1/coupons/check", (string code, decimal? subtotal, ClaimsPrincipal user, LoyaltyService s) =>
-    s.CheckCouponAsync(user.EstablishmentId(), code, subtotal)).WithTags("Fidélité").RequirePermission("sale.create");
-catalog.MapGet("/coupons", (ClaimsPrincipal user, LoyaltyService s) =>
-    s.CouponsAsync(user.EstablishmentId())).RequirePermission("catalog.manage");
-catalog.MapPost("/coupons", (CouponInput input, ClaimsPrincipal user, LoyaltyService s) =>
-    s.SaveCouponAsync(user.EstablishmentId(), null, input)).RequirePermission("catalog.manage");
-catalog.MapPut("/coupons/{id:guid}", (Guid id, CouponInput input, ClaimsPrincipal user, LoyaltyService s) =>
-    s.SaveCouponAsync(user.EstablishmentId(), id, input)).RequirePermission("catalog.manage");
+app.MapGet("/api/v1/coupons/check", async (string code, decimal? subtotal, ClaimsPrincipal user, LoyaltyService s) =>
+    (await s.CheckCouponAsync(CurrentUser.From(user), code, subtotal ?? 0m)).ToResult()).WithTags("Fidélité").RequirePermission("sale.create");
+catalog.MapGet("/coupons", async (ClaimsPrincipal user, LoyaltyService s) =>
+    Results.Ok(await s.CouponsAsync(CurrentUser.From(user)))).RequirePermission("catalog.manage");
+catalog.MapPost("/coupons", async (CouponInput input, ClaimsPrincipal user, LoyaltyService s) =>
+    (await s.SaveCouponAsync(CurrentUser.From(user), null, input)).ToResult("/api/v1/catalog/coupons")).RequirePermission("catalog.manage");
+catalog.MapPut("/coupons/{id:guid}", async (Guid id, CouponInput input, ClaimsPrincipal user, LoyaltyService s) =>
+    (await s.SaveCouponAsync(CurrentUser.From(user), id, input)).ToResult()).RequirePermission("catalog.manage");
 
 // ----- Rapports, clôtures -----
 var reports = app.MapGroup("/api/v1/reports").WithTags("Rapports");
