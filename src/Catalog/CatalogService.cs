@@ -490,7 +490,8 @@ public sealed partial class CatalogService(NpgsqlDataSource dataSource, IOptions
         if (string.IsNullOrWhiteSpace(lines[0])) return Outcome<ImportResult>.BadRequest("Fichier CSV vide.");
         var separator = lines[0].Contains(';') ? ';' : lines[0].Contains('\t') ? '\t' : ',';
         var columns = SplitCsv(lines[0], separator).Select(h => ImportColumn(Normalize(h))).ToList();
-        if (!columns.Contains("name")) return Outcome<ImportResult>.BadRequest("Colonne « nom » obligatoire.");
+        if (!columns.Contains("name") && !columns.Contains("sku"))
+            return Outcome<ImportResult>.BadRequest("Colonne « nom » ou « sku » obligatoire.");
 
         var bySku = (await ListAsync(user)).Where(p => p.Sku is not null).ToDictionary(p => p.Sku!);
         var categories = (await CategoriesAsync(user)).ToList();
