@@ -53,7 +53,7 @@ public sealed class AuthService(NpgsqlDataSource dataSource, IOptions<AuthOption
             // verification work.
             SecretHasher.Verify(secret, null);
             await AuditWriter.WriteAsync(db, null, "auth.failed", establishment?.TenantId, establishment?.Id, user?.Id,
-                metadata: new { method, reason = user is null ? "unknown_user" : "inactive" }, http: http);
+                details: new { method, reason = user is null ? "unknown_user" : "inactive" }, http: http);
             return new AuthFailed("invalid_credentials", InvalidMessage);
         }
 
@@ -63,7 +63,7 @@ public sealed class AuthService(NpgsqlDataSource dataSource, IOptions<AuthOption
         if (user.LockedUntil is { } lockedUntil && DateTime.SpecifyKind(lockedUntil, DateTimeKind.Utc) > DateTime.UtcNow)
         {
             await AuditWriter.WriteAsync(db, null, "auth.locked", establishment.TenantId, establishment.Id, user.Id,
-                metadata: new { method }, http: http);
+                details: new { method }, http: http);
             return new AuthFailed("locked", "Compte temporairement verrouillé après plusieurs échecs. Réessayez plus tard.");
         }
 
@@ -87,7 +87,7 @@ public sealed class AuthService(NpgsqlDataSource dataSource, IOptions<AuthOption
                 """,
                 new { max = Opt.MaxFailedAttempts, minutes = Opt.LockoutMinutes, user.Id });
             await AuditWriter.WriteAsync(db, null, "auth.failed", establishment.TenantId, establishment.Id, user.Id,
-                metadata: new { method, reason = "bad_secret", locked }, http: http);
+                details: new { method, reason = "bad_secret", locked }, http: http);
             return locked
                 ? new AuthFailed("locked", "Compte temporairement verrouillé après plusieurs échecs. Réessayez plus tard.")
                 : new AuthFailed("invalid_credentials", InvalidMessage);
@@ -97,7 +97,7 @@ public sealed class AuthService(NpgsqlDataSource dataSource, IOptions<AuthOption
         if (roles.Count == 0)
         {
             await AuditWriter.WriteAsync(db, null, "access.denied", establishment.TenantId, establishment.Id, user.Id,
-                metadata: new { method, reason = "no_role_for_establishment" }, http: http);
+                details: new { method, reason = "no_role_for_establishment" }, http: http);
             return new AuthFailed("no_access", "Aucun rôle ne vous donne accès à cet établissement.");
         }
 
@@ -106,7 +106,7 @@ public sealed class AuthService(NpgsqlDataSource dataSource, IOptions<AuthOption
         var (device, deviceHeaderPresent) = await DeviceService.ResolveAsync(db, http, establishment.Id);
         if (deviceHeaderPresent && device is null)
             await AuditWriter.WriteAsync(db, null, "device.rejected", establishment.TenantId, establishment.Id, user.Id,
-                metadata: new { method, reason = "unknown_or_revoked_device" }, http: http);
+                details: new { method, reason = "unknown_or_revoked_device" }, http: http);
         // When the site requires a device, only owner and superadmin roles may still sign in from
         // an unregistered one. That exception is audited.
         if (device is null && await DeviceService.RequireDeviceAsync(db, establishment.Id))
@@ -114,12 +114,12 @@ public sealed class AuthService(NpgsqlDataSource dataSource, IOptions<AuthOption
             if (!roles.Contains("owner") && !roles.Contains("superadmin"))
             {
                 await AuditWriter.WriteAsync(db, null, "access.denied", establishment.TenantId, establishment.Id, user.Id,
-                    metadata: new { method, reason = "device_required" }, http: http);
+                    details: new { method, reason = "device_required" }, http: http);
                 return new AuthFailed("device_required",
                     "Cet appareil n'est pas enregistré. Demandez un code d'enregistrement au responsable (Paramètres → Sécurité).");
             }
             await AuditWriter.WriteAsync(db, null, "auth.unenrolled_device", establishment.TenantId, establishment.Id, user.Id,
-                metadata: new { method }, http: http);
+                details: new { method }, http: http);
         }
 
         // With second factor enabled, a PIN works only from a registered device, and that path
@@ -178,7 +178,7 @@ public sealed class AuthService(NpgsqlDataSource dataSource, IOptions<AuthOption
         if (!Totp.Verify(mfa.Unprotect(user.MfaSecret), r.Code, DateTimeOffset.UtcNow, user.MfaLastStep, out var step))
         {
             var attempts = await db.ExecuteScalarAsync<int>("update mfa_challenges set attempts = attempts + 1 where id = @Id returning attempts", new { challenge.Id });
-            await AuditWriter.WriteAsync(db, null, "auth.mfa_failed", establishment.TenantId, establishment.Id, user.Id, metadata: new { attempts }, http: http);
+            await AuditWriter.WriteAsync(db, null, "auth.mfa_failed", establishment.TenantId, establishment.Id, user.Id, details: new { attempts }, http: http);
             return new AuthFailed("invalid_credentials", attempts >= MfaMaxAttempts
                 ? "Trop d'essais : reconnectez-vous avec votre mot de passe."
                 : "Code incorrect. Saisissez le code affiché par votre application d'authentification.");

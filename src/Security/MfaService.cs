@@ -13,6 +13,12 @@ public sealed record MfaStatus(bool Enabled, DateTime? EnabledAt, bool Recommend
 /// <summary>Secret + otpauth:// à embarquer dans un QR code.</summary>
 public sealed record MfaSetup(string Secret, string OtpAuthUri, string Account);
 
+/// <summary>Code affiché par l'application, pour confirmer l'activation.</summary>
+public sealed record MfaCodeRequest(string Code);
+
+/// <summary>Désactivation : mot de passe et code en cours.</summary>
+public sealed record MfaDisableRequest(string? Password, string Code);
+
 /// <summary>
 /// Double authentification (TOTP, RFC 6238) pour les comptes sensibles.
 /// Tout est opt-in : aucun compte n'est forcé, donc rien ne peut se verrouiller — sauf le rail
