@@ -1,3 +1,4 @@
+using Xunit;
 using Melvavel.LocalApi.Data;
 using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
