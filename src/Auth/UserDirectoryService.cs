@@ -13,12 +13,12 @@ public sealed partial class UserDirectoryService
     public UserDirectoryService(NpgsqlDataSource dataSource) => _dataSource = dataSource;
 
     [GeneratedRegex("^[0-9]{4,8}$")]
-    private static partial Regex PinPattern();
+    internal static partial Regex PinPattern();
 
     /// <summary>
     /// RolesAsync repeats these codes as literals in its SQL; keep both lists the same.
     /// </summary>
-    private static readonly string[] ProtectedRoles = ["superadmin", "owner"];
+    internal static readonly string[] ProtectedRoles = ["superadmin", "owner"];
 
     public async Task<List<UserListItem>> ListAsync(CurrentUser user)
     {
