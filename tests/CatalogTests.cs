@@ -131,6 +131,7 @@ public sealed class CatalogTests(DatabaseFixture db)
         Assert.Equal(409, (await purchases.SaveSupplierAsync(user, null, new SupplierInput(supplier.Name))).StatusCode);
         var order = (await purchases.SaveOrderAsync(user, null, new PurchaseOrderInput(supplier.Id, [new PurchaseLineInput(product.Id, 10m, 300m)]))).Value!;
         Assert.Equal(("draft", 3000m), (order.Status, order.Total));
+        Assert.Contains(await purchases.OrdersAsync(user), o => o.Number == order.Number);
 
         var key = Unique("r");
         var first = await purchases.ReceiveAsync(user, order.Id, new ReceiveInput(key, [new ReceiveLineInput(product.Id, 4m, 320m)]));

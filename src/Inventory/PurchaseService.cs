@@ -147,7 +147,7 @@ public sealed class PurchaseService
         await using var db = await ddt.OpenConnectionAsync();
         // Open orders come first (draft, sent, partially received), newest first within each
         // group. At most 200 rows are returned.
-        const string sql = OrderSelect + """
+        const string sql = OrderSelect + "\n" + """
             order by case po.status when 'draft' then 0 when 'sent' then 1 when 'partially_received' then 2 else 3 end, po.created_at desc
             limit 200
             """;
