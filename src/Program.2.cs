@@ -827,142 +827,145 @@ app.MapHub<EventsHub>("/hubs/events");
 
 // ----- Salle et cuisine -----
 var orders = app.MapGroup("/api/v1").WithTags("Tables et commandes");
-orders.MapGet("/tables", (ClaimsPrincipal user, OrderService svc) =>
-    svc.TablesStateAsync(user.EstablishmentId())).RequireAuthorization("orders.view");
-orders.MapGet("/orders", (ClaimsPrincipal user, OrderService svc) =>
-    svc.OrdersAsync(user.EstablishmentId())).RequireAuthorization("orders.view");
-orders.MapGet("/orders/{id:guid}", (Guid id, ClaimsPrincipal user, OrderService svc) =>
-    svc.GetOpenAsync(user.EstablishmentId(), id)).RequireAuthorization("orders.view");
-orders.MapGet("/kitchen", (string? station, ClaimsPrincipal user, OrderService svc) =>
-    svc.KitchenAsync(user.EstablishmentId(), station)).RequireAuthorization("orders.view");
-orders.MapPost("/orders", (OpenOrderRequest request, ClaimsPrincipal user, OrderService svc, LiveEvents live,
-    LicenseService licenses) => GatedCommand(async () =>
-    {
-        // Orders from this server are tagged with the "local" connectivity source. The event is
-        // published only after OpenAsync returns without throwing.
-        var order = await svc.OpenAsync(user.EstablishmentId(), Connectivity.From(user, "local"), request);
-        live.Publish(new OrderEvent("order.opened", order.OrderId, order.TableId), user.EstablishmentId());
-        // The cast gives the lambda a single IResult return type for GatedCommand.
-        return (IResult)Results.Ok(order);
-    }, user.EstablishmentId(), licenses)).RequireAuthorization("orders.write");
-orders.MapPost("/orders/{id:guid}/items", (Guid id, AddItemsRequest request, ClaimsPrincipal user,
-        OrderService svc, LiveEvents live) =>
-    svc.AddItemsAsync(user.EstablishmentId(),
-        Connectivity.From(user, "local"), id, request, () => live.Publish(new OrderEvent("order.changed", id, null), user.EstablishmentId())))
+orders.MapGet("/tables", async (ClaimsPrincipal user, OrderService svc) =>
+    Results.Ok(await svc.ListTablesAsync(CurrentUser.From(user)))).RequireAuthorization("orders.view");
+orders.MapGet("/orders", async (ClaimsPrincipal user, OrderService svc) =>
+    Results.Ok(await svc.ListOpenAsync(CurrentUser.From(user)))).RequireAuthorization("orders.view");
+orders.MapGet("/orders/{id:guid}", async (Guid id, ClaimsPrincipal user, OrderService svc) =>
+    await svc.GetAsync(CurrentUser.From(user), id) is { } order ? Results.Ok(order) : Results.NotFound(new { error = "Commande introuvable." }))
+    .RequireAuthorization("orders.view");
+orders.MapGet("/kitchen", async (string? station, ClaimsPrincipal user, OrderService svc) =>
+    Results.Ok(await svc.KitchenAsync(CurrentUser.From(user), station ?? "kitchen"))).RequireAuthorization("orders.view");
+orders.MapPost("/orders", async (OpenOrderRequest request, ClaimsPrincipal user, OrderService svc, LiveEvents live,
+    LicenseService licenses) =>
+        // The event is published only after the order is opened.
+        await LicenseGuard(licenses, CurrentUser.From(user))
+            ?? await ApiOrderAsync(live, user, await svc.OpenAsync(CurrentUser.From(user), request), "order.opened"))
     .RequireAuthorization("orders.write");
-orders.MapPost("/orders/{id:guid}/send", (Guid id, OrderVersionRequest request, ClaimsPrincipal user,
+orders.MapPost("/orders/{id:guid}/items", async (Guid id, AddItemsRequest request, ClaimsPrincipal user,
         OrderService svc, LiveEvents live) =>
-    svc.SendAsync(user.EstablishmentId(),
-        Connectivity.From(user, "local"),
-        user.EstablishmentId(),
-        user, id, request, () => live.Publish(new OrderEvent("order.sent", id, null), user.EstablishmentId())))
+    await ApiOrderAsync(live, user, await svc.AddItemsAsync(CurrentUser.From(user), id, request), "order.changed"))
+    .RequireAuthorization("orders.write");
+orders.MapPost("/orders/{id:guid}/send", async (Guid id, OrderVersionRequest? request, ClaimsPrincipal user,
+        OrderService svc, LiveEvents live) =>
+    await ApiOrderAsync(live, user, await svc.SendAsync(CurrentUser.From(user), id, request ?? new OrderVersionRequest()), "order.sent"))
     .RequireAuthorization("orders.write");
 orders.MapPost("/orders/{id:guid}/items/{itemId:guid}/cancel",
-    (Guid id, Guid itemId, CancelRequest request, ClaimsPrincipal user, OrderService svc, LiveEvents live) =>
-        svc.CancelItemAsync(user, Connectivity.From(user, "local"),
-            user.EstablishmentId(), id, itemId, request,
-            () => live.Publish(new OrderEvent("item.cancelled", id, null), user.EstablishmentId())))
+    async (Guid id, Guid itemId, CancelRequest request, ClaimsPrincipal user, OrderService svc, LiveEvents live) =>
+        await ApiOrderAsync(live, user, await svc.CancelItemAsync(CurrentUser.From(user), PermsOf(user), id, itemId, request), "item.cancelled"))
     .RequireAuthorization("orders.write");
-orders.MapGet("/reservations", (string? date, ClaimsPrincipal user, ReservationService svc) =>
-        svc.ListAsync(user.EstablishmentId(), date))
+orders.MapGet("/reservations", async (string? date, ClaimsPrincipal user, ReservationService svc) =>
+        Results.Ok(await svc.DayAsync(CurrentUser.From(user), date)))
     .RequireAuthorization("orders.view");
-orders.MapPost("/reservations", (ReservationInput input, ClaimsPrincipal user, ReservationService svc) =>
-        svc.CreateAsync(user, input))
+orders.MapPost("/reservations", async (ReservationInput input, ClaimsPrincipal user, ReservationService svc) =>
+        (await svc.CreateAsync(CurrentUser.From(user), input)).ToResult("/api/v1/reservations"))
     .RequireAuthorization("orders.write");
-orders.MapPut("/reservations/{id:guid}", (Guid id, ReservationInput input, ClaimsPrincipal user,
-        ReservationService svc) => svc.UpdateAsync(user, id, input))
+orders.MapPut("/reservations/{id:guid}", async (Guid id, ReservationInput input, ClaimsPrincipal user,
+        ReservationService svc) => (await svc.UpdateAsync(CurrentUser.From(user), id, input)).ToResult())
     .RequireAuthorization("orders.write");
-orders.MapPost("/reservations/{id:guid}/status", (Guid id, ReservationStatusRequest request, ClaimsPrincipal user,
-        ReservationService svc) => svc.ChangeStatusAsync(user, id, request.Status))
+orders.MapPost("/reservations/{id:guid}/status", async (Guid id, ReservationStatusRequest request, ClaimsPrincipal user,
+        ReservationService svc) => (await svc.SetStatusAsync(CurrentUser.From(user), id, request)).ToResult())
     .RequireAuthorization("orders.write");
-orders.MapPost("/reservations/{id:guid}/seat", (Guid id, SeatRequest request, ClaimsPrincipal user,
+orders.MapPost("/reservations/{id:guid}/seat", async (Guid id, SeatRequest? request, ClaimsPrincipal user,
         ReservationService svc, LicenseService licenses, LiveEvents live) =>
-    GatedCommand(async () =>
-    {
-        var result = await svc.SeatAsync(user, id, request.OrderId);
-        // Published only after seating succeeds. An exception from SeatAsync skips the event.
-        live.Publish(new OrderEvent("order.changed", request.OrderId, null), user.EstablishmentId());
-        return result;
-    }, user.EstablishmentId(), licenses))
+    await LicenseGuard(licenses, CurrentUser.From(user))
+        // Published only after seating succeeds, for the order it opened.
+        ?? await ApiOrderAsync(live, user, await svc.SeatAsync(CurrentUser.From(user), id, request?.TableId), "order.changed"))
     .RequireAuthorization("orders.write");
-orders.MapGet("/deliveries", (bool? pending, ClaimsPrincipal user, DeliveryService svc) =>
-        svc.ListAsync(user.EstablishmentId(), pending))
+orders.MapGet("/deliveries", async (bool? pending, ClaimsPrincipal user, DeliveryService svc) =>
+        Results.Ok(await svc.ListAsync(CurrentUser.From(user), pending == false)))
     .RequireAuthorization("orders.view");
-orders.MapGet("/deliveries/staff", (ClaimsPrincipal user, DeliveryService svc) =>
-        svc.StaffAsync(user.EstablishmentId())).RequireAuthorization("orders.view");
-orders.MapPost("/deliveries", (DeliveryInput input, ClaimsPrincipal user, DeliveryService svc, LicenseService licenses) =>
-    GatedCommand(() => svc.UpsertAsync(user, input), user.EstablishmentId(), licenses))
+orders.MapGet("/deliveries/staff", async (ClaimsPrincipal user, DeliveryService svc) =>
+        Results.Ok(await svc.StaffAsync(CurrentUser.From(user)))).RequireAuthorization("orders.view");
+orders.MapPost("/deliveries", async (DeliveryInput input, ClaimsPrincipal user, DeliveryService svc, LicenseService licenses) =>
+    await LicenseGuard(licenses, CurrentUser.From(user))
+        ?? (await svc.CreateAsync(CurrentUser.From(user), input)).ToResult("/api/v1/deliveries"))
     .RequireAuthorization("orders.write");
-orders.MapPost("/deliveries/{orderId:guid}/status", (Guid orderId, DeliveryStatusRequest request, ClaimsPrincipal user, DeliveryService svc) =>
-        svc.ChangeStatusAsync(user, orderId, request.Status)).RequireAuthorization("orders.write");
+orders.MapPost("/deliveries/{orderId:guid}/status", async (Guid orderId, DeliveryStatusRequest request, ClaimsPrincipal user, DeliveryService svc) =>
+        (await svc.SetStatusAsync(CurrentUser.From(user), orderId, request)).ToResult()).RequireAuthorization("orders.write");
 orders.MapPost("/orders/{id:guid}/items/{itemId:guid}/split",
-    (Guid id, Guid itemId, SplitItemRequest request, ClaimsPrincipal user, OrderService svc, LiveEvents live) =>
-        svc.SplitItemAsync(user, Connectivity.From(user, "local"),
-            user.EstablishmentId(), id, itemId, request,
-            () => live.Publish(new OrderEvent("order.changed", id, null), user.EstablishmentId())))
+    async (Guid id, Guid itemId, SplitItemRequest request, ClaimsPrincipal user, OrderService svc, LiveEvents live) =>
+        await ApiOrderAsync(live, user, await svc.SplitItemAsync(CurrentUser.From(user), id, itemId, request), "order.changed"))
     .RequireAuthorization("orders.write");
-orders.MapPost("/orders/{id:guid}/transfer", (Guid id, TransferRequest request, ClaimsPrincipal user,
+orders.MapPost("/orders/{id:guid}/transfer", async (Guid id, TransferRequest request, ClaimsPrincipal user,
         OrderService svc, LiveEvents live) =>
-    svc.TransferAsync(user, Connectivity.From(user, "local"),
-        user.EstablishmentId(), id, request,
-        () => live.Publish(new OrderEvent("order.transferred", id, null), user.EstablishmentId())))
+    await ApiOrderAsync(live, user, await svc.TransferAsync(CurrentUser.From(user), id, request), "table.updated"))
     .RequireAuthorization("orders.write");
-orders.MapPost("/orders/{id:guid}/request-bill", (Guid id, OrderVersionRequest request, ClaimsPrincipal user,
+orders.MapPost("/orders/{id:guid}/request-bill", async (Guid id, OrderVersionRequest? request, ClaimsPrincipal user,
         OrderService svc, LiveEvents live) =>
-    svc.RequestBillAsync(user, Connectivity.From(user, "local"),
-        user.EstablishmentId(), id, request,
-        () => live.Publish(new OrderEvent("bill.requested", id, null), user.EstablishmentId())))
+    await ApiOrderAsync(live, user, await svc.RequestBillAsync(CurrentUser.From(user), id, request ?? new OrderVersionRequest()),
+        "table.updated", o => "Addition demandée · " + (o.TableName ?? o.OrderNumber)))
     .RequireAuthorization("orders.write");
-orders.MapPost("/orders/{id:guid}/cancel", (Guid id, CancelRequest request, ClaimsPrincipal user,
+orders.MapPost("/orders/{id:guid}/cancel", async (Guid id, CancelRequest request, ClaimsPrincipal user,
         OrderService svc, LiveEvents live) =>
-    svc.CancelOrderAsync(user, Connectivity.From(user, "local"),
-        user.EstablishmentId(), id, request,
-        () => live.Publish(new OrderEvent("order.changed", id, null), user.EstablishmentId())))
+    await ApiOrderAsync(live, user, await svc.CancelOrderAsync(CurrentUser.From(user), PermsOf(user), id, request), "order.cancelled"))
     .RequireAuthorization("orders.write");
-orders.MapPost("/orders/{id:guid}/checkout", (Guid id, CheckoutRequest request, ClaimsPrincipal user,
+orders.MapPost("/orders/{id:guid}/checkout", async (Guid id, CheckoutRequest request, ClaimsPrincipal user,
         SaleService svc, LiveEvents live, CancellationToken ct) =>
-    svc.CheckoutOrderAsync(user, user.EstablishmentId(), id, request,
-        () => live.Publish(new OrderEvent("order.changed", id, null), user.EstablishmentId()), ct)).RequirePermission("sale.create");
-orders.MapPost("/order-items/{id:guid}/status", (Guid id, ItemStatusRequest request, ClaimsPrincipal user,
+{
+    var cu = CurrentUser.From(user);
+    var result = await svc.CreateAsync(new SaleContext(cu.TenantId, cu.EstablishmentId, cu.UserId, PermsOf(user).Contains("sale.discount")),
+        new CreateSaleRequest(null, null, request.IdempotencyKey, [], request.CashSessionId, request.Payments, id, request.ExpectedVersion,
+            request.CustomerId, request.Discount, request.CouponCode, request.RedeemPoints, request.ItemIds), ct);
+    if (result is SaleCreated)
+        await live.PublishAsync(cu.EstablishmentId, new LiveEvent(request.ItemIds is { Count: > 0 } ? "order.updated" : "order.closed", id));
+    return ApiPublic(result);
+}).RequirePermission("sale.create");
+orders.MapPost("/order-items/{id:guid}/status", async (Guid id, ItemStatusRequest request, ClaimsPrincipal user,
         OrderService svc, LiveEvents live) =>
-    svc.ItemStatusAsync(user.EstablishmentId(), id, request.Status,
-        () => live.Publish(new OrderEvent("item.status", null, null), user.EstablishmentId())))
-    .RequireAuthorization("kitchen.write");
-orders.MapPost("/tables/{id:guid}/status", (Guid id, TableStatusRequest request, ClaimsPrincipal user,
+{
+    var outcome = await svc.SetItemStatusAsync(CurrentUser.From(user), id, request);
+    if (outcome.Value is { } item)
+        await live.PublishAsync(CurrentUser.From(user).EstablishmentId, new LiveEvent("item.status", item.OrderId, null, item.Station,
+            item.Status == "ready" ? $"Prêt : {item.Quantity:0.##} × {item.ProductName}" : null));
+    return outcome.ToResult();
+}).RequireAuthorization("kitchen.write");
+orders.MapPost("/tables/{id:guid}/status", async (Guid id, TableStatusRequest request, ClaimsPrincipal user,
         OrderService svc, LiveEvents live) =>
-    svc.TableStatusAsync(user.EstablishmentId(), id, request.Status,
-        () => live.Publish(new OrderEvent("table.status", null, id), user.EstablishmentId())))
-    .RequireAuthorization("orders.write");
+{
+    var outcome = await svc.SetTableStatusAsync(CurrentUser.From(user), id, request);
+    if (outcome.Error is null) await live.PublishAsync(CurrentUser.From(user).EstablishmentId, new LiveEvent("table.updated", null, id));
+    return outcome.ToResult();
+}).RequireAuthorization("orders.write");
 // Paramétrage du plan de salle : réservé à l'encadrement.
-orders.MapPost("/dining-areas", (CreateAreaRequest request,
+orders.MapPost("/dining-areas", async (CreateAreaRequest request,
         ClaimsPrincipal user, OrderService svc) =>
-            svc.CreateAreaAsync(user.EstablishmentId(), request))
+            (await svc.CreateAreaAsync(CurrentUser.From(user), request)).ToResult("/api/v1/tables"))
         .RequirePermission("establishment.manage");
-orders.MapPost("/tables", (CreateTableRequest request,
+orders.MapPost("/tables", async (CreateTableRequest request,
         ClaimsPrincipal user, OrderService svc) =>
-            svc.CreateTableAsync(user.EstablishmentId(), request))
+            (await svc.CreateTableAsync(CurrentUser.From(user), request)).ToResult("/api/v1/tables"))
         .RequirePermission("establishment.manage");
 
 // ----- Impression -----
 var printing = app.MapGroup("/api/v1").WithTags("Impression");
-printing.MapPost("/sales/{id:guid}/print-receipt", (Guid id, ClaimsPrincipal user, PrintService svc) =>
-    svc.PrintReceiptAsync(user.EstablishmentId(), id)).RequirePermission("sale.create");
-printing.MapGet("/print-jobs", (string? status, ClaimsPrincipal user, PrintService svc) =>
-    svc.JobsAsync(user.EstablishmentId(), status)).RequirePermission("sale.create");
-printing.MapPost("/print-jobs/{id:guid}/result", (Guid id, PrintResultRequest request, ClaimsPrincipal user,
-    PrintService svc) => svc.ReportAsync(user.EstablishmentId(), id, request)).RequirePermission("sale.create");
-printing.MapGet("/print-jobs/{id:guid}/escpos", (Guid id, int? width, bool? raw, ClaimsPrincipal user,
+printing.MapPost("/sales/{id:guid}/print-receipt", async (Guid id, ClaimsPrincipal user, PrintService svc) =>
+{
+    var outcome = await svc.PrintReceiptAsync(CurrentUser.From(user), id);
+    return outcome.ToResult($"/api/v1/print-jobs/{outcome.Value?.Id}");
+}).RequirePermission("sale.create");
+printing.MapGet("/print-jobs", async (string? status, ClaimsPrincipal user, PrintService svc) =>
+    Results.Ok(await svc.ListAsync(CurrentUser.From(user), status))).RequirePermission("sale.create");
+printing.MapPost("/print-jobs/{id:guid}/result", async (Guid id, PrintResultRequest request, ClaimsPrincipal user,
+    PrintService svc) => (await svc.ReportResultAsync(CurrentUser.From(user), id, request)).ToResult()).RequirePermission("sale.create");
+printing.MapGet("/print-jobs/{id:guid}/escpos", async (Guid id, int? width, bool? drawer, ClaimsPrincipal user,
         PrintService svc, IOptions<MediaOptions> media) =>
-    svc.EscposAsync(user.EstablishmentId(), id, width, raw == true, media.Value))
-    .RequirePermission("sale.create");
-printing.MapPost("/print-jobs/{id:guid}/retry", (Guid id, ClaimsPrincipal user, PrintService svc) =>
-    svc.RetryAsync(user.EstablishmentId(), id)).RequirePermission("sale.create");
-printing.MapGet("/printers", (ClaimsPrincipal user, PrintService svc) =>
-    svc.PrintersAsync(user.EstablishmentId())).RequirePermission("sale.create");
-printing.MapPost("/printers", (CreatePrinterRequest request, ClaimsPrincipal user, PrintService svc) =>
-    svc.CreatePrinterAsync(user.EstablishmentId(), request)).RequirePermission("establishment.manage");
-printing.MapDelete("/printers/{id:guid}", (Guid id, ClaimsPrincipal user, PrintService svc) =>
-    svc.DeletePrinterAsync(user.EstablishmentId(), id)).RequirePermission("establishment.manage");
+{
+    var outcome = await svc.EscPosAsync(CurrentUser.From(user), id, width ?? 80, drawer ?? false, media.Value.Path);
+    return outcome.Value is { } bytes ? Results.File(bytes, "application/octet-stream") : outcome.ToResult();
+}).RequirePermission("sale.create");
+printing.MapPost("/print-jobs/{id:guid}/retry", async (Guid id, ClaimsPrincipal user, PrintService svc) =>
+    (await svc.RetryAsync(CurrentUser.From(user), id)).ToResult()).RequirePermission("sale.create");
+printing.MapGet("/printers", async (ClaimsPrincipal user, PrintService svc) =>
+    Results.Ok(await svc.ListPrintersAsync(CurrentUser.From(user)))).RequirePermission("sale.create");
+printing.MapPost("/printers", async (CreatePrinterRequest request, ClaimsPrincipal user, PrintService svc) =>
+{
+    var outcome = await svc.CreatePrinterAsync(CurrentUser.From(user), request);
+    return outcome.ToResult($"/api/v1/printers/{outcome.Value?.Id}");
+}).RequirePermission("establishment.manage");
+printing.MapDelete("/printers/{id:guid}", async (Guid id, ClaimsPrincipal user, PrintService svc) =>
+    await svc.DeactivatePrinterAsync(CurrentUser.From(user), id) ? Results.NoContent() : Results.NotFound(new { error = "Imprimante introuvable." }))
+    .RequirePermission("establishment.manage");
 
 // ----- Caisse -----
 var cash = app.MapGroup("/api/v1").WithTags("Caisse");
