@@ -104,7 +104,7 @@ public sealed class ReservationDto
     public long Version { get; set; }
 }
 
-public sealed record ReservationInput(string Name, int PartySize, DateTimeOffset StartsAt, int DurationMinutes = 90,
+public sealed record ReservationInput(string Name, int PartySize, DateTimeOffset StartsAt, int DurationMinutes,
     string? Phone = null, Guid? TableId = null, Guid? CustomerId = null, string? Note = null, long? ExpectedVersion = null);
 public sealed record ReservationStatusRequest(string Status, string? Reason = null, long? ExpectedVersion = null);
 /// <summary>Table où s'installent les clients ; sans elle, la table réservée.</summary>
