@@ -187,7 +187,7 @@ public sealed class OrdersTests(DatabaseFixture fx)
         Assert.Equal(400, (await Print.CreatePrinterAsync(Owner, new CreatePrinterRequest("Bar", "bar", "network"))).StatusCode);
         var printer = (await Print.CreatePrinterAsync(Owner, new CreatePrinterRequest("Bar", "bar", "network", "127.0.0.1", port))).Value!;
         var worker = new PrintWorker(fx.DataSource, Options.Create(new PrintingOptions { MaxAttempts = 2, RetryDelayMilliseconds = 0 }),
-            Options.Create(new MediaOptions { Path = Path.GetTempPath() }), NullLogger<PrintWorker>.Instance);
+            NullLogger<PrintWorker>.Instance);
         try
         {
             var okSource = await EnqueueBarAsync("Bissap");

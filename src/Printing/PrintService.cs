@@ -21,7 +21,10 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
                j.copy_number as CopyNumber, j.status as Status, coalesce(p.connection, 'browser') as Connection,
                coalesce(p.paper_width, 80) as PaperWidth, j.attempts as Attempts, j.last_error as LastError,
                j.printer_id as PrinterId, p.name as PrinterName, j.created_at as CreatedAt, j.printed_at as PrintedAt,
-               j.ticket as Ticket
+               j.ticket as Ticket,
+               case when j.document_type = 'receipt' and exists(select 1 from establishment_settings s
+                      where s.establishment_id = j.establishment_id and s.settings->'logo'->>'path' is not null)
+                    then '/api/v1/establishments/' || j.establishment_id || '/logo' end as LogoUrl
         from print_jobs j left join printers p on p.id = j.printer_id
         """;
 
@@ -156,7 +159,7 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
         await using var db = await dataSource.OpenConnectionAsync();
         var job = (await LoadAsync(db, user, " and j.id = @id", new { id })).SingleOrDefault();
         if (job?.Ticket is null) return Outcome<byte[]>.NotFound("Travail d'impression introuvable.");
-        return Outcome<byte[]>.Ok(job.Ticket.ToEscPos(width, drawer, job.DocumentType == "receipt" ? Logo(mediaPath, user.TenantId, user.EstablishmentId) : null));
+        return Outcome<byte[]>.Ok(job.Ticket.ToEscPos(width, drawer, job.DocumentType == "receipt" ? await LogoAsync(db, user.EstablishmentId) : null));
     }
 
     /// <summary>Un travail en échec repart en file, compteur de tentatives remis à zéro.</summary>
@@ -206,13 +209,17 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
     }
 
     /// <summary>
-    /// Logo du reçu : la commande raster ESC/POS (GS v 0) enregistrée avec le logo du commerce,
-    /// {Media:Path}/{tenant}/logo-{établissement}.escpos ; absent, le reçu part sans logo.
+    /// Logo du reçu : la trame ESC/POS enregistrée avec le logo du commerce (settings.logo : raster en base64,
+    /// rasterWidthBytes octets par ligne, rasterHeight lignes), en commande GS v 0. Sans trame, pas de logo.
     /// </summary>
-    internal static byte[]? Logo(string mediaPath, Guid tenantId, Guid establishmentId)
+    internal static async Task<byte[]?> LogoAsync(NpgsqlConnection db, Guid establishmentId)
     {
-        var path = Path.Combine(mediaPath, tenantId.ToString("N"), $"logo-{establishmentId:N}.escpos");
-        return File.Exists(path) ? File.ReadAllBytes(path) : null;
+        var (raster, width, height) = await db.QuerySingleOrDefaultAsync<(string?, int?, int?)>("""
+            select settings->'logo'->>'raster', (settings->'logo'->>'rasterWidthBytes')::int, (settings->'logo'->>'rasterHeight')::int
+            from establishment_settings where establishment_id = @establishmentId
+            """, new { establishmentId });
+        if (raster is null || width is not { } w || height is not { } h) return null;
+        return [0x1D, 0x76, 0x30, 0, (byte)w, (byte)(w >> 8), (byte)h, (byte)(h >> 8), .. Convert.FromBase64String(raster)];
     }
 
     private static async Task<List<PrintJobDto>> LoadAsync(NpgsqlConnection db, CurrentUser user, string filter, object args)
@@ -221,11 +228,7 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
         p.AddDynamicParams(new { user.EstablishmentId, user.TenantId });
         var jobs = (await db.QueryAsync<PrintJobDto>(JobSelect + " where j.establishment_id = @EstablishmentId and j.tenant_id = @TenantId"
             + filter + " order by j.created_at desc limit 200", p)).ToList();
-        foreach (var job in jobs)
-        {
-            job.Text = job.Ticket?.ToText(Ticket.Columns(job.PaperWidth));
-            if (job.DocumentType == "receipt") job.LogoUrl = $"/api/v1/establishments/{user.EstablishmentId}/logo";
-        }
+        foreach (var job in jobs) job.Text = job.Ticket?.ToText(Ticket.Columns(job.PaperWidth));
         return jobs;
     }
 
