@@ -9,4 +9,4 @@ public sealed record CashRegisterDto(Guid Id, string Name, Guid? OpenSessionId, 
 /// </summary>
 public sealed record PaymentTotal(string Method, string Status, int Count, decimal Amount);
 public sealed record CashMovementRequest(string Type, decimal Amount, string Reason);
-public sealed record CloseSessionRequest(decimal CountedCash, string Note);
+public sealed record CloseSessionRequest(decimal CountedCash, string? Note = null);

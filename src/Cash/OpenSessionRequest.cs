@@ -2,7 +2,6 @@ using Dapper;
 using Npgsql;
 using Melvavel.LocalApi.Auth;
 using Melvavel.LocalApi.Common;
-using Melvavel.LocalApi.Display;
 
 namespace Melvavel.LocalApi.Cash;
 

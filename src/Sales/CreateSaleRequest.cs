@@ -1,5 +1,3 @@
-using Melvavel.LocalApi.Discounts;
-
 namespace Melvavel.LocalApi.Sales;
 
 /// <summary>

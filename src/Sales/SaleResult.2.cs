@@ -4,7 +4,7 @@ namespace Melvavel.LocalApi.Sales;
 /// Closed set of outcomes for recording a sale; callers switch on the concrete type rather than
 /// checking flags.
 /// </summary>
-public abstract record SaleResult;
+public abstract partial record SaleResult;
 public sealed record SaleCreated(Guid SaleId, string DocumentNumber, decimal Total, string Currency, decimal AmountPaid,
     string PaymentStatus, decimal? ChangeGiven, IReadOnlyList<PaymentRecorded> Payments, IReadOnlyList<string> StockWarnings,
     string? CustomerName = null, decimal? CustomerDebt = null, int LoyaltyEarned = 0, int? LoyaltyBalance = null) : SaleResult;

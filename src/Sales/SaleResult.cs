@@ -3,4 +3,4 @@ namespace Melvavel.LocalApi.Sales;
 /// <summary>
 /// Abstract base for sale outcomes, so it is never instantiated directly; only derived records are.
 /// </summary>
-public abstract record SaleResult;
+public abstract partial record SaleResult;

@@ -664,8 +664,9 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
         // Only confirmed payments count toward the amount paid. The status is paid once that
         // amount reaches the net total.
         var paymentStatus = amountPaid <= 0 ? "unpaid" : amountPaid >= taxBase ? "paid" : "partial";
-        // Every cash payment is expected to report the change given.
-        var cashChanges = payments.Where(p => p.Method == "cash").Select(p => p.ChangeGiven!.Value).ToList();
+        // Change is summed over the cash payments that report one; an exact payment without an
+        // amount tendered reports none.
+        var cashChanges = payments.Where(p => p.Method == "cash" && p.ChangeGiven is not null).Select(p => p.ChangeGiven!.Value).ToList();
         decimal? changeGiven = cashChanges.Count == 0 ? null : cashChanges.Sum();
         var servedByDisplayName = await db.ExecuteScalarAsync<string?>(
             "select display_name from users where id = @UserId",
