@@ -769,57 +769,73 @@ catalog.MapPut("/coupons/{id:guid}", (Guid id, CouponInput input, ClaimsPrincipa
 
 // ----- Rapports, clôtures -----
 var reports = app.MapGroup("/api/v1/reports").WithTags("Rapports");
-reports.MapGet("/summary", (string? from, string? to, ClaimsPrincipal user, ReportService svc) =>
-    svc.SummaryAsync(user.EstablishmentId(), from, to)).RequirePermission("report.read");
-reports.MapGet("/sales.csv", (string? from, string? to, ClaimsPrincipal user, ReportService svc) =>
-    svc.SalesCsvAsync(user.EstablishmentId(), from, to)).RequirePermission("report.read");
+reports.MapGet("/summary", async (string? from, string? to, ClaimsPrincipal user, ReportService svc) =>
+    (await svc.SummaryAsync(CurrentUser.From(user), from, to)).ToResult()).RequirePermission("report.read");
+reports.MapGet("/sales.csv", async (string? from, string? to, ClaimsPrincipal user, ReportService svc) =>
+{
+    var csv = await svc.SalesCsvAsync(CurrentUser.From(user), from, to);
+    return csv.Error is null ? Results.File(csv.Value.Content, "text/csv; charset=utf-8", csv.Value.FileName) : csv.ToResult();
+}).RequirePermission("report.read");
 
 var closings = app.MapGroup("/api/v1/closings").WithTags("Clôtures");
-closings.MapGet("/preview", (ClaimsPrincipal user, ClosingService svc) =>
-    svc.PreviewAsync(user.EstablishmentId())).RequirePermission("report.read");
-closings.MapPost("", (ClosingRequest request, ClaimsPrincipal user, ClosingService svc) =>
-    svc.CloseAsync(user.EstablishmentId(), user.UserId(), request)).RequirePermission("report.read");
-closings.MapGet("", (int? limit, ClaimsPrincipal user, ClosingService svc) =>
-    svc.ListAsync(user.EstablishmentId(), limit)).RequirePermission("report.read");
-closings.MapGet("/verify", (ClaimsPrincipal user, ClosingService svc) =>
-    svc.VerifyAsync(user.EstablishmentId())).RequirePermission("report.read");
-closings.MapGet("/{id:guid}", (Guid id, ClaimsPrincipal user, ClosingService svc) =>
-    svc.GetAsync(user.EstablishmentId(), id)).RequirePermission("report.read");
+closings.MapGet("/preview", async (ClaimsPrincipal user, ClosingService svc) =>
+    Results.Ok(await svc.PreviewAsync(CurrentUser.From(user)))).RequirePermission("report.read");
+closings.MapPost("", async (ClosingRequest? request, ClaimsPrincipal user, ClosingService svc) =>
+{
+    var z = await svc.CloseAsync(CurrentUser.From(user), request ?? new ClosingRequest());
+    return z.ToResult($"/api/v1/closings/{z.Value?.Id}");
+}).RequirePermission("report.read");
+closings.MapGet("", async (int? limit, ClaimsPrincipal user, ClosingService svc) =>
+    Results.Ok(await svc.ListAsync(CurrentUser.From(user), limit ?? 60))).RequirePermission("report.read");
+closings.MapGet("/verify", async (ClaimsPrincipal user, ClosingService svc) =>
+    Results.Ok(await svc.VerifyAsync(CurrentUser.From(user)))).RequirePermission("report.read");
+closings.MapGet("/{id:guid}", async (Guid id, ClaimsPrincipal user, ClosingService svc) =>
+    (await svc.GetAsync(CurrentUser.From(user), id)).ToResult()).RequirePermission("report.read");
 
 // ----- Ventes -----
-app.MapPost("/api/v1/sales", (CreateSaleRequest request, ClaimsPrincipal user, SaleService svc,
+app.MapPost("/api/v1/sales", async (CreateSaleRequest request, ClaimsPrincipal user, SaleService svc,
     AuditWriter audit, LicenseService licenses, HttpContext http, CancellationToken ct) =>
-        GatedCommand(() => svc.CreateAsync(request, user, audit, http, ct), user.EstablishmentId(),
-            licenses, ct))
+{
+    var u = CurrentUser.From(user);
+    return await GuardTenant(u, request.TenantId, request.EstablishmentId, audit, http)
+        ?? await LicenseGuard(licenses, u)
+        ?? ApiPublic(await svc.CreateAsync(
+            new SaleContext(u.TenantId, u.EstablishmentId, u.UserId, PermsOf(user).Contains("sale.discount")), request, ct));
+})
     .RequirePermission("sale.create").WithTags("Ventes");
-app.MapPost("/api/v1/payments", (RecordPaymentRequest request, ClaimsPrincipal user, PaymentService svc) =>
-        svc.RecordAsync(request, user))
+app.MapPost("/api/v1/payments", async (RecordPaymentRequest request, ClaimsPrincipal user, PaymentService svc) =>
+{
+    var u = CurrentUser.From(user);
+    var payment = await svc.RecordAsync(new SaleContext(u.TenantId, u.EstablishmentId, u.UserId), request);
+    return payment.ToResult($"/api/v1/sales/{request.SaleId}");
+})
     .RequirePermission("payment.record").WithTags("Paiements");
 // Actions après vente : ventes du vendeur, remboursement et annulation.
-app.MapGet("/api/v1/sales/mine", (ClaimsPrincipal user, AfterSaleService svc) =>
-        svc.MyRecentAsync(user.EstablishmentId(), user.UserId()))
+app.MapGet("/api/v1/sales/mine", async (ClaimsPrincipal user, AfterSaleService svc) =>
+        Results.Ok(await svc.ListTodayAsync(CurrentUser.From(user), ownOnly: true)))
     .RequirePermission("sale.create").WithTags("Ventes");
-app.MapGet("/api/v1/sales", (ClaimsPrincipal user, AfterSaleService svc) =>
-        svc.RecentAsync(user.EstablishmentId(), user.UserId()))
+app.MapGet("/api/v1/sales", async (ClaimsPrincipal user, AfterSaleService svc) =>
+        Results.Ok(await svc.ListTodayAsync(CurrentUser.From(user))))
     .RequirePermission("sale.create").WithTags("Ventes");
-app.MapGet("/api/v1/sales/{id:guid}", (Guid id, ClaimsPrincipal user, AfterSaleService svc) =>
-        svc.DetailAsync(user.EstablishmentId(), user.UserId(), id))
+app.MapGet("/api/v1/sales/{id:guid}", async (Guid id, ClaimsPrincipal user, AfterSaleService svc) =>
+        await svc.GetAsync(CurrentUser.From(user), id) is { } sale
+            ? Results.Ok(sale) : Results.Json(new { error = "Vente introuvable." }, statusCode: 404))
     .RequirePermission("sale.create").WithTags("Ventes");
-app.MapPost("/api/v1/sales/{id:guid}/refunds", (Guid id, RefundRequest request, ClaimsPrincipal user,
+app.MapPost("/api/v1/sales/{id:guid}/refunds", async (Guid id, RefundRequest request, ClaimsPrincipal user,
         AfterSaleService svc) =>
-    svc.RefundAsync(user.EstablishmentId(), user.UserId(), id, request))
+    (await svc.RefundAsync(CurrentUser.From(user), id, request)).ToResult($"/api/v1/sales/{id}"))
     .RequirePermission("sale.void").WithTags("Ventes");
-app.MapPost("/api/v1/sales/{id:guid}/void", (Guid id, VoidSaleRequest request, ClaimsPrincipal user,
+app.MapPost("/api/v1/sales/{id:guid}/void", async (Guid id, VoidSaleRequest request, ClaimsPrincipal user,
         AfterSaleService svc) =>
-    svc.VoidAsync(user.EstablishmentId(), user.UserId(), id, request))
+    (await svc.VoidAsync(CurrentUser.From(user), id, request)).ToResult())
     .RequirePermission("sale.void").WithTags("Ventes");
-app.MapPost("/api/v1/payments/{id:guid}/confirm", (Guid id, PaymentDecisionRequest request, ClaimsPrincipal user,
+app.MapPost("/api/v1/payments/{id:guid}/confirm", async (Guid id, PaymentDecisionRequest request, ClaimsPrincipal user,
         AfterSaleService svc) =>
-    svc.DecidePendingAsync(user.EstablishmentId(), user, id, request, true))
+    (await svc.ConfirmPaymentAsync(CurrentUser.From(user), id, request)).ToResult())
     .RequirePermission("payment.confirm").WithTags("Paiements");
-app.MapPost("/api/v1/payments/{id:guid}/fail", (Guid id, PaymentDecisionRequest request, ClaimsPrincipal user,
+app.MapPost("/api/v1/payments/{id:guid}/fail", async (Guid id, PaymentDecisionRequest request, ClaimsPrincipal user,
         AfterSaleService svc) =>
-    svc.DecidePendingAsync(user.EstablishmentId(), user, id, request, false))
+    (await svc.FailPaymentAsync(CurrentUser.From(user), id, request)).ToResult())
     .RequirePermission("payment.confirm").WithTags("Paiements");
 
 // WebSocket temps réel (supervision, cuisine) — voir EventsHub.
@@ -966,20 +982,27 @@ printing.MapDelete("/printers/{id:guid}", (Guid id, ClaimsPrincipal user, PrintS
 
 // ----- Caisse -----
 var cash = app.MapGroup("/api/v1").WithTags("Caisse");
-cash.MapGet("/cash-registers", (ClaimsPrincipal user, CashSessionService svc) =>
-    svc.RegistersAsync(user.EstablishmentId())).RequirePermission("cash.open");
-cash.MapPost("/cash-sessions/open", (OpenSessionRequest request, ClaimsPrincipal user, CashSessionService svc,
-    LicenseService licenses) => GatedCommand(() => svc.OpenAsync(user.EstablishmentId(), user.UserId(), request),
-        user.EstablishmentId(), licenses)).RequirePermission("cash.open");
-cash.MapGet("/cash-sessions/current", (ClaimsPrincipal user, CashSessionService svc) =>
-    svc.CurrentAsync(user.EstablishmentId())).RequireAuthorization();
-cash.MapGet("/cash-sessions/{id:guid}", (Guid id, ClaimsPrincipal user, CashSessionService svc) =>
-    svc.DetailAsync(user.EstablishmentId(), id)).RequireAuthorization();
-cash.MapPost("/cash-sessions/{id:guid}/movements", (Guid id, CashMovementRequest request, ClaimsPrincipal user,
-    CashSessionService svc) => svc.MovementAsync(user.EstablishmentId(), user.UserId(), id, request))
+cash.MapGet("/cash-registers", async (ClaimsPrincipal user, CashSessionService svc) =>
+    Results.Ok(await svc.ListRegistersAsync(CurrentUser.From(user)))).RequirePermission("cash.open");
+cash.MapPost("/cash-sessions/open", async (OpenSessionRequest request, ClaimsPrincipal user, CashSessionService svc,
+    LicenseService licenses) =>
+{
+    if (await LicenseGuard(licenses, CurrentUser.From(user)) is { } refused) return refused;
+    var session = await svc.OpenAsync(CurrentUser.From(user), request);
+    return session.ToResult($"/api/v1/cash-sessions/{session.Value?.Id}");
+}).RequirePermission("cash.open");
+cash.MapGet("/cash-sessions/current", async (ClaimsPrincipal user, CashSessionService svc) =>
+    await svc.CurrentAsync(CurrentUser.From(user)) is { } session
+        ? Results.Ok(session) : Results.Json(new { error = "Aucune session de caisse ouverte." }, statusCode: 404))
+    .RequireAuthorization();
+cash.MapGet("/cash-sessions/{id:guid}", async (Guid id, ClaimsPrincipal user, CashSessionService svc) =>
+    (await svc.GetAsync(CurrentUser.From(user), CanReadAudit(user), id)).ToResult()).RequireAuthorization();
+cash.MapPost("/cash-sessions/{id:guid}/movements", async (Guid id, CashMovementRequest request, ClaimsPrincipal user,
+    CashSessionService svc) => (await svc.AddMovementAsync(CurrentUser.From(user), CanReadAudit(user), id, request))
+        .ToResult($"/api/v1/cash-sessions/{id}"))
     .RequirePermission("cash.movement");
-cash.MapPost("/cash-sessions/{id:guid}/close", (Guid id, CloseSessionRequest request, ClaimsPrincipal user,
-    CashSessionService svc) => svc.CloseAsync(user.EstablishmentId(), user.UserId(), id, request))
+cash.MapPost("/cash-sessions/{id:guid}/close", async (Guid id, CloseSessionRequest request, ClaimsPrincipal user,
+    CashSessionService svc) => (await svc.CloseAsync(CurrentUser.From(user), CanReadAudit(user), id, request)).ToResult())
     .RequirePermission("cash.close");
 
 // Blocks until the host shuts down, for example when the Windows service is stopped.
