@@ -30,3 +30,37 @@ public sealed record BrandView(
 
 /// <summary>Cuerpo de <c>PUT /api/settings/modules</c>.</summary>
 public sealed record ModulesRequest(List<string> Modules);
+
+/// <summary>Réponse de <c>GET /api/v1/settings</c> et des écritures de paramètres.</summary>
+public sealed record SettingsView(
+    string Name,
+    string BusinessType,
+    ReceiptSettings Receipt,
+    bool PreparationAutoPrint,
+    long Version,
+    TaxSettings Tax,
+    string[] Modules,
+    BrandSettings? Brand,
+    string? LogoUrl);
+
+public sealed record RegisterItem(Guid Id, string Name, bool IsActive);
+
+public sealed class AreaItem
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = "";
+    public int SortOrder { get; set; }
+    public bool IsActive { get; set; }
+    public List<TableItem> Tables { get; set; } = [];
+}
+
+public sealed class TableItem
+{
+    public Guid Id { get; set; }
+    public Guid AreaId { get; set; }
+    public string Name { get; set; } = "";
+    public int Capacity { get; set; }
+    public int SortOrder { get; set; }
+    public bool IsActive { get; set; }
+    public string Status { get; set; } = "";
+}

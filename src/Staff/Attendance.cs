@@ -8,7 +8,15 @@ public sealed record ManualAttendance(Guid UserId, DateTimeOffset ClockInAt, Dat
 /// At is a DateTime and keeps no UTC offset, unlike the DateTimeOffset times taken in by the
 /// records above.
 /// </summary>
-public sealed record ClockResult(string Action, string DisplayName, DateTime At, double? HoursWorked);
+public sealed record ClockResult(string Action, string DisplayName, DateTime At, double? HoursWorked = null);
+
+public sealed record StaffBadge(Guid Id, string DisplayName, string Username);
+
+public sealed record CaptureRequest(Guid EmployeeId);
+
+public sealed record CaptureChallenge(Guid Id, DateTime ExpiresAt);
+
+public sealed record AttendancePhoto(Guid Id, string Action, DateTime CapturedAt);
 
 public sealed class AttendanceDto
 {
