@@ -547,42 +547,50 @@ sync.MapPost("/retry-failed", (ClaimsPrincipal user, SyncService service) =>
 
 // ----- Présence : badges, pointages -----
 var attendance = app.MapGroup("/api/v1/attendance").WithTags("Présence");
-attendance.MapGet("/badges", (ClaimsPrincipal user, AttendanceService service) =>
-    service.BadgesAsync(user.EstablishmentId())).RequirePermission("report.read");
-attendance.MapPost("/capture", (CaptureRequest request, ClaimsPrincipal user, AttendanceService service) =>
-    service.CaptureAsync(user.EstablishmentId(), Guid.Parse(user.FindFirst("uid")!.Value), request))
+attendance.MapGet("/badges", async (ClaimsPrincipal user, AttendanceService service) =>
+    Results.Ok(await service.BadgesAsync(CurrentUser.From(user)))).RequirePermission("report.read");
+attendance.MapPost("/capture", async (CaptureRequest request, ClaimsPrincipal user, AttendanceService service) =>
+    (await service.ChallengeAsync(CurrentUser.From(user), request)).ToResult())
     .RequireAuthorization();
-attendance.MapGet("/{id:guid}/photos", (Guid id, ClaimsPrincipal user, AttendanceService service) =>
-    service.PhotosAsync(user.EstablishmentId(), id)).RequirePermission("report.read");
+attendance.MapGet("/{id:guid}/photos", async (Guid id, ClaimsPrincipal user, AttendanceService service) =>
+    Results.Ok(await service.PhotosAsync(CurrentUser.From(user), id))).RequirePermission("report.read");
 // Aperçu réservé aux rôles qui contrôlent la présence.
-attendance.MapGet("/photos/{id:guid}", (
+attendance.MapGet("/photos/{id:guid}", async (
         Guid id, ClaimsPrincipal user, AttendanceService service, HttpContext http) =>
-    service.PhotoAsync(user.EstablishmentId(), id, http.RequestAborted))
+{
+    http.Response.Headers.CacheControl = "no-store";
+    http.Response.Headers.XContentTypeOptions = "nosniff";
+    var photo = await service.PhotoAsync(CurrentUser.From(user), id);
+    return photo is null ? Results.NotFound() : Results.File(photo, "image/png");
+})
     .RequirePermission("report.read");
 // Pointage par totem authentifié.
-attendance.MapPost("/clock", (ClockRequest request, ClaimsPrincipal user, AttendanceService service,
+attendance.MapPost("/clock", async (ClockRequest request, ClaimsPrincipal user, AttendanceService service,
         HttpContext http) =>
-    service.ClockAsync(user, request, http.RequestAborted)).RequireAuthorization();
-attendance.MapGet("/present", (ClaimsPrincipal user, AttendanceService service) =>
-    service.PresentNowAsync(user.EstablishmentId())).RequireAuthorization();
-attendance.MapGet("/report", (string? fromUtc, string? toUtc, ClaimsPrincipal user, AttendanceService service) =>
-    service.ReportAsync(user.EstablishmentId(), fromUtc, toUtc)).RequirePermission("report.read");
-attendance.MapPost("/{id:guid}/correct", (Guid id, AttendanceCorrection request, ClaimsPrincipal user, AttendanceService service) =>
-    service.CorrectAsync(user.EstablishmentId(), id, request)).RequirePermission("report.read");
-attendance.MapPost("", (ManualAttendance request, ClaimsPrincipal user, AttendanceService service) =>
-    service.ManualAsync(user, request)).RequirePermission("report.read");
+    (await service.ClockAsync(CurrentUser.From(user), request, http)).ToResult()).RequireAuthorization();
+attendance.MapGet("/present", async (ClaimsPrincipal user, AttendanceService service) =>
+    Results.Ok(await service.PresentAsync(CurrentUser.From(user)))).RequireAuthorization();
+attendance.MapGet("/report", async (string? from, string? to, ClaimsPrincipal user, AttendanceService service) =>
+    Results.Ok(await service.ReportAsync(CurrentUser.From(user), from, to))).RequirePermission("report.read");
+attendance.MapPost("/{id:guid}/correct", async (Guid id, AttendanceCorrection request, ClaimsPrincipal user, AttendanceService service) =>
+    (await service.CorrectAsync(CurrentUser.From(user), id, request)).ToResult()).RequirePermission("report.read");
+attendance.MapPost("", async (ManualAttendance request, ClaimsPrincipal user, AttendanceService service) =>
+    (await service.AddAsync(CurrentUser.From(user), request)).ToResult("/api/v1/attendance")).RequirePermission("report.read");
 
 // ----- Licence, facturation, promotions -----
 var licenses = app.MapGroup("/api/v1/licenses").WithTags("Licence");
-licenses.MapGet("/current", (ClaimsPrincipal user, LicenseService licenses) =>
-    licenses.CurrentAsync(user.EstablishmentId())).RequireAuthorization();
+licenses.MapGet("/current", async (ClaimsPrincipal user, LicenseService licenses) =>
+{
+    var u = CurrentUser.From(user);
+    return Results.Ok(await licenses.CurrentAsync(u.TenantId, u.EstablishmentId));
+}).RequireAuthorization();
 licenses.MapGet("/billing", (ClaimsPrincipal user, SyncService sync, CancellationToken ct) =>
-    sync.BillingAsync(user.EstablishmentId(), ct)).RequirePermission("establishment.manage");
+    sync.BillingAsync(CurrentUser.From(user), ct)).RequirePermission("establishment.manage");
 licenses.MapPost("/promo", (SyncService.PromoCheck request, ClaimsPrincipal user,
-        SyncService sync, CancellationToken ct) => sync.CheckPromoAsync(user.EstablishmentId(), request, ct))
+        SyncService sync, CancellationToken ct) => sync.CheckPromoAsync(CurrentUser.From(user), request, ct))
     .RequirePermission("establishment.manage");
 licenses.MapPost("/payments", (SyncService.PaymentDeclaration request, ClaimsPrincipal user,
-        SyncService sync, CancellationToken ct) => sync.DeclarePaymentAsync(user.EstablishmentId(), request, ct))
+        SyncService sync, CancellationToken ct) => sync.DeclarePaymentAsync(CurrentUser.From(user), request, ct))
     .RequirePermission("establishment.manage");
 
 // ----- Sauvegardes -----
@@ -618,44 +626,58 @@ userApi.MapPost("/{id:guid}/credentials", (Guid id, CredentialsRequest request, 
 // ----- Paramètres de l'établissement -----
 var settings = app.MapGroup("/api/v1/settings").WithTags("Paramètres")
     .RequirePermission("establishment.manage");
-settings.MapGet("", (ClaimsPrincipal user, SettingsService svc) =>
-    svc.GetAsync(user.EstablishmentId()));
-settings.MapPut("", (UpdateSettingsRequest request, ClaimsPrincipal user, SettingsService svc) =>
-    svc.UpdateAsync(user.EstablishmentId(), request));
+settings.MapGet("", async (ClaimsPrincipal user, SettingsService svc) =>
+    Results.Ok(await svc.GetAsync(CurrentUser.From(user))));
+settings.MapPut("", async (UpdateSettingsRequest request, ClaimsPrincipal user, SettingsService svc) =>
+    (await svc.UpdateAsync(CurrentUser.From(user), request)).ToResult());
 // DisableAntiforgery is needed because form-file binding would otherwise require an antiforgery
 // token, which token-based clients do not send.
-settings.MapPost("/logo", (IFormFile file, string? variant, int? width, int? height, ClaimsPrincipal user,
-        SettingsService svc) => svc.UploadLogoAsync(user.EstablishmentId(), file, variant, width, height))
+settings.MapPost("/logo", async (IFormFile file, [Microsoft.AspNetCore.Mvc.FromForm] string? raster,
+        [Microsoft.AspNetCore.Mvc.FromForm] int? rasterWidthBytes, [Microsoft.AspNetCore.Mvc.FromForm] int? rasterHeight,
+        ClaimsPrincipal user, SettingsService svc) =>
+        (await svc.SaveLogoAsync(CurrentUser.From(user), file, raster, rasterWidthBytes ?? 0, rasterHeight ?? 0)).ToResult())
     .DisableAntiforgery();
-settings.MapDelete("/logo", (ClaimsPrincipal user, SettingsService svc) =>
-    svc.DeleteLogoAsync(user.EstablishmentId()));
-settings.MapPut("/modules", (ModulesRequest request, ClaimsPrincipal user, SettingsService svc) =>
-    svc.SaveModulesAsync(user.EstablishmentId(), request));
-settings.MapPut("/brand", (BrandSettings brand, ClaimsPrincipal user, SettingsService svc) =>
-    svc.SaveBrandAsync(user.EstablishmentId(), brand));
-app.MapGet("/api/v1/establishments/{id:guid}/brand", (Guid id, SettingsService svc, LicenseService licenses) =>
-    svc.BrandAsync(id, licenses)).WithTags("Paramètres");
+settings.MapDelete("/logo", async (ClaimsPrincipal user, SettingsService svc) =>
+    Results.Ok(await svc.DeleteLogoAsync(CurrentUser.From(user))));
+settings.MapPut("/modules", async (ModulesRequest request, ClaimsPrincipal user, SettingsService svc) =>
+    (await svc.UpdateModulesAsync(CurrentUser.From(user), request)).ToResult());
+settings.MapPut("/brand", async (BrandSettings brand, ClaimsPrincipal user, SettingsService svc) =>
+    (await svc.UpdateBrandAsync(CurrentUser.From(user), brand)).ToResult());
+app.MapGet("/api/v1/establishments/{id:guid}/brand", async (Guid id, SettingsService svc, LicenseService licenses) =>
+{
+    var brand = await svc.BrandAsync(id, licenses);
+    return brand is not null ? Results.Ok(brand) : Results.NotFound();
+}).WithTags("Paramètres");
 // Anonymous so that login and kiosk screens can show the logo before anyone signs in.
 app.MapGet("/api/v1/establishments/{id:guid}/logo", (Guid id, SettingsService svc) =>
-    svc.LogoAsync(id)).AllowAnonymous().WithTags("Paramètres");
+    svc.GetLogoAsync(id)).AllowAnonymous().WithTags("Paramètres");
 settings.MapPost("/receipt-preview", (ReceiptPreviewRequest request, ClaimsPrincipal user) =>
-    SettingsService.ReceiptPreview(request, user.EstablishmentId()));
-settings.MapGet("/registers", (ClaimsPrincipal user, SettingsService svc) =>
-    svc.RegistersAsync(user.EstablishmentId()));
-settings.MapPost("/registers", (RegisterRequest request, ClaimsPrincipal user, SettingsService svc) =>
-    svc.SaveRegisterAsync(user.EstablishmentId(), null, request));
-settings.MapPut("/registers/{id:guid}", (Guid id, RegisterRequest request, ClaimsPrincipal user, SettingsService svc) =>
-    svc.SaveRegisterAsync(user.EstablishmentId(), id, request));
-settings.MapGet("/areas", (ClaimsPrincipal user, SettingsService svc) =>
-    svc.AreasAsync(user.EstablishmentId()));
-settings.MapPut("/areas/{id:guid}", (Guid id, AreaUpdateRequest request, ClaimsPrincipal user, SettingsService svc) =>
-    svc.UpdateAreaAsync(user.EstablishmentId(), id, request));
-settings.MapDelete("/tables/{id:guid}", (Guid id, ClaimsPrincipal user, SettingsService svc) =>
-    svc.DeleteTableAsync(user.EstablishmentId(), id));
-settings.MapDelete("/areas/{id:guid}", (Guid id, ClaimsPrincipal user, SettingsService svc) =>
-    svc.DeleteAreaAsync(user.EstablishmentId(), id));
-settings.MapPut("/tables/{id:guid}", (Guid id, TableUpdateRequest request, ClaimsPrincipal user, SettingsService svc) =>
-    svc.UpdateTableAsync(user.EstablishmentId(), id, request));
+{
+    var preview = SettingsService.Preview(CurrentUser.From(user), request);
+    return preview.Error is null ? Results.Ok(new { preview = preview.Value }) : preview.ToResult();
+});
+settings.MapGet("/registers", async (ClaimsPrincipal user, SettingsService svc) =>
+    Results.Ok(await svc.RegistersAsync(CurrentUser.From(user))));
+settings.MapPost("/registers", async (RegisterRequest request, ClaimsPrincipal user, SettingsService svc) =>
+    (await svc.SaveRegisterAsync(CurrentUser.From(user), null, request)).ToResult("/api/v1/settings/registers"));
+settings.MapPut("/registers/{id:guid}", async (Guid id, RegisterRequest request, ClaimsPrincipal user, SettingsService svc) =>
+    (await svc.SaveRegisterAsync(CurrentUser.From(user), id, request)).ToResult());
+settings.MapGet("/areas", async (ClaimsPrincipal user, SettingsService svc) =>
+    Results.Ok(await svc.AreasAsync(CurrentUser.From(user))));
+settings.MapPut("/areas/{id:guid}", async (Guid id, AreaUpdateRequest request, ClaimsPrincipal user, SettingsService svc) =>
+    (await svc.UpdateAreaAsync(CurrentUser.From(user), id, request)).ToResult());
+settings.MapDelete("/tables/{id:guid}", async (Guid id, ClaimsPrincipal user, SettingsService svc) =>
+{
+    var outcome = await svc.DeleteTableAsync(CurrentUser.From(user), id);
+    return outcome.Error is null ? Results.Ok(new { deleted = outcome.Value }) : outcome.ToResult();
+});
+settings.MapDelete("/areas/{id:guid}", async (Guid id, ClaimsPrincipal user, SettingsService svc) =>
+{
+    var outcome = await svc.DeleteAreaAsync(CurrentUser.From(user), id);
+    return outcome.Error is null ? Results.Ok(new { deleted = outcome.Value }) : outcome.ToResult();
+});
+settings.MapPut("/tables/{id:guid}", async (Guid id, TableUpdateRequest request, ClaimsPrincipal user, SettingsService svc) =>
+    (await svc.UpdateTableAsync(CurrentUser.From(user), id, request)).ToResult());
 
 // ----- Catalogue, stock -----
 app.MapGet("/api/v1/products", (Guid? categoryId, ClaimsPrincipal user, CatalogService svc, AuditWriter audit,
