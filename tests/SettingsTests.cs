@@ -1,0 +1,233 @@
+using Xunit;
+using System.Buffers.Binary;
+using System.Security.Cryptography;
+using Dapper;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Options;
+using Melvavel.LocalApi.Auth;
+using Melvavel.LocalApi.Catalog;
+using Melvavel.LocalApi.Data;
+using Melvavel.LocalApi.Licensing;
+#if ORDERS_IN
+using Melvavel.LocalApi.Orders;
+#endif
+using Melvavel.LocalApi.Settings;
+using Melvavel.LocalApi.Staff;
+
+namespace Melvavel.LocalApi.Tests;
+
+[Collection("db")]
+public sealed class SettingsTests(DatabaseFixture db)
+{
+    private LicenseService Licenses(string? publicKey = null, TimeProvider? clock = null) =>
+        new(db.DataSource, Options.Create(new LicensingOptions { PublicKey = publicKey }), clock ?? TimeProvider.System);
+
+    private SettingsService Settings() => new(db.DataSource,
+        Options.Create(new MediaOptions { Path = Path.Combine(Path.GetTempPath(), "melvavel-tests-" + Guid.NewGuid().ToString("N")) }));
+
+    /// <summary>A demo user who works in the demo establishment, signed in on a fresh session.</summary>
+    private async Task<(CurrentUser User, string Username)> StaffAsync()
+    {
+        await using var c = await db.DataSource.OpenConnectionAsync();
+        var (userId, establishmentId, username) = await c.QueryFirstAsync<(Guid, Guid, string)>("""
+            select u.id, e.id, u.username from users u join establishments e on e.tenant_id = u.tenant_id
+            join user_roles ur on ur.user_id = u.id and (ur.establishment_id is null or ur.establishment_id = e.id)
+            where u.tenant_id = @DemoTenant and u.username like '%.demo' and u.status = 'active'
+            order by e.created_at, u.username
+            """, new { DatabaseFixture.DemoTenant });
+        return (new CurrentUser(userId, DatabaseFixture.DemoTenant, establishmentId, Guid.NewGuid(), username), username);
+    }
+
+    private async Task MoveTrialAsync(Guid tenantId, int days)
+    {
+        await using var c = await db.DataSource.OpenConnectionAsync();
+        await c.ExecuteAsync("update license_trials set started_at = started_at - make_interval(days => @days) where tenant_id = @tenantId",
+            new { tenantId, days });
+    }
+
+    // ---------- settings
+
+    [Fact]
+    public async Task Settings_update_needs_the_current_version_and_stores_tax_where_sales_read_it()
+    {
+        var (user, _) = await StaffAsync();
+        var service = Settings();
+        var before = await service.GetAsync(user);
+        var request = new UpdateSettingsRequest(before.Name, "restaurant", new ReceiptSettings(Address: "Rue 12"), true,
+            before.Version, new TaxSettings(true, 18m, "TVA"));
+
+        var saved = await service.UpdateAsync(user, request);
+        Assert.Equal(before.Version + 1, saved.Value!.Version);
+        Assert.Equal(409, (await service.UpdateAsync(user, request)).StatusCode);
+
+        await using var c = await db.DataSource.OpenConnectionAsync();
+        var (label, rate, address) = await c.QuerySingleAsync<(string, decimal, string)>("""
+            select settings -> 'tax' ->> 'label', (settings -> 'tax' ->> 'rate')::numeric, settings -> 'receipt' ->> 'address'
+            from establishment_settings where establishment_id = @EstablishmentId and (settings -> 'tax' ->> 'enabled')::boolean
+            """, user);
+        Assert.Equal(("TVA", 18m, "Rue 12"), (label, rate, address));
+        // The database is shared: tax goes back off for the other areas' tests.
+        await service.UpdateAsync(user, request with { ExpectedVersion = saved.Value.Version, Tax = new TaxSettings() });
+    }
+
+    [Fact]
+    public async Task Logo_must_be_an_image_with_a_matching_raster()
+    {
+        var (user, _) = await StaffAsync();
+        var service = Settings();
+        static IFormFile File(byte[] bytes) => new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", "logo.png");
+        byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 0x0D];
+
+        Assert.Equal(400, (await service.SaveLogoAsync(user, File("GIF89a not a png"u8.ToArray()), null, 0, 0)).StatusCode);
+        Assert.Equal(400, (await service.SaveLogoAsync(user, File(png), Convert.ToBase64String(new byte[5]), 2, 3)).StatusCode);
+        var saved = await service.SaveLogoAsync(user, File(png), Convert.ToBase64String(new byte[6]), 2, 3);
+        Assert.NotNull(saved.Value!.LogoUrl);
+        Assert.IsNotType<Microsoft.AspNetCore.Http.HttpResults.NotFound>(await service.GetLogoAsync(user.EstablishmentId));
+    }
+
+    [Fact]
+    public async Task Brand_is_the_configured_one_only_while_the_licence_has_white_label()
+    {
+        var (user, _) = await StaffAsync();
+        var service = Settings();
+        Assert.Equal(400, (await service.UpdateBrandAsync(user, new BrandSettings("Chez Awa", "red", "#000000"))).StatusCode);
+        await service.UpdateBrandAsync(user, new BrandSettings("Chez Awa", "#AA0000", "#00AA00"));
+
+        Assert.Equal("#AA0000", (await service.BrandAsync(user.EstablishmentId, Licenses()))!.Primary);
+        await MoveTrialAsync(user.TenantId, 60);
+        try
+        {
+            var brand = await service.BrandAsync(user.EstablishmentId, Licenses());
+            Assert.NotEqual("Chez Awa", brand!.Name);
+        }
+        finally { await MoveTrialAsync(user.TenantId, -60); }
+        Assert.Null(await service.BrandAsync(Guid.NewGuid(), Licenses()));
+    }
+
+    [Fact]
+    public async Task Registers_keep_deactivated_ones_in_the_list()
+    {
+        var (user, _) = await StaffAsync();
+        var service = Settings();
+        var created = await service.SaveRegisterAsync(user, null, new RegisterRequest("Caisse terrasse"));
+        Assert.Equal(201, created.StatusCode);
+        await service.SaveRegisterAsync(user, created.Value!.Id, new RegisterRequest("Caisse terrasse", IsActive: false));
+        Assert.Contains(await service.RegistersAsync(user), r => r.Id == created.Value.Id && !r.IsActive);
+        Assert.Equal(404, (await service.SaveRegisterAsync(user, Guid.NewGuid(), new RegisterRequest("X"))).StatusCode);
+    }
+
+#if ORDERS_IN
+    [Fact]
+    public async Task A_table_still_referenced_is_deactivated_instead_of_deleted()
+    {
+        var (user, _) = await StaffAsync();
+        var service = Settings();
+        var orders = new OrderService(db.DataSource);
+        var area = (await orders.CreateAreaAsync(user, new CreateAreaRequest("Salle test " + Guid.NewGuid().ToString("N")[..6]))).Value;
+        var free = (await orders.CreateTableAsync(user, new CreateTableRequest(area, "T-free-" + area.ToString("N")[..6]))).Value;
+        var used = (await orders.CreateTableAsync(user, new CreateTableRequest(area, "T-used-" + area.ToString("N")[..6]))).Value;
+        Assert.Null((await orders.OpenAsync(user, new OpenOrderRequest(used, Guid.NewGuid().ToString()))).Error);
+
+        Assert.True((await service.DeleteTableAsync(user, free)).Value);
+        Assert.False((await service.DeleteTableAsync(user, used)).Value);
+        Assert.False((await service.DeleteAreaAsync(user, area)).Value);
+        var kept = Assert.Single(await service.AreasAsync(user), a => a.Id == area);
+        Assert.False(kept.IsActive);
+        Assert.False(Assert.Single(kept.Tables).IsActive);
+    }
+#endif
+
+    [Fact]
+    public void Receipt_preview_fits_the_paper_width()
+    {
+        var request = new ReceiptPreviewRequest("", "Maquis du port de pêche et grillades", "Rue 12", "0700000000", "Merci !", 58);
+        var preview = SettingsService.Preview(null!, request);
+        Assert.All(preview.Value!.Split('\n'), line => Assert.True(line.Length <= 32));
+        Assert.Contains("Tél. 0700000000", preview.Value);
+        Assert.Equal(400, SettingsService.Preview(null!, request with { PaperWidth = 100 }).StatusCode);
+    }
+
+    // ---------- attendance
+
+    /// <summary>A 120 x 120 PNG header: what the kiosk camera must send at the least.</summary>
+    private static string Photo()
+    {
+        var bytes = new byte[120];
+        new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82 }.CopyTo(bytes, 0);
+        BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(16), 120);
+        BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(20), 120);
+        return "data:image/png;base64," + Convert.ToBase64String(bytes);
+    }
+
+    [Fact]
+    public async Task Clock_in_and_out_need_the_pin_and_a_live_challenge()
+    {
+        await DemoSecrets.ApplyAsync(db.DataSource, new AuthOptions { DemoPin = DatabaseFixture.DemoPin });
+        var (device, username) = await StaffAsync();
+        var service = new AttendanceService(db.DataSource, Options.Create(new AuthOptions()));
+        var http = new DefaultHttpContext();
+        async Task<Guid> ChallengeAsync() => (await service.ChallengeAsync(device, new CaptureRequest(device.UserId))).Value!.Id;
+
+        var wrong = await service.ClockAsync(device, new ClockRequest(username, "0000", device.UserId, await ChallengeAsync(), Photo()), http);
+        Assert.Equal(401, wrong.StatusCode);
+        await using var c = await db.DataSource.OpenConnectionAsync();
+        Assert.True(await c.ExecuteScalarAsync<bool>(
+            "select exists(select 1 from audit_logs where action = 'attendance.pin_failed' and user_id = @UserId)", device));
+
+        var expired = await ChallengeAsync();
+        await c.ExecuteAsync("update attendance_capture_challenges set expires_at = now() - interval '1 second' where id = @expired", new { expired });
+        Assert.Equal(409, (await service.ClockAsync(device, new ClockRequest(username, DatabaseFixture.DemoPin, device.UserId, expired, Photo()), http)).StatusCode);
+
+        var clockIn = await service.ClockAsync(device, new ClockRequest(username, DatabaseFixture.DemoPin, device.UserId, await ChallengeAsync(), Photo()), http);
+        Assert.Equal("in", clockIn.Value!.Action);
+        await c.ExecuteAsync("update staff_attendance set clock_in_at = clock_in_at - interval '2 hours' where user_id = @UserId and clock_out_at is null", device);
+        var clockOut = await service.ClockAsync(device, new ClockRequest(username, DatabaseFixture.DemoPin, device.UserId, await ChallengeAsync(), Photo()), http);
+        Assert.Equal("out", clockOut.Value!.Action);
+        Assert.InRange(clockOut.Value.HoursWorked!.Value, 1.99, 2.01);
+    }
+
+    // ---------- licence
+
+    private sealed class FixedClock(DateTimeOffset now) : TimeProvider
+    {
+        public override DateTimeOffset GetUtcNow() => now;
+    }
+
+    [Fact]
+    public async Task Trial_runs_from_first_sight_and_once_over_no_date_brings_it_back()
+    {
+        var tenant = Guid.NewGuid();
+        var trial = await Licenses().CurrentAsync(tenant, Guid.NewGuid());
+        Assert.True(trial is { State: "trial", CanOperate: true, DaysLeft: 30 });
+        Assert.True(trial.Has("white_label") && trial.Has("advanced_stock"));
+
+        await MoveTrialAsync(tenant, 31);
+        var over = await Licenses().CurrentAsync(tenant, Guid.NewGuid());
+        Assert.False(over.CanOperate);
+        Assert.False(over.Has("loyalty"));
+        Assert.NotNull(over.Message);
+
+        var rewound = await Licenses(clock: new FixedClock(DateTimeOffset.UtcNow.AddDays(-20))).CurrentAsync(tenant, Guid.NewGuid());
+        Assert.True(rewound is { CanOperate: false, ClockIssue: true });
+    }
+
+    [Fact]
+    public async Task A_licence_whose_signature_does_not_verify_is_refused()
+    {
+        var tenant = Guid.NewGuid();
+        // Only a public key is configured; nothing is signed with its private half.
+        using var throwaway = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var publicKey = Convert.ToBase64String(throwaway.ExportSubjectPublicKeyInfo());
+        await using (var c = await db.DataSource.OpenConnectionAsync())
+            await c.ExecuteAsync("insert into licenses(tenant_id, payload, signature) values (@tenant, @payload, @signature)", new
+            {
+                tenant,
+                payload = $$"""{"licenseId":"{{Guid.NewGuid()}}","tenantId":"{{tenant}}","issuedAt":"2026-01-01T00:00:00Z","plan":"pro","features":["loyalty"],"validFrom":"2026-01-01T00:00:00Z","validUntil":"2099-01-01T00:00:00Z"}""",
+                signature = Convert.ToBase64String(new byte[64]),
+            });
+
+        var view = await Licenses(publicKey).CurrentAsync(tenant, Guid.NewGuid());
+        Assert.Equal("trial", view.Source);
+        Assert.Null(view.LicenseId);
+    }
+}
