@@ -301,7 +301,7 @@ update remote_commands set status = 'failed', result = @interrupted, applied_at 
             StartsOn: current.StartsOn is { } so ? DateOnly.FromDateTime(so) : null,
             EndsOn: current.EndsOn is { } eo ? DateOnly.FromDateTime(eo) : null,
             IsActive: Bool(p, "isActive") ?? current.IsActive,
-            ExpectedVersion: null);
+            ExpectedVersion: current.Version);
         var r = await promoSvc.SaveAsync(user, pid, input);
         return r.Error is { } e ? (false, e) : (true, "Promotion « " + r.Value.Name + " » mise à jour.");
     }
