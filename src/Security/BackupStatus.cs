@@ -93,7 +93,7 @@ public sealed class BackupService
         // The marker's content is only the request time; a repeat request overwrites it, so
         // requests never queue up.
         await File.WriteAllTextAsync(Path.Combine(path, RequestFile), DateTime.UtcNow.ToString("O"));
-        await _audit.WriteAsync("backup.requested", user.TenantId, user.EstablishmentId, user.UserId, httpContext: http);
+        await _audit.WriteAsync("backup.requested", user.TenantId, user.EstablishmentId, user.UserId, http: http);
         // The returned status will usually show Pending, since the marker has just been written.
         return Outcome<BackupStatus>.Ok(Status(), 202);
     }
