@@ -314,12 +314,19 @@ app.UseMiddleware<Melvavel.LocalApi.Licensing.LicenseFeatureGate>();
 var updates = app.MapGroup("/api/v1/updates").WithTags("Mises à jour");
 // The group carries no authorization of its own. Each route states its own requirement, and some
 // routes below are anonymous.
-updates.MapGet("", (UpdateService service) => service.PublicInfoAsync())
+updates.MapGet("", (UpdateService service) => service.StatusAsync())
     .RequirePermission("establishment.manage");
-updates.MapPost("/check", (SyncService sync, UpdateService updates) => updates.VersionContributionAsync(sync))
+updates.MapPost("/check", async (SyncService sync, UpdateService updates) => await sync.CheckUpdatesNowAsync()
+        ? Results.Ok(await updates.StatusAsync())
+        : Results.Json(new { error = "Reliez d'abord ce serveur au serveur central (Paramètres → Serveur central)." }, statusCode: 409))
     .RequirePermission("establishment.manage");
-updates.MapPost("/server/install", (UpdateService service, ClaimsPrincipal user, AuditWriter audit, HttpContext http) =>
-        service.ApplyServerUpdateAsync(user, audit, http))
+updates.MapPost("/server/install", async (UpdateService service, ClaimsPrincipal user, AuditWriter audit, HttpContext http) =>
+    {
+        if (!await service.RequestServerInstallAsync()) return Results.Conflict(new { error = "Aucune nouvelle version du serveur à installer." });
+        var u = CurrentUser.From(user);
+        await audit.WriteAsync("update.server_requested", u.TenantId, u.EstablishmentId, u.UserId, null, null, null, http);
+        return Results.Ok(await service.StatusAsync());
+    })
     .RequirePermission("establishment.manage");
 
 app.MapGet("/api/v1/onboarding", async (ClaimsPrincipal user, NpgsqlDataSource ds) =>
@@ -361,7 +368,10 @@ app.MapGet("/api/v1/onboarding", async (ClaimsPrincipal user, NpgsqlDataSource d
 updates.MapGet("/news", (UpdateService service) => service.NewsAsync())
     .RequireAuthorization();
 // Anonymous so that clients can fetch update metadata and files before signing in.
-updates.MapGet("/{component}/latest", (string component, UpdateService service) => service.LatestAsync(component))
+updates.MapGet("/{component}/latest", async (string component, UpdateService service) =>
+        await service.LatestAsync(component) is { } u
+            ? Results.Ok(new { u.Component, u.Version, u.Size, u.Sha256, u.Notes, url = $"/api/v1/updates/{u.Component}/file" })
+            : Results.NotFound(new { error = "Aucune mise à jour disponible." }))
     .AllowAnonymous();
 updates.MapGet("/{component}/file", (string component, UpdateService service) => service.FileAsync(component))
     .AllowAnonymous();
@@ -535,15 +545,19 @@ hardening.MapPut("/settings", (SecuritySettingsInput input, ClaimsPrincipal user
 var sync = app.MapGroup("/api/v1/sync").WithTags("Synchronisation")
     .RequirePermission("establishment.manage");
 sync.MapGet("/status", (ClaimsPrincipal user, SyncService service) =>
-    service.StatusAsync(user.EstablishmentId()));
-sync.MapPost("/activate", (ActivateCentralRequest request, ClaimsPrincipal user, SyncService service, HttpContext http) =>
-    service.ActivateAsync(request, user, http));
-sync.MapPost("/disable", (ClaimsPrincipal user, SyncService service, HttpContext http) =>
-    service.DisableAsync(user, http));
-sync.MapPost("/run", (ClaimsPrincipal user, SyncService service) =>
-    service.RunOnceAsync(user.EstablishmentId()));
-sync.MapPost("/retry-failed", (ClaimsPrincipal user, SyncService service) =>
-    service.RetryFailedAsync(user.EstablishmentId()));
+    service.StatusAsync(CurrentUser.From(user)));
+sync.MapPost("/activate", async (ActivateCentralRequest request, ClaimsPrincipal user, SyncService service, HttpContext http) =>
+    (await service.ActivateAsync(CurrentUser.From(user), request, http)).ToResult());
+sync.MapPost("/disable", async (ClaimsPrincipal user, SyncService service, HttpContext http) =>
+    (await service.DisableAsync(CurrentUser.From(user), http)).ToResult());
+sync.MapPost("/run", async (ClaimsPrincipal user, SyncService service) =>
+{
+    var u = CurrentUser.From(user);
+    var run = await service.RunOnceAsync(u.TenantId);
+    return Results.Ok(new { pushed = run.Pushed, rejected = run.Rejected, configItems = run.ConfigItems, error = run.Error, status = await service.StatusAsync(u) });
+});
+sync.MapPost("/retry-failed", async (ClaimsPrincipal user, SyncService service) =>
+    Results.Ok(new { reset = await service.RetryFailedAsync(CurrentUser.From(user)) }));
 
 // ----- Présence : badges, pointages -----
 var attendance = app.MapGroup("/api/v1/attendance").WithTags("Présence");
