@@ -247,13 +247,27 @@ from unnest(@rid, @rerror) as r(id, error) where o.event_id = r.id
     }
 
     /// <summary>
-    /// Relève les commandes à distance, les applique dans l'ordre de leur numéro, puis rend compte de chaque issue
-    /// non encore relevée ; celles que le centre a prises sont marquées. Renvoie le nombre de commandes reçues.
+    /// Relève la configuration (licence) et les commandes à distance, applique celles-ci dans l'ordre de leur numéro,
+    /// puis rend compte de chaque issue non encore relevée ; celles que le centre a prises sont marquées. Renvoie le
+    /// nombre d'éléments reçus.
     /// </summary>
     private async Task<int> PullAsync(Link link, CancellationToken ct)
     {
-        using var res = await SendAsync(link, HttpMethod.Get, "/api/commands", null, ct);
+        using var res = await SendAsync(link, HttpMethod.Get, "/api/pull", null, ct);
         using var doc = await JsonDocument.ParseAsync(await res.Content.ReadAsStreamAsync(ct), cancellationToken: ct);
+        await using var db = await ds.OpenConnectionAsync(ct);
+        var items = 0;
+        // La licence signée envoyée par le centre est rangée telle quelle : LicenseService vérifie sa signature à la lecture.
+        if (doc.RootElement.TryGetProperty("license", out var lic) && lic.ValueKind == JsonValueKind.Object
+            && lic.TryGetProperty("payload", out var payload) && payload.ValueKind == JsonValueKind.String
+            && lic.TryGetProperty("signature", out var signature) && signature.ValueKind == JsonValueKind.String)
+        {
+            await db.ExecuteAsync("""
+insert into licenses(tenant_id, payload, signature) values (@TenantId, @payload, @signature)
+on conflict (tenant_id) do update set payload = excluded.payload, signature = excluded.signature, received_at = now()
+""", new { link.TenantId, payload = payload.GetString(), signature = signature.GetString() });
+            items++;
+        }
         static Guid Id(JsonElement c, string k) =>
             c.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String && v.TryGetGuid(out var g) ? g : Guid.Empty;
         var commands = doc.RootElement.GetProperty("commands").EnumerateArray()
@@ -268,7 +282,6 @@ from unnest(@rid, @rerror) as r(id, error) where o.event_id = r.id
         var outcomes = new Dictionary<Guid, (bool Ok, string Message)>();
         foreach (var cmd in commands) outcomes[cmd.Id] = await remote.ApplyAsync(link.TenantId, cmd);
 
-        await using var db = await ds.OpenConnectionAsync(ct);
         foreach (var r in await db.QueryAsync<(Guid Id, bool Ok, string Message)>("""
 select id, status = 'applied', coalesce(result, '') from remote_commands
 where tenant_id = @TenantId and reported_at is null and status <> 'applying'
@@ -283,7 +296,7 @@ where tenant_id = @TenantId and reported_at is null and status <> 'applying'
                 if (id.TryGetGuid(out var g)) await remote.MarkReportedAsync(g);
         }
         await db.ExecuteAsync("update central_link set last_pull_at = now() where tenant_id = @TenantId", new { link.TenantId });
-        return commands.Count;
+        return items + commands.Count;
     }
 
     /// <summary>Envoie le catalogue de chaque établissement dont l'empreinte a changé depuis le dernier envoi.</summary>

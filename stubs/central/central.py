@@ -10,7 +10,8 @@ Paths and bodies (JSON, camelCase). Every /api/ path but activate needs "Authori
   POST /api/events          {events:[{eventId, establishmentId, eventType, aggregateType, aggregateId, aggregateVersion,
                             payload, createdAt}]} -> {accepted:[eventId], rejected:[{eventId, error}]}
                             (rejected: no eventType, or a payload that is not an object; a known eventId is accepted again)
-  GET  /api/commands        -> {commands:[{id, seq, establishmentId, kind, payload, createdBy}]} (queued, no result yet)
+  GET  /api/pull            -> {license, commands:[{id, seq, establishmentId, kind, payload, createdBy}]} (queued, no result
+                            yet); license ({payload, signature} for a real server) is always null here
   POST /api/commands/results {results:[{id, ok, message}]} -> {taken:[id]}
   POST /api/catalogue       {establishmentId, fingerprint, data} -> {stored:true}
   PUT  /api/backups/{name}  raw bytes -> {stored:name, size}
@@ -117,9 +118,9 @@ class Handler(BaseHTTPRequestHandler):
                         state["events"][e["eventId"]] = dict(e, siteId=sid, receivedAt=now())
                         accepted.append(e["eventId"])
                 return self.reply(200, {"accepted": accepted, "rejected": rejected})
-            if (method, p) == ("GET", "/api/commands"):
+            if (method, p) == ("GET", "/api/pull"):
                 cmds = [c for c in state["commands"] if c["siteId"] == sid and c["id"] not in state["results"]]
-                return self.reply(200, {"commands": [{k: c[k] for k in ("id", "seq", "establishmentId", "kind", "payload", "createdBy")} for c in cmds]})
+                return self.reply(200, {"license": None, "commands": [{k: c[k] for k in ("id", "seq", "establishmentId", "kind", "payload", "createdBy")} for c in cmds]})
             if (method, p) == ("POST", "/api/commands/results"):
                 mine = {c["id"] for c in state["commands"] if c["siteId"] == sid}
                 taken = []
