@@ -71,8 +71,14 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def body(self):
-        n = int(self.headers.get("Content-Length") or 0)
-        return self.rfile.read(n) if n else b""
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        data = b""
+        while (n := int(self.rfile.readline().split(b";")[0], 16)) > 0:
+            data += self.rfile.read(n)
+            self.rfile.readline()
+        self.rfile.readline()
+        return data
 
     def json(self):
         b = self.body()
