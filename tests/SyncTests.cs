@@ -159,8 +159,11 @@ public sealed class SyncTests(DatabaseFixture db) : IAsyncLifetime
         var now = (await Get<CatalogService>(sp).ListAsync(user, product.Id)).Single();
         Assert.Equal(("Jus pressé", 1500m), (now.Name, now.Price));
         Assert.Equal(20m, (await Get<PromotionService>(sp).ListAsync(user)).Single(p => p.Id == promo.Id).Value);
-        var results = (await CentralAsync("/admin/state")).GetProperty("results");
-        Assert.Equal(3, results.EnumerateObject().Count(r => r.Value.GetProperty("ok").GetBoolean()));
+        var state = await CentralAsync("/admin/state");
+        Assert.Equal(3, state.GetProperty("results").EnumerateObject().Count(r => r.Value.GetProperty("ok").GetBoolean()));
+        string SnapshotName(JsonElement s) => s.GetProperty("snapshots").GetProperty(user.EstablishmentId.ToString())
+            .GetProperty("data").GetProperty("products")[0].GetProperty("name").GetString()!;
+        Assert.Equal("Jus pressé", SnapshotName(state));
         await using var c = await db.DataSource.OpenConnectionAsync();
         Assert.Equal(0, await c.ExecuteScalarAsync<int>(
             "select count(*) from remote_commands where tenant_id = @TenantId and (reported_at is null or status <> 'applied')", new { user.TenantId }));
@@ -170,7 +173,9 @@ public sealed class SyncTests(DatabaseFixture db) : IAsyncLifetime
         await QueueAsync(new { productId = product.Id, name = "Jus pressé" }, "product.update", 4, second);
         Assert.Null((await sync.RunOnceAsync(user.TenantId)).Error);
         Assert.Equal("Jus local", (await Get<CatalogService>(sp).ListAsync(user, product.Id)).Single().Name);
-        Assert.True((await CentralAsync("/admin/state")).GetProperty("results").GetProperty(second).GetProperty("ok").GetBoolean());
+        state = await CentralAsync("/admin/state");
+        Assert.True(state.GetProperty("results").GetProperty(second).GetProperty("ok").GetBoolean());
+        Assert.Equal("Jus local", SnapshotName(state));
     }
 
     [Fact]

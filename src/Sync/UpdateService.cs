@@ -78,7 +78,7 @@ public sealed class UpdateService(IOptions<UpdateOptions> options, CentralHttp h
 
     public async Task<IResult> FileAsync(string component) =>
         await LatestAsync(component) is { } u
-            ? Results.File(Path.Combine(Folder!, u.FileName), "application/octet-stream", u.FileName, enableRangeProcessing: true)
+            ? Results.File(Path.GetFullPath(Path.Combine(Folder!, u.FileName)), "application/octet-stream", u.FileName, enableRangeProcessing: true)
             : Results.NotFound(new { error = "Aucune mise à jour disponible." });
 
     /// <summary>
@@ -99,7 +99,7 @@ public sealed class UpdateService(IOptions<UpdateOptions> options, CentralHttp h
         foreach (var r in releases)
         {
             if (!Valid(r.Component) || known.Any(u => u.ReleaseId == r.Id)) continue;
-            if (updatesUntil is { } until && r.PublishedAt is { } at && at > until.UtcDateTime) continue;
+            if (updatesUntil is { } until && r.PublishedAt is { } at && at.ToUniversalTime() > until.UtcDateTime) continue;
             var name = Path.GetFileName(r.FileName);
             var part = Path.Combine(dir, name + ".part");
             using var get = Request(HttpMethod.Get, $"{centralUrl}/api/releases/{r.Id}/file", token);
