@@ -9,6 +9,8 @@ using Melvavel.LocalApi.Inventory;
 using Melvavel.LocalApi.Licensing;
 using Melvavel.LocalApi.Security;
 using Melvavel.LocalApi.Sync;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -102,6 +104,24 @@ public sealed class SyncTests(DatabaseFixture db) : IAsyncLifetime
         Assert.Equal((true, url, linked.TenantId.ToString()), (status.Configured, status.CentralUrl, site.GetProperty("tenantId").GetString()));
         Assert.False((await sync.DisableAsync(linked, null)).Value!.Configured);
         Assert.Equal("Reliez d'abord ce serveur au serveur central (Paramètres → Serveur central).", (await sync.RunOnceAsync(linked.TenantId)).Error);
+    }
+
+    [Fact]
+    public async Task Billing_promo_and_payments_pass_central_answers_through_and_nothing_becomes_paid()
+    {
+        var (user, sync, _) = await LinkedAsync();
+        static (int?, JsonElement) Read(IResult r) =>
+            (((ContentHttpResult)r).StatusCode, JsonDocument.Parse(((ContentHttpResult)r).ResponseContent!).RootElement);
+        Assert.False(Read(await sync.BillingAsync(user, default)).Item2.GetProperty("paid").GetBoolean());
+        Assert.False(Read(await sync.CheckPromoAsync(user, new SyncService.PromoCheck("OFFERT"), default)).Item2.GetProperty("valid").GetBoolean());
+        var (code, payment) = Read(await sync.DeclarePaymentAsync(user, new SyncService.PaymentDeclaration(50000m, "mobile_money", "TX-1"), default));
+        Assert.Equal((202, "pending"), (code, payment.GetProperty("status").GetString()));
+        Assert.False(Read(await sync.BillingAsync(user, default)).Item2.GetProperty("paid").GetBoolean());
+
+        await CentralAsync("/admin/billing", new { siteId = (await sync.StatusAsync(user)).SiteId, paid = true });
+        Assert.True(Read(await sync.BillingAsync(user, default)).Item2.GetProperty("paid").GetBoolean());
+        await sync.DisableAsync(user, null);
+        Assert.Equal(409, ((IStatusCodeHttpResult)await sync.BillingAsync(user, default)).StatusCode);
     }
 
     [Fact]
