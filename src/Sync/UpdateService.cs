@@ -20,7 +20,7 @@ public sealed class UpdateService(IOptions<UpdateOptions> options, CentralHttp h
 
     private string? Folder => options.Value.Path is { Length: > 0 } p && Directory.Exists(p) ? p : null;
 
-    public static string ServerVersion => typeof(UpdateService).Assembly.GetName().Version?.ToString(3) ?? "dev";
+    private static string ServerVersion => typeof(UpdateService).Assembly.GetName().Version?.ToString(3) ?? "dev";
 
     /// <summary>Un nom de composant sert de nom de fichier : lettres, chiffres, '-' et '_' seulement.</summary>
     private static bool Valid(string component) => component.Length is > 0 and <= 50 && component.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_');
