@@ -3,6 +3,7 @@ using System.Security.Claims;
 using System.Threading.RateLimiting;
 using Dapper;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.HttpOverrides;
@@ -81,9 +82,12 @@ if (httpsPort is { } kioskHttpsPort)
     var kioskHttpPort = builder.Configuration.GetValue<int>("Tls:HttpPort", 8080);
     builder.WebHost.ConfigureKestrel(kestrel =>
     {
-        // With HttpLoopbackOnly set, no plain HTTP listener is bound here at all, despite the
-        // name. Only the HTTPS port listens.
-        if (!httpLoopbackOnly)
+        // With HttpLoopbackOnly set, plain HTTP listens on loopback only; the LAN gets HTTPS.
+        if (httpLoopbackOnly)
+        {
+            kestrel.ListenLocalhost(kioskHttpPort);
+        }
+        else
         {
             kestrel.ListenAnyIP(kioskHttpPort);
         }
@@ -100,7 +104,7 @@ if (httpsPort is { } kioskHttpsPort)
     // certificate file requires a restart before clients see the new values.
     tls = new TlsInfo(
         Enabled: true,
-        Port: publishedHttpsPort,
+        HttpsPort: publishedHttpsPort,
         Fingerprint: TlsCertificate.Fingerprint(certificate),
         SpkiPin: TlsCertificate.SpkiPin(certificate),
         PublicHost: string.IsNullOrWhiteSpace(publicHost) ? null : publicHost.Trim(),
@@ -237,6 +241,8 @@ builder.Services.AddAuthentication("Bearer")
 builder.Services.AddOptions<Microsoft.AspNetCore.Authentication.JwtBearer.JwtBearerOptions>("Bearer")
     .Configure<Microsoft.Extensions.Options.IOptions<AuthOptions>>((o, auth) =>
     {
+        // Keeps "sub", "tid" and the other short claim names that CurrentUser.From reads.
+        o.MapInboundClaims = false;
         o.TokenValidationParameters = AuthService.ValidationParameters(auth.Value);
         // Une désactivation ou un changement de rôle coupe la session sans
         // attendre l'expiration du JWT.
@@ -244,14 +250,21 @@ builder.Services.AddOptions<Microsoft.AspNetCore.Authentication.JwtBearer.JwtBea
     });
 builder.Services.AddAuthorization(options =>
 {
+    // One "perm:<code>" policy per permission, for RequirePermission.
+    options.AddPermissionPolicies();
     // Politiques nommées des écrans salle et cuisine.
-    foreach (var permission in new[] { "orders.view", "orders.write", "kitchen.write" })
+    foreach (var (policyName, permissions) in new[]
     {
-        // Each policy name equals the permission claim value it requires. Endpoints refer to these
-        // names through RequireAuthorization("orders.view") and similar calls.
-        options.AddPolicy(permission, policy => policy
+        ("orders.view", new[] { "order.manage", "sale.create", "kitchen.update" }),
+        ("orders.write", new[] { "order.manage", "sale.create" }),
+        ("kitchen.write", new[] { "kitchen.update", "order.manage" }),
+    })
+    {
+        // Any one of the listed "perm" claims passes. Endpoints refer to these names through
+        // RequireAuthorization("orders.view") and similar calls.
+        options.AddPolicy(policyName, policy => policy
             .RequireAuthenticatedUser()
-            .RequireClaim("permission", permission));
+            .RequireClaim("perm", permissions));
     }
 });
 
@@ -326,7 +339,7 @@ app.MapGet("/api/v1/onboarding", async (ClaimsPrincipal user, NpgsqlDataSource d
 {
     // Every count is filtered by the caller's establishment, so each check reads 0 for an
     // establishment with nothing configured.
-    var estId = user.EstablishmentId();
+    var estId = CurrentUser.From(user).EstablishmentId;
     await using var db = await ds.OpenConnectionAsync();
     var c = new
     {
@@ -367,12 +380,12 @@ updates.MapGet("/{component}/file", (string component, UpdateService service) =>
     .AllowAnonymous();
 
 // ----- Installation initiale -----
-app.MapGet("/api/v1/setup", (SetupService setup, HttpContext http) => setup.StatusAsync(http))
+app.MapGet("/api/v1/setup", async (SetupService setup, HttpContext http) => Results.Ok(await setup.StatusAsync(http)))
     .AllowAnonymous();
 // Anonymous because no user exists yet during first setup. It shares the "connexion" rate limit
 // with the login routes.
-app.MapPost("/api/v1/setup", (SetupRequest request, SetupService setup, HttpContext http) =>
-        setup.RunAsync(request, http))
+app.MapPost("/api/v1/setup", async (SetupRequest request, SetupService setup, HttpContext http) =>
+        (await setup.RunAsync(request, http)).ToResult())
     .AllowAnonymous()
     .RequireRateLimiting("connexion");
 
@@ -400,25 +413,29 @@ app.MapGet("/health", async (NpgsqlDataSource db) =>
 
 // ----- Auth -----
 var auth = app.MapGroup("/api/v1/auth").WithTags("Auth");
-auth.MapPost("/login", (LoginRequest req, AuthService svc, HttpContext http) => svc.LoginAsync(req, http))
+auth.MapPost("/login", async (LoginRequest req, AuthService svc, HttpContext http) =>
+        ApiAuth(await svc.LoginWithPasswordAsync(req, http)))
     .AllowAnonymous()
     .RequireRateLimiting("connexion");
-auth.MapPost("/pin-login", (PinLoginRequest req, AuthService svc, HttpContext http) => svc.QuickLoginAsync(req, http))
+auth.MapPost("/pin-login", async (PinLoginRequest req, AuthService svc, HttpContext http) =>
+        ApiAuth(await svc.LoginWithPinAsync(req, http)))
     .AllowAnonymous()
     .RequireRateLimiting("connexion");
-auth.MapPost("/mfa/verify", (MfaVerifyRequest req, AuthService svc, HttpContext http) => svc.VerifyMfaAsync(req, http))
+auth.MapPost("/mfa/verify", async (MfaVerifyRequest req, AuthService svc, HttpContext http) =>
+        ApiAuth(await svc.VerifyMfaAsync(req, http)))
     .AllowAnonymous()
     .RequireRateLimiting("connexion");
-auth.MapGet("/mfa", (ClaimsPrincipal user, MfaService svc) => svc.StatusAsync(user.UserId()))
+auth.MapGet("/mfa", (ClaimsPrincipal user, MfaService svc) => svc.StatusAsync(CurrentUser.From(user), PermsOf(user)))
     .RequireAuthorization();
-auth.MapPost("/mfa/setup", (ClaimsPrincipal user, MfaService svc) => svc.BeginSetupAsync(user.UserId()))
+auth.MapPost("/mfa/setup", async (ClaimsPrincipal user, MfaService svc) =>
+        (await svc.SetupAsync(CurrentUser.From(user))).ToResult())
     .RequireAuthorization();
-auth.MapPost("/mfa/enable", (MfaCodeRequest req, ClaimsPrincipal user, MfaService svc, HttpContext http) =>
-    svc.EnableAsync(user.UserId(), req.Code, http)).RequireAuthorization();
-auth.MapPost("/mfa/disable", (MfaDisableRequest req, ClaimsPrincipal user, MfaService svc, HttpContext http) =>
-    svc.DisableAsync(user.UserId(), req.Password, http)).RequireAuthorization();
-app.MapPost("/api/v1/users/{id:guid}/mfa/reset", (Guid id, ClaimsPrincipal user, MfaService svc, HttpContext http) =>
-    svc.AdminResetAsync(id, user, http)).WithTags("Auth").RequirePermission("user.manage");
+auth.MapPost("/mfa/enable", async (MfaCodeRequest req, ClaimsPrincipal user, MfaService svc, HttpContext http) =>
+    (await svc.EnableAsync(CurrentUser.From(user), req, http)).ToResult()).RequireAuthorization();
+auth.MapPost("/mfa/disable", async (MfaDisableRequest req, ClaimsPrincipal user, MfaService svc, HttpContext http) =>
+    (await svc.DisableAsync(CurrentUser.From(user), req, http)).ToResult()).RequireAuthorization();
+app.MapPost("/api/v1/users/{id:guid}/mfa/reset", async (Guid id, ClaimsPrincipal user, MfaService svc, HttpContext http) =>
+    (await svc.ResetAsync(CurrentUser.From(user), id, http)).ToResult()).WithTags("Auth").RequirePermission("user.manage");
 
 // ----- Infos serveur (endpoint public : identité et test de connexion) -----
 app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource db) =>
@@ -433,7 +450,7 @@ app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource db) =>
         await using var ds = await db.OpenConnectionAsync();
         // Takes the establishment with the lowest id. An empty table yields null and no
         // establishment block.
-        var id = await ds.ExecuteScalarAsync<long?>("SELECT id FROM etablissements ORDER BY id LIMIT 1");
+        var id = await ds.ExecuteScalarAsync<Guid?>("SELECT id FROM etablissements ORDER BY id LIMIT 1");
         if (id is not null)
         {
             string? name;
@@ -468,7 +485,7 @@ app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource db) =>
         mode = new
         {
             host = tls.PublicHost,
-            port = tls.Port,
+            port = tls.HttpsPort,
             scheme = tls.Enabled ? "https" : "http",
             // Empreinte du certificat : l'opérateur la compare avec le panneau.
             fingerprint = tls.Fingerprint,
@@ -496,11 +513,11 @@ app.MapGet("/api/v1/server-info/qr", (string? format, TlsInfo tls) =>
         "json" => System.Text.Json.JsonSerializer.Serialize(new
         {
             host,
-            port = tls.Port,
+            port = tls.HttpsPort,
             scheme = "https",
             fingerprint = tls.Fingerprint,
         }),
-        _ => $"https://{host}:{tls.Port}/",
+        _ => $"https://{host}:{tls.HttpsPort}/",
     };
     using var generator = new QRCoder.QRCodeGenerator();
     // Error correction level Q lets the code be read with about a quarter of it damaged.
@@ -514,22 +531,22 @@ app.MapGet("/api/v1/server-info/qr", (string? format, TlsInfo tls) =>
 var devices = app.MapGroup("/api/v1/devices").WithTags("Sécurité");
 // Anonymous because a device enrolls before it has any credentials. It is rate limited like
 // logins.
-devices.MapPost("/enroll", (EnrollRequest req, DeviceService svc, HttpContext http) =>
-    svc.EnrollAsync(req, http)).AllowAnonymous().RequireRateLimiting("connexion");
-devices.MapGet("", (ClaimsPrincipal user, DeviceService svc) =>
-    svc.ListAsync(user.EstablishmentId())).RequirePermission("establishment.manage");
-devices.MapPost("/enrollment-codes", (EnrollmentCodeRequest request, ClaimsPrincipal user, DeviceService svc) =>
-    svc.IssueEnrollmentCodeAsync(user, request)).RequirePermission("establishment.manage");
-devices.MapPost("/{id:guid}/revoke", (Guid id, RevokeDeviceRequest request, ClaimsPrincipal user,
-        DeviceService svc, HttpContext http) => svc.RevokeAsync(id, request.Reason, user, http))
+devices.MapPost("/enroll", async (EnrollRequest req, DeviceService svc, HttpContext http) =>
+    (await svc.EnrollAsync(req, http)).ToResult()).AllowAnonymous().RequireRateLimiting("connexion");
+devices.MapGet("", async (ClaimsPrincipal user, DeviceService svc) =>
+    Results.Ok(await svc.ListAsync(CurrentUser.From(user)))).RequirePermission("establishment.manage");
+devices.MapPost("/enrollment-codes", async (EnrollmentCodeRequest request, ClaimsPrincipal user, DeviceService svc) =>
+    (await svc.CreateCodeAsync(CurrentUser.From(user), request)).ToResult()).RequirePermission("establishment.manage");
+devices.MapPost("/{id:guid}/revoke", async (Guid id, RevokeDeviceRequest request, ClaimsPrincipal user,
+        DeviceService svc, HttpContext http) => (await svc.RevokeAsync(CurrentUser.From(user), id, request, http)).ToResult())
     .RequirePermission("establishment.manage");
 var hardening = app.MapGroup("/api/v1/security").WithTags("Sécurité");
-hardening.MapGet("/settings", (ClaimsPrincipal user, DeviceService devices) =>
-        devices.SettingsAsync(user.EstablishmentId()))
+hardening.MapGet("/settings", async (ClaimsPrincipal user, DeviceService devices) =>
+        Results.Ok(await devices.GetSettingsAsync(CurrentUser.From(user))))
     .RequirePermission("establishment.manage");
-hardening.MapPut("/settings", (SecuritySettingsInput input, ClaimsPrincipal user, DeviceService devices,
+hardening.MapPut("/settings", async (SecuritySettingsInput input, ClaimsPrincipal user, DeviceService devices,
         HttpContext http) =>
-    devices.SaveSettingsAsync(user.EstablishmentId(), input, user, http)).RequirePermission("establishment.manage");
+    (await devices.SetSettingsAsync(CurrentUser.From(user), input, http)).ToResult()).RequirePermission("establishment.manage");
 
 // ----- Gestion de la synchronisation -----
 var sync = app.MapGroup("/api/v1/sync").WithTags("Synchronisation")
@@ -589,31 +606,40 @@ licenses.MapPost("/payments", (SyncService.PaymentDeclaration request, ClaimsPri
 var backups = app.MapGroup("/api/v1/backups").WithTags("Sécurité");
 backups.MapGet("", (BackupService backups) => backups.Status())
     .RequirePermission("establishment.manage");
-backups.MapPost("/run", (ClaimsPrincipal user, BackupService backups, HttpContext http) =>
-        backups.RunAsync(user, http))
+backups.MapPost("/run", async (ClaimsPrincipal user, BackupService backups, HttpContext http) =>
+        (await backups.RequestAsync(CurrentUser.From(user), http)).ToResult())
     .RequirePermission("establishment.manage");
 
 // ----- Session, utilisateurs -----
-auth.MapPost("/logout", (ClaimsPrincipal user, AuthService svc, HttpContext http) =>
-        svc.LogoutAsync(user.UserId(), user.Device(), null, http))
+auth.MapPost("/logout", async (ClaimsPrincipal user, AuthService svc, HttpContext http) =>
+    {
+        await svc.LogoutAsync(CurrentUser.From(user), http);
+        return Results.NoContent();
+    })
     .RequireAuthorization();
-auth.MapGet("/me", (ClaimsPrincipal user, AuthService svc) => svc.MeAsync(user))
+auth.MapGet("/me", async (ClaimsPrincipal user, AuthService svc) =>
+        await svc.GetCurrentAsync(CurrentUser.From(user)) is { } info ? Results.Ok(info) : Results.Unauthorized())
     .RequireAuthorization();
 
 var userApi = app.MapGroup("/api/v1/users").WithTags("Utilisateurs");
-userApi.MapPost("", (CreateUserRequest request, ClaimsPrincipal user, UserAdminService svc, HttpContext http) =>
-        svc.CreateAsync(request, user, http))
+userApi.MapPost("", async (CreateUserRequest request, ClaimsPrincipal user, UserAdminService svc, HttpContext http) =>
+        await svc.CreateAsync(CurrentUser.From(user), PermsOf(user), request, http) switch
+        {
+            UserCreated created => Results.Created($"/api/v1/users/{created.UserId}", new { id = created.UserId }),
+            UserRejected rejected => Results.Json(new { error = rejected.Error }, statusCode: rejected.StatusCode),
+            _ => Results.StatusCode(500)
+        })
     .RequirePermission("user.manage");
 userApi.MapGet("", (ClaimsPrincipal user, UserDirectoryService svc) =>
-    svc.ListAsync(user.EstablishmentId())).RequirePermission("user.manage");
+    svc.ListAsync(CurrentUser.From(user))).RequirePermission("user.manage");
 app.MapGet("/api/v1/roles", (ClaimsPrincipal user, UserDirectoryService svc) =>
-    svc.RolesAsync(user.EstablishmentId())).RequirePermission("user.manage").WithTags("Utilisateurs");
-userApi.MapPut("/{id:guid}", (Guid id, UpdateUserRequest request, ClaimsPrincipal user,
+    svc.RolesAsync(CurrentUser.From(user))).RequirePermission("user.manage").WithTags("Utilisateurs");
+userApi.MapPut("/{id:guid}", async (Guid id, UpdateUserRequest request, ClaimsPrincipal user,
         UserDirectoryService svc, HttpContext http) =>
-    svc.UpdateAsync(id, request, user, http)).RequirePermission("user.manage");
-userApi.MapPost("/{id:guid}/credentials", (Guid id, CredentialsRequest request, ClaimsPrincipal user,
+    (await svc.UpdateAsync(CurrentUser.From(user), id, request, http)).ToResult()).RequirePermission("user.manage");
+userApi.MapPost("/{id:guid}/credentials", async (Guid id, CredentialsRequest request, ClaimsPrincipal user,
         UserDirectoryService svc, HttpContext http) =>
-    svc.SetCredentialsAsync(id, request, user, http)).RequirePermission("user.manage");
+    (await svc.SetCredentialsAsync(CurrentUser.From(user), id, request, http)).ToResult()).RequirePermission("user.manage");
 
 // ----- Paramètres de l'établissement -----
 var settings = app.MapGroup("/api/v1/settings").WithTags("Paramètres")

@@ -325,6 +325,21 @@ public sealed class AuthService(NpgsqlDataSource dataSource, IOptions<AuthOption
         return new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(options.SigningKey));
     }
 
+    /// <summary>Checks what CreateToken writes: issuer, audience, key and lifetime.</summary>
+    public static TokenValidationParameters ValidationParameters(AuthOptions options) => new()
+    {
+        ValidateIssuer = true,
+        ValidIssuer = options.Issuer,
+        ValidateAudience = true,
+        ValidAudience = options.Audience,
+        ValidateIssuerSigningKey = true,
+        IssuerSigningKey = SigningKey(options),
+        ValidateLifetime = true,
+        ClockSkew = TimeSpan.FromMinutes(1),
+        NameClaimType = "name",
+        RoleClaimType = "role"
+    };
+
     /// <summary>
     /// An empty header is stored as null. Anything longer is cut to max characters, for example the
     /// first 300.

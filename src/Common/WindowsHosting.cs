@@ -53,7 +53,7 @@ public static class WindowsHosting
         }
     }
 
-    private static bool IsPrivate(IPAddress a)
+    internal static bool IsPrivate(IPAddress a)
     {
         byte[] octets = a.GetAddressBytes();
         return octets[0] == 10
