@@ -384,8 +384,8 @@ app.MapGet("/api/v1/setup", async (SetupService setup, HttpContext http) => Resu
     .AllowAnonymous();
 // Anonymous because no user exists yet during first setup. It shares the "connexion" rate limit
 // with the login routes.
-app.MapPost("/api/v1/setup", async (SetupRequest request, SetupService setup, HttpContext http) =>
-        (await setup.RunAsync(request, http)).ToResult())
+app.MapPost("/api/v1/setup", (SetupRequest request, SetupService setup, HttpContext http) =>
+        setup.RunAsync(request, http))
     .AllowAnonymous()
     .RequireRateLimiting("connexion");
 
