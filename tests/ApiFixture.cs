@@ -1,0 +1,61 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Melvavel.LocalApi.Tests;
+
+/// <summary>The program as Program.2.cs joins it, on a fresh migrated database with the demo seed and demo secrets (one per test class: IClassFixture).</summary>
+public sealed class ApiFixture : IAsyncLifetime
+{
+    public static readonly Guid DemoSite = Guid.Parse("22222222-2222-4222-8222-222222222222");
+    public DatabaseFixture Db { get; } = new();
+    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+    public string DataPath { get; } = Path.Combine(Path.GetTempPath(), "melvavel-tests-" + Guid.NewGuid().ToString("N")[..8]);
+    readonly Dictionary<string, string> tokens = [];
+
+    public async Task InitializeAsync()
+    {
+        await Db.InitializeAsync();
+        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
+        {
+            b.UseSetting("ConnectionStrings:Database", Db.ConnectionString);
+            b.UseSetting("Database:MigrateOnStartup", "true");
+            b.UseSetting("Database:SeedDemoData", "true");
+            b.UseSetting("Auth:SigningKey", new string('t', 48));
+            b.UseSetting("Auth:DemoPassword", DatabaseFixture.DemoPassword);
+            b.UseSetting("Auth:DemoPin", DatabaseFixture.DemoPin);
+            b.UseSetting("Media:Path", Path.Combine(DataPath, "media"));
+            b.UseSetting("Backups:Path", Path.Combine(DataPath, "backups"));
+            b.UseSetting("Updates:Path", Path.Combine(DataPath, "updates"));
+            b.UseSetting("Security:DataPath", Path.Combine(DataPath, "security"));
+        });
+        _ = Factory.Server;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Factory.DisposeAsync();
+        await Db.DisposeAsync();
+        try { Directory.Delete(DataPath, true); } catch (IOException) { }
+    }
+
+    /// <summary>A client signed in as the demo account of that role (owner, manager, cashier, waiter, kitchen).</summary>
+    public async Task<HttpClient> AsAsync(string role)
+    {
+        var client = Factory.CreateClient();
+        if (!tokens.TryGetValue(role, out var token))
+        {
+            var login = await client.PostAsJsonAsync("/api/v1/auth/login",
+                new { establishmentId = DemoSite, username = role + ".demo", password = DatabaseFixture.DemoPassword });
+            login.EnsureSuccessStatusCode();
+            tokens[role] = token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString()!;
+        }
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+}
