@@ -6,11 +6,10 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 using Melvavel.LocalApi.Auth;
 using Melvavel.LocalApi.Catalog;
-using Melvavel.LocalApi.Data;
 using Melvavel.LocalApi.Licensing;
-#if ORDERS_IN
 using Melvavel.LocalApi.Orders;
-#endif
+using Melvavel.LocalApi.Sales;
+using Microsoft.Extensions.Logging.Abstractions;
 using Melvavel.LocalApi.Settings;
 using Melvavel.LocalApi.Staff;
 
@@ -25,17 +24,11 @@ public sealed class SettingsTests(DatabaseFixture db)
     private SettingsService Settings() => new(db.DataSource,
         Options.Create(new MediaOptions { Path = Path.Combine(Path.GetTempPath(), "melvavel-tests-" + Guid.NewGuid().ToString("N")) }));
 
-    /// <summary>A demo user who works in the demo establishment, signed in on a fresh session.</summary>
-    private async Task<(CurrentUser User, string Username)> StaffAsync()
+    /// <summary>A manager of a fresh site (own tenant, so its trial and settings are its own), with the given PIN.</summary>
+    private async Task<CurrentUser> ManagerAsync(string? pin = null)
     {
-        await using var c = await db.DataSource.OpenConnectionAsync();
-        var (userId, establishmentId, username) = await c.QueryFirstAsync<(Guid, Guid, string)>("""
-            select u.id, e.id, u.username from users u join establishments e on e.tenant_id = u.tenant_id
-            join user_roles ur on ur.user_id = u.id and (ur.establishment_id is null or ur.establishment_id = e.id)
-            where u.tenant_id = @DemoTenant and u.username like '%.demo' and u.status = 'active'
-            order by e.created_at, u.username
-            """, new { DatabaseFixture.DemoTenant });
-        return (new CurrentUser(userId, DatabaseFixture.DemoTenant, establishmentId, Guid.NewGuid(), username), username);
+        var (tenant, site) = await AuthTests.SiteAsync(db);
+        return await AuthTests.UserAsync(db, tenant, site, "manager", pin);
     }
 
     private async Task MoveTrialAsync(Guid tenantId, int days)
@@ -50,7 +43,7 @@ public sealed class SettingsTests(DatabaseFixture db)
     [Fact]
     public async Task Settings_update_needs_the_current_version_and_stores_tax_where_sales_read_it()
     {
-        var (user, _) = await StaffAsync();
+        var user = await ManagerAsync();
         var service = Settings();
         var before = await service.GetAsync(user);
         var request = new UpdateSettingsRequest(before.Name, "restaurant", new ReceiptSettings(Address: "Rue 12"), true,
@@ -60,20 +53,24 @@ public sealed class SettingsTests(DatabaseFixture db)
         Assert.Equal(before.Version + 1, saved.Value!.Version);
         Assert.Equal(409, (await service.UpdateAsync(user, request)).StatusCode);
 
+        // A sale of 11 800 tax included carries 1 800 of VAT at 18 %.
+        var product = Guid.NewGuid();
         await using var c = await db.DataSource.OpenConnectionAsync();
-        var (label, rate, address) = await c.QuerySingleAsync<(string, decimal, string)>("""
-            select settings -> 'tax' ->> 'label', (settings -> 'tax' ->> 'rate')::numeric, settings -> 'receipt' ->> 'address'
-            from establishment_settings where establishment_id = @EstablishmentId and (settings -> 'tax' ->> 'enabled')::boolean
-            """, user);
-        Assert.Equal(("TVA", 18m, "Rue 12"), (label, rate, address));
-        // The database is shared: tax goes back off for the other areas' tests.
-        await service.UpdateAsync(user, request with { ExpectedVersion = saved.Value.Version, Tax = new TaxSettings() });
+        await c.ExecuteAsync("""
+            insert into products(id, tenant_id, name, track_stock) values (@product, @TenantId, 'Menu', false);
+            insert into establishment_prices(establishment_id, product_id, price) values (@EstablishmentId, @product, 11800);
+            """, new { product, user.TenantId, user.EstablishmentId });
+        var sale = Assert.IsType<SaleCreated>(await new SaleService(db.DataSource, NullLogger<SaleService>.Instance).CreateAsync(
+            new SaleContext(user.TenantId, user.EstablishmentId, user.UserId),
+            new CreateSaleRequest(null, null, Guid.NewGuid().ToString(), [new SaleLine(product, 1)], null, [])));
+        Assert.Equal(("TVA", 1800m), await c.QuerySingleAsync<(string, decimal)>(
+            "select tax_label, tax_included from sales where id = @SaleId", sale));
     }
 
     [Fact]
     public async Task Logo_must_be_an_image_with_a_matching_raster()
     {
-        var (user, _) = await StaffAsync();
+        var user = await ManagerAsync();
         var service = Settings();
         static IFormFile File(byte[] bytes) => new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", "logo.png");
         byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 0x0D];
@@ -88,26 +85,21 @@ public sealed class SettingsTests(DatabaseFixture db)
     [Fact]
     public async Task Brand_is_the_configured_one_only_while_the_licence_has_white_label()
     {
-        var (user, _) = await StaffAsync();
+        var user = await ManagerAsync();
         var service = Settings();
         Assert.Equal(400, (await service.UpdateBrandAsync(user, new BrandSettings("Chez Awa", "red", "#000000"))).StatusCode);
         await service.UpdateBrandAsync(user, new BrandSettings("Chez Awa", "#AA0000", "#00AA00"));
 
         Assert.Equal("#AA0000", (await service.BrandAsync(user.EstablishmentId, Licenses()))!.Primary);
         await MoveTrialAsync(user.TenantId, 60);
-        try
-        {
-            var brand = await service.BrandAsync(user.EstablishmentId, Licenses());
-            Assert.NotEqual("Chez Awa", brand!.Name);
-        }
-        finally { await MoveTrialAsync(user.TenantId, -60); }
+        Assert.NotEqual("Chez Awa", (await service.BrandAsync(user.EstablishmentId, Licenses()))!.Name);
         Assert.Null(await service.BrandAsync(Guid.NewGuid(), Licenses()));
     }
 
     [Fact]
     public async Task Registers_keep_deactivated_ones_in_the_list()
     {
-        var (user, _) = await StaffAsync();
+        var user = await ManagerAsync();
         var service = Settings();
         var created = await service.SaveRegisterAsync(user, null, new RegisterRequest("Caisse terrasse"));
         Assert.Equal(201, created.StatusCode);
@@ -116,11 +108,10 @@ public sealed class SettingsTests(DatabaseFixture db)
         Assert.Equal(404, (await service.SaveRegisterAsync(user, Guid.NewGuid(), new RegisterRequest("X"))).StatusCode);
     }
 
-#if ORDERS_IN
     [Fact]
     public async Task A_table_still_referenced_is_deactivated_instead_of_deleted()
     {
-        var (user, _) = await StaffAsync();
+        var user = await ManagerAsync();
         var service = Settings();
         var orders = new OrderService(db.DataSource);
         var area = (await orders.CreateAreaAsync(user, new CreateAreaRequest("Salle test " + Guid.NewGuid().ToString("N")[..6]))).Value;
@@ -135,7 +126,6 @@ public sealed class SettingsTests(DatabaseFixture db)
         Assert.False(kept.IsActive);
         Assert.False(Assert.Single(kept.Tables).IsActive);
     }
-#endif
 
     [Fact]
     public void Receipt_preview_fits_the_paper_width()
@@ -162,26 +152,26 @@ public sealed class SettingsTests(DatabaseFixture db)
     [Fact]
     public async Task Clock_in_and_out_need_the_pin_and_a_live_challenge()
     {
-        await DemoSecrets.ApplyAsync(db.DataSource, new AuthOptions { DemoPin = DatabaseFixture.DemoPin });
-        var (device, username) = await StaffAsync();
+        var device = await ManagerAsync(pin: "2468");
+        await using var c = await db.DataSource.OpenConnectionAsync();
+        var username = await c.ExecuteScalarAsync<string>("select username from users where id = @UserId", device);
         var service = new AttendanceService(db.DataSource, Options.Create(new AuthOptions()));
         var http = new DefaultHttpContext();
         async Task<Guid> ChallengeAsync() => (await service.ChallengeAsync(device, new CaptureRequest(device.UserId))).Value!.Id;
 
         var wrong = await service.ClockAsync(device, new ClockRequest(username, "0000", device.UserId, await ChallengeAsync(), Photo()), http);
         Assert.Equal(401, wrong.StatusCode);
-        await using var c = await db.DataSource.OpenConnectionAsync();
         Assert.True(await c.ExecuteScalarAsync<bool>(
             "select exists(select 1 from audit_logs where action = 'attendance.pin_failed' and user_id = @UserId)", device));
 
         var expired = await ChallengeAsync();
         await c.ExecuteAsync("update attendance_capture_challenges set expires_at = now() - interval '1 second' where id = @expired", new { expired });
-        Assert.Equal(409, (await service.ClockAsync(device, new ClockRequest(username, DatabaseFixture.DemoPin, device.UserId, expired, Photo()), http)).StatusCode);
+        Assert.Equal(409, (await service.ClockAsync(device, new ClockRequest(username, "2468", device.UserId, expired, Photo()), http)).StatusCode);
 
-        var clockIn = await service.ClockAsync(device, new ClockRequest(username, DatabaseFixture.DemoPin, device.UserId, await ChallengeAsync(), Photo()), http);
+        var clockIn = await service.ClockAsync(device, new ClockRequest(username, "2468", device.UserId, await ChallengeAsync(), Photo()), http);
         Assert.Equal("in", clockIn.Value!.Action);
         await c.ExecuteAsync("update staff_attendance set clock_in_at = clock_in_at - interval '2 hours' where user_id = @UserId and clock_out_at is null", device);
-        var clockOut = await service.ClockAsync(device, new ClockRequest(username, DatabaseFixture.DemoPin, device.UserId, await ChallengeAsync(), Photo()), http);
+        var clockOut = await service.ClockAsync(device, new ClockRequest(username, "2468", device.UserId, await ChallengeAsync(), Photo()), http);
         Assert.Equal("out", clockOut.Value!.Action);
         Assert.InRange(clockOut.Value.HoursWorked!.Value, 1.99, 2.01);
     }
