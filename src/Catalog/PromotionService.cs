@@ -244,16 +244,16 @@ public sealed class PromotionService
             if (r.Scope == "category")
             {
                 var ok = await db.ExecuteScalarAsync<bool>(new CommandDefinition(
-                    "select exists(select 1 from categories where id = @CategoryId and establishment_id = @EstablishmentId and tenant_id = @TenantId and is_active\n" +
-                    "  and exists(select 1 from products where category_id = @CategoryId and establishment_id = @EstablishmentId and tenant_id = @TenantId and is_active))",
+                    "select exists(select 1 from categories where id = @CategoryId and tenant_id = @TenantId and is_active\n" +
+                    "  and exists(select 1 from products where category_id = @CategoryId and tenant_id = @TenantId and is_active))",
                     args, tx));
                 return ok ? null : Outcome<PromotionDto>.Fail(StatusCodes.Status404NotFound, "Catégorie introuvable ou sans produit vendable.");
             }
             if (r.Scope != "product") return null;
             var count = await db.ExecuteScalarAsync<int>(new CommandDefinition(
-                "select count(*) from products where id = any(@ProductIds) and establishment_id = @EstablishmentId and tenant_id = @TenantId and is_active",
+                "select count(*) from products where id = any(@ProductIds) and tenant_id = @TenantId and is_active",
                 args, tx));
-            // If any requested product is missing, inactive or belongs to another establishment,
+            // If any requested product is missing, inactive or belongs to another tenant,
             // the count falls short and the save is refused.
             return count == args.ProductIds!.Length
                 ? null

@@ -6,8 +6,6 @@
 create table categories (
   id uuid primary key,
   tenant_id uuid not null,
-  -- Lu seulement par le contrôle de cible des promotions ; le catalogue est par tenant.
-  establishment_id uuid,
   name varchar(150) not null,
   sort_order int not null default 0,
   is_active boolean not null default true,
@@ -18,8 +16,6 @@ create table categories (
 create table products (
   id uuid primary key,
   tenant_id uuid not null,
-  -- Lu seulement par le contrôle de cible des promotions ; le catalogue est par tenant.
-  establishment_id uuid,
   sku varchar(80),
   name varchar(200) not null,
   category_id uuid references categories(id),
