@@ -10,15 +10,17 @@ using Xunit;
 namespace Melvavel.LocalApi.Tests;
 
 /// <summary>The program as Program.2.cs joins it, on a fresh migrated database with the demo seed and demo secrets (one per test class: IClassFixture).</summary>
-public sealed class ApiFixture : IAsyncLifetime
+public class ApiFixture : IAsyncLifetime
 {
     public static readonly Guid DemoSite = Guid.Parse("22222222-2222-4222-8222-222222222222");
     public DatabaseFixture Db { get; } = new();
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public string DataPath { get; } = Path.Combine(Path.GetTempPath(), "melvavel-tests-" + Guid.NewGuid().ToString("N")[..8]);
     readonly Dictionary<string, string> tokens = [];
+    /// <summary>Settings a derived fixture adds before the program starts.</summary>
+    protected Dictionary<string, string> Settings { get; } = [];
 
-    public async Task InitializeAsync()
+    public virtual async Task InitializeAsync()
     {
         await Db.InitializeAsync();
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
@@ -33,11 +35,12 @@ public sealed class ApiFixture : IAsyncLifetime
             b.UseSetting("Backups:Path", Path.Combine(DataPath, "backups"));
             b.UseSetting("Updates:Path", Path.Combine(DataPath, "updates"));
             b.UseSetting("Security:DataPath", Path.Combine(DataPath, "security"));
+            foreach (var (key, value) in Settings) b.UseSetting(key, value);
         });
         _ = Factory.Server;
     }
 
-    public async Task DisposeAsync()
+    public virtual async Task DisposeAsync()
     {
         await Factory.DisposeAsync();
         await Db.DisposeAsync();
