@@ -54,7 +54,7 @@ public sealed class AuthTests(DatabaseFixture fx)
         await Auth(max).LoginWithPasswordAsync(new LoginRequest(u.EstablishmentId, await UsernameAsync(fx, u.UserId), secret), http ?? new DefaultHttpContext());
 
     /// <summary>RFC 6238 code for a given 30-second step (SHA-1, 6 digits).</summary>
-    static string Code(string base32, long step)
+    internal static string Code(string base32, long step)
     {
         const string alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
         var bits = string.Concat(base32.Select(c => Convert.ToString(alphabet.IndexOf(c), 2).PadLeft(5, '0')));

@@ -18,6 +18,8 @@ public sealed class DatabaseFixture : IAsyncLifetime
 
     public string ConnectionString { get; private set; } = "";
     public NpgsqlDataSource DataSource { get; private set; } = null!;
+    /// <summary>False leaves the database empty, as a server before its first install.</summary>
+    public bool Seed { get; init; } = true;
     private string name = "";
 
     public async Task InitializeAsync()
@@ -31,7 +33,7 @@ public sealed class DatabaseFixture : IAsyncLifetime
         }
         ConnectionString = new NpgsqlConnectionStringBuilder(Server) { Database = name }.ConnectionString;
         DataSource = NpgsqlDataSource.Create(ConnectionString);
-        await new DatabaseMigrator(DataSource, NullLogger<DatabaseMigrator>.Instance).MigrateAsync(seedDemoData: true);
+        await new DatabaseMigrator(DataSource, NullLogger<DatabaseMigrator>.Instance).MigrateAsync(seedDemoData: Seed);
     }
 
     public async Task DisposeAsync()
