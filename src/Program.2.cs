@@ -346,23 +346,27 @@ app.MapGet("/api/v1/onboarding", async (ClaimsPrincipal user, NpgsqlDataSource d
 {
     // Every count is filtered by the caller's establishment, so each check reads 0 for an
     // establishment with nothing configured.
-    var me = CurrentUser.From(user);
-    var (tenantId, estId) = (me.TenantId, me.EstablishmentId);
+    var estId = CurrentUser.From(user).EstablishmentId;
     await using var db = await ds.OpenConnectionAsync();
-    // Staff of the site: a role on it, or on every site of the tenant (establishment_id null).
-    const string staff = "FROM users u WHERE u.tenant_id = @t AND EXISTS (SELECT 1 FROM user_roles ur WHERE ur.user_id = u.id AND (ur.establishment_id IS NULL OR ur.establishment_id = @e))";
     var c = new
     {
-        hasUsers = await db.ExecuteScalarAsync<int>("SELECT COUNT(*)::int " + staff, new { t = tenantId, e = estId }),
-        // Products priced at this site (the POS catalogue shows only those).
+        hasUsers = await db.ExecuteScalarAsync<int>(
+            "SELECT COUNT(*)::int FROM utilisateurs WHERE etablissement_id = @e", new { e = estId }),
         hasProducts = await db.ExecuteScalarAsync<int>(
-            "SELECT COUNT(*)::int FROM establishment_prices WHERE establishment_id = @e", new { e = estId }),
+            "SELECT COUNT(*)::int FROM produits WHERE etablissement_id = @e", new { e = estId }),
         hasAreas = await db.ExecuteScalarAsync<int>(
-            "SELECT COUNT(*)::int FROM dining_areas WHERE establishment_id = @e AND is_active", new { e = estId }),
+            "SELECT COUNT(*)::int FROM zones_service WHERE etablissement_id = @e", new { e = estId }),
+        // Emplacements tactiles seulement (les sections plan sans table ne
+        // comptent pas comme « avant-service prêt »).
         hasTables = await db.ExecuteScalarAsync<int>(
-            "SELECT COUNT(*)::int FROM dining_tables WHERE establishment_id = @e AND is_active", new { e = estId }),
+            """
+            SELECT COUNT(*)::int FROM tables_service t
+            JOIN zones_service z ON z.id = t.zone_id
+            WHERE z.etablissement_id = @e
+              AND (t.est_bar OR t.couvert_defaut IS NOT NULL)
+            """, new { e = estId }),
         hasPin = await db.ExecuteScalarAsync<int>(
-            "SELECT COUNT(*)::int " + staff + " AND u.pin_hash IS NOT NULL", new { t = tenantId, e = estId }),
+            "SELECT COUNT(*)::int FROM utilisateurs WHERE etablissement_id = @e AND pin_hash IS NOT NULL", new { e = estId }),
     };
     // Onboarding counts as complete only when all five counts are positive. A single zero keeps it
     // open.
@@ -454,8 +458,9 @@ app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource db) =>
     try
     {
         await using var ds = await db.OpenConnectionAsync();
-        // Takes the first active establishment. An empty table yields null and no establishment block.
-        var id = await ds.ExecuteScalarAsync<Guid?>("SELECT id FROM establishments WHERE status = 'active' ORDER BY created_at, id LIMIT 1");
+        // Takes the establishment with the lowest id. An empty table yields null and no
+        // establishment block.
+        var id = await ds.ExecuteScalarAsync<Guid?>("SELECT id FROM etablissements ORDER BY id LIMIT 1");
         if (id is not null)
         {
             string? name;
@@ -467,17 +472,17 @@ app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource db) =>
             {
                 (name, network, logoVersion) = await ds.QuerySingleAsync<(string, string?, string?)>(
                     """
-                    SELECT name,
+                    SELECT nom,
                            nullif(trim(brand_settings->>'network_code'), ''),
                            nullif(trim(brand_settings->>'kiosk_logo_version'), '')
-                    FROM establishments WHERE id = @id
+                    FROM etablissements WHERE id = @id
                     """, new { id });
             }
             catch (Npgsql.PostgresException ex) when (ex.SqlState == "42703")
             {
                 // Base sans JSONB de marque.
                 (name, network, logoVersion) = await ds.QuerySingleAsync<(string, string?, string?)>(
-                    "SELECT name, NULL, NULL FROM establishments WHERE id = @id", new { id });
+                    "SELECT nom, NULL, NULL FROM etablissements WHERE id = @id", new { id });
             }
             establishment = new { id, name, network, logoVersion };
         }
