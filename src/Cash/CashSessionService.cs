@@ -266,7 +266,7 @@ public sealed class CashSessionService
             """
             select count(*)::int as SalesCount, coalesce(sum(grand_total), 0) as SalesTotal,
                    coalesce(sum(grand_total - amount_paid), 0) as UnpaidTotal
-            from sales where cash_session_id = @sessionId and status = 'confirmed'
+            from sales where cash_session_id = @sessionId and status in ('confirmed', 'partially_refunded')
             """, new { sessionId }, tx);
 
         // Payments are grouped by method and status, so one method can appear on several lines,

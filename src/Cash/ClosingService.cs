@@ -74,11 +74,13 @@ public sealed class ClosingService
               and status <> 'voided'
             """, args, tx));
         // Refunds are scoped through the parent sale's establishment and tenant, and they are
-        // placed by the refund's own time, not the sale's.
+        // placed by the refund's own time, not the sale's. The refunds a void writes (those without
+        // an idempotency key) are left out: the void itself is counted below.
         var refunds = await db.QuerySingleAsync<(int Count, decimal Total)>(new CommandDefinition("""
             select count(*)::int, coalesce(sum(r.amount), 0)
             from refunds r join sales s on s.id = r.sale_id
             where s.establishment_id = @EstablishmentId and s.tenant_id = @TenantId and r.created_at >= @start and r.created_at < @end
+              and r.idempotency_key is not null
             """, args, tx));
         // InThePast sums only the voided sales created before @start, the ones an earlier closing
         // counted as revenue. VoidedTotal and VoidedCount cover every void in the window and are
