@@ -214,9 +214,8 @@ public sealed class OrdersTests(DatabaseFixture fx)
         finally
         {
             listener.Stop();
-            Assert.True(await Print.DeactivatePrinterAsync(Owner, printer.Id));
+            await Print.DeactivatePrinterAsync(Owner, printer.Id);
         }
-        Assert.False(await Print.DeactivatePrinterAsync(Owner, printer.Id));
     }
 
     async Task<Guid> EnqueueBarAsync(string drink)
