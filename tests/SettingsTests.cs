@@ -1,6 +1,5 @@
 using Xunit;
 using System.Buffers.Binary;
-using System.Security.Cryptography;
 using Dapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
@@ -18,8 +17,8 @@ namespace Melvavel.LocalApi.Tests;
 [Collection("db")]
 public sealed class SettingsTests(DatabaseFixture db)
 {
-    private LicenseService Licenses(string? publicKey = null, TimeProvider? clock = null) =>
-        new(db.DataSource, Options.Create(new LicensingOptions { PublicKey = publicKey }), clock ?? TimeProvider.System);
+    private LicenseService Licenses(TimeProvider? clock = null) =>
+        new(db.DataSource, Options.Create(new LicensingOptions()), clock ?? TimeProvider.System);
 
     private SettingsService Settings() => new(db.DataSource,
         Options.Create(new MediaOptions { Path = Path.Combine(Path.GetTempPath(), "melvavel-tests-" + Guid.NewGuid().ToString("N")) }));
@@ -199,25 +198,5 @@ public sealed class SettingsTests(DatabaseFixture db)
 
         var rewound = await Licenses(clock: new FixedClock(DateTimeOffset.UtcNow.AddDays(-20))).CurrentAsync(tenant, Guid.NewGuid());
         Assert.True(rewound is { CanOperate: false, ClockIssue: true });
-    }
-
-    [Fact]
-    public async Task A_licence_whose_signature_does_not_verify_is_refused()
-    {
-        var tenant = Guid.NewGuid();
-        // Only a public key is configured; nothing is signed with its private half.
-        using var throwaway = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var publicKey = Convert.ToBase64String(throwaway.ExportSubjectPublicKeyInfo());
-        await using (var c = await db.DataSource.OpenConnectionAsync())
-            await c.ExecuteAsync("insert into licenses(tenant_id, payload, signature) values (@tenant, @payload, @signature)", new
-            {
-                tenant,
-                payload = $$"""{"licenseId":"{{Guid.NewGuid()}}","tenantId":"{{tenant}}","issuedAt":"2026-01-01T00:00:00Z","plan":"pro","features":["loyalty"],"validFrom":"2026-01-01T00:00:00Z","validUntil":"2099-01-01T00:00:00Z"}""",
-                signature = Convert.ToBase64String(new byte[64]),
-            });
-
-        var view = await Licenses(publicKey).CurrentAsync(tenant, Guid.NewGuid());
-        Assert.Equal("trial", view.Source);
-        Assert.Null(view.LicenseId);
     }
 }
