@@ -31,7 +31,7 @@ public sealed class ClosingService
 
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
-    static readonly Dictionary<string, string> Methods = new()
+    internal static readonly Dictionary<string, string> Methods = new()
     {
         ["cash"] = "Espèces",
         ["mobile_money"] = "Mobile Money",

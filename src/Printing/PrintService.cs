@@ -3,6 +3,7 @@ using Dapper;
 using Microsoft.Extensions.Options;
 using Npgsql;
 using Melvavel.LocalApi.Auth;
+using Melvavel.LocalApi.Cash;
 using Melvavel.LocalApi.Common;
 
 namespace Melvavel.LocalApi.Printing;
@@ -114,7 +115,7 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
         if (sale.LoyaltyAmount > 0) totals.Add(new("Points fidélité", -sale.LoyaltyAmount));
         totals.Add(new($"TOTAL {sale.Currency.Trim()}", sale.GrandTotal));
         if (sale.TaxIncluded > 0) totals.Add(new($"dont {sale.TaxLabel ?? "TVA"} {sale.TaxRate:0.##} % incluse", sale.TaxIncluded));
-        var paid = payments.Select(p => new TicketAmount(Methods.GetValueOrDefault(p.Method, p.Method), p.Amount)).ToList();
+        var paid = payments.Select(p => new TicketAmount(ClosingService.Methods.GetValueOrDefault(p.Method, p.Method), p.Amount)).ToList();
         if (payments.Sum(p => p.Change ?? 0) is > 0 and var change) paid.Add(new("Monnaie rendue", change));
         var ticket = new Ticket
         {
@@ -231,11 +232,6 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
         foreach (var job in jobs) job.Text = job.Ticket?.ToText(Ticket.Columns(job.PaperWidth));
         return jobs;
     }
-
-    private static readonly Dictionary<string, string> Methods = new()
-    {
-        ["cash"] = "Espèces", ["mobile_money"] = "Mobile Money", ["card"] = "Carte", ["credit"] = "Crédit client", ["other"] = "Autre",
-    };
 
     private sealed class SaleRow
     {
