@@ -82,8 +82,8 @@ public sealed class PromotionService
         """;
 
     /// <summary>
-    /// Runs inside the caller's transaction so pricing sees the same snapshot as the rest of that
-    /// work.
+    /// Runs inside the caller's transaction, when it passes one, so pricing sees the same snapshot
+    /// as the rest of that work.
     /// </summary>
     internal static async Task<List<ActivePromotion>> ActiveAsync(NpgsqlConnection db, NpgsqlTransaction? tx, Guid establishmentId)
         => (await db.QueryAsync<ActivePromotion>(new CommandDefinition(
