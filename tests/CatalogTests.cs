@@ -164,10 +164,7 @@ public sealed class CatalogTests(DatabaseFixture db)
         await loyalty.SaveCouponAsync(user, null, new CouponInput(expired, "amount", 500m, ValidTo: yesterday));
         Assert.Contains("a expiré", (await loyalty.CheckCouponAsync(user, expired, 1000m)).Error);
 
-        // Written directly: CustomerService reads the sales tables, which come with the sales migration.
-        var customer = Guid.NewGuid();
-        await using (var c = await db.DataSource.OpenConnectionAsync())
-            await c.ExecuteAsync("insert into customers(id, tenant_id, name) values (@customer, @TenantId, 'Client fidèle')", new { customer, user.TenantId });
+        var customer = (await new CustomerService(db.DataSource).CreateAsync(user, [], new CustomerInput("Client fidèle"))).Value!.Id;
         Assert.Equal(30, (await loyalty.AdjustAsync(user, customer, new LoyaltyAdjustRequest(30, "Bienvenue"))).Value);
         Assert.Equal(400, (await loyalty.AdjustAsync(user, customer, new LoyaltyAdjustRequest(-50, "Erreur"))).StatusCode);
         Assert.Equal(20, (await loyalty.AdjustAsync(user, customer, new LoyaltyAdjustRequest(-10, "Correction"))).Value);
