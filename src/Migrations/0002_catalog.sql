@@ -90,7 +90,6 @@ create table promotions (
   ends_on date,
   is_active boolean not null default true,
   version bigint not null default 1,
-  created_at timestamptz not null default now(),
   updated_at timestamptz not null default now()
 );
 
@@ -171,7 +170,6 @@ create table purchase_receipts (
   purchase_order_id uuid not null references purchase_orders(id),
   idempotency_key varchar(150) not null,
   created_by uuid references users(id),
-  created_at timestamptz not null default now(),
   unique (purchase_order_id, idempotency_key)
 );
 
@@ -238,7 +236,6 @@ create table coupons (
   valid_to date,
   is_active boolean not null default true,
   created_by uuid references users(id),
-  created_at timestamptz not null default now(),
   version bigint not null default 1,
   updated_at timestamptz not null default now(),
   unique (tenant_id, code)
@@ -249,8 +246,7 @@ create table coupon_redemptions (
   coupon_id uuid not null references coupons(id),
   sale_id uuid not null,
   amount numeric(14,2) not null,
-  status text not null default 'applied',
-  created_at timestamptz not null default now()
+  status text not null default 'applied'
 );
 create index ix_coupon_redemptions_coupon on coupon_redemptions(coupon_id);
 create index ix_coupon_redemptions_sale on coupon_redemptions(sale_id);

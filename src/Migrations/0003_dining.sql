@@ -77,7 +77,6 @@ create table order_item_batches (
   order_id uuid not null references orders(id),
   idempotency_key text not null,
   created_by uuid references users(id),
-  created_at timestamptz not null default now(),
   primary key (order_id, idempotency_key)
 );
 
@@ -97,7 +96,6 @@ create table reservations (
   order_id uuid references orders(id),
   cancel_reason text,
   created_by uuid references users(id),
-  created_at timestamptz not null default now(),
   updated_at timestamptz not null default now(),
   version bigint not null default 1
 );

@@ -6,8 +6,7 @@ create table cash_registers (
   tenant_id uuid not null,
   establishment_id uuid not null references establishments(id),
   name text not null,
-  is_active boolean not null default true,
-  created_at timestamptz not null default now()
+  is_active boolean not null default true
 );
 create index ix_cash_registers_establishment on cash_registers(establishment_id);
 
@@ -40,8 +39,7 @@ create table cash_movements (
   amount numeric(14,2) not null check (amount > 0),
   reason text,
   source_id uuid,
-  created_by uuid not null references users(id),
-  created_at timestamptz not null default now()
+  created_by uuid not null references users(id)
 );
 create index ix_cash_movements_session on cash_movements(cash_session_id);
 
