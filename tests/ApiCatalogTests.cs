@@ -3,30 +3,14 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
 using Xunit;
+using static Melvavel.LocalApi.Tests.ApiHelpers;
 
 namespace Melvavel.LocalApi.Tests;
 
 /// <summary>Catalogue, stock and purchasing, customers and loyalty: one HTTP test per job, through Program.2.cs.</summary>
 public sealed class ApiCatalogTests(ApiFixture api) : IClassFixture<ApiFixture>
 {
-    private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
-    private static Guid Id(JsonElement e) => e.GetProperty("id").GetGuid();
     private static decimal? Dec(JsonElement e) => e.ValueKind == JsonValueKind.Null ? null : e.GetDecimal();
-
-    /// <summary>Asserts the status and returns the JSON body.</summary>
-    private static async Task<JsonElement> Call(Task<HttpResponseMessage> request, HttpStatusCode status = HttpStatusCode.OK)
-    {
-        var response = await request;
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(status == response.StatusCode, $"{response.StatusCode}: {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
-    }
-
-    private static Task<JsonElement> ProductAsync(HttpClient c, object body) =>
-        Call(c.PostAsJsonAsync("/api/v1/catalog/products", body), HttpStatusCode.Created);
-
-    private static JsonElement Find(JsonElement list, Guid id, string key = "id") =>
-        list.EnumerateArray().Single(e => e.GetProperty(key).GetGuid() == id);
 
     [Fact]
     public async Task Categories_and_products_are_created_edited_priced_and_shown_at_the_till()
@@ -40,7 +24,7 @@ public sealed class ApiCatalogTests(ApiFixture api) : IClassFixture<ApiFixture>
         var (sku, barcode) = (U("SKU-"), U("BC"));
         var response = await owner.PostAsJsonAsync("/api/v1/catalog/products",
             new { name = "Bissap", price = 1500m, sku, categoryId = Id(category), barcodes = new[] { barcode }, alertThreshold = 5m });
-        var product = await Call(Task.FromResult(response), HttpStatusCode.Created);
+        var product = await Body(response, HttpStatusCode.Created);
         Assert.Equal($"/api/v1/catalog/products/{Id(product)}", response.Headers.Location?.OriginalString);
         Assert.Equal((1500m, categoryName), (product.GetProperty("price").GetDecimal(), product.GetProperty("category").GetString()));
         Assert.Equal(1, Find(await owner.GetFromJsonAsync<JsonElement>("/api/v1/catalog/categories"), Id(category)).GetProperty("productCount").GetInt32());

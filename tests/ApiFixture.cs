@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -61,4 +62,28 @@ public class ApiFixture : IAsyncLifetime
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         return client;
     }
+}
+
+/// <summary>Helpers the HTTP test classes share: unique names, ids, status checks and a product made through its route.</summary>
+public static class ApiHelpers
+{
+    public static string U(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
+    public static Guid Id(JsonElement e, string key = "id") => e.GetProperty(key).GetGuid();
+
+    public static JsonElement Find(JsonElement list, Guid id, string key = "id") =>
+        list.EnumerateArray().Single(e => e.GetProperty(key).GetGuid() == id);
+
+    /// <summary>Asserts the status and returns the JSON body (default when the body is empty).</summary>
+    public static async Task<JsonElement> Body(HttpResponseMessage response, HttpStatusCode status = HttpStatusCode.OK)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(status == response.StatusCode, $"{response.StatusCode}: {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    public static async Task<JsonElement> Call(Task<HttpResponseMessage> request, HttpStatusCode status = HttpStatusCode.OK) =>
+        await Body(await request, status);
+
+    public static Task<JsonElement> ProductAsync(HttpClient c, object body) =>
+        Call(c.PostAsJsonAsync("/api/v1/catalog/products", body), HttpStatusCode.Created);
 }

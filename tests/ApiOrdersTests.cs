@@ -4,27 +4,14 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
+using static Melvavel.LocalApi.Tests.ApiHelpers;
 
 namespace Melvavel.LocalApi.Tests;
 
 /// <summary>Dining room, kitchen, reservations, deliveries and printing: one HTTP test per job, through Program.2.cs.</summary>
 public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
 {
-    private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
-    private static Guid Id(JsonElement e, string key = "id") => e.GetProperty(key).GetGuid();
     private static string S(JsonElement e, string key) => e.GetProperty(key).GetString()!;
-
-    /// <summary>Asserts the status and returns the JSON body.</summary>
-    private static async Task<JsonElement> Call(Task<HttpResponseMessage> request, HttpStatusCode status = HttpStatusCode.OK)
-    {
-        var response = await request;
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(status == response.StatusCode, $"{response.StatusCode}: {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
-    }
-
-    private static JsonElement Find(JsonElement list, Guid id, string key = "id") =>
-        list.EnumerateArray().Single(e => e.GetProperty(key).GetGuid() == id);
 
     private async Task<Guid[]> TablesAsync(int count)
     {
@@ -36,8 +23,8 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
         return tables;
     }
 
-    private async Task<Guid> DishAsync(string station = "kitchen") => Id(await Call((await api.AsAsync("owner")).PostAsJsonAsync(
-        "/api/v1/catalog/products", new { name = U("Plat "), price = 2000m, trackStock = false, station }), HttpStatusCode.Created));
+    private async Task<Guid> DishAsync(string station = "kitchen") => Id(await ProductAsync(await api.AsAsync("owner"),
+        new { name = U("Plat "), price = 2000m, trackStock = false, station }));
 
     [Fact]
     public async Task A_table_order_goes_to_the_kitchen_is_split_moved_billed_and_paid()
@@ -121,7 +108,7 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
         var sale = await Call(cashier.PostAsJsonAsync("/api/v1/sales",
             new { idempotencyKey = U("s"), items = new[] { new { productId = await DishAsync("none"), quantity = 1 } } }), HttpStatusCode.Created);
         var printed = await cashier.PostAsync($"/api/v1/sales/{Id(sale, "saleId")}/print-receipt", null);
-        var job = await Call(Task.FromResult(printed), HttpStatusCode.Created);
+        var job = await Body(printed, HttpStatusCode.Created);
         Assert.Equal($"/api/v1/print-jobs/{Id(job)}", printed.Headers.Location?.OriginalString);
         Assert.Equal(("browser", 1), (S(job, "connection"), job.GetProperty("copyNumber").GetInt32()));
         Find(await cashier.GetFromJsonAsync<JsonElement>("/api/v1/print-jobs?status=pending"), Id(job));

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
 using Xunit;
+using static Melvavel.LocalApi.Tests.ApiHelpers;
 
 namespace Melvavel.LocalApi.Tests;
 
@@ -35,12 +36,6 @@ public sealed class ApiSalesTests(ApiFixture api) : IClassFixture<ApiFixture>
 
     static object Sale(Guid product, decimal quantity, Guid? session, params object[] payments) =>
         new { idempotencyKey = Guid.NewGuid().ToString(), items = new[] { new { productId = product, quantity } }, cashSessionId = session, payments };
-
-    static async Task<JsonElement> Body(HttpResponseMessage r, HttpStatusCode? expected = null)
-    {
-        if (expected is { } code) Assert.True(r.StatusCode == code, $"{(int)r.StatusCode}: {await r.Content.ReadAsStringAsync()}");
-        return await r.Content.ReadFromJsonAsync<JsonElement>();
-    }
 
     static async Task<Guid> SoldAsync(HttpClient c, object sale) =>
         (await Body(await c.PostAsJsonAsync("/api/v1/sales", sale), HttpStatusCode.Created)).GetProperty("saleId").GetGuid();
@@ -122,7 +117,7 @@ public sealed class ApiSalesTests(ApiFixture api) : IClassFixture<ApiFixture>
         var manager = await api.AsAsync("manager");
         var cashier = await api.AsAsync("cashier");
         static async Task<JsonElement> Till(HttpClient c, Guid id) =>
-            (await Body(await c.GetAsync("/api/v1/cash-registers"), HttpStatusCode.OK)).EnumerateArray().Single(r => r.GetProperty("id").GetGuid() == id);
+            Find(await Body(await c.GetAsync("/api/v1/cash-registers"), HttpStatusCode.OK), id);
         Assert.Equal(JsonValueKind.Null, (await Till(manager, register)).GetProperty("openSessionId").ValueKind);
 
         var session = await Body(await manager.PostAsJsonAsync("/api/v1/cash-sessions/open", new { cashRegisterId = register, openingFloat = 5000 }), HttpStatusCode.Created);

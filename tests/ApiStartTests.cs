@@ -5,6 +5,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
+using static Melvavel.LocalApi.Tests.ApiHelpers;
 
 namespace Melvavel.LocalApi.Tests;
 
@@ -23,12 +24,6 @@ public sealed class ApiStartTests(ApiFixture api) : IClassFixture<ApiFixture>
         var me = await (await api.AsAsync("cashier")).GetFromJsonAsync<JsonElement>("/api/v1/auth/me");
         Assert.Equal("cashier.demo", me.GetProperty("username").GetString());
         Assert.Equal(HttpStatusCode.Unauthorized, (await api.Factory.CreateClient().GetAsync("/api/v1/auth/me")).StatusCode);
-    }
-
-    static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected)
-    {
-        Assert.Equal(expected, response.StatusCode);
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
     static HttpClient Bearer(HttpClient client, JsonElement login)
@@ -61,10 +56,10 @@ public sealed class ApiStartTests(ApiFixture api) : IClassFixture<ApiFixture>
             });
             var client = fresh.CreateClient();
             Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/v1/setup")).GetProperty("required").GetBoolean());
-            var done = await Json(await client.PostAsJsonAsync("/api/v1/setup", setup), HttpStatusCode.Created);
+            var done = await Body(await client.PostAsJsonAsync("/api/v1/setup", setup), HttpStatusCode.Created);
             Assert.False((await client.GetFromJsonAsync<JsonElement>("/api/v1/setup")).GetProperty("required").GetBoolean());
 
-            var login = await Json(await client.PostAsJsonAsync("/api/v1/auth/login", new
+            var login = await Body(await client.PostAsJsonAsync("/api/v1/auth/login", new
                 { establishmentId = done.GetProperty("establishmentId").GetGuid(), setup.username, setup.password }), HttpStatusCode.OK);
             Assert.Equal("Chez Awa", login.GetProperty("user").GetProperty("establishmentName").GetString());
             Assert.Contains("owner", login.GetProperty("user").GetProperty("roles").EnumerateArray().Select(r => r.GetString()));
@@ -82,11 +77,11 @@ public sealed class ApiStartTests(ApiFixture api) : IClassFixture<ApiFixture>
     public async Task A_pin_session_signs_out_and_a_wrong_password_is_refused()
     {
         var client = api.Factory.CreateClient();
-        var wrong = await Json(await client.PostAsJsonAsync("/api/v1/auth/login",
+        var wrong = await Body(await client.PostAsJsonAsync("/api/v1/auth/login",
             new { establishmentId = ApiFixture.DemoSite, username = "waiter.demo", password = "not-the-password" }), HttpStatusCode.Unauthorized);
         Assert.Equal("invalid_credentials", wrong.GetProperty("code").GetString());
 
-        var session = await Json(await PinLogin(client, "waiter.demo"), HttpStatusCode.OK);
+        var session = await Body(await PinLogin(client, "waiter.demo"), HttpStatusCode.OK);
         Assert.Equal("waiter.demo", session.GetProperty("user").GetProperty("username").GetString());
         Assert.Equal(HttpStatusCode.OK, (await Bearer(client, session).GetAsync("/api/v1/auth/me")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/api/v1/auth/logout", null)).StatusCode);
@@ -97,22 +92,22 @@ public sealed class ApiStartTests(ApiFixture api) : IClassFixture<ApiFixture>
     public async Task An_admin_creates_lists_edits_a_user_and_sets_its_password()
     {
         var owner = await api.AsAsync("owner");
-        var username = "anna" + Guid.NewGuid().ToString("N")[..6];
-        var id = (await Json(await owner.PostAsJsonAsync("/api/v1/users", new { username, displayName = "Anna", roleCode = "cashier", pin = "4321" }),
+        var username = U("anna");
+        var id = (await Body(await owner.PostAsJsonAsync("/api/v1/users", new { username, displayName = "Anna", roleCode = "cashier", pin = "4321" }),
             HttpStatusCode.Created)).GetProperty("id").GetGuid();
-        var listed = (await owner.GetFromJsonAsync<JsonElement>("/api/v1/users")).EnumerateArray().Single(u => u.GetProperty("id").GetGuid() == id);
+        var listed = Find(await owner.GetFromJsonAsync<JsonElement>("/api/v1/users"), id);
         Assert.Equal(("cashier", true, false), (listed.GetProperty("roleCode").GetString(), listed.GetProperty("hasPin").GetBoolean(),
             listed.GetProperty("hasPassword").GetBoolean()));
         var roles = await owner.GetFromJsonAsync<JsonElement>("/api/v1/roles");
         Assert.Contains("sale.create", roles.EnumerateArray().Single(r => r.GetProperty("code").GetString() == "cashier")
             .GetProperty("permissions").EnumerateArray().Select(p => p.GetString()));
 
-        var edited = await Json(await owner.PutAsJsonAsync($"/api/v1/users/{id}", new { displayName = "Anna K.", roleCode = "waiter", isActive = true }),
+        var edited = await Body(await owner.PutAsJsonAsync($"/api/v1/users/{id}", new { displayName = "Anna K.", roleCode = "waiter", isActive = true }),
             HttpStatusCode.OK);
         Assert.Equal(("Anna K.", "waiter"), (edited.GetProperty("displayName").GetString(), edited.GetProperty("roleCode").GetString()));
-        var credentials = await Json(await owner.PostAsJsonAsync($"/api/v1/users/{id}/credentials", new { password = "anna-password-1" }), HttpStatusCode.OK);
+        var credentials = await Body(await owner.PostAsJsonAsync($"/api/v1/users/{id}/credentials", new { password = "anna-password-1" }), HttpStatusCode.OK);
         Assert.True(credentials.GetProperty("hasPassword").GetBoolean());
-        var login = await Json(await api.Factory.CreateClient().PostAsJsonAsync("/api/v1/auth/login",
+        var login = await Body(await api.Factory.CreateClient().PostAsJsonAsync("/api/v1/auth/login",
             new { establishmentId = ApiFixture.DemoSite, username, password = "anna-password-1" }), HttpStatusCode.OK);
         Assert.Equal(new[] { "waiter" }, login.GetProperty("user").GetProperty("roles").EnumerateArray().Select(r => r.GetString()));
 
@@ -123,11 +118,11 @@ public sealed class ApiStartTests(ApiFixture api) : IClassFixture<ApiFixture>
     public async Task Own_two_factor_is_enabled_disabled_verified_at_sign_in_and_reset_by_an_admin()
     {
         var owner = await api.AsAsync("owner");
-        var (username, password) = ("mina" + Guid.NewGuid().ToString("N")[..6], "mina-password-1");
-        var id = (await Json(await owner.PostAsJsonAsync("/api/v1/users", new { username, displayName = "Mina", roleCode = "manager", password }),
+        var (username, password) = (U("mina"), "mina-password-1");
+        var id = (await Body(await owner.PostAsJsonAsync("/api/v1/users", new { username, displayName = "Mina", roleCode = "manager", password }),
             HttpStatusCode.Created)).GetProperty("id").GetGuid();
         var anonymous = api.Factory.CreateClient();
-        async Task<JsonElement> Login() => await Json(await anonymous.PostAsJsonAsync("/api/v1/auth/login",
+        async Task<JsonElement> Login() => await Body(await anonymous.PostAsJsonAsync("/api/v1/auth/login",
             new { establishmentId = ApiFixture.DemoSite, username, password }), HttpStatusCode.OK);
         var me = Bearer(api.Factory.CreateClient(), await Login());
         var status = await me.GetFromJsonAsync<JsonElement>("/api/v1/auth/mfa");
@@ -135,28 +130,28 @@ public sealed class ApiStartTests(ApiFixture api) : IClassFixture<ApiFixture>
 
         async Task<string> Enable()
         {
-            var started = await Json(await me.PostAsync("/api/v1/auth/mfa/setup", null), HttpStatusCode.OK);
+            var started = await Body(await me.PostAsync("/api/v1/auth/mfa/setup", null), HttpStatusCode.OK);
             Assert.StartsWith("otpauth://totp/", started.GetProperty("otpAuthUri").GetString());
             var secret = started.GetProperty("secret").GetString()!;
-            var enabled = await Json(await me.PostAsJsonAsync("/api/v1/auth/mfa/enable", new { code = Code(secret, 0) }), HttpStatusCode.OK);
+            var enabled = await Body(await me.PostAsJsonAsync("/api/v1/auth/mfa/enable", new { code = Code(secret, 0) }), HttpStatusCode.OK);
             Assert.True(enabled.GetProperty("enabled").GetBoolean());
             return secret;
         }
         var secret = await Enable();
         Assert.True((await me.GetFromJsonAsync<JsonElement>("/api/v1/auth/mfa")).GetProperty("enabled").GetBoolean());
         Assert.Equal(HttpStatusCode.BadRequest, (await me.PostAsJsonAsync("/api/v1/auth/mfa/disable", new { password = "wrong-password", code = Code(secret, 1) })).StatusCode);
-        var disabled = await Json(await me.PostAsJsonAsync("/api/v1/auth/mfa/disable", new { password, code = Code(secret, 1) }), HttpStatusCode.OK);
+        var disabled = await Body(await me.PostAsJsonAsync("/api/v1/auth/mfa/disable", new { password, code = Code(secret, 1) }), HttpStatusCode.OK);
         Assert.False(disabled.GetProperty("enabled").GetBoolean());
 
         secret = await Enable();
         var challenge = await Login();
         Assert.True(challenge.GetProperty("mfaRequired").GetBoolean());
-        var verified = await Json(await anonymous.PostAsJsonAsync("/api/v1/auth/mfa/verify",
+        var verified = await Body(await anonymous.PostAsJsonAsync("/api/v1/auth/mfa/verify",
             new { challengeId = challenge.GetProperty("challengeId").GetGuid(), code = Code(secret, 1) }), HttpStatusCode.OK);
         var twoFactor = Bearer(api.Factory.CreateClient(), verified);
         Assert.Equal(HttpStatusCode.OK, (await twoFactor.GetAsync("/api/v1/auth/me")).StatusCode);
 
-        Assert.False((await Json(await owner.PostAsync($"/api/v1/users/{id}/mfa/reset", null), HttpStatusCode.OK)).GetProperty("enabled").GetBoolean());
+        Assert.False((await Body(await owner.PostAsync($"/api/v1/users/{id}/mfa/reset", null), HttpStatusCode.OK)).GetProperty("enabled").GetBoolean());
         Assert.Equal(HttpStatusCode.Unauthorized, (await twoFactor.GetAsync("/api/v1/auth/me")).StatusCode);
         Assert.True((await Login()).TryGetProperty("accessToken", out _));
     }
@@ -165,23 +160,23 @@ public sealed class ApiStartTests(ApiFixture api) : IClassFixture<ApiFixture>
     public async Task A_terminal_enrols_with_a_code_signs_in_as_itself_and_dies_when_revoked()
     {
         var owner = await api.AsAsync("owner");
-        var code = await Json(await owner.PostAsJsonAsync("/api/v1/devices/enrollment-codes", new { name = "Caisse 2", deviceType = "windows_pos" }),
+        var code = await Body(await owner.PostAsJsonAsync("/api/v1/devices/enrollment-codes", new { name = "Caisse 2", deviceType = "windows_pos" }),
             HttpStatusCode.Created);
         var terminal = api.Factory.CreateClient();
-        var device = await Json(await terminal.PostAsJsonAsync("/api/v1/devices/enroll",
+        var device = await Body(await terminal.PostAsJsonAsync("/api/v1/devices/enroll",
             new { code = code.GetProperty("code").GetString(), appVersion = "2.1.0" }), HttpStatusCode.Created);
         Assert.Equal(ApiFixture.DemoSite, device.GetProperty("establishmentId").GetGuid());
 
         var deviceId = device.GetProperty("deviceId").GetGuid();
         terminal.DefaultRequestHeaders.Add("X-Device-Id", deviceId.ToString());
         terminal.DefaultRequestHeaders.Add("X-Device-Key", device.GetProperty("deviceKey").GetString());
-        var session = await Json(await PinLogin(terminal, "kitchen.demo"), HttpStatusCode.OK);
+        var session = await Body(await PinLogin(terminal, "kitchen.demo"), HttpStatusCode.OK);
         Assert.Equal(deviceId, session.GetProperty("deviceId").GetGuid());
 
-        var listed = (await owner.GetFromJsonAsync<JsonElement>("/api/v1/devices")).EnumerateArray().Single(d => d.GetProperty("id").GetGuid() == deviceId);
+        var listed = Find(await owner.GetFromJsonAsync<JsonElement>("/api/v1/devices"), deviceId);
         Assert.Equal(("active", 1, "2.1.0"), (listed.GetProperty("status").GetString(), listed.GetProperty("activeSessions").GetInt32(),
             listed.GetProperty("appVersion").GetString()));
-        var revoked = await Json(await owner.PostAsJsonAsync($"/api/v1/devices/{deviceId}/revoke", new { reason = "Volée" }), HttpStatusCode.OK);
+        var revoked = await Body(await owner.PostAsJsonAsync($"/api/v1/devices/{deviceId}/revoke", new { reason = "Volée" }), HttpStatusCode.OK);
         Assert.Equal("revoked", revoked.GetProperty("status").GetString());
         Assert.Equal(HttpStatusCode.Unauthorized, (await Bearer(terminal, session).GetAsync("/api/v1/auth/me")).StatusCode);
     }
@@ -211,7 +206,7 @@ public sealed class ApiStartTests(ApiFixture api) : IClassFixture<ApiFixture>
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, (await qr.Content.ReadAsByteArrayAsync())[..4]);
 
         client.DefaultRequestHeaders.Authorization = (await api.AsAsync("owner")).DefaultRequestHeaders.Authorization;
-        var saved = await Json(await client.PutAsJsonAsync("/api/v1/security/settings", new { requireEnrolledDevice = true, publicHost = " caisse.local " }),
+        var saved = await Body(await client.PutAsJsonAsync("/api/v1/security/settings", new { requireEnrolledDevice = true, publicHost = " caisse.local " }),
             HttpStatusCode.OK);
         try
         {
@@ -236,7 +231,7 @@ public sealed class ApiStartTests(ApiFixture api) : IClassFixture<ApiFixture>
         var status = await owner.GetFromJsonAsync<JsonElement>("/api/v1/backups");
         Assert.Equal((true, 1, 64L, false), (status.GetProperty("configured").GetBoolean(), status.GetProperty("count").GetInt32(),
             status.GetProperty("totalSize").GetInt64(), status.GetProperty("overdue").GetBoolean()));
-        var run = await Json(await owner.PostAsync("/api/v1/backups/run", null), HttpStatusCode.Accepted);
+        var run = await Body(await owner.PostAsync("/api/v1/backups/run", null), HttpStatusCode.Accepted);
         Assert.True(run.GetProperty("pending").GetBoolean());
         Assert.True(File.Exists(Path.Combine(folder, ".demande")));
     }

@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
 using Xunit;
+using static Melvavel.LocalApi.Tests.ApiHelpers;
 
 namespace Melvavel.LocalApi.Tests;
 
@@ -47,25 +48,18 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
         return await res.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    private static async Task<JsonElement> ReadAsync(HttpResponseMessage res, HttpStatusCode expected)
-    {
-        Assert.Equal(expected, res.StatusCode);
-        return await res.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
     /// <summary>Links the demo tenant to the stand-in through the route; returns the owner's client and central's site id.</summary>
     private async Task<(HttpClient Owner, string SiteId)> LinkAsync()
     {
         var owner = await api.AsAsync("owner");
-        var status = await ReadAsync(await owner.PostAsJsonAsync("/api/v1/sync/activate",
+        var status = await Body(await owner.PostAsJsonAsync("/api/v1/sync/activate",
             new { centralUrl = api.CentralUrl, code = CentralApiFixture.Code, contactName = "Awa", phone = "0700" }), HttpStatusCode.OK);
         Assert.True(status.GetProperty("configured").GetBoolean());
         return (owner, status.GetProperty("siteId").GetString()!);
     }
 
     private static async Task<string> NewProductAsync(HttpClient owner, string name) =>
-        (await ReadAsync(await owner.PostAsJsonAsync("/api/v1/catalog/products",
-            new { name, price = 1000, sku = "SKU-" + Guid.NewGuid().ToString("N")[..8] }), HttpStatusCode.Created)).GetProperty("id").GetString()!;
+        (await ProductAsync(owner, new { name, price = 1000, sku = U("SKU-") })).GetProperty("id").GetString()!;
 
     private async Task<bool> CentralHasEventAsync(string aggregateId) =>
         (await CentralAsync("/admin/state")).GetProperty("events").EnumerateObject()
@@ -75,7 +69,7 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
     public async Task Linking_with_a_code_then_a_run_pushes_events_and_applies_a_remote_promotion_until_unlinked()
     {
         var owner = await api.AsAsync("owner");
-        var wrong = await ReadAsync(await owner.PostAsJsonAsync("/api/v1/sync/activate", new { centralUrl = api.CentralUrl, code = "AUTRE" }),
+        var wrong = await Body(await owner.PostAsJsonAsync("/api/v1/sync/activate", new { centralUrl = api.CentralUrl, code = "AUTRE" }),
             HttpStatusCode.BadRequest);
         Assert.Equal("Serveur central : Code d'activation inconnu.", wrong.GetProperty("error").GetString());
 
@@ -91,14 +85,14 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
         await CentralAsync("/admin/commands", new { siteId, establishmentId = ApiFixture.DemoSite, kind = "promotion.update", payload = new { promotionId = promo, value = 25 } });
 
         // The agent may take part of the work first: the pass's outcome is checked, not its counts.
-        var run = await ReadAsync(await owner.PostAsync("/api/v1/sync/run", null), HttpStatusCode.OK);
+        var run = await Body(await owner.PostAsync("/api/v1/sync/run", null), HttpStatusCode.OK);
         Assert.Equal(JsonValueKind.Null, run.GetProperty("error").ValueKind);
         Assert.Equal((0, true), (run.GetProperty("status").GetProperty("pending").GetInt32(), await CentralHasEventAsync(product)));
         var promos = await owner.GetFromJsonAsync<JsonElement>("/api/v1/catalog/promotions");
         Assert.Equal(25m, promos.EnumerateArray().Single(p => p.GetProperty("id").GetString() == promo).GetProperty("value").GetDecimal());
 
-        Assert.False((await ReadAsync(await owner.PostAsync("/api/v1/sync/disable", null), HttpStatusCode.OK)).GetProperty("configured").GetBoolean());
-        run = await ReadAsync(await owner.PostAsync("/api/v1/sync/run", null), HttpStatusCode.OK);
+        Assert.False((await Body(await owner.PostAsync("/api/v1/sync/disable", null), HttpStatusCode.OK)).GetProperty("configured").GetBoolean());
+        run = await Body(await owner.PostAsync("/api/v1/sync/run", null), HttpStatusCode.OK);
         Assert.Equal("Reliez d'abord ce serveur au serveur central (Paramètres → Serveur central).", run.GetProperty("error").GetString());
     }
 
@@ -109,15 +103,15 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
         await using (var c = await api.Db.DataSource.OpenConnectionAsync())
             await c.ExecuteAsync("update central_link set token = 'revoque' where tenant_id = @DemoTenant", new { DatabaseFixture.DemoTenant });
         var product = await NewProductAsync(owner, "Gingembre");
-        var run = await ReadAsync(await owner.PostAsync("/api/v1/sync/run", null), HttpStatusCode.OK);
+        var run = await Body(await owner.PostAsync("/api/v1/sync/run", null), HttpStatusCode.OK);
         Assert.Equal("Serveur central : Site inconnu ou révoqué.", run.GetProperty("error").GetString());
         var failed = run.GetProperty("status").GetProperty("failed").GetInt32();
         Assert.True(failed >= 1);
 
         await LinkAsync();
-        var retry = await ReadAsync(await owner.PostAsync("/api/v1/sync/retry-failed", null), HttpStatusCode.OK);
+        var retry = await Body(await owner.PostAsync("/api/v1/sync/retry-failed", null), HttpStatusCode.OK);
         Assert.Equal(failed, retry.GetProperty("reset").GetInt32());
-        run = await ReadAsync(await owner.PostAsync("/api/v1/sync/run", null), HttpStatusCode.OK);
+        run = await Body(await owner.PostAsync("/api/v1/sync/run", null), HttpStatusCode.OK);
         Assert.Equal((JsonValueKind.Null, 0), (run.GetProperty("error").ValueKind, run.GetProperty("status").GetProperty("failed").GetInt32()));
         Assert.True(await CentralHasEventAsync(product));
     }
@@ -140,11 +134,11 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
     {
         var (owner, siteId) = await LinkAsync();
         Assert.Equal(HttpStatusCode.Forbidden, (await (await api.AsAsync("cashier")).GetAsync("/api/v1/licenses/billing")).StatusCode);
-        var billing = await ReadAsync(await owner.GetAsync("/api/v1/licenses/billing"), HttpStatusCode.OK);
+        var billing = await Body(await owner.GetAsync("/api/v1/licenses/billing"), HttpStatusCode.OK);
         Assert.Equal((siteId, false), (billing.GetProperty("siteId").GetString(), billing.GetProperty("paid").GetBoolean()));
-        var promo = await ReadAsync(await owner.PostAsJsonAsync("/api/v1/licenses/promo", new { code = "OFFERT" }), HttpStatusCode.OK);
+        var promo = await Body(await owner.PostAsJsonAsync("/api/v1/licenses/promo", new { code = "OFFERT" }), HttpStatusCode.OK);
         Assert.Equal(("OFFERT", false), (promo.GetProperty("code").GetString(), promo.GetProperty("valid").GetBoolean()));
-        var payment = await ReadAsync(await owner.PostAsJsonAsync("/api/v1/licenses/payments",
+        var payment = await Body(await owner.PostAsJsonAsync("/api/v1/licenses/payments",
             new { amount = 50000, method = "mobile_money", reference = "TX-API-1" }), HttpStatusCode.Accepted);
         Assert.Equal("pending", payment.GetProperty("status").GetString());
         var declared = (await CentralAsync("/admin/state")).GetProperty("payments").EnumerateArray()
@@ -172,7 +166,7 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
         {
             var ended = await owner.GetFromJsonAsync<JsonElement>("/api/v1/licenses/current");
             Assert.Equal(("expired", false, 0), (ended.GetProperty("state").GetString(), ended.GetProperty("canOperate").GetBoolean(), ended.GetProperty("features").GetArrayLength()));
-            var gated = await ReadAsync(await owner.GetAsync("/api/v1/loyalty/rules"), HttpStatusCode.Forbidden);
+            var gated = await Body(await owner.GetAsync("/api/v1/loyalty/rules"), HttpStatusCode.Forbidden);
             Assert.Equal(("feature_not_in_plan", "loyalty"), (gated.GetProperty("code").GetString(), gated.GetProperty("feature").GetString()));
 
             var key = Guid.NewGuid().ToString();
@@ -186,7 +180,7 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
             ];
             foreach (var (path, body) in operations)
             {
-                var refused = await ReadAsync(await owner.PostAsJsonAsync(path, body), HttpStatusCode.PaymentRequired);
+                var refused = await Body(await owner.PostAsJsonAsync(path, body), HttpStatusCode.PaymentRequired);
                 Assert.Equal(("license_expired", ended.GetProperty("message").GetString()),
                     (refused.GetProperty("code").GetString(), refused.GetProperty("error").GetString()));
             }
@@ -208,7 +202,7 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
         await File.WriteAllBytesAsync(Path.Combine(api.Releases, "server-99.0.0.zip"), [1, 2, 3, 4]);
         await File.WriteAllTextAsync(Path.Combine(api.Releases, "releases.json"),
             """[{"component": "server", "version": "99.0.0", "fileName": "server-99.0.0.zip", "notes": "Corrections"}]""");
-        var checkedNow = await ReadAsync(await owner.PostAsync("/api/v1/updates/check", null), HttpStatusCode.OK);
+        var checkedNow = await Body(await owner.PostAsync("/api/v1/updates/check", null), HttpStatusCode.OK);
         Assert.Equal(("99.0.0", true), (checkedNow.GetProperty("available")[0].GetProperty("version").GetString(), checkedNow.GetProperty("serverPending").GetBoolean()));
 
         var latest = await anonymous.GetFromJsonAsync<JsonElement>("/api/v1/updates/server/latest");
@@ -217,7 +211,7 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
         var news = await owner.GetFromJsonAsync<JsonElement>("/api/v1/updates/news");
         Assert.Equal("Corrections", news[0].GetProperty("notes").GetString());
 
-        var requested = await ReadAsync(await owner.PostAsync("/api/v1/updates/server/install", null), HttpStatusCode.OK);
+        var requested = await Body(await owner.PostAsync("/api/v1/updates/server/install", null), HttpStatusCode.OK);
         Assert.True(requested.GetProperty("serverInstallRequested").GetBoolean());
         Assert.True((await owner.GetFromJsonAsync<JsonElement>("/api/v1/updates")).GetProperty("serverInstallRequested").GetBoolean());
     }

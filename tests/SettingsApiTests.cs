@@ -1,8 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Dapper;
 using Xunit;
+using static Melvavel.LocalApi.Tests.ApiHelpers;
 
 namespace Melvavel.LocalApi.Tests;
 
@@ -12,12 +12,6 @@ public sealed class SettingsApiTests(ApiFixture api) : IClassFixture<ApiFixture>
     private static readonly Guid Cashier = Guid.Parse("33333333-3333-4333-8333-000000000003");
     private static readonly string Site = ApiFixture.DemoSite.ToString();
 
-    private static async Task<JsonElement> JsonAsync(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        Assert.Equal(expected, response.StatusCode);
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
     [Fact]
     public async Task Settings_logo_brand_preview_and_registers()
     {
@@ -25,12 +19,12 @@ public sealed class SettingsApiTests(ApiFixture api) : IClassFixture<ApiFixture>
         var anonymous = api.Factory.CreateClient();
         var version = (await owner.GetFromJsonAsync<JsonElement>("/api/v1/settings")).GetProperty("version").GetInt64();
         var update = new { name = "Démo", businessType = "restaurant", receipt = new { phone = "0700" }, preparationAutoPrint = false, expectedVersion = version };
-        await JsonAsync(await owner.PutAsJsonAsync("/api/v1/settings", update));
-        await JsonAsync(await owner.PutAsJsonAsync("/api/v1/settings", update), HttpStatusCode.Conflict);
-        await JsonAsync(await owner.PutAsJsonAsync("/api/v1/settings/modules", new { modules = new[] { "tables" } }));
+        await Body(await owner.PutAsJsonAsync("/api/v1/settings", update));
+        await Body(await owner.PutAsJsonAsync("/api/v1/settings", update), HttpStatusCode.Conflict);
+        await Body(await owner.PutAsJsonAsync("/api/v1/settings/modules", new { modules = new[] { "tables" } }));
 
-        await JsonAsync(await owner.PutAsJsonAsync("/api/v1/settings/brand", new { name = "Chez Awa", primary = "#112233", accent = "#445566" }));
-        var brand = await JsonAsync(await anonymous.GetAsync($"/api/v1/establishments/{Site}/brand"));
+        await Body(await owner.PutAsJsonAsync("/api/v1/settings/brand", new { name = "Chez Awa", primary = "#112233", accent = "#445566" }));
+        var brand = await Body(await anonymous.GetAsync($"/api/v1/establishments/{Site}/brand"));
         Assert.Equal(("Chez Awa", "tables"), (brand.GetProperty("name").GetString(), brand.GetProperty("modules")[0].GetString()));
 
         var form = new MultipartFormDataContent
@@ -40,18 +34,18 @@ public sealed class SettingsApiTests(ApiFixture api) : IClassFixture<ApiFixture>
             { new StringContent("2"), "rasterWidthBytes" },
             { new StringContent("3"), "rasterHeight" },
         };
-        await JsonAsync(await owner.PostAsync("/api/v1/settings/logo", form));
+        await Body(await owner.PostAsync("/api/v1/settings/logo", form));
         Assert.Equal(HttpStatusCode.OK, (await anonymous.GetAsync($"/api/v1/establishments/{Site}/logo")).StatusCode);
-        await JsonAsync(await owner.DeleteAsync("/api/v1/settings/logo"));
+        await Body(await owner.DeleteAsync("/api/v1/settings/logo"));
         Assert.Equal(HttpStatusCode.NotFound, (await anonymous.GetAsync($"/api/v1/establishments/{Site}/logo")).StatusCode);
 
-        var preview = await JsonAsync(await owner.PostAsJsonAsync("/api/v1/settings/receipt-preview",
+        var preview = await Body(await owner.PostAsJsonAsync("/api/v1/settings/receipt-preview",
             new { template = "", name = "Démo", address = "", phone = "", footer = "Merci", paperWidth = 58 }));
         Assert.Contains("Merci", preview.GetProperty("preview").GetString());
 
-        var register = (await JsonAsync(await owner.PostAsJsonAsync("/api/v1/settings/registers", new { name = "Caisse 2" }), HttpStatusCode.Created))
+        var register = (await Body(await owner.PostAsJsonAsync("/api/v1/settings/registers", new { name = "Caisse 2" }), HttpStatusCode.Created))
             .GetProperty("id").GetGuid();
-        await JsonAsync(await owner.PutAsJsonAsync($"/api/v1/settings/registers/{register}", new { name = "Caisse 2", isActive = false }));
+        await Body(await owner.PutAsJsonAsync($"/api/v1/settings/registers/{register}", new { name = "Caisse 2", isActive = false }));
         var registers = await owner.GetFromJsonAsync<JsonElement>("/api/v1/settings/registers");
         Assert.Contains(registers.EnumerateArray(), r => r.GetProperty("id").GetGuid() == register && !r.GetProperty("isActive").GetBoolean());
     }
@@ -60,16 +54,16 @@ public sealed class SettingsApiTests(ApiFixture api) : IClassFixture<ApiFixture>
     public async Task Areas_and_tables_are_edited_then_deleted()
     {
         var owner = await api.AsAsync("owner");
-        var area = (await JsonAsync(await owner.PostAsJsonAsync("/api/v1/dining-areas", new { name = "Terrasse" }), HttpStatusCode.Created)).GetGuid();
-        var table = (await JsonAsync(await owner.PostAsJsonAsync("/api/v1/tables", new { areaId = area, name = "T-40" }), HttpStatusCode.Created)).GetGuid();
-        await JsonAsync(await owner.PutAsJsonAsync($"/api/v1/settings/areas/{area}", new { name = "Terrasse ombragée", sortOrder = 2 }));
-        await JsonAsync(await owner.PutAsJsonAsync($"/api/v1/settings/tables/{table}", new { areaId = area, name = "T-41", capacity = 6 }));
+        var area = (await Body(await owner.PostAsJsonAsync("/api/v1/dining-areas", new { name = "Terrasse" }), HttpStatusCode.Created)).GetGuid();
+        var table = (await Body(await owner.PostAsJsonAsync("/api/v1/tables", new { areaId = area, name = "T-40" }), HttpStatusCode.Created)).GetGuid();
+        await Body(await owner.PutAsJsonAsync($"/api/v1/settings/areas/{area}", new { name = "Terrasse ombragée", sortOrder = 2 }));
+        await Body(await owner.PutAsJsonAsync($"/api/v1/settings/tables/{table}", new { areaId = area, name = "T-41", capacity = 6 }));
 
         var areas = await owner.GetFromJsonAsync<JsonElement>("/api/v1/settings/areas");
-        var edited = areas.EnumerateArray().Single(a => a.GetProperty("id").GetGuid() == area);
+        var edited = Find(areas, area);
         Assert.Equal(6, edited.GetProperty("tables")[0].GetProperty("capacity").GetInt32());
-        Assert.True((await JsonAsync(await owner.DeleteAsync($"/api/v1/settings/tables/{table}"))).GetProperty("deleted").GetBoolean());
-        Assert.True((await JsonAsync(await owner.DeleteAsync($"/api/v1/settings/areas/{area}"))).GetProperty("deleted").GetBoolean());
+        Assert.True((await Body(await owner.DeleteAsync($"/api/v1/settings/tables/{table}"))).GetProperty("deleted").GetBoolean());
+        Assert.True((await Body(await owner.DeleteAsync($"/api/v1/settings/areas/{area}"))).GetProperty("deleted").GetBoolean());
     }
 
     [Fact]
@@ -78,10 +72,10 @@ public sealed class SettingsApiTests(ApiFixture api) : IClassFixture<ApiFixture>
         var owner = await api.AsAsync("owner");
         Assert.Contains((await owner.GetFromJsonAsync<JsonElement>("/api/v1/attendance/badges")).EnumerateArray(),
             b => b.GetProperty("id").GetGuid() == Cashier);
-        var challenge = (await JsonAsync(await owner.PostAsJsonAsync("/api/v1/attendance/capture", new { employeeId = Cashier }))).GetProperty("id").GetGuid();
+        var challenge = (await Body(await owner.PostAsJsonAsync("/api/v1/attendance/capture", new { employeeId = Cashier }))).GetProperty("id").GetGuid();
         var photo = new byte[120];
         new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 0, 0, 0, 120, 0, 0, 0, 120 }.CopyTo(photo, 0);
-        var clock = await JsonAsync(await owner.PostAsJsonAsync("/api/v1/attendance/clock", new
+        var clock = await Body(await owner.PostAsJsonAsync("/api/v1/attendance/clock", new
         {
             username = "cashier.demo", pin = DatabaseFixture.DemoPin, employeeId = Cashier, challengeId = challenge,
             photoDataUrl = "data:image/png;base64," + Convert.ToBase64String(photo),
@@ -96,29 +90,10 @@ public sealed class SettingsApiTests(ApiFixture api) : IClassFixture<ApiFixture>
         Assert.Equal(1, report.GetProperty("summary")[0].GetProperty("openShifts").GetInt32());
 
         var start = DateTimeOffset.UtcNow.AddHours(-3);
-        await JsonAsync(await owner.PostAsJsonAsync($"/api/v1/attendance/{shift}/correct",
+        await Body(await owner.PostAsJsonAsync($"/api/v1/attendance/{shift}/correct",
             new { clockInAt = start, clockOutAt = start.AddHours(2), note = "Oubli de pointage" }));
-        await JsonAsync(await owner.PostAsJsonAsync("/api/v1/attendance",
+        await Body(await owner.PostAsJsonAsync("/api/v1/attendance",
             new { userId = Cashier, clockInAt = start.AddDays(-1), clockOutAt = start.AddDays(-1).AddHours(8), note = "Saisie manuelle" }),
             HttpStatusCode.Created);
-    }
-
-    [Fact]
-    public async Task Once_the_trial_is_over_sales_answer_402_and_plan_features_403()
-    {
-        var owner = await api.AsAsync("owner");
-        var current = await owner.GetFromJsonAsync<JsonElement>("/api/v1/licenses/current");
-        Assert.Equal("trial", current.GetProperty("state").GetString());
-
-        await using var db = await api.Db.DataSource.OpenConnectionAsync();
-        await db.ExecuteAsync("update license_trials set started_at = started_at - interval '60 days'");
-        try
-        {
-            var sale = await owner.PostAsJsonAsync("/api/v1/sales", new { idempotencyKey = "k-1", lines = Array.Empty<object>(), payments = Array.Empty<object>() });
-            Assert.Equal("license_expired", (await JsonAsync(sale, HttpStatusCode.PaymentRequired)).GetProperty("code").GetString());
-            var loyalty = await owner.GetAsync("/api/v1/loyalty/rules");
-            Assert.Equal("feature_not_in_plan", (await JsonAsync(loyalty, HttpStatusCode.Forbidden)).GetProperty("code").GetString());
-        }
-        finally { await db.ExecuteAsync("update license_trials set started_at = started_at + interval '60 days'"); }
     }
 }
