@@ -87,10 +87,7 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
 
         await using var db = await dataSource.OpenConnectionAsync();
         await using var tx = await db.BeginTransactionAsync();
-        await PatchAsync(db, tx, user, new
-        {
-            logo = raster is null ? new LogoStored(relative, null, 0, 0) : new LogoStored(relative, raster, rasterWidthBytes, rasterHeight)
-        });
+        await PatchAsync(db, tx, user, new { logo = new LogoStored(relative, raster, rasterWidthBytes, rasterHeight) });
         await AuditWriter.WriteAsync(db, tx, "settings.logo", user.TenantId, user.EstablishmentId, user.UserId,
             "establishment", user.EstablishmentId, new { size = bytes.Length, extension });
         var view = await ViewAsync(db, tx, user);
