@@ -87,7 +87,6 @@ create table device_enrollment_codes (
   device_type text not null,
   expires_at timestamptz not null,
   used_at timestamptz,
-  device_id uuid references devices(id),
   created_by uuid not null references users(id),
   created_at timestamptz not null default now()
 );

@@ -80,8 +80,7 @@ public sealed class DeviceService(NpgsqlDataSource dataSource, TlsInfo tls)
             """,
             new { deviceId, code.TenantId, code.EstablishmentId, code.Name, code.DeviceType, hash = SecretHasher.Hash(key),
                   appVersion = r.AppVersion, code.CreatedBy, ip = http.Connection.RemoteIpAddress?.ToString() }, tx);
-        await db.ExecuteAsync("update device_enrollment_codes set used_at = now(), device_id = @deviceId where id = @Id",
-            new { deviceId, code.Id }, tx);
+        await db.ExecuteAsync("update device_enrollment_codes set used_at = now() where id = @Id", new { code.Id }, tx);
         await AuditWriter.WriteAsync(db, tx, "device.enrolled", code.TenantId, code.EstablishmentId, null, "device", deviceId,
             new { code.Name, code.DeviceType, r.AppVersion }, http);
         await tx.CommitAsync();
