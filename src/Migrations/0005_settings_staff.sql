@@ -50,6 +50,5 @@ create table license_trials (
 create table licenses (
   tenant_id uuid primary key,
   payload text not null,
-  signature text not null,
-  received_at timestamptz not null default now()
+  signature text not null
 );

@@ -5,8 +5,6 @@ create table central_link (
   site_id uuid not null,
   token text not null,
   status text not null default 'active' check (status in ('active', 'disabled')),
-  contact_name text,
-  phone text,
   activated_at timestamptz not null default now(),
   last_push_at timestamptz,
   last_pull_at timestamptz,
@@ -31,6 +29,5 @@ create index ix_remote_commands_unreported on remote_commands(tenant_id) where r
 
 create table catalog_snapshots (
   establishment_id uuid primary key references establishments(id),
-  fingerprint text not null,
-  sent_at timestamptz not null default now()
+  fingerprint text not null
 );

@@ -92,12 +92,12 @@ from (select 1) x left join central_link l on l.tenant_id = @TenantId
         if (answer is not { Token.Length: > 0 }) return Outcome<SyncStatus>.Fail(502, "Réponse du serveur central incomplète.");
 
         await db.ExecuteAsync("""
-insert into central_link(tenant_id, central_url, site_id, token, status, contact_name, phone)
-values (@TenantId, @url, @SiteId, @Token, 'active', @ContactName, @Phone)
+insert into central_link(tenant_id, central_url, site_id, token, status)
+values (@TenantId, @url, @SiteId, @Token, 'active')
 on conflict (tenant_id) do update set central_url = excluded.central_url, site_id = excluded.site_id, token = excluded.token,
-  status = 'active', contact_name = excluded.contact_name, phone = excluded.phone, activated_at = now(),
+  status = 'active', activated_at = now(),
   last_error = null, last_error_at = null, last_update_check_at = null
-""", new { user.TenantId, url, answer.SiteId, answer.Token, request.ContactName, request.Phone });
+""", new { user.TenantId, url, answer.SiteId, answer.Token });
         await audit.WriteAsync("sync.activated", user.TenantId, user.EstablishmentId, user.UserId, "central_link", answer.SiteId,
             new { centralUrl = url }, httpContext);
         return Outcome<SyncStatus>.Ok(await StatusAsync(user));
@@ -264,7 +264,7 @@ from unnest(@rid, @rerror) as r(id, error) where o.event_id = r.id
         {
             await db.ExecuteAsync("""
 insert into licenses(tenant_id, payload, signature) values (@TenantId, @payload, @signature)
-on conflict (tenant_id) do update set payload = excluded.payload, signature = excluded.signature, received_at = now()
+on conflict (tenant_id) do update set payload = excluded.payload, signature = excluded.signature
 """, new { link.TenantId, payload = payload.GetString(), signature = signature.GetString() });
             items++;
         }
@@ -312,7 +312,7 @@ where tenant_id = @TenantId and reported_at is null and status <> 'applying'
             using var res = await SendAsync(link, HttpMethod.Post, "/api/catalogue", new { establishmentId, fingerprint, data }, ct);
             await db.ExecuteAsync("""
 insert into catalog_snapshots(establishment_id, fingerprint) values (@establishmentId, @fingerprint)
-on conflict (establishment_id) do update set fingerprint = excluded.fingerprint, sent_at = now()
+on conflict (establishment_id) do update set fingerprint = excluded.fingerprint
 """, new { establishmentId, fingerprint });
         }
     }
