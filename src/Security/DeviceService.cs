@@ -1,11 +1,11 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using Dapper;
 using Npgsql;
 using Melvavel.LocalApi.Auth;
 using Melvavel.LocalApi.Common;
 using Melvavel.LocalApi.Data;
+using Melvavel.LocalApi.Settings;
 
 namespace Melvavel.LocalApi.Security;
 
@@ -144,16 +144,9 @@ public sealed class DeviceService(NpgsqlDataSource dataSource, TlsInfo tls)
     public async Task<Outcome<SecuritySettings>> SetSettingsAsync(CurrentUser user, SecuritySettingsInput input, HttpContext http)
     {
         var host = string.IsNullOrWhiteSpace(input.PublicHost) ? null : input.PublicHost.Trim();
-        var security = JsonSerializer.Serialize(new { requireEnrolledDevice = input.RequireEnrolledDevice, publicHost = host });
         await using var db = await dataSource.OpenConnectionAsync();
         await using var tx = await db.BeginTransactionAsync();
-        await db.ExecuteAsync(
-            """
-            insert into establishment_settings(establishment_id) values (@EstablishmentId) on conflict (establishment_id) do nothing;
-            update establishment_settings set settings = jsonb_set(settings, '{security}', cast(@security as jsonb), true),
-              version = version + 1, updated_at = now()
-            where establishment_id = @EstablishmentId
-            """, new { user.EstablishmentId, security }, tx);
+        await SettingsService.PatchAsync(db, tx, user, new { security = new { input.RequireEnrolledDevice, publicHost = host } });
         await AuditWriter.WriteAsync(db, tx, "security.settings", user.TenantId, user.EstablishmentId, user.UserId,
             "establishment", user.EstablishmentId, new { input.RequireEnrolledDevice, publicHost = host }, http);
         await tx.CommitAsync();

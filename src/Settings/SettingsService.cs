@@ -363,7 +363,7 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
     }
 
     /// <summary>Merges <paramref name="patch"/> (camelCase) into the settings; false when <paramref name="expectedVersion"/> is stale.</summary>
-    private static async Task<bool> PatchAsync(NpgsqlConnection db, NpgsqlTransaction tx, CurrentUser user, object patch,
+    internal static async Task<bool> PatchAsync(NpgsqlConnection db, NpgsqlTransaction tx, CurrentUser user, object patch,
         long? expectedVersion = null)
     {
         await db.ExecuteAsync("insert into establishment_settings(establishment_id) values (@EstablishmentId) on conflict do nothing",
