@@ -30,7 +30,6 @@ create table users (
   mfa_enabled_at timestamptz,
   mfa_last_step bigint,
   version bigint not null default 1,
-  created_at timestamptz not null default now(),
   updated_at timestamptz not null default now()
 );
 create unique index ux_users_tenant_username on users(tenant_id, lower(username));
@@ -87,8 +86,7 @@ create table device_enrollment_codes (
   device_type text not null,
   expires_at timestamptz not null,
   used_at timestamptz,
-  created_by uuid not null references users(id),
-  created_at timestamptz not null default now()
+  created_by uuid not null references users(id)
 );
 
 create table auth_sessions (
@@ -117,8 +115,7 @@ create table mfa_challenges (
   expires_at timestamptz not null,
   ip_address text,
   attempts int not null default 0,
-  used_at timestamptz,
-  created_at timestamptz not null default now()
+  used_at timestamptz
 );
 
 create table audit_logs (

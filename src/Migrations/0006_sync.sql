@@ -21,7 +21,6 @@ create table remote_commands (
   status text not null check (status in ('applying', 'applied', 'failed')),
   requested_by text,
   result text,
-  received_at timestamptz not null default now(),
   applied_at timestamptz,
   reported_at timestamptz
 );
