@@ -87,10 +87,7 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
 
         await using var db = await dataSource.OpenConnectionAsync();
         await using var tx = await db.BeginTransactionAsync();
-        await PatchAsync(db, tx, user, new
-        {
-            logo = raster is null ? new LogoStored(relative, null, 0, 0) : new LogoStored(relative, raster, rasterWidthBytes, rasterHeight)
-        });
+        await PatchAsync(db, tx, user, new { logo = new LogoStored(relative, raster, rasterWidthBytes, rasterHeight) });
         await AuditWriter.WriteAsync(db, tx, "settings.logo", user.TenantId, user.EstablishmentId, user.UserId,
             "establishment", user.EstablishmentId, new { size = bytes.Length, extension });
         var view = await ViewAsync(db, tx, user);
@@ -366,7 +363,7 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
     }
 
     /// <summary>Merges <paramref name="patch"/> (camelCase) into the settings; false when <paramref name="expectedVersion"/> is stale.</summary>
-    private static async Task<bool> PatchAsync(NpgsqlConnection db, NpgsqlTransaction tx, CurrentUser user, object patch,
+    internal static async Task<bool> PatchAsync(NpgsqlConnection db, NpgsqlTransaction tx, CurrentUser user, object patch,
         long? expectedVersion = null)
     {
         await db.ExecuteAsync("insert into establishment_settings(establishment_id) values (@EstablishmentId) on conflict do nothing",
