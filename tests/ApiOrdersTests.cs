@@ -70,6 +70,35 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
+    public async Task A_sent_order_prints_its_bar_ticket_at_the_network_printer()
+    {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var owner = await api.AsAsync("owner");
+        var printer = await Call(owner.PostAsJsonAsync("/api/v1/printers", new { name = "Bar", role = "bar", connection = "network",
+            host = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port }), HttpStatusCode.Created);
+        try
+        {
+            var waiter = await api.AsAsync("waiter");
+            var id = Id(await Call(waiter.PostAsJsonAsync("/api/v1/orders", new { idempotencyKey = U("o"), orderType = "takeaway" }), HttpStatusCode.Created));
+            await Call(waiter.PostAsJsonAsync($"/api/v1/orders/{id}/items", new { items = new[] { new { productId = await DishAsync("bar"), quantity = 2 } } }));
+            await Call(waiter.PostAsync($"/api/v1/orders/{id}/send", null));
+
+            // The program's PrintWorker connects and writes the ticket's ESC/POS bytes.
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            using var socket = await listener.AcceptTcpClientAsync(cts.Token);
+            using var received = new MemoryStream();
+            await socket.GetStream().CopyToAsync(received, cts.Token);
+            Assert.Contains("Plat ", System.Text.Encoding.Latin1.GetString(received.ToArray()));
+        }
+        finally
+        {
+            listener.Stop();
+            await owner.DeleteAsync($"/api/v1/printers/{Id(printer)}");
+        }
+    }
+
+    [Fact]
     public async Task A_booking_is_made_edited_listed_and_seated_and_another_cancelled()
     {
         var table = (await TablesAsync(1))[0];
