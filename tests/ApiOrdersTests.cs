@@ -4,27 +4,14 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
+using static Melvavel.LocalApi.Tests.ApiHelpers;
 
 namespace Melvavel.LocalApi.Tests;
 
 /// <summary>Dining room, kitchen, reservations, deliveries and printing: one HTTP test per job, through Program.2.cs.</summary>
 public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
 {
-    private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
-    private static Guid Id(JsonElement e, string key = "id") => e.GetProperty(key).GetGuid();
     private static string S(JsonElement e, string key) => e.GetProperty(key).GetString()!;
-
-    /// <summary>Asserts the status and returns the JSON body.</summary>
-    private static async Task<JsonElement> Call(Task<HttpResponseMessage> request, HttpStatusCode status = HttpStatusCode.OK)
-    {
-        var response = await request;
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(status == response.StatusCode, $"{response.StatusCode}: {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
-    }
-
-    private static JsonElement Find(JsonElement list, Guid id, string key = "id") =>
-        list.EnumerateArray().Single(e => e.GetProperty(key).GetGuid() == id);
 
     private async Task<Guid[]> TablesAsync(int count)
     {
@@ -36,8 +23,8 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
         return tables;
     }
 
-    private async Task<Guid> DishAsync(string station = "kitchen") => Id(await Call((await api.AsAsync("owner")).PostAsJsonAsync(
-        "/api/v1/catalog/products", new { name = U("Plat "), price = 2000m, trackStock = false, station }), HttpStatusCode.Created));
+    private async Task<Guid> DishAsync(string station = "kitchen") => Id(await ProductAsync(await api.AsAsync("owner"),
+        new { name = U("Plat "), price = 2000m, trackStock = false, station }));
 
     [Fact]
     public async Task A_table_order_goes_to_the_kitchen_is_split_moved_billed_and_paid()
@@ -83,6 +70,35 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
+    public async Task A_sent_order_prints_its_bar_ticket_at_the_network_printer()
+    {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var owner = await api.AsAsync("owner");
+        var printer = await Call(owner.PostAsJsonAsync("/api/v1/printers", new { name = "Bar", role = "bar", connection = "network",
+            host = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port }), HttpStatusCode.Created);
+        try
+        {
+            var waiter = await api.AsAsync("waiter");
+            var id = Id(await Call(waiter.PostAsJsonAsync("/api/v1/orders", new { idempotencyKey = U("o"), orderType = "takeaway" }), HttpStatusCode.Created));
+            await Call(waiter.PostAsJsonAsync($"/api/v1/orders/{id}/items", new { items = new[] { new { productId = await DishAsync("bar"), quantity = 2 } } }));
+            await Call(waiter.PostAsync($"/api/v1/orders/{id}/send", null));
+
+            // The program's PrintWorker connects and writes the ticket's ESC/POS bytes.
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            using var socket = await listener.AcceptTcpClientAsync(cts.Token);
+            using var received = new MemoryStream();
+            await socket.GetStream().CopyToAsync(received, cts.Token);
+            Assert.Contains("Plat ", System.Text.Encoding.Latin1.GetString(received.ToArray()));
+        }
+        finally
+        {
+            listener.Stop();
+            await owner.DeleteAsync($"/api/v1/printers/{Id(printer)}");
+        }
+    }
+
+    [Fact]
     public async Task A_booking_is_made_edited_listed_and_seated_and_another_cancelled()
     {
         var table = (await TablesAsync(1))[0];
@@ -121,7 +137,7 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
         var sale = await Call(cashier.PostAsJsonAsync("/api/v1/sales",
             new { idempotencyKey = U("s"), items = new[] { new { productId = await DishAsync("none"), quantity = 1 } } }), HttpStatusCode.Created);
         var printed = await cashier.PostAsync($"/api/v1/sales/{Id(sale, "saleId")}/print-receipt", null);
-        var job = await Call(Task.FromResult(printed), HttpStatusCode.Created);
+        var job = await Body(printed, HttpStatusCode.Created);
         Assert.Equal($"/api/v1/print-jobs/{Id(job)}", printed.Headers.Location?.OriginalString);
         Assert.Equal(("browser", 1), (S(job, "connection"), job.GetProperty("copyNumber").GetInt32()));
         Find(await cashier.GetFromJsonAsync<JsonElement>("/api/v1/print-jobs?status=pending"), Id(job));
