@@ -988,14 +988,14 @@ orders.MapPost("/orders/{id:guid}/cancel", async (Guid id, CancelRequest request
     await ApiOrderAsync(live, user, await svc.CancelOrderAsync(CurrentUser.From(user), PermsOf(user), id, request), "order.cancelled"))
     .RequireAuthorization("orders.write");
 orders.MapPost("/orders/{id:guid}/checkout", async (Guid id, CheckoutRequest request, ClaimsPrincipal user,
-        SaleService svc, LiveEvents live, CancellationToken ct) =>
+        SaleService svc, OrderService orderSvc, LiveEvents live, CancellationToken ct) =>
 {
     var cu = CurrentUser.From(user);
     var result = await svc.CreateAsync(new SaleContext(cu.TenantId, cu.EstablishmentId, cu.UserId, PermsOf(user).Contains("sale.discount")),
         new CreateSaleRequest(null, null, request.IdempotencyKey, [], request.CashSessionId, request.Payments, id, request.ExpectedVersion,
             request.CustomerId, request.Discount, request.CouponCode, request.RedeemPoints, request.ItemIds), ct);
     if (result is SaleCreated)
-        await live.PublishAsync(cu.EstablishmentId, new LiveEvent(request.ItemIds is { Count: > 0 } ? "order.updated" : "order.closed", id));
+        await live.PublishAsync(cu.EstablishmentId, new LiveEvent((await orderSvc.GetAsync(cu, id))?.Status == "closed" ? "order.closed" : "order.updated", id));
     return ApiPublic(result);
 }).RequirePermission("sale.create");
 orders.MapPost("/order-items/{id:guid}/status", async (Guid id, ItemStatusRequest request, ClaimsPrincipal user,

@@ -159,7 +159,7 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task The_screens_of_the_establishment_hear_an_order_opened_live()
+    public async Task The_screens_of_the_establishment_hear_an_order_opened_and_closed_live()
     {
         var token = (await api.AsAsync("kitchen")).DefaultRequestHeaders.Authorization!.Parameter;
         await using var hub = new HubConnectionBuilder().WithUrl(new Uri(api.Factory.Server.BaseAddress, "/hubs/events"), o =>
@@ -168,13 +168,22 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
             o.Transports = HttpTransportType.LongPolling;
             o.AccessTokenProvider = () => Task.FromResult<string?>(token);
         }).Build();
-        var heard = new TaskCompletionSource<JsonElement>();
-        hub.On<JsonElement>("event", e => heard.TrySetResult(e));
+        var heard = System.Threading.Channels.Channel.CreateUnbounded<JsonElement>();
+        hub.On<JsonElement>("event", e => heard.Writer.TryWrite(e));
         await hub.StartAsync();
+        Task<JsonElement> Next() => heard.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
 
         var waiter = await api.AsAsync("waiter");
         var id = Id(await Call(waiter.PostAsJsonAsync("/api/v1/orders", new { idempotencyKey = U("o"), orderType = "takeaway" }), HttpStatusCode.Created));
-        var e = await heard.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var e = await Next();
         Assert.Equal(("order.opened", id), (S(e, "type"), Id(e, "orderId")));
+
+        // Paying the last lines one by one closes the order, as a full checkout does.
+        var item = Id((await Call(waiter.PostAsJsonAsync($"/api/v1/orders/{id}/items", new { items = new[] { new { productId = await DishAsync(), quantity = 1 } } })))
+            .GetProperty("items")[0]);
+        Assert.Equal("order.changed", S(await Next(), "type"));
+        await Call((await api.AsAsync("cashier")).PostAsJsonAsync($"/api/v1/orders/{id}/checkout", new { idempotencyKey = U("pay"), itemIds = new[] { item } }),
+            HttpStatusCode.Created);
+        Assert.Equal("order.closed", S(await Next(), "type"));
     }
 }

@@ -23,13 +23,26 @@ public sealed class OrdersTests(DatabaseFixture fx)
     OrderService Orders => new(fx.DataSource);
     PrintService Print => new(fx.DataSource, Options.Create(new PrintingOptions { LegalNotice = "Merci de votre visite" }));
 
-    async Task<Guid[]> TablesAsync(int count, int capacity = 4)
+    async Task<Guid[]> TablesAsync(int count, int capacity = 4, CurrentUser? user = null)
     {
-        var area = (await Orders.CreateAreaAsync(Owner, new CreateAreaRequest("Salle " + Guid.NewGuid()))).Value;
+        user ??= Owner;
+        var area = (await Orders.CreateAreaAsync(user, new CreateAreaRequest("Salle " + Guid.NewGuid()))).Value;
         var ids = new Guid[count];
         for (var i = 0; i < count; i++)
-            ids[i] = (await Orders.CreateTableAsync(Owner, new CreateTableRequest(area, "T" + Guid.NewGuid().ToString("N")[..8], capacity))).Value;
+            ids[i] = (await Orders.CreateTableAsync(user, new CreateTableRequest(area, "T" + Guid.NewGuid().ToString("N")[..8], capacity))).Value;
         return ids;
+    }
+
+    /// <summary>The owner on a new site of the demo tenant, in the given time zone.</summary>
+    async Task<CurrentUser> SiteAsync(string timezone)
+    {
+        await using var c = await fx.DataSource.OpenConnectionAsync();
+        var site = Guid.NewGuid();
+        await c.ExecuteAsync("""
+            insert into establishments(id, tenant_id, name, status, timezone, currency_code)
+            values (@site, @TenantId, @name, 'active', @timezone, 'XOF')
+            """, new { site, Owner.TenantId, name = "Site " + site.ToString("N")[..6], timezone });
+        return Owner with { EstablishmentId = site };
     }
 
     async Task<Guid> ProductAsync(string name, string station, decimal price = 2500) =>
@@ -107,25 +120,33 @@ public sealed class OrdersTests(DatabaseFixture fx)
         Assert.Equal("cancelled", (await Orders.GetAsync(Owner, first))!.Status);
         var floor = await Orders.ListTablesAsync(Owner);
         Assert.Equal(["free", "occupied"], floor.Where(t => t.Id == tables[1] || t.Id == tables[2]).Select(t => t.Status).Order());
+
+        // A table left off the floor plan, or filed under another site's area, is refused.
+        await using (var c = await fx.DataSource.OpenConnectionAsync())
+            await c.ExecuteAsync("update dining_tables set is_active = false where id = @id", new { id = tables[1] });
+        Assert.Equal(404, (await Orders.SetTableStatusAsync(Owner, tables[1], new TableStatusRequest("to_clean"))).StatusCode);
+        var elsewhere = (await Orders.CreateAreaAsync(await SiteAsync("Africa/Abidjan"), new CreateAreaRequest("Salle"))).Value;
+        Assert.Equal(400, (await Orders.CreateTableAsync(Owner, new CreateTableRequest(elsewhere, "T-ailleurs"))).StatusCode);
     }
 
     [Fact]
     public async Task Reservations_refuse_a_clash_and_a_small_table_then_seat_the_booking()
     {
-        var table = (await TablesAsync(1, capacity: 4))[0];
+        var site = await SiteAsync("Asia/Tokyo");
+        var table = (await TablesAsync(1, capacity: 4, site))[0];
         var service = new ReservationService(fx.DataSource, Orders);
-        var at = DateTimeOffset.UtcNow.AddDays(1);
-        Assert.Equal(400, (await service.CreateAsync(Owner, new ReservationInput("Groupe", 6, at, 90, TableId: table))).StatusCode);
-        var booking = await service.CreateAsync(Owner, new ReservationInput("Koné", 4, at, 120, TableId: table));
+        var at = DateTimeOffset.UtcNow.AddDays(1).ToOffset(TimeSpan.FromHours(9));
+        Assert.Equal(400, (await service.CreateAsync(site, new ReservationInput("Groupe", 6, at, 90, TableId: table))).StatusCode);
+        var booking = await service.CreateAsync(site, new ReservationInput("Koné", 4, at, 120, TableId: table));
         Assert.Equal(201, booking.StatusCode);
-        var clash = await service.CreateAsync(Owner, new ReservationInput("Diallo", 2, at.AddMinutes(60), 90, TableId: table));
+        var clash = await service.CreateAsync(site, new ReservationInput("Diallo", 2, at.AddMinutes(60), 90, TableId: table));
         Assert.Equal(409, clash.StatusCode);
-        Assert.Contains("Koné", clash.Error);
+        Assert.Contains($"Koné à {at:HH:mm}", clash.Error);
 
-        var order = (await service.SeatAsync(Owner, booking.Value!.Id, null)).Value!;
+        var order = (await service.SeatAsync(site, booking.Value!.Id, null)).Value!;
         Assert.Equal((table, 4), (order.TableId, order.Guests));
-        Assert.Equal(409, (await service.SeatAsync(Owner, booking.Value.Id, null)).StatusCode);
-        var day = await service.DayAsync(Owner, at.ToString("yyyy-MM-dd"));
+        Assert.Equal(409, (await service.SeatAsync(site, booking.Value.Id, null)).StatusCode);
+        var day = await service.DayAsync(site, at.ToString("yyyy-MM-dd"));
         Assert.Equal(("arrived", order.Id), day.Where(r => r.Id == booking.Value.Id).Select(r => (r.Status, r.OrderId!.Value)).Single());
     }
 
@@ -147,6 +168,14 @@ public sealed class OrdersTests(DatabaseFixture fx)
         var done = (await service.SetStatusAsync(Owner, id, new DeliveryStatusRequest("delivered"))).Value!;
         Assert.NotNull(done.DeliveredAt);
         Assert.DoesNotContain(await service.ListAsync(Owner, false), d => d.OrderId == id);
+
+        // Cancelling a delivery's order cancels the delivery; a key of another kind of order replays nothing.
+        var other = (await service.CreateAsync(Owner, input with { IdempotencyKey = "liv-" + Guid.NewGuid() })).Value!.OrderId;
+        await Orders.CancelOrderAsync(Owner, Manager, other, new CancelRequest("Client injoignable"));
+        Assert.DoesNotContain(await service.ListAsync(Owner, false), d => d.OrderId == other);
+        var takeaway = new OpenOrderRequest(null, "emp-" + Guid.NewGuid(), "takeaway");
+        await Orders.OpenAsync(Owner, takeaway);
+        Assert.Equal(409, (await service.CreateAsync(Owner, input with { IdempotencyKey = takeaway.IdempotencyKey })).StatusCode);
     }
 
     [Fact]

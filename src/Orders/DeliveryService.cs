@@ -106,7 +106,8 @@ public sealed class DeliveryService(NpgsqlDataSource dataSource)
       // Rejeu après réseau coupé : surtout pas de seconde adresse de livraison.
       await tx.CommitAsync();
       var replay = await GetAsync(user, replayId);
-      return Outcome<DeliveryDto>.Ok(replay, 200);
+      // The key may belong to an order that is not a delivery: nothing to replay then.
+      return replay is null ? Outcome<DeliveryDto>.Conflict("IdempotencyKey déjà utilisée par une autre commande.") : Outcome<DeliveryDto>.Ok(replay, 200);
     }
     Guid customerId = default;
     if (r.CustomerId.HasValue) customerId = r.CustomerId.Value;

@@ -532,7 +532,9 @@ public sealed class OrderService
             """, new { orderId }, tx);
         await db.ExecuteAsync("""
             update orders set status = 'cancelled', cancel_reason = @reason, closed_at = now(), version = version + 1, updated_at = now()
-            where id = @orderId
+            where id = @orderId;
+            update deliveries set status = 'cancelled', failure_reason = @reason, updated_at = now(), version = version + 1
+            where order_id = @orderId and status in ('pending','out','failed');
             """, new { reason = r.Reason.Trim(), orderId }, tx);
         if (order.TableId is { } tableId) await SetTableStatusAsync(db, tx, tableId, "free");
         await AuditWriter.WriteAsync(db, tx, "order.cancel", user.TenantId, user.EstablishmentId, user.UserId,
@@ -556,6 +558,7 @@ public sealed class OrderService
             select t.status as Status, t.name as Name, o.id as OpenOrderId
             from dining_tables t left join orders o on o.table_id = t.id and o.status = 'open'
             where t.id = @tableId and t.establishment_id = @EstablishmentId and t.tenant_id = @TenantId
+              and t.is_active and exists(select 1 from dining_areas a where a.id = t.area_id and a.is_active)
             for update of t
             """, new { tableId, user.EstablishmentId, user.TenantId }, tx);
         if (table is null) return Outcome<TableDto>.NotFound("Table introuvable.");
@@ -565,8 +568,8 @@ public sealed class OrderService
         await SetTableStatusAsync(db, tx, tableId, r.Status);
         await tx.CommitAsync();
         var refreshed = await ListTablesAsync(user);
-        // This reloads the whole floor to return one table. If the table or its area is inactive,
-        // First throws, because ListTablesAsync filters those out.
+        // This reloads the whole floor to return one table; an inactive table or area was refused
+        // above, as ListTablesAsync filters those out.
         return Outcome<TableDto>.Ok(refreshed.First(t => t.Id == tableId), 200);
     }
 
@@ -589,6 +592,9 @@ public sealed class OrderService
         if (r.Capacity is < 1 or > 100) return Outcome<Guid>.BadRequest("Capacité invalide.");
         var id = Guid.NewGuid();
         await using var db = await dataSource.OpenConnectionAsync();
+        if (!await db.ExecuteScalarAsync<bool>("select exists(select 1 from dining_areas where id = @AreaId and establishment_id = @EstablishmentId)",
+                new { r.AreaId, user.EstablishmentId }))
+            return Outcome<Guid>.BadRequest("Salle inconnue.");
         try
         {
             await db.ExecuteAsync("""

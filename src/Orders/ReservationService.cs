@@ -134,9 +134,12 @@ where id = @rid
    and r.starts_at < @end and r.starts_at + make_interval(mins => r.duration_minutes) > @start
  limit 1
 """, new { tableId, selfId, start = r.StartsAt.ToUniversalTime(), end = r.StartsAt.ToUniversalTime().AddMinutes(r.DurationMinutes) }, tx);
-        // The stored start has no offset, so it is marked as UTC before conversion; the time is
-        // shown in the server's local zone, not the establishment's.
-        return clash is null ? null : Outcome<ReservationDto>.Conflict($"La table {t.Name} est déjà réservée par {clash.Name} à {new DateTimeOffset(DateTime.SpecifyKind(clash.StartsAt, DateTimeKind.Utc)).ToLocalTime():HH:mm}.");
+        if (clash is null) return null;
+        // The stored start has no offset, so it is marked as UTC; the time is shown in the
+        // establishment's zone.
+        var at = await db.ExecuteScalarAsync<string>("select to_char(@start at time zone timezone, 'HH24:MI') from establishments where id = @EstablishmentId",
+            new { start = DateTime.SpecifyKind(clash.StartsAt, DateTimeKind.Utc), user.EstablishmentId }, tx);
+        return Outcome<ReservationDto>.Conflict($"La table {t.Name} est déjà réservée par {clash.Name} à {at}.");
     }
 
     public async Task<Outcome<ReservationDto>> SetStatusAsync(CurrentUser user, Guid id, ReservationStatusRequest r)
