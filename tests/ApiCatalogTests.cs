@@ -103,16 +103,19 @@ public sealed class ApiCatalogTests(ApiFixture api) : IClassFixture<ApiFixture>
         var other = await ProductAsync(owner, new { name = U("Poisson "), price = 3000m, categoryId = Id(category) });
 
         var promo = await Call(owner.PostAsJsonAsync("/api/v1/catalog/promotions",
-            new { name = "Midi", kind = "percent", value = 10m, scope = "product", productIds = new[] { Id(chosen) } }));
+            new { name = "Midi", kind = "percent", value = 10m, scope = "product", productIds = new[] { Id(chosen) } }), HttpStatusCode.Created);
         await Call(owner.PostAsJsonAsync("/api/v1/catalog/promotions",
-            new { name = "Grill", kind = "amount", value = 500m, scope = "category", categoryId = Id(category) }));
+            new { name = "Grill", kind = "amount", value = 500m, scope = "category", categoryId = Id(category) }), HttpStatusCode.Created);
+        var later = await Call(owner.PostAsJsonAsync("/api/v1/catalog/promotions", new { name = "Soir", kind = "percent", value = 5m, isActive = false }), HttpStatusCode.Created);
+        Assert.False(later.GetProperty("isActive").GetBoolean());
+        await Call(owner.PutAsJsonAsync($"/api/v1/catalog/promotions/{Guid.NewGuid()}", new { name = "Midi", kind = "percent", value = 10m }), HttpStatusCode.NotFound);
         var till = await owner.GetFromJsonAsync<JsonElement>("/api/v1/products");
         Assert.Equal((1800m, "Midi"), (Find(till, Id(chosen)).GetProperty("promoPrice").GetDecimal(), Find(till, Id(chosen)).GetProperty("promoName").GetString()));
         Assert.Equal(2500m, Find(till, Id(other)).GetProperty("promoPrice").GetDecimal());
 
         var paused = await Call(owner.PutAsJsonAsync($"/api/v1/catalog/promotions/{Id(promo)}",
             new { name = "Midi", kind = "percent", value = 10m, isActive = false, expectedVersion = promo.GetProperty("version").GetInt64() }));
-        Assert.False(paused.GetProperty("isActive").GetBoolean());
+        Assert.Equal((false, "Midi"), (paused.GetProperty("isActive").GetBoolean(), paused.GetProperty("name").GetString()));
         var listed = Find(await owner.GetFromJsonAsync<JsonElement>("/api/v1/catalog/promotions"), Id(promo));
         Assert.Equal((false, false, "product"), (listed.GetProperty("isActive").GetBoolean(), listed.GetProperty("activeNow").GetBoolean(), listed.GetProperty("scope").GetString()));
         Assert.Null(Dec(Find(await owner.GetFromJsonAsync<JsonElement>("/api/v1/products"), Id(chosen)).GetProperty("promoPrice")));

@@ -16,14 +16,14 @@ public sealed class CatalogTests(DatabaseFixture db)
     private StockService Stock => new(db.DataSource);
 
     /// <summary>A new active site of the demo tenant, so stock and settings stay local to one test.</summary>
-    private async Task<CurrentUser> SiteAsync()
+    private async Task<CurrentUser> SiteAsync(string timezone = "Africa/Abidjan")
     {
         await using var c = await db.DataSource.OpenConnectionAsync();
         var site = Guid.NewGuid();
         await c.ExecuteAsync("""
             insert into establishments(id, tenant_id, name, status, timezone, currency_code)
-            values (@site, @tenant, @name, 'active', 'Africa/Abidjan', 'XOF')
-            """, new { site, tenant = DatabaseFixture.DemoTenant, name = "Site " + site.ToString("N")[..6] });
+            values (@site, @tenant, @name, 'active', @timezone, 'XOF')
+            """, new { site, tenant = DatabaseFixture.DemoTenant, name = "Site " + site.ToString("N")[..6], timezone });
         var owner = await c.ExecuteScalarAsync<Guid>("select id from users where tenant_id = @tenant and username = 'owner.demo'",
             new { tenant = DatabaseFixture.DemoTenant });
         return new CurrentUser(owner, DatabaseFixture.DemoTenant, site, Guid.NewGuid(), "owner");
@@ -111,6 +111,11 @@ public sealed class CatalogTests(DatabaseFixture db)
 
         var transferKey = Unique("t");
         var transfer = await Stock.TransferAsync(user, new StockTransferRequest(other.EstablishmentId, [new TransferLine(product.Id, 4m)], transferKey));
+        await using (var c = await db.DataSource.OpenConnectionAsync())
+            await c.ExecuteAsync("""
+                insert into stock_transfers(id, tenant_id, from_establishment_id, to_establishment_id, idempotency_key)
+                select gen_random_uuid(), @TenantId, @EstablishmentId, @to, 'later-' || n from generate_series(1, 100) n
+                """, new { user.TenantId, user.EstablishmentId, to = other.EstablishmentId });
         var again = await Stock.TransferAsync(user, new StockTransferRequest(other.EstablishmentId, [new TransferLine(product.Id, 4m)], transferKey));
         Assert.Equal((201, 200, $"{product.Name} × 4"), (transfer.StatusCode, again.StatusCode, again.Value!.Lines));
         Assert.Equal(2m, (await Stock.BalancesAsync(user, product.Id)).Single().Quantity);
@@ -145,24 +150,29 @@ public sealed class CatalogTests(DatabaseFixture db)
         var rest = await purchases.ReceiveAsync(user, order.Id, new ReceiveInput(Unique("r"), [new ReceiveLineInput(product.Id, 6m)]));
         Assert.Equal(("received", 10m), (rest.Value!.Status, (await Stock.BalancesAsync(user, product.Id)).Single().Quantity));
         Assert.Equal(409, (await purchases.ChangeStatusAsync(user, order.Id, "cancel", new PurchaseActionInput())).StatusCode);
+        var dropped = (await purchases.SaveOrderAsync(user, null, new PurchaseOrderInput(supplier.Id, [new PurchaseLineInput(product.Id, 1m, 300m)]))).Value!;
+        Assert.Equal("cancelled", (await purchases.ChangeStatusAsync(user, dropped.Id, "cancel", new PurchaseActionInput())).Value!.Status);
+        Assert.Equal("Ce bon de commande est déjà annulé.", (await purchases.ChangeStatusAsync(user, dropped.Id, "cancel", new PurchaseActionInput())).Error);
     }
 
     [Fact]
     public async Task Coupons_check_code_dates_and_minimum_and_loyalty_adjustments_keep_the_balance_positive()
     {
-        var user = await SiteAsync();
+        // A zone whose date is not the UTC date right now: validity follows the site's calendar day.
+        var zone = DateTime.UtcNow.Hour >= 11 ? "Pacific/Kiritimati" : "Pacific/Pago_Pago";
+        var (user, today) = (await SiteAsync(zone), DateOnly.FromDateTime(TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, zone)));
         var loyalty = new LoyaltyService(db.DataSource);
         var code = Unique("promo-");
-        var coupon = (await loyalty.SaveCouponAsync(user, null, new CouponInput($" {code} ", "percent", 10m, MinAmount: 1000m))).Value!;
+        var coupon = (await loyalty.SaveCouponAsync(user, null, new CouponInput($" {code} ", "percent", 10m, MinAmount: 1000m, ValidFrom: today, ValidTo: today))).Value!;
         Assert.Equal(code.ToUpperInvariant(), coupon.Code);
         Assert.Equal(409, (await loyalty.SaveCouponAsync(user, null, new CouponInput(code, "amount", 500m))).StatusCode);
         Assert.Equal(125m, (await loyalty.CheckCouponAsync(user, code, 1250m)).Value!.Discount);
         Assert.Equal(400, (await loyalty.CheckCouponAsync(user, code, 999m)).StatusCode);
 
-        var yesterday = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(-1);
         var expired = Unique("old-");
-        await loyalty.SaveCouponAsync(user, null, new CouponInput(expired, "amount", 500m, ValidTo: yesterday));
+        var local = (await loyalty.SaveCouponAsync(user, null, new CouponInput(expired, "amount", 500m, ValidTo: today.AddDays(-1), AllEstablishments: false))).Value!;
         Assert.Contains("a expiré", (await loyalty.CheckCouponAsync(user, expired, 1000m)).Error);
+        Assert.Equal(404, (await loyalty.SaveCouponAsync(await SiteAsync(), local.Id, new CouponInput(expired, "amount", 500m))).StatusCode);
 
         var customer = (await new CustomerService(db.DataSource).CreateAsync(user, [], new CustomerInput("Client fidèle"))).Value!.Id;
         Assert.Equal(30, (await loyalty.AdjustAsync(user, customer, new LoyaltyAdjustRequest(30, "Bienvenue"))).Value);

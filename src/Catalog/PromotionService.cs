@@ -213,17 +213,17 @@ public sealed class PromotionService
             "select id as Id, version as Version, is_active as IsActive from promotions\n" +
             "where id = @id and establishment_id = @er",
             new { id, er = user.EstablishmentId }, tx))).FirstOrDefault();
+        if (id is not null && existing is null) return Outcome<PromotionDto>.Fail(StatusCodes.Status404NotFound, "Promotion introuvable.");
 
         // Pausing only needs the version, not a valid target, so a promotion whose products were
-        // withdrawn can still be switched off.
-        if (!r.IsActive)
+        // withdrawn can still be switched off. A new promotion may be created paused.
+        if (!r.IsActive && existing is not null)
         {
-            if (existing is null) return Outcome<PromotionDto>.Fail(StatusCodes.Status404NotFound, "Promotion introuvable.");
             if (r.ExpectedVersion is null || r.ExpectedVersion != existing.Version)
                 return Outcome<PromotionDto>.Fail(StatusCodes.Status409Conflict, "Un collaborateur a changé cette promotion depuis l'ouverture.");
             // Pausing an already paused promotion succeeds without writing and keeps the version.
             if (!existing.IsActive)
-                return Outcome<PromotionDto>.Ok(new PromotionDto { Id = existing.Id, IsActive = false, Version = existing.Version });
+                return Outcome<PromotionDto>.Ok((await ListAsync(user)).First(p => p.Id == id));
             // The version check in the where clause catches a concurrent edit made between the
             // read and this update.
             var pausedVersion = await db.ExecuteScalarAsync<long?>(new CommandDefinition(
@@ -234,7 +234,7 @@ public sealed class PromotionService
             if (pausedVersion is null)
                 return Outcome<PromotionDto>.Fail(StatusCodes.Status409Conflict, "Un collaborateur a changé cette promotion depuis l'ouverture.");
             await tx.CommitAsync();
-            return Outcome<PromotionDto>.Ok(new PromotionDto { Id = existing.Id, IsActive = false, Version = pausedVersion.Value });
+            return Outcome<PromotionDto>.Ok((await ListAsync(user)).First(p => p.Id == id));
         }
 
         // Comme un produit proposé, une promotion doit s'appliquer à quelque chose de vendable :
@@ -260,7 +260,6 @@ public sealed class PromotionService
                 : Outcome<PromotionDto>.Fail(StatusCodes.Status404NotFound, "Produit(s) introuvable(s) ou indisponible(s).");
         }
 
-        // An id that matches no row falls through to the insert below and gets a new id.
         if (existing is not null)
         {
             // Checked before the update so a stale client gets 409 even when its target would also
@@ -295,6 +294,6 @@ public sealed class PromotionService
             "    @StartTime::time, @EndTime::time, @StartsOn::date, @EndsOn::date, @IsActive)\n" +
             "returning id", args, tx));
         await tx.CommitAsync();
-        return Outcome<PromotionDto>.Ok((await ListAsync(user)).First(p => p.Id == newId));
+        return Outcome<PromotionDto>.Ok((await ListAsync(user)).First(p => p.Id == newId), 201);
     }
 }

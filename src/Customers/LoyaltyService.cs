@@ -92,9 +92,10 @@ public sealed class LoyaltyService
              for update of c
             """, new { tenantId, establishmentId, code }, transaction: tx));
         if (c == null || !c.IsActive) return (null, "Coupon inconnu ou désactivé.");
-        // Validity is compared by UTC calendar day, and both bounds are inclusive: a coupon with
-        // ValidTo on today's date is still accepted today.
-        var today = DateTime.UtcNow.Date;
+        // Validity is compared by the establishment's calendar day, as for promotions, and both
+        // bounds are inclusive: a coupon with ValidTo on today's date is still accepted today.
+        var today = await db.ExecuteScalarAsync<DateTime>(new CommandDefinition(
+            "select (now() at time zone timezone)::date::timestamp from establishments where id = @establishmentId", new { establishmentId }, transaction: tx));
         if (c.ValidFrom.HasValue && c.ValidFrom.Value.Date > today) return (null, $"Le coupon {c.Code} n'est valable qu'à partir du {c.ValidFrom:dd/MM/yyyy}.");
         if (c.ValidTo.HasValue && c.ValidTo.Value.Date < today) return (null, $"Le coupon {c.Code} a expiré le {c.ValidTo:dd/MM/yyyy}.");
         // Uses counts only 'applied' redemptions; a null MaxUses means unlimited.
@@ -180,7 +181,9 @@ public sealed class LoyaltyService
                 // The row lock serialises concurrent edits. The version check that follows is
                 // optimistic: a client that sends no ExpectedVersion skips it and overwrites.
                 var version = await db.QuerySingleOrDefaultAsync<long?>(new CommandDefinition(
-                    "select version from coupons where id = @couponId and tenant_id = @TenantId for update", p, transaction: tx));
+                    "select version from coupons where id = @couponId and tenant_id = @TenantId\n" +
+                    "  and (establishment_id is null or establishment_id = @EstablishmentId) for update",
+                    new { couponId, user.TenantId, user.EstablishmentId }, transaction: tx));
                 if (version == null) return Outcome<CouponDto>.NotFound("Coupon introuvable.");
                 if (r.ExpectedVersion != null && r.ExpectedVersion != version)
                     return Outcome<CouponDto>.Conflict("Coupon modifié sur un autre poste : rechargez-le.");

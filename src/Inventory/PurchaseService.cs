@@ -378,9 +378,9 @@ public sealed class PurchaseService
         };
         if (!allowed)
         {
-            var reason = action == "cancel"
-                ? "Une marchandise a déjà été reçue : ce bon ne peut plus être annulé."
-                : "Seul un brouillon peut être envoyé.";
+            var reason = action != "cancel" ? "Seul un brouillon peut être envoyé."
+                : current.Status == "cancelled" ? "Ce bon de commande est déjà annulé."
+                : "Une marchandise a déjà été reçue : ce bon ne peut plus être annulé.";
             return Outcome<PurchaseOrderDto>.Conflict(reason);
         }
 

@@ -207,7 +207,7 @@ public sealed class StockService
     // écrits dans une seule transaction avec une trace d'audit.
     // ---------------------------------------------------------------------
 
-    public async Task<IReadOnlyList<TransferDto>> TransfersAsync(CurrentUser user)
+    public async Task<IReadOnlyList<TransferDto>> TransfersAsync(CurrentUser user, Guid? id = null)
     {
         await using var db = await dataSource.OpenConnectionAsync();
         return (await db.QueryAsync<TransferDto>(
@@ -223,8 +223,9 @@ public sealed class StockService
             join establishments et on et.id = t.to_establishment_id
             left join users u on u.id = t.created_by
             where t.tenant_id = @TenantId and (t.from_establishment_id = @EstablishmentId or t.to_establishment_id = @EstablishmentId)
+              and (@id::uuid is null or t.id = @id)
             order by t.created_at desc limit 100
-            """, new { user.TenantId, user.EstablishmentId })).ToList();
+            """, new { user.TenantId, user.EstablishmentId, id })).ToList();
     }
 
     public async Task<Outcome<TransferDto>> TransferAsync(CurrentUser user, StockTransferRequest r)
@@ -259,12 +260,11 @@ public sealed class StockService
             "select id from stock_transfers where from_establishment_id = @EstablishmentId and idempotency_key = @IdempotencyKey",
             new { user.EstablishmentId, r.IdempotencyKey }, tx);
         // The transfer row is looked up by source site and key, so a retry replays the existing
-        // transfer with status 200 and never debits or credits twice; the replay looks for it
-        // among the latest 100 transfers only.
+        // transfer with status 200 and never debits or credits twice.
         if (replayId is not null)
         {
             await tx.CommitAsync();
-            var replay = await TransfersAsync(user);
+            var replay = await TransfersAsync(user, replayId);
             return Outcome<TransferDto>.Ok(replay.First(t => t.Id == replayId.Value), 200);
         }
 
