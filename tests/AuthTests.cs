@@ -151,6 +151,12 @@ public sealed class AuthTests(DatabaseFixture fx)
         var waiter = await UserAsync(fx, tenant, site, "waiter");
         var directory = new UserDirectoryService(fx.DataSource);
         var http = new DefaultHttpContext();
+        await using (var db = await fx.DataSource.OpenConnectionAsync()) // owner everywhere, and cashier on this site
+            await db.ExecuteAsync("""
+                update user_roles set establishment_id = null where user_id = @UserId;
+                insert into user_roles(user_id, role_id, tenant_id, establishment_id)
+                select @UserId, id, @TenantId, @EstablishmentId from roles where tenant_id is null and code = 'cashier';
+                """, owner);
 
         Assert.Equal(403, (await directory.UpdateAsync(manager, owner.UserId, new UpdateUserRequest("X", "cashier", false), http)).StatusCode);
         Assert.Equal(403, (await directory.SetCredentialsAsync(manager, owner.UserId, new CredentialsRequest("new-password-1", null), http)).StatusCode);

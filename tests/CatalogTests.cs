@@ -129,8 +129,10 @@ public sealed class CatalogTests(DatabaseFixture db)
         var product = await ProductAsync(user, "ingredient", null);
         var supplier = (await purchases.SaveSupplierAsync(user, null, new SupplierInput(Unique("Fournisseur ")))).Value!;
         Assert.Equal(409, (await purchases.SaveSupplierAsync(user, null, new SupplierInput(supplier.Name))).StatusCode);
+        await using (var c = await db.DataSource.OpenConnectionAsync())
+            await c.ExecuteAsync("insert into document_sequences values (@EstablishmentId, 'purchase_order', 'BC-', 100000)", user);
         var order = (await purchases.SaveOrderAsync(user, null, new PurchaseOrderInput(supplier.Id, [new PurchaseLineInput(product.Id, 10m, 300m)]))).Value!;
-        Assert.Equal(("draft", 3000m), (order.Status, order.Total));
+        Assert.Equal(("draft", 3000m, "BC-100000"), (order.Status, order.Total, order.Number));
         Assert.Contains(await purchases.OrdersAsync(user), o => o.Number == order.Number);
 
         var key = Unique("r");

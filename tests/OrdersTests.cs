@@ -43,8 +43,10 @@ public sealed class OrdersTests(DatabaseFixture fx)
     {
         var (table, dish, drink) = ((await TablesAsync(1))[0], await ProductAsync("Poulet", "kitchen"), await ProductAsync("Eau", "none"));
         var open = new OpenOrderRequest(table, "open-" + Guid.NewGuid(), Guests: 2);
+        await using (var db = await fx.DataSource.OpenConnectionAsync())
+            await db.ExecuteAsync("insert into document_sequences values (@EstablishmentId, 'order', 'C-', 100000) on conflict (establishment_id, document_type) do update set next_value = 100000", Owner);
         var order = await Orders.OpenAsync(Owner, open);
-        Assert.Equal(201, order.StatusCode);
+        Assert.Equal((201, "C-100000"), (order.StatusCode, order.Value!.OrderNumber));
         var replay = await Orders.OpenAsync(Owner, open);
         Assert.Equal((200, order.Value!.Id), (replay.StatusCode, replay.Value!.Id));
         var id = order.Value.Id;

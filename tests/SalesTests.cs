@@ -65,6 +65,9 @@ public sealed class SalesTests(DatabaseFixture fx)
         Assert.Equal(4000m, tendered.ChangeGiven);
         Assert.Equal(5000m + 2000m + 1000m, (await Cash.CurrentAsync(s.Cashier))!.ExpectedCash);
         Assert.IsType<SaleRejected>(await Sales.CreateAsync(Ctx(s.Cashier), Sale(s, null, 1, new PaymentInput("cash", 1000))));
+
+        await ScalarAsync<int>("update document_sequences set next_value = 1000000 where establishment_id = @EstablishmentId", s.Cashier);
+        Assert.Equal("V-1000000", Assert.IsType<SaleCreated>(await Sales.CreateAsync(Ctx(s.Cashier), Sale(s, null, 1))).DocumentNumber);
     }
 
     [Fact]
@@ -79,6 +82,9 @@ public sealed class SalesTests(DatabaseFixture fx)
         var sale = Assert.IsType<SaleCreated>(await Sales.CreateAsync(Ctx(s.Cashier), Discounted("1357")));
         Assert.Equal(900m, sale.Total);
         Assert.Equal(s.Manager.UserId, await ScalarAsync<Guid>("select discount_approved_by from sales where id = @SaleId", sale));
+
+        var free = Assert.IsType<SaleCreated>(await Sales.CreateAsync(Ctx(s.Cashier), Sale(s, null, 1) with { Discount = new DiscountInput("percent", 100, "Offert", manager, "1357") }));
+        Assert.Equal((0m, "paid", "paid"), (free.Total, free.PaymentStatus, await ScalarAsync<string>("select payment_status from sales where id = @SaleId", free)));
     }
 
     [Fact]
@@ -104,16 +110,18 @@ public sealed class SalesTests(DatabaseFixture fx)
     {
         var s = await SiteAsync();
         var session = await OpenAsync(s);
-        var sale = Assert.IsType<SaleCreated>(await Sales.CreateAsync(Ctx(s.Cashier), Sale(s, session, 2, new PaymentInput("cash", 2000))));
+        var sale = Assert.IsType<SaleCreated>(await Sales.CreateAsync(Ctx(s.Cashier), Sale(s, session, 3, new PaymentInput("cash", 2000))));
         var item = await ScalarAsync<Guid>("select id from sale_items where sale_id = @SaleId", sale);
         RefundRequest Refund(decimal quantity) => new(1000, "cash", "Plat froid", "r-" + quantity, session, [new RefundItemInput(item, quantity)]);
 
-        Assert.Equal(400, (await After.RefundAsync(s.Cashier, sale.SaleId, Refund(3))).StatusCode);
+        Assert.Equal(400, (await After.RefundAsync(s.Cashier, sale.SaleId, Refund(4))).StatusCode);
         var refunded = await After.RefundAsync(s.Cashier, sale.SaleId, Refund(1));
         Assert.Equal((201, "partially_refunded", 1m), (refunded.StatusCode, refunded.Value!.Status, refunded.Value.Items[0].RefundedQuantity));
         Assert.Equal(200, (await After.RefundAsync(s.Cashier, sale.SaleId, Refund(1))).StatusCode);
-        Assert.Equal(9m, await ScalarAsync<decimal>("select sum(quantity_delta) from stock_movements where product_id = @Product", s));
-        Assert.Equal(5000m + 2000m - 1000m, (await Cash.CurrentAsync(s.Cashier))!.ExpectedCash);
+        var rest = await new PaymentService(fx.DataSource).RecordAsync(Ctx(s.Cashier), new RecordPaymentRequest(sale.SaleId, "cash", 1000, "rest", session));
+        Assert.Equal((201, "paid"), (rest.StatusCode, rest.Value?.SalePaymentStatus));
+        Assert.Equal(8m, await ScalarAsync<decimal>("select sum(quantity_delta) from stock_movements where product_id = @Product", s));
+        Assert.Equal(5000m + 2000m - 1000m + 1000m, (await Cash.CurrentAsync(s.Cashier))!.ExpectedCash);
     }
 
     [Fact]

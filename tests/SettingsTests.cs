@@ -173,6 +173,14 @@ public sealed class SettingsTests(DatabaseFixture db)
         var clockOut = await service.ClockAsync(device, new ClockRequest(username, "2468", device.UserId, await ChallengeAsync(), Photo()), http);
         Assert.Equal("out", clockOut.Value!.Action);
         Assert.InRange(clockOut.Value.HoursWorked!.Value, 1.99, 2.01);
+
+        // The default report ends on the site's own today; at any hour one of these two is a day off UTC.
+        foreach (var (tz, hours) in new[] { ("Etc/GMT-14", 14), ("Etc/GMT+12", -12) })
+        {
+            await c.ExecuteAsync("update establishments set timezone = @tz where id = @EstablishmentId", new { tz, device.EstablishmentId });
+            var report = System.Text.Json.JsonSerializer.SerializeToElement(await service.ReportAsync(device, null, null));
+            Assert.Equal(DateTime.UtcNow.AddHours(hours).ToString("yyyy-MM-dd"), report.GetProperty("end").GetString());
+        }
     }
 
     // ---------- licence

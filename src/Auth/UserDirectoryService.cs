@@ -23,7 +23,8 @@ public sealed partial class UserDirectoryService
     public async Task<List<UserListItem>> ListAsync(CurrentUser user)
     {
         await using var db = await _dataSource.OpenConnectionAsync();
-        // distinct on keeps one row per user; ordering establishment_id nulls last makes a role
+        // distinct on keeps one row per user; a protected role wins first, so an owner who also
+        // holds a site role stays protected; then ordering establishment_id nulls last makes a role
         // for this establishment win over a tenant-wide one, so AllEstablishments is true only
         // when the user has no role specific to this site.
         var rows = (await db.QueryAsync<UserListItem>("""
@@ -36,8 +37,8 @@ public sealed partial class UserDirectoryService
             join user_roles ur on ur.user_id = u.id
             join roles r on r.id = ur.role_id
             where u.tenant_id = @TenantId and (ur.establishment_id = @EstablishmentId or ur.establishment_id is null)
-            order by u.id, ur.establishment_id nulls last
-            """, new { TenantId = user.TenantId, EstablishmentId = user.EstablishmentId })).ToList();
+            order by u.id, r.code = any(@ProtectedRoles) desc, ur.establishment_id nulls last
+            """, new { TenantId = user.TenantId, EstablishmentId = user.EstablishmentId, ProtectedRoles })).ToList();
 
         foreach (var r in rows)
         {

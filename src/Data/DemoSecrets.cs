@@ -14,8 +14,9 @@ public static class DemoSecrets
 
     /// <summary>
     /// <para>
-    /// Alimente les comptes de demonstration a partir des variables d'environnement
-    /// <c>AUTH_DEMO_PASSWORD</c> / <c>AUTH_DEMO_PIN</c>, sans jamais les figer dans le code. Idempotent
+    /// Alimente les comptes de demonstration a partir de la configuration <c>Auth:DemoPassword</c> /
+    /// <c>Auth:DemoPin</c> (variables d'environnement <c>Auth__DemoPassword</c> / <c>Auth__DemoPin</c>),
+    /// sans jamais les figer dans le code. Idempotent
     /// (apres la seed initiale, les lignes ont deja un hash) et limite aux comptes de demonstration du
     /// tenant de demonstration ; configuration absente → no-op.
     /// </para>

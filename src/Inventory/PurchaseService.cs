@@ -275,7 +275,7 @@ public sealed class PurchaseService
                 insert into document_sequences(establishment_id, document_type, prefix, next_value)
                 values (@EstablishmentId, 'purchase_order', 'BC-', 2)
                 on conflict (establishment_id, document_type) do update set next_value = document_sequences.next_value + 1
-                returning prefix || lpad((next_value - 1)::text, 5, '0')
+                returning prefix || lpad((next_value - 1)::text, greatest(5, length((next_value - 1)::text)), '0')
                 """, new { user.EstablishmentId }, tx);
             await db.ExecuteAsync(
                 """

@@ -685,7 +685,7 @@ public sealed class OrderService
             insert into document_sequences(establishment_id, document_type, prefix, next_value)
             values (@EstablishmentId, 'order', 'C-', 2)
             on conflict (establishment_id, document_type) do update set next_value = document_sequences.next_value + 1
-            returning prefix || lpad((next_value - 1)::text, 5, '0')
+            returning prefix || lpad((next_value - 1)::text, greatest(5, length((next_value - 1)::text)), '0')
             """, new { user.EstablishmentId }, tx);
         var orderId = Guid.NewGuid();
         await db.ExecuteAsync("""

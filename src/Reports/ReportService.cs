@@ -251,7 +251,7 @@ public sealed class ReportService(NpgsqlDataSource dataSource)
         return null;
     }
 
-    private static DateTime TimeZoneNow(string timezone)
+    internal static DateTime TimeZoneNow(string timezone)
     {
         // An unknown zone identifier falls back to UTC for "today" only; the queries still get the
         // raw identifier.

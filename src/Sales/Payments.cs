@@ -78,7 +78,7 @@ public sealed class PaymentService(NpgsqlDataSource dataSource)
             new { r.SaleId, context.TenantId, context.EstablishmentId }, tx);
         // A sale from another tenant or establishment is reported as not found.
         if (status is null) return Outcome<PaymentResponse>.NotFound("Vente introuvable.");
-        if (status != "confirmed") return Outcome<PaymentResponse>.Conflict("Cette vente n'accepte plus de paiement.");
+        if (status is not ("confirmed" or "partially_refunded")) return Outcome<PaymentResponse>.Conflict("Cette vente n'accepte plus de paiement.");
 
         string? sessionError = null;
         // A cash session is checked only when one is supplied; payments without one skip the

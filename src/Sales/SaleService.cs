@@ -491,7 +491,7 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
 
         // 5) numérotation chronologique sûre — une seule ligne, dans cette transaction.
         var documentNumber = await db.QuerySingleAsync<string>(
-            "insert into document_sequences(establishment_id, document_type, prefix, next_value)\nvalues (@EstablishmentId, 'sale', 'V-', 2)\non conflict (establishment_id, document_type)\n  do update set next_value = document_sequences.next_value + 1\nreturning prefix || lpad((next_value - 1)::text, 6, '0')",
+            "insert into document_sequences(establishment_id, document_type, prefix, next_value)\nvalues (@EstablishmentId, 'sale', 'V-', 2)\non conflict (establishment_id, document_type)\n  do update set next_value = document_sequences.next_value + 1\nreturning prefix || lpad((next_value - 1)::text, greatest(6, length((next_value - 1)::text)), '0')",
             new { context.EstablishmentId }, tx);
 
         // 6) en-tête de vente porteur de la clé d'idempotence (unicité
@@ -663,7 +663,9 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
         var amountPaid = payments.Where(p => p.Status == "confirmed").Sum(p => p.Amount);
         // Only confirmed payments count toward the amount paid. The status is paid once that
         // amount reaches the net total.
-        var paymentStatus = amountPaid <= 0 ? "unpaid" : amountPaid >= taxBase ? "paid" : "partial";
+        var paymentStatus = amountPaid >= taxBase ? "paid" : amountPaid <= 0 ? "unpaid" : "partial";
+        // A zero total takes no payment, so nothing else marks it paid.
+        if (taxBase <= 0) await db.ExecuteAsync("update sales set payment_status = 'paid' where id = @saleId", new { saleId }, tx);
         // Change is summed over the cash payments that report one; an exact payment without an
         // amount tendered reports none.
         var cashChanges = payments.Where(p => p.Method == "cash" && p.ChangeGiven is not null).Select(p => p.ChangeGiven!.Value).ToList();

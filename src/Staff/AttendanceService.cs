@@ -6,6 +6,7 @@ using Npgsql;
 using Melvavel.LocalApi.Auth;
 using Melvavel.LocalApi.Common;
 using Melvavel.LocalApi.Data;
+using Melvavel.LocalApi.Reports;
 
 namespace Melvavel.LocalApi.Staff;
 
@@ -354,9 +355,9 @@ from staff_attendance a join users u on u.id = a.user_id";
             var timezone = await conn.ExecuteScalarAsync<string>(
                 "select timezone from establishments where id = @EstablishmentId",
                 new { user.EstablishmentId });
-            // These defaults apply when no dates are given: the range ends today and covers seven
-            // days inclusive.
-            var today = DateOnly.FromDateTime(DateTime.UtcNow);
+            // These defaults apply when no dates are given: the range ends today in the
+            // establishment's zone and covers seven days inclusive.
+            var today = DateOnly.FromDateTime(ReportService.TimeZoneNow(timezone));
             var end = DateOnly.TryParse(to, out var parsedEnd) ? parsedEnd : today;
             var start = DateOnly.TryParse(from, out var parsedStart)
                 ? parsedStart
