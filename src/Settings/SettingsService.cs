@@ -161,7 +161,7 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
     /// </summary>
     public static Outcome<string> Preview(CurrentUser user, ReceiptPreviewRequest r)
     {
-        var width = r.PaperWidth switch { 80 => 48, 58 => 32, _ => 0 };
+        var width = r.PaperWidth is 58 or 80 ? Printing.Ticket.Columns(r.PaperWidth) : 0;
         if (width == 0) return Outcome<string>.BadRequest("Largeur de papier : 58 ou 80 mm.");
         var header = string.IsNullOrWhiteSpace(r.Template)
             ? $"{r.Name?.ToUpperInvariant()}\n{r.Address}\n{(string.IsNullOrWhiteSpace(r.Phone) ? "" : "Tél. " + r.Phone)}"
