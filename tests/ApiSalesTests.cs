@@ -152,24 +152,28 @@ public sealed class ApiSalesTests(ApiFixture api) : IClassFixture<ApiFixture>
         var session = await SessionAsync(owner, register);
         var before = await Body(await owner.GetAsync("/api/v1/closings/preview"), HttpStatusCode.OK);
 
-        // Kept until after the first closing, then voided in the next one.
+        Task<HttpResponseMessage> Refund(Guid sale, decimal amount) => owner.PostAsJsonAsync($"/api/v1/sales/{sale}/refunds",
+            new { amount, method = "cash", reason = "Geste commercial", idempotencyKey = Guid.NewGuid().ToString(), cashSessionId = session });
+        // Kept and refunded in part until after the first closing, then voided in the next one.
         var kept = await SoldAsync(owner, Sale(product, 1, session, new { method = "cash", amount = 1000 }));
-        // Made and voided within the same period: it leaves no trace in the net.
+        await Body(await Refund(kept, 400), HttpStatusCode.Created);
+        // Made, refunded in part and voided within the same period: it leaves no trace in the net.
         var cancelled = await SoldAsync(owner, Sale(product, 2, session, new { method = "cash", amount = 2000 }));
+        await Body(await Refund(cancelled, 500), HttpStatusCode.Created);
         await Body(await owner.PostAsJsonAsync($"/api/v1/sales/{cancelled}/void", new { reason = "Doublon", cashSessionId = session }), HttpStatusCode.OK);
         var preview = await Body(await owner.GetAsync("/api/v1/closings/preview"), HttpStatusCode.OK);
-        Assert.Equal(Dec(before, "net") + 1000m, Dec(preview, "net"));
+        Assert.Equal(Dec(before, "net") + 600m, Dec(preview, "net"));
 
         await Body(await owner.PostAsync("/api/v1/closings", null), HttpStatusCode.Conflict);
         var z1 = await Body(await owner.PostAsJsonAsync("/api/v1/closings", new { force = true }), HttpStatusCode.Created);
         Assert.Equal((Dec(preview, "net"), Dec(preview, "gross")), (Dec(z1, "net"), Dec(z1, "gross")));
 
-        // Voiding a sale an earlier closing counted takes it off once.
+        // Voiding a sale an earlier closing counted takes off once what its refund left.
         await Body(await owner.PostAsJsonAsync($"/api/v1/sales/{kept}/void", new { reason = "Retour client", cashSessionId = session }), HttpStatusCode.OK);
         var z2 = await Body(await owner.PostAsJsonAsync("/api/v1/closings", new { force = true }), HttpStatusCode.Created);
-        Assert.Equal((z1.GetProperty("number").GetInt32() + 1, -1000m, 1, 0), (z2.GetProperty("number").GetInt32(), Dec(z2, "net"),
+        Assert.Equal((z1.GetProperty("number").GetInt32() + 1, -600m, 1, 0), (z2.GetProperty("number").GetInt32(), Dec(z2, "net"),
             z2.GetProperty("voidedCount").GetInt32(), z2.GetProperty("refundsCount").GetInt32()));
-        Assert.Equal(Dec(z1, "cumulativeTotal") - 1000m, Dec(z2, "cumulativeTotal"));
+        Assert.Equal(Dec(z1, "cumulativeTotal") - 600m, Dec(z2, "cumulativeTotal"));
 
         var list = (await Body(await owner.GetAsync("/api/v1/closings?limit=2"), HttpStatusCode.OK)).EnumerateArray().ToList();
         Assert.Equal([z2.GetProperty("id").GetGuid(), z1.GetProperty("id").GetGuid()], list.Select(z => z.GetProperty("id").GetGuid()));

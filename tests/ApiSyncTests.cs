@@ -200,8 +200,13 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
         Assert.Equal(HttpStatusCode.NotFound, (await anonymous.GetAsync("/api/v1/updates/server/latest")).StatusCode);
 
         await File.WriteAllBytesAsync(Path.Combine(api.Releases, "server-99.0.0.zip"), [1, 2, 3, 4]);
-        await File.WriteAllTextAsync(Path.Combine(api.Releases, "releases.json"),
-            """[{"component": "server", "version": "99.0.0", "fileName": "server-99.0.0.zip", "notes": "Corrections"}]""");
+        await File.WriteAllBytesAsync(Path.Combine(api.Releases, "server-98.0.0.zip"), [9]);
+        await File.WriteAllTextAsync(Path.Combine(api.Releases, "releases.json"), """
+            [{"component": "server", "version": "98.0.0", "fileName": "server-98.0.0.zip"},
+             {"component": "server", "version": "99.0.0", "fileName": "server-99.0.0.zip", "notes": "Corrections"}]
+            """);
+        // Only the highest version is fetched, and a second check keeps it.
+        await Body(await owner.PostAsync("/api/v1/updates/check", null), HttpStatusCode.OK);
         var checkedNow = await Body(await owner.PostAsync("/api/v1/updates/check", null), HttpStatusCode.OK);
         Assert.Equal(("99.0.0", true), (checkedNow.GetProperty("available")[0].GetProperty("version").GetString(), checkedNow.GetProperty("serverPending").GetBoolean()));
 

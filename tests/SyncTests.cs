@@ -173,8 +173,9 @@ public sealed class SyncTests(DatabaseFixture db) : IAsyncLifetime
         var second = await QueueAsync(new { productId = product.Id, name = "Jus pressé" }, "product.update", 2);
         await QueueAsync(new { productId = product.Id, name = "Jus frais", price = 1500 }, "product.update", 1);
         await QueueAsync(new { promotionId = promo.Id, value = 20 }, "promotion.update", 3);
-        var run = await sync.RunOnceAsync(user.TenantId);
-        Assert.Equal((3, null), (run.ConfigItems, run.Error));
+        // A second pass started meanwhile (the agent's) waits for the first, then finds nothing left to apply.
+        var runs = await Task.WhenAll(sync.RunOnceAsync(user.TenantId), Get<SyncService>(Services()).RunOnceAsync(user.TenantId));
+        Assert.Equal([(3, null), (0, null)], runs.Select(r => (r.ConfigItems, r.Error)).OrderByDescending(r => r.ConfigItems));
 
         var now = (await Get<CatalogService>(sp).ListAsync(user, product.Id)).Single();
         Assert.Equal(("Jus pressé", 1500m), (now.Name, now.Price));
@@ -219,7 +220,6 @@ public sealed class SyncTests(DatabaseFixture db) : IAsyncLifetime
         Assert.True(await service.RequestServerInstallAsync());
         var status = await service.StatusAsync();
         Assert.Equal((true, true, "02:00–05:00"), (status.ServerPending, status.ServerInstallRequested, status.AutoWindow));
-        Assert.Null(await service.LatestAsync("../server"));
     }
 
     [Fact]

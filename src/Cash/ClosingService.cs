@@ -75,19 +75,21 @@ public sealed class ClosingService
             """, args, tx));
         // Refunds are scoped through the parent sale's establishment and tenant, and they are
         // placed by the refund's own time, not the sale's. The refunds a void writes (those without
-        // an idempotency key) are left out: the void itself is counted below.
+        // an idempotency key) are left out: the void itself is counted below. So are those of a sale
+        // made in this window and voided, which Gross leaves out.
         var refunds = await db.QuerySingleAsync<(int Count, decimal Total)>(new CommandDefinition("""
             select count(*)::int, coalesce(sum(r.amount), 0)
             from refunds r join sales s on s.id = r.sale_id
             where s.establishment_id = @EstablishmentId and s.tenant_id = @TenantId and r.created_at >= @start and r.created_at < @end
-              and r.idempotency_key is not null
+              and r.idempotency_key is not null and not (s.status = 'voided' and s.created_at >= @start)
             """, args, tx));
         // InThePast sums only the voided sales created before @start, the ones an earlier closing
-        // counted as revenue. VoidedTotal and VoidedCount cover every void in the window and are
-        // reported only, never subtracted.
+        // counted as revenue, less their keyed refunds, subtracted when they were made. VoidedTotal
+        // and VoidedCount cover every void in the window and are reported only, never subtracted.
         var voided = await db.QuerySingleAsync<(int Count, decimal Total, decimal InThePast)>(new CommandDefinition(
             """
-            select count(*)::int, coalesce(sum(grand_total), 0), coalesce(sum(grand_total) filter (where created_at < @start), 0)
+            select count(*)::int, coalesce(sum(grand_total), 0), coalesce(sum(grand_total - (select coalesce(sum(amount), 0) from refunds
+                     where sale_id = sales.id and idempotency_key is not null)) filter (where created_at < @start), 0)
             from sales
             where establishment_id = @EstablishmentId and tenant_id = @TenantId and status = 'voided' and voided_at >= @start and voided_at < @end
             """, args, tx));

@@ -44,6 +44,7 @@ public sealed class SyncService(NpgsqlDataSource ds, CentralHttp http, IOptions<
     private const string OffsiteFile = "hors-site.json";
     private const string NotLinked = "Reliez d'abord ce serveur au serveur central (Paramètres → Serveur central).";
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly SemaphoreSlim OnePass = new(1, 1);
 
     public async Task<SyncStatus> StatusAsync(CurrentUser user)
     {
@@ -123,8 +124,18 @@ on conflict (tenant_id) do update set central_url = excluded.central_url, site_i
             "update sync_outbox set status = 'pending' where tenant_id = @TenantId and status = 'failed'", new { user.TenantId });
     }
 
-    /// <summary>Un passage pour un locataire, ou pour chaque locataire relié quand tenantId est null.</summary>
+    /// <summary>
+    /// Un passage pour un locataire, ou pour chaque locataire relié quand tenantId est null. Un seul passage à la
+    /// fois dans le processus : RemoteCommandService tient une commande restée 'applying' pour interrompue.
+    /// </summary>
     public async Task<SyncRun> RunOnceAsync(Guid? tenantId = null, CancellationToken stoppingToken = default)
+    {
+        await OnePass.WaitAsync(stoppingToken);
+        try { return await PassOnceAsync(tenantId, stoppingToken); }
+        finally { OnePass.Release(); }
+    }
+
+    private async Task<SyncRun> PassOnceAsync(Guid? tenantId, CancellationToken stoppingToken)
     {
         var links = await LinksAsync(tenantId);
         if (links.Count == 0) return new SyncRun(0, 0, 0, tenantId is null ? null : NotLinked);

@@ -22,9 +22,6 @@ public sealed class UpdateService(IOptions<UpdateOptions> options, CentralHttp h
 
     private static string ServerVersion => typeof(UpdateService).Assembly.GetName().Version?.ToString(3) ?? "dev";
 
-    /// <summary>Un nom de composant sert de nom de fichier : lettres, chiffres, '-' et '_' seulement.</summary>
-    private static bool Valid(string component) => component.Length is > 0 and <= 50 && component.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_');
-
     private List<SoftwareUpdate> Downloaded()
     {
         if (Folder is not { } dir) return [];
@@ -74,7 +71,7 @@ public sealed class UpdateService(IOptions<UpdateOptions> options, CentralHttp h
             .Select(u => (object)new { u.Component, u.Version, u.Notes, u.DownloadedAt }).ToList());
 
     public Task<SoftwareUpdate?> LatestAsync(string component) =>
-        Task.FromResult(Valid(component) ? Downloaded().FirstOrDefault(u => u.Component == component) : null);
+        Task.FromResult(Downloaded().FirstOrDefault(u => u.Component == component));
 
     public async Task<IResult> FileAsync(string component) =>
         await LatestAsync(component) is { } u
@@ -82,24 +79,24 @@ public sealed class UpdateService(IOptions<UpdateOptions> options, CentralHttp h
             : Results.NotFound(new { error = "Aucune mise à jour disponible." });
 
     /// <summary>
-    /// Lit les versions publiées par le centre et télécharge celles qui manquent. Un fichier dont la taille ou le
-    /// SHA-256 diffère de la publication est supprimé et refusé (InvalidDataException). Les versions publiées après
-    /// la fin du droit aux mises à jour de la licence ne sont pas téléchargées. Renvoie le nombre de téléchargements.
+    /// Lit les versions publiées par le centre et télécharge, par composant, la plus haute si elle manque. Un fichier
+    /// dont la taille ou le SHA-256 diffère de la publication est supprimé et refusé (InvalidDataException). Les
+    /// versions publiées après la fin du droit aux mises à jour de la licence ne sont pas téléchargées.
     /// </summary>
-    public async Task<int> CheckAsync(string centralUrl, string token, DateTimeOffset? updatesUntil, CancellationToken ct)
+    public async Task CheckAsync(string centralUrl, string token, DateTimeOffset? updatesUntil, CancellationToken ct)
     {
-        if (options.Value.Path is not { Length: > 0 } dir) return 0;
+        if (options.Value.Path is not { Length: > 0 } dir) return;
         Directory.CreateDirectory(dir);
         using var list = Request(HttpMethod.Get, centralUrl + "/api/releases", token);
         using var res = await http.Client().SendAsync(list, ct);
         await SyncService.EnsureAsync(res, ct);
         var releases = await res.Content.ReadFromJsonAsync<List<ReleaseInfo>>(Json, ct) ?? [];
         var known = Downloaded();
-        var count = 0;
-        foreach (var r in releases)
+        foreach (var r in releases
+                     .Where(r => updatesUntil is not { } until || r.PublishedAt is not { } at || at.ToUniversalTime() <= until.UtcDateTime)
+                     .GroupBy(r => r.Component).Select(g => g.MaxBy(r => Version.TryParse(r.Version, out var v) ? v : new Version())!))
         {
-            if (!Valid(r.Component) || known.Any(u => u.ReleaseId == r.Id)) continue;
-            if (updatesUntil is { } until && r.PublishedAt is { } at && at.ToUniversalTime() > until.UtcDateTime) continue;
+            if (known.Any(u => u.ReleaseId == r.Id)) continue;
             var name = Path.GetFileName(r.FileName);
             var part = Path.Combine(dir, name + ".part");
             using var get = Request(HttpMethod.Get, $"{centralUrl}/api/releases/{r.Id}/file", token);
@@ -128,9 +125,7 @@ public sealed class UpdateService(IOptions<UpdateOptions> options, CentralHttp h
                 Notes = r.Notes, ReleaseId = r.Id, DownloadedAt = DateTime.UtcNow,
             };
             await File.WriteAllTextAsync(Path.Combine(dir, r.Component + ".manifest.json"), JsonSerializer.Serialize(manifest, Json), ct);
-            count++;
         }
-        return count;
     }
 
     internal static HttpRequestMessage Request(HttpMethod method, string url, string token)
