@@ -134,6 +134,11 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
     public async Task A_receipt_is_printed_rendered_reported_retried_and_printers_are_managed()
     {
         var cashier = await api.AsAsync("cashier");
+        var owner = await api.AsAsync("owner");
+        var settings = await owner.GetFromJsonAsync<JsonElement>("/api/v1/settings");
+        await Call(owner.PutAsJsonAsync("/api/v1/settings", new { name = S(settings, "name"), businessType = S(settings, "businessType"),
+            receipt = new { template = "Bienvenue\n{name}" }, preparationAutoPrint = settings.GetProperty("preparationAutoPrint").GetBoolean(),
+            expectedVersion = settings.GetProperty("version").GetInt64() }));
         var sale = await Call(cashier.PostAsJsonAsync("/api/v1/sales",
             new { idempotencyKey = U("s"), items = new[] { new { productId = await DishAsync("none"), quantity = 1 } } }), HttpStatusCode.Created);
         var printed = await cashier.PostAsync($"/api/v1/sales/{Id(sale, "saleId")}/print-receipt", null);
@@ -144,14 +149,17 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
 
         var bytes = await cashier.GetAsync($"/api/v1/print-jobs/{Id(job)}/escpos?width=58&drawer=true");
         Assert.Equal("application/octet-stream", bytes.Content.Headers.ContentType?.MediaType);
-        Assert.Equal([0x1B, 0x70, 0, 25, 250], (await bytes.Content.ReadAsByteArrayAsync())[^5..]);
+        var escPos = await bytes.Content.ReadAsByteArrayAsync();
+        Assert.Equal([0x1B, 0x70, 0, 25, 250], escPos[^5..]);
+        // The receipt's header is the template of the settings, its {name} filled in.
+        var text = System.Text.Encoding.GetEncoding(858).GetString(escPos);
+        Assert.True(text.Contains("Bienvenue\n") && text.Contains(S(settings, "name") + "\n"), text);
 
         var failed = await Call(cashier.PostAsJsonAsync($"/api/v1/print-jobs/{Id(job)}/result", new { success = false, error = "Plus de papier" }));
         Assert.Equal(("failed", "Plus de papier"), (S(failed, "status"), S(failed, "lastError")));
         Assert.Equal("pending", S(await Call(cashier.PostAsync($"/api/v1/print-jobs/{Id(job)}/retry", null)), "status"));
         Assert.Equal("printed", S(await Call(cashier.PostAsJsonAsync($"/api/v1/print-jobs/{Id(job)}/result", new { success = true })), "status"));
 
-        var owner = await api.AsAsync("owner");
         var printer = await Call(owner.PostAsJsonAsync("/api/v1/printers", new { name = "Bar", role = "bar", connection = "browser" }), HttpStatusCode.Created);
         Find(await cashier.GetFromJsonAsync<JsonElement>("/api/v1/printers"), Id(printer));
         await Call(owner.DeleteAsync($"/api/v1/printers/{Id(printer)}"), HttpStatusCode.NoContent);

@@ -191,7 +191,7 @@ public sealed class SettingsTests(DatabaseFixture db)
     }
 
     [Fact]
-    public async Task Trial_runs_from_first_sight_and_once_over_no_date_brings_it_back()
+    public async Task Trial_runs_from_first_sight_and_no_date_lengthens_it_or_brings_it_back()
     {
         var tenant = Guid.NewGuid();
         var trial = await Licenses().CurrentAsync(tenant, Guid.NewGuid());
@@ -206,5 +206,10 @@ public sealed class SettingsTests(DatabaseFixture db)
 
         var rewound = await Licenses(clock: new FixedClock(DateTimeOffset.UtcNow.AddDays(-20))).CurrentAsync(tenant, Guid.NewGuid());
         Assert.True(rewound is { CanOperate: false, ClockIssue: true });
+
+        // First seen with the clock a year ahead, then set back: the trial is closed while the clock is behind.
+        var ahead = Guid.NewGuid();
+        await Licenses(clock: new FixedClock(DateTimeOffset.UtcNow.AddYears(1))).CurrentAsync(ahead, Guid.NewGuid());
+        Assert.True(await Licenses().CurrentAsync(ahead, Guid.NewGuid()) is { CanOperate: false, ClockIssue: true, Message: not null });
     }
 }

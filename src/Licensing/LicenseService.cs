@@ -12,7 +12,8 @@ namespace Melvavel.LocalApi.Licensing;
 /// format IEEE P1363) rangé dans <c>licenses</c> et vérifié avec <c>Licensing:PublicKey</c> (PEM ou SPKI en
 /// base64). Sans licence valable, le tenant est en essai pendant <c>Licensing:TrialDays</c> jours comptés depuis
 /// la première fois que ce serveur l'a vu (<c>license_trials</c>). L'heure retenue ne recule jamais : une horloge
-/// remise en arrière garde la dernière heure vue et lève <see cref="LicenseView.ClockIssue"/>.
+/// remise en arrière garde la dernière heure vue et lève <see cref="LicenseView.ClockIssue"/> ; l'essai ne laisse
+/// alors pas travailler, pour qu'aucune date ne l'allonge.
 /// </summary>
 public sealed class LicenseService(NpgsqlDataSource dataSource, IOptions<LicensingOptions> options, TimeProvider clock)
 {
@@ -41,11 +42,11 @@ public sealed class LicenseService(NpgsqlDataSource dataSource, IOptions<Licensi
         {
             var start = Utc(seen.StartedAt);
             var until = start.AddDays(options.Value.TrialDays);
-            var open = at < until;
+            var open = at < until && !clockIssue;
             var left = DaysLeft(until, at);
             return new LicenseView(open ? "trial" : "expired", "trial", "trial", "Essai", open ? TrialFeatures : [],
                 null, true, null, start, until, until, left, open, clockIssue, trusted, null, null,
-                open ? null : "Période d'essai terminée : activez une licence pour continuer.",
+                open ? null : Warn(clockIssue, "Période d'essai terminée : activez une licence pour continuer."),
                 Warn(clockIssue, open && left <= 7 ? $"Période d'essai : {left} jour(s) restant(s)." : null));
         }
 

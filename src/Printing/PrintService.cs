@@ -17,15 +17,17 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
     /// <summary>Une ligne à préparer et son poste (kitchen, bar ; none ne s'imprime pas).</summary>
     public sealed record PreparationLine(string Name, decimal Quantity, string Station);
 
+    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
     private const string JobSelect = """
         select j.id as Id, j.document_type as DocumentType, j.source_id as SourceId, j.document_number as DocumentNumber,
                j.copy_number as CopyNumber, j.status as Status, coalesce(p.connection, 'browser') as Connection,
                coalesce(p.paper_width, 80) as PaperWidth, j.attempts as Attempts, j.last_error as LastError,
                j.printer_id as PrinterId, p.name as PrinterName, j.created_at as CreatedAt, j.printed_at as PrintedAt,
-               j.ticket as Ticket,
                case when j.document_type = 'receipt' and exists(select 1 from establishment_settings s
                       where s.establishment_id = j.establishment_id and s.settings->'logo'->>'path' is not null)
-                    then '/api/v1/establishments/' || j.establishment_id || '/logo' end as LogoUrl
+                    then '/api/v1/establishments/' || j.establishment_id || '/logo' end as LogoUrl,
+               j.ticket::text as Ticket
         from print_jobs j left join printers p on p.id = j.printer_id
         """;
 
@@ -70,7 +72,7 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
             await db.ExecuteAsync(InsertJob, new
             {
                 id = Guid.NewGuid(), tenantId, establishmentId, role = station.Key, documentType = "preparation", sourceType = route,
-                sourceId, documentNumber = label, station = station.Key, copyNumber, ticket = JsonSerializer.Serialize(ticket), userId,
+                sourceId, documentNumber = label, station = station.Key, copyNumber, ticket = JsonSerializer.Serialize(ticket, Json), userId,
             }, tx);
         }
     }
@@ -119,7 +121,8 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
         if (payments.Sum(p => p.Change ?? 0) is > 0 and var change) paid.Add(new("Monnaie rendue", change));
         var ticket = new Ticket
         {
-            Title = sale.Name, Template = sale.Template, Number = sale.DocumentNumber, Date = sale.Date, By = sale.ServedBy,
+            Title = sale.Name, Number = sale.DocumentNumber, Date = sale.Date, By = sale.ServedBy,
+            Template = sale.Template?.Replace("{name}", sale.Name).Replace("{address}", sale.Address).Replace("{phone}", sale.Phone),
             Customer = sale.Customer, Duplicate = copyNumber > 1, Lines = lines.ToList(), Totals = totals, Payments = paid,
             Header = [.. new[] { sale.Address, sale.Phone is null ? null : "Tél. " + sale.Phone }.OfType<string>().Where(s => s.Trim() != "")],
             Footer = [.. new[] { sale.Footer, options.Value.LegalNotice }.OfType<string>().Where(s => s.Trim() != "")],
@@ -128,7 +131,7 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
         await db.ExecuteAsync(InsertJob, new
         {
             id, tenantId = user.TenantId, establishmentId = user.EstablishmentId, role = "receipt", documentType = "receipt", sourceType = "sale",
-            sourceId = saleId, documentNumber = sale.DocumentNumber, station = (string?)null, copyNumber, ticket = JsonSerializer.Serialize(ticket), userId = user.UserId,
+            sourceId = saleId, documentNumber = sale.DocumentNumber, station = (string?)null, copyNumber, ticket = JsonSerializer.Serialize(ticket, Json), userId = user.UserId,
         }, tx);
         await tx.CommitAsync();
         return Outcome<PrintJobDto>.Ok((await LoadAsync(db, user, " and j.id = @id", new { id })).Single(), 201);
@@ -227,10 +230,13 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
     {
         var p = new DynamicParameters(args);
         p.AddDynamicParams(new { user.EstablishmentId, user.TenantId });
-        var jobs = (await db.QueryAsync<PrintJobDto>(JobSelect + " where j.establishment_id = @EstablishmentId and j.tenant_id = @TenantId"
-            + filter + " order by j.created_at desc limit 200", p)).ToList();
-        foreach (var job in jobs) job.Text = job.Ticket?.ToText(Ticket.Columns(job.PaperWidth));
-        return jobs;
+        return (await db.QueryAsync<PrintJobDto, string, PrintJobDto>(JobSelect + " where j.establishment_id = @EstablishmentId and j.tenant_id = @TenantId"
+            + filter + " order by j.created_at desc limit 200", (job, ticket) =>
+            {
+                job.Ticket = JsonSerializer.Deserialize<Ticket>(ticket, Json);
+                job.Text = job.Ticket?.ToText(Ticket.Columns(job.PaperWidth));
+                return job;
+            }, p, splitOn: "Ticket")).ToList();
     }
 
     private sealed class SaleRow

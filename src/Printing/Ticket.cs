@@ -1,9 +1,6 @@
-using System.Data;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text;
-using System.Text.Json;
-using Dapper;
 
 namespace Melvavel.LocalApi.Printing;
 
@@ -27,13 +24,9 @@ public sealed class Ticket
     public List<TicketAmount> Payments { get; set; } = [];
     public List<string> Footer { get; set; } = [];
 
-    /// <summary>Au chargement : page de code PC858 disponible, et colonne jsonb « ticket » lue par Dapper.</summary>
+    /// <summary>Au chargement : page de code PC858 disponible.</summary>
     [ModuleInitializer]
-    internal static void Register()
-    {
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        SqlMapper.AddTypeHandler(new JsonHandler());
-    }
+    internal static void Register() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
     /// <summary>Colonnes de texte en police A : 32 sur du 58 mm, 48 sur du 80 mm.</summary>
     public static int Columns(int paperWidth) => paperWidth == 58 ? 32 : 48;
@@ -53,8 +46,9 @@ public sealed class Ticket
         }
         var dash = new string('-', columns);
 
-        Center(Title.ToUpperInvariant());
-        foreach (var h in Header) Center(h);
+        // A template, when set, is the header in place of the title and its lines; its blank lines are left out.
+        if (string.IsNullOrWhiteSpace(Template)) { Center(Title.ToUpperInvariant()); foreach (var h in Header) Center(h); }
+        else foreach (var h in Template.Replace("\r", "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0)) Center(h);
         if (Duplicate) Center("*** DUPLICATA ***");
         Add(dash);
         Pair(Number ?? "", Date);
@@ -96,12 +90,6 @@ public sealed class Ticket
     /// <summary>Montants en unités avec espace des milliers : 12500 donne « 12 500 », 2.5 donne « 2.5 ».</summary>
     internal static string Amount(decimal v) => v.ToString("#,0.##", CultureInfo.InvariantCulture).Replace(',', ' ');
     private static string Qty(decimal q) => q.ToString("0.##", CultureInfo.InvariantCulture);
-
-    private sealed class JsonHandler : SqlMapper.TypeHandler<Ticket>
-    {
-        public override Ticket? Parse(object value) => JsonSerializer.Deserialize<Ticket>((string)value);
-        public override void SetValue(IDbDataParameter parameter, Ticket? value) => parameter.Value = JsonSerializer.Serialize(value);
-    }
 
     private static IEnumerable<string> Wrap(string s, int columns)
     {

@@ -1,4 +1,4 @@
-using System.Text;
+using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Dapper;
@@ -156,37 +156,22 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
     }
 
     /// <summary>
-    /// Sample receipt as plain text: 48 columns on 80 mm paper, 32 on 58 mm. The template, when given, is the
-    /// header with {name}, {address} and {phone} placeholders.
+    /// Sample receipt as plain text, laid out as a printed one (Ticket.ToText): 48 columns on 80 mm paper, 32 on
+    /// 58 mm. The template, when given, is the header with {name}, {address} and {phone} placeholders.
     /// </summary>
     public static Outcome<string> Preview(CurrentUser user, ReceiptPreviewRequest r)
     {
-        var width = r.PaperWidth is 58 or 80 ? Printing.Ticket.Columns(r.PaperWidth) : 0;
-        if (width == 0) return Outcome<string>.BadRequest("Largeur de papier : 58 ou 80 mm.");
-        var header = string.IsNullOrWhiteSpace(r.Template)
-            ? $"{r.Name?.ToUpperInvariant()}\n{r.Address}\n{(string.IsNullOrWhiteSpace(r.Phone) ? "" : "Tél. " + r.Phone)}"
-            : r.Template.Replace("{name}", r.Name).Replace("{address}", r.Address).Replace("{phone}", r.Phone);
-        var dash = new string('-', width);
-        string Line(string left, string right) => left + right.PadLeft(Math.Max(1, width - left.Length));
-        var sb = new StringBuilder();
-        void Centered(string? text)
+        if (r.PaperWidth is not (58 or 80)) return Outcome<string>.BadRequest("Largeur de papier : 58 ou 80 mm.");
+        var sample = new Printing.Ticket
         {
-            foreach (var raw in (text ?? "").Replace("\r", "").Split('\n'))
-                for (var line = raw.Trim(); line.Length > 0; line = line.Length > width ? line[width..] : "")
-                {
-                    var part = line.Length > width ? line[..width] : line;
-                    sb.AppendLine(new string(' ', (width - part.Length) / 2) + part);
-                }
-        }
-        Centered(header);
-        sb.AppendLine(dash);
-        sb.AppendLine(Line("2 x Article", "3 000"));
-        sb.AppendLine(Line("1 x Autre article", "1 500"));
-        sb.AppendLine(dash);
-        sb.AppendLine(Line("TOTAL", "4 500"));
-        sb.AppendLine(dash);
-        Centered(r.Footer);
-        return Outcome<string>.Ok(sb.ToString());
+            Title = r.Name ?? "", Number = "000001", Date = DateTime.Now.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture),
+            Template = r.Template?.Replace("{name}", r.Name).Replace("{address}", r.Address).Replace("{phone}", r.Phone),
+            Header = [.. new[] { r.Address, string.IsNullOrWhiteSpace(r.Phone) ? null : "Tél. " + r.Phone }.OfType<string>().Where(s => s.Trim() != "")],
+            Lines = [new("Article", 2, 1500, 3000), new("Autre article", 1, 1500, 1500)],
+            Totals = [new("TOTAL", 4500)],
+            Footer = [.. new[] { r.Footer }.OfType<string>().Where(s => s.Trim() != "")],
+        };
+        return Outcome<string>.Ok(sample.ToText(Printing.Ticket.Columns(r.PaperWidth)));
     }
 
     public async Task<IReadOnlyList<RegisterItem>> RegistersAsync(CurrentUser user)
