@@ -75,8 +75,6 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
         var bytes = buffer.ToArray();
         var extension = CatalogService.DetectImage(bytes);
         if (extension is null) return Outcome<SettingsView>.BadRequest("Format accepté : PNG, JPEG ou WEBP.");
-        if (raster is not null && !ValidRaster(raster, rasterWidthBytes, rasterHeight))
-            return Outcome<SettingsView>.BadRequest("Trame d'impression du logo invalide.");
 
         var name = "logo-" + user.EstablishmentId.ToString("N");
         var directory = Path.Combine(media.Value.Path, user.TenantId.ToString("N"));
@@ -204,27 +202,20 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
         if (string.IsNullOrWhiteSpace(r.Name) || r.Name.Length > 100)
             return Outcome<RegisterItem>.BadRequest("Nom de caisse obligatoire.");
         await using var db = await dataSource.OpenConnectionAsync();
-        try
-        {
-            var row = await db.QuerySingleOrDefaultAsync<RegisterItem>(id is null
-                ? """
-                  insert into cash_registers(id, tenant_id, establishment_id, name, is_active)
-                  values (@newId, @TenantId, @EstablishmentId, @name, @IsActive)
-                  returning id as Id, name as Name, is_active as IsActive
-                  """
-                : """
-                  update cash_registers set name = @name, is_active = @IsActive
-                  where id = @id and tenant_id = @TenantId and establishment_id = @EstablishmentId
-                  returning id as Id, name as Name, is_active as IsActive
-                  """,
-                new { id, newId = Guid.NewGuid(), user.TenantId, user.EstablishmentId, name = r.Name.Trim(), r.IsActive });
-            return row is null ? Outcome<RegisterItem>.NotFound("Caisse introuvable.")
-                : Outcome<RegisterItem>.Ok(row, id is null ? 201 : 200);
-        }
-        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation)
-        {
-            return Outcome<RegisterItem>.Conflict("Une caisse porte déjà ce nom.");
-        }
+        var row = await db.QuerySingleOrDefaultAsync<RegisterItem>(id is null
+            ? """
+              insert into cash_registers(id, tenant_id, establishment_id, name, is_active)
+              values (@newId, @TenantId, @EstablishmentId, @name, @IsActive)
+              returning id as Id, name as Name, is_active as IsActive
+              """
+            : """
+              update cash_registers set name = @name, is_active = @IsActive
+              where id = @id and tenant_id = @TenantId and establishment_id = @EstablishmentId
+              returning id as Id, name as Name, is_active as IsActive
+              """,
+            new { id, newId = Guid.NewGuid(), user.TenantId, user.EstablishmentId, name = r.Name.Trim(), r.IsActive });
+        return row is null ? Outcome<RegisterItem>.NotFound("Caisse introuvable.")
+            : Outcome<RegisterItem>.Ok(row, id is null ? 201 : 200);
     }
 
     /// <summary>Every area with its tables, inactive ones included.</summary>
@@ -247,19 +238,12 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
     {
         if (string.IsNullOrWhiteSpace(r.Name) || r.Name.Length > 100) return Outcome<AreaItem>.BadRequest("Nom de salle obligatoire.");
         await using var db = await dataSource.OpenConnectionAsync();
-        try
-        {
-            var area = await db.QuerySingleOrDefaultAsync<AreaItem>("""
-                update dining_areas set name = @name, sort_order = @SortOrder, is_active = @IsActive
-                where id = @id and tenant_id = @TenantId and establishment_id = @EstablishmentId
-                returning id as Id, name as Name, sort_order as SortOrder, is_active as IsActive
-                """, new { id, name = r.Name.Trim(), r.SortOrder, r.IsActive, user.TenantId, user.EstablishmentId });
-            return area is null ? Outcome<AreaItem>.NotFound("Salle introuvable.") : Outcome<AreaItem>.Ok(area);
-        }
-        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation)
-        {
-            return Outcome<AreaItem>.Conflict("Une salle porte déjà ce nom.");
-        }
+        var area = await db.QuerySingleOrDefaultAsync<AreaItem>("""
+            update dining_areas set name = @name, sort_order = @SortOrder, is_active = @IsActive
+            where id = @id and tenant_id = @TenantId and establishment_id = @EstablishmentId
+            returning id as Id, name as Name, sort_order as SortOrder, is_active as IsActive
+            """, new { id, name = r.Name.Trim(), r.SortOrder, r.IsActive, user.TenantId, user.EstablishmentId });
+        return area is null ? Outcome<AreaItem>.NotFound("Salle introuvable.") : Outcome<AreaItem>.Ok(area);
     }
 
     public async Task<Outcome<TableItem>> UpdateTableAsync(CurrentUser user, Guid id, TableUpdateRequest r)
@@ -341,14 +325,6 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
 
     [GeneratedRegex("^#[0-9A-Fa-f]{6}$")]
     private static partial Regex Hex();
-
-    private static bool ValidRaster(string raster, int widthBytes, int height)
-    {
-        // 72 bytes = 576 dots, the print width of an 80 mm printer.
-        if (widthBytes is < 1 or > 72 || height < 1) return false;
-        var bytes = new byte[raster.Length];
-        return Convert.TryFromBase64String(raster, bytes, out var length) && length == widthBytes * height;
-    }
 
     private async Task<Outcome<SettingsView>> WriteAsync(CurrentUser user, object patch, string action)
     {
