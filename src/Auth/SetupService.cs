@@ -15,7 +15,7 @@ public sealed class SetupOptions
 
 /// <summary>Première installation : l'établissement et le compte propriétaire.</summary>
 public sealed record SetupRequest(string EstablishmentName, string Username, string DisplayName, string Password,
-    string? Pin = null, string? Timezone = null, string? CurrencyCode = null);
+    string? Pin = null);
 
 public sealed record SetupStatus(bool Required);
 
@@ -27,7 +27,6 @@ public sealed record SetupDone(Guid TenantId, Guid EstablishmentId, Guid UserId)
 /// </summary>
 public sealed class SetupService(NpgsqlDataSource dataSource, IOptions<SetupOptions> options)
 {
-    const long LockKey = 340_684_000_066L;
     const string RequiredSql = """
         select not exists(select 1 from establishments where status = 'active')
             or not exists(select 1 from users where status = 'active')
@@ -41,22 +40,16 @@ public sealed class SetupService(NpgsqlDataSource dataSource, IOptions<SetupOpti
 
     public async Task<IResult> RunAsync(SetupRequest r, HttpContext http)
     {
-        var timezone = string.IsNullOrWhiteSpace(r.Timezone) ? options.Value.Timezone : r.Timezone.Trim();
-        var currency = (string.IsNullOrWhiteSpace(r.CurrencyCode) ? options.Value.CurrencyCode : r.CurrencyCode.Trim()).ToUpperInvariant();
+        var (timezone, currency) = (options.Value.Timezone, options.Value.CurrencyCode);
         var error = string.IsNullOrWhiteSpace(r.EstablishmentName) || r.EstablishmentName.Trim().Length > 200
                 ? "Nom de l'établissement obligatoire (200 caractères maximum)."
             : string.IsNullOrWhiteSpace(r.Username) ? "Identifiant obligatoire."
             : string.IsNullOrEmpty(r.Password) ? "Mot de passe obligatoire."
-            : UserAdminService.CheckProfile(r.DisplayName, r.Password, r.Pin)
-              ?? (currency.Length != 3 || !currency.All(char.IsAsciiLetterUpper) ? "Devise : code ISO à 3 lettres." : null);
+            : UserAdminService.CheckProfile(r.DisplayName, r.Password, r.Pin);
         if (error is not null) return Outcome<SetupDone>.BadRequest(error).ToResult();
 
         await using var db = await dataSource.OpenConnectionAsync();
-        if (!await db.ExecuteScalarAsync<bool>("select exists(select 1 from pg_timezone_names where name = @timezone)", new { timezone }))
-            return Outcome<SetupDone>.BadRequest("Fuseau horaire inconnu.").ToResult();
         await using var tx = await db.BeginTransactionAsync();
-        // Two concurrent first installs queue here; the second then finds the work done.
-        await db.ExecuteAsync("select pg_advisory_xact_lock(@LockKey)", new { LockKey }, tx);
         if (!await db.ExecuteScalarAsync<bool>(RequiredSql, transaction: tx))
             return Outcome<SetupDone>.Conflict("L'installation initiale est déjà faite.").ToResult();
 
