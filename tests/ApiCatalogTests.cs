@@ -83,7 +83,7 @@ public sealed class ApiCatalogTests(ApiFixture api) : IClassFixture<ApiFixture>
     {
         var owner = await api.AsAsync("owner");
         var (a, b) = (U("IMP-"), U("IMP-"));
-        var csv = new { csv = $"Nom;SKU;Prix TTC\nJus;{a};1 200,50\nSoda;{b};abc\n" };
+        var csv = new { csv = $"Nom;SKU;Prix\nJus;{a};1 200,50\nSoda;{b};abc\n" };
         var preview = await Call(owner.PostAsJsonAsync("/api/v1/catalog/import/preview", csv));
         Assert.Equal((true, 1, 1), (preview.GetProperty("preview").GetBoolean(), preview.GetProperty("created").GetInt32(), preview.GetProperty("rejected").GetInt32()));
         Assert.DoesNotContain((await owner.GetFromJsonAsync<JsonElement>("/api/v1/catalog/products")).EnumerateArray(), p => p.GetProperty("sku").GetString() == a);

@@ -72,7 +72,7 @@ public sealed class CatalogTests(DatabaseFixture db)
     {
         var user = await SiteAsync();
         var (a, b, category) = (Unique("IMP-"), Unique("IMP-"), Unique("Boissons "));
-        var csv = $"Nom;SKU;Prix TTC;Catégorie\nJus;{a};1 500,50;{category}\n;{Unique("IMP-")};abc;\nSoda;{b};800;{category}\n";
+        var csv = $"Nom;SKU;Prix;Catégorie\nJus;{a};1 500,50;{category}\n;{Unique("IMP-")};abc;\nSoda;{b};800;{category}\n";
 
         var preview = (await Catalog.ImportAsync(user, new ImportRequest(csv), true)).Value!;
         Assert.Equal((2, 0, 1), (preview.Created, preview.Updated, preview.Rejected));

@@ -553,14 +553,13 @@ public sealed partial class CatalogService(NpgsqlDataSource dataSource, IOptions
     /// <summary>Maps a folded CSV header to its import column; other headers are ignored.</summary>
     private static string ImportColumn(string header) => header switch
     {
-        "nom" or "name" or "produit" => "name",
-        "sku" or "reference" => "sku",
-        "prix" or "prix_ttc" or "price" => "price",
-        "categorie" or "category" => "category",
-        "poste" or "station" => "station",
-        "unite" or "unit" => "unit",
-        "code_barre" or "codes_barres" or "barcode" or "barcodes" => "barcodes",
-        "seuil" or "seuil_alerte" or "alert_threshold" => "threshold",
+        "nom" => "name",
+        "prix" => "price",
+        "categorie" => "category",
+        "poste" => "station",
+        "unite" => "unit",
+        "codes_barres" => "barcodes",
+        "seuil" => "threshold",
         _ => header,
     };
 

@@ -103,8 +103,6 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
         var payments = await db.QueryAsync<(string Method, decimal Amount, decimal? Change)>("""
             select method, amount, change_given from payments where sale_id = @saleId and status in ('confirmed','pending') order by created_at
             """, new { saleId }, tx);
-        // Serialises reprints of one sale, so two at once cannot get the same copy number.
-        await db.ExecuteAsync("select pg_advisory_xact_lock(hashtextextended(@k, 0))", new { k = "receipt:" + saleId }, tx);
         var copyNumber = 1 + await db.ExecuteScalarAsync<int>(
             "select count(*) from print_jobs where source_id = @saleId and document_type = 'receipt'", new { saleId }, tx);
 

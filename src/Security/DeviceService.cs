@@ -96,9 +96,9 @@ public sealed class DeviceService(NpgsqlDataSource dataSource, TlsInfo tls)
 
     public async Task<Outcome<EnrollmentCode>> CreateCodeAsync(CurrentUser user, EnrollmentCodeRequest r)
     {
-        if (string.IsNullOrWhiteSpace(r.Name) || r.Name.Trim().Length > 100)
-            return Outcome<EnrollmentCode>.BadRequest("Nom du poste obligatoire (100 caractères maximum).");
-        if (string.IsNullOrWhiteSpace(r.DeviceType) || r.DeviceType.Trim().Length > 50)
+        if (string.IsNullOrWhiteSpace(r.Name))
+            return Outcome<EnrollmentCode>.BadRequest("Nom du poste obligatoire.");
+        if (string.IsNullOrWhiteSpace(r.DeviceType))
             return Outcome<EnrollmentCode>.BadRequest("Type de poste obligatoire.");
 
         var code = string.Concat(Enumerable.Range(0, 8).Select(_ => CodeAlphabet[RandomNumberGenerator.GetInt32(CodeAlphabet.Length)]));
