@@ -7,14 +7,15 @@ create table dining_areas (
   name text not null,
   sort_order int not null default 0,
   is_active boolean not null default true,
-  created_at timestamptz not null default now()
+  created_at timestamptz not null default now(),
+  unique (id, establishment_id)
 );
 
 create table dining_tables (
   id uuid primary key,
   tenant_id uuid not null,
   establishment_id uuid not null references establishments(id),
-  area_id uuid not null references dining_areas(id),
+  area_id uuid not null,
   name text not null,
   capacity int not null default 4,
   sort_order int not null default 0,
@@ -22,7 +23,8 @@ create table dining_tables (
   is_active boolean not null default true,
   version bigint not null default 1,
   created_at timestamptz not null default now(),
-  unique (establishment_id, name)
+  unique (establishment_id, name),
+  foreign key (area_id, establishment_id) references dining_areas(id, establishment_id)
 );
 
 -- sale_id pointe vers sales (migration des ventes, postérieure) : pas de clé étrangère ici.

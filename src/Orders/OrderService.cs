@@ -592,9 +592,6 @@ public sealed class OrderService
         if (r.Capacity is < 1 or > 100) return Outcome<Guid>.BadRequest("Capacité invalide.");
         var id = Guid.NewGuid();
         await using var db = await dataSource.OpenConnectionAsync();
-        if (!await db.ExecuteScalarAsync<bool>("select exists(select 1 from dining_areas where id = @AreaId and establishment_id = @EstablishmentId)",
-                new { r.AreaId, user.EstablishmentId }))
-            return Outcome<Guid>.BadRequest("Salle inconnue.");
         try
         {
             await db.ExecuteAsync("""

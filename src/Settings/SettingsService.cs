@@ -251,10 +251,6 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
         if (string.IsNullOrWhiteSpace(r.Name) || r.Name.Length > 50) return Outcome<TableItem>.BadRequest("Nom de table obligatoire.");
         if (r.Capacity is < 1 or > 100) return Outcome<TableItem>.BadRequest("Capacité invalide.");
         await using var db = await dataSource.OpenConnectionAsync();
-        if (!await db.ExecuteScalarAsync<bool>(
-                "select exists(select 1 from dining_areas where id = @AreaId and establishment_id = @EstablishmentId)",
-                new { r.AreaId, user.EstablishmentId }))
-            return Outcome<TableItem>.BadRequest("Salle inconnue.");
         try
         {
             var table = await db.QuerySingleOrDefaultAsync<TableItem>($"""
@@ -268,6 +264,10 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
         catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation)
         {
             return Outcome<TableItem>.Conflict("Une table porte déjà ce nom.");
+        }
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.ForeignKeyViolation)
+        {
+            return Outcome<TableItem>.BadRequest("Salle inconnue.");
         }
     }
 
