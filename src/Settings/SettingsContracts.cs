@@ -31,7 +31,7 @@ public sealed record BrandView(
 /// <summary>Cuerpo de <c>PUT /api/settings/modules</c>.</summary>
 public sealed record ModulesRequest(List<string> Modules);
 
-/// <summary>Réponse de <c>GET /api/v1/settings</c> et des écritures de paramètres.</summary>
+/// <summary>Respuesta de <c>GET /api/v1/settings</c> y de las escrituras de parámetros.</summary>
 public sealed record SettingsView(
     string Name,
     string BusinessType,
