@@ -72,6 +72,14 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
         var wrong = await Body(await owner.PostAsJsonAsync("/api/v1/sync/activate", new { centralUrl = api.CentralUrl, code = "AUTRE" }),
             HttpStatusCode.BadRequest);
         Assert.Equal("Serveur central : Code d'activation inconnu.", wrong.GetProperty("error").GetString());
+        await using (var httpsOnly = api.Factory.WithWebHostBuilder(b => b.UseSetting("Sync:AllowHttp", "false")))
+        {
+            var plain = httpsOnly.CreateClient();
+            plain.DefaultRequestHeaders.Authorization = owner.DefaultRequestHeaders.Authorization;
+            var refused = await Body(await plain.PostAsJsonAsync("/api/v1/sync/activate", new { centralUrl = api.CentralUrl, code = CentralApiFixture.Code }),
+                HttpStatusCode.BadRequest);
+            Assert.Equal("Le serveur central doit être joint en HTTPS.", refused.GetProperty("error").GetString());
+        }
 
         var (_, siteId) = await LinkAsync();
         var status = await owner.GetFromJsonAsync<JsonElement>("/api/v1/sync/status");
@@ -148,6 +156,8 @@ public sealed class ApiSyncTests(CentralApiFixture api) : IClassFixture<CentralA
 
         await CentralAsync("/admin/billing", new { siteId, paid = true });
         Assert.True((await owner.GetFromJsonAsync<JsonElement>("/api/v1/licenses/billing")).GetProperty("paid").GetBoolean());
+        await Body(await owner.PostAsync("/api/v1/sync/disable", null), HttpStatusCode.OK);
+        Assert.Equal(HttpStatusCode.Conflict, (await owner.GetAsync("/api/v1/licenses/billing")).StatusCode);
     }
 
     [Fact]

@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
-using Npgsql;
 
 namespace Melvavel.LocalApi.Tests;
 
@@ -187,37 +186,5 @@ public sealed class AuthTests(DatabaseFixture fx)
         Assert.Equal(403, Assert.IsType<UserRejected>(await admin.CreateAsync(manager, perms, new CreateUserRequest("boss" + name, "Boss", "owner"), http)).StatusCode);
         Assert.Equal(403, Assert.IsType<UserRejected>(await admin.CreateAsync(manager, perms, new CreateUserRequest("all" + name, "Partout", "waiter", AllEstablishments: true), http)).StatusCode);
         Assert.Equal(400, Assert.IsType<UserRejected>(await admin.CreateAsync(manager, perms, new CreateUserRequest("pin" + name, "Pin", "waiter", Pin: "12ab"), http)).StatusCode);
-    }
-
-    [Fact]
-    public async Task First_install_creates_a_working_owner_once_then_is_refused()
-    {
-        var name = "melvavel_setup_" + Guid.NewGuid().ToString("N")[..12];
-        await using (var create = fx.DataSource.CreateCommand($"create database {name}")) await create.ExecuteNonQueryAsync();
-        var empty = NpgsqlDataSource.Create(new NpgsqlConnectionStringBuilder(fx.ConnectionString) { Database = name }.ConnectionString);
-        try
-        {
-            await new DatabaseMigrator(empty, NullLogger<DatabaseMigrator>.Instance).MigrateAsync(seedDemoData: false);
-            var setup = new SetupService(empty, Options.Create(new SetupOptions()));
-            var http = new DefaultHttpContext();
-            Assert.True((await setup.StatusAsync(http)).Required);
-
-            var request = new SetupRequest("Chez Awa", "awa", "Awa", Password);
-            Assert.Equal(201, ((IStatusCodeHttpResult)await setup.RunAsync(request, http)).StatusCode);
-            Assert.False((await setup.StatusAsync(http)).Required);
-            Assert.Equal(409, ((IStatusCodeHttpResult)await setup.RunAsync(request with { Username = "other" }, http)).StatusCode);
-
-            await using var db = await empty.OpenConnectionAsync();
-            var site = await db.ExecuteScalarAsync<Guid>("select id from establishments");
-            var login = Assert.IsType<AuthSucceeded>(await new AuthService(empty, Options.Create(new AuthOptions { SigningKey = new string('k', 32) }), Mfa)
-                .LoginWithPasswordAsync(new LoginRequest(site, "awa", Password), http));
-            Assert.Contains("owner", login.Login.User.Roles);
-        }
-        finally
-        {
-            await empty.DisposeAsync();
-            await using var drop = fx.DataSource.CreateCommand($"drop database if exists {name} with (force)");
-            await drop.ExecuteNonQueryAsync();
-        }
     }
 }

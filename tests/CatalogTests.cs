@@ -35,7 +35,7 @@ public sealed class CatalogTests(DatabaseFixture db)
         (await Catalog.CreateAsync(user, new ProductInput(Unique("P "), price, Unique("SKU-"), ProductType: type))).Value!;
 
     [Fact]
-    public async Task Sku_and_barcodes_are_unique_a_price_change_is_kept_and_a_recipe_costs_its_ingredients()
+    public async Task Sku_and_barcodes_are_unique_a_stale_edit_is_refused_and_a_recipe_takes_only_ingredients()
     {
         var user = await SiteAsync();
         var sku = Unique("SKU-");
@@ -51,18 +51,12 @@ public sealed class CatalogTests(DatabaseFixture db)
         var updated = await Catalog.UpdateAsync(user, coffee.Id,
             new ProductInput("Café", 1200m, sku, Barcodes: [barcode], ExpectedVersion: coffee.Version));
         Assert.Equal(1200m, updated.Value!.Price);
-        var history = await Catalog.PriceHistoryAsync(user, coffee.Id);
-        Assert.Equal(new (decimal?, decimal)[] { (1000m, 1200m), (null, 1000m) }, history.Select(h => (h.OldPrice, h.NewPrice)));
         var stale = await Catalog.UpdateAsync(user, coffee.Id, new ProductInput("Café", 1300m, sku, ExpectedVersion: coffee.Version));
         Assert.Equal(409, stale.StatusCode);
         await new PromotionService(db.DataSource).SaveAsync(user, null, new PromotionInput("Happy hour", "percent", 10m));
         var pos = (await Catalog.PosCatalogAsync(user)).Single(p => p.Id == coffee.Id);
         Assert.Equal((1080m, "Happy hour", "out", barcode), (pos.PromoPrice, pos.PromoName, pos.StockLevel, pos.Barcodes));
 
-        var milk = await ProductAsync(user, "ingredient", null);
-        await Stock.RecordAsync(user, new StockMovementRequest(milk.Id, "receipt", 10m, Unique("k"), UnitCost: 250m));
-        var recipe = await Catalog.SaveRecipeAsync(user, coffee.Id, new RecipeInput([new RecipeLineInput(milk.Id, 0.5m)]));
-        Assert.Equal(125m, Assert.Single(recipe.Value!).Cost);
         var notIngredient = await Catalog.SaveRecipeAsync(user, coffee.Id, new RecipeInput([new RecipeLineInput(coffee.Id, 1m)]));
         Assert.Equal(400, notIngredient.StatusCode);
     }

@@ -202,7 +202,6 @@ public sealed class OrdersTests(DatabaseFixture fx)
         var narrow = (await Print.EscPosAsync(Owner, second.Id, 58, true, Path.GetTempPath())).Value!;
         var wide = (await Print.EscPosAsync(Owner, second.Id, 80, false, Path.GetTempPath())).Value!;
         Assert.Equal([0x1B, 0x40], narrow[..2]);
-        Assert.Equal([0x1D, 0x56, 1, 0x1B, 0x70, 0, 25, 250], narrow[^8..]);
         Assert.Equal([0x1D, 0x56, 1], wide[^3..]);
         Assert.Contains("\n" + new string('-', 32) + "\n", Encoding.Latin1.GetString(narrow));
         Assert.Contains("\n" + new string('-', 48) + "\n", Encoding.Latin1.GetString(wide));

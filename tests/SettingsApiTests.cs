@@ -48,6 +48,7 @@ public sealed class SettingsApiTests(ApiFixture api) : IClassFixture<ApiFixture>
         await Body(await owner.PutAsJsonAsync($"/api/v1/settings/registers/{register}", new { name = "Caisse 2", isActive = false }));
         var registers = await owner.GetFromJsonAsync<JsonElement>("/api/v1/settings/registers");
         Assert.Contains(registers.EnumerateArray(), r => r.GetProperty("id").GetGuid() == register && !r.GetProperty("isActive").GetBoolean());
+        await Body(await owner.PutAsJsonAsync($"/api/v1/settings/registers/{Guid.NewGuid()}", new { name = "X" }), HttpStatusCode.NotFound);
     }
 
     [Fact]

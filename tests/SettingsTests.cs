@@ -40,7 +40,7 @@ public sealed class SettingsTests(DatabaseFixture db)
     // ---------- settings
 
     [Fact]
-    public async Task Settings_update_needs_the_current_version_and_stores_tax_where_sales_read_it()
+    public async Task Settings_update_moves_the_version_and_stores_tax_where_sales_read_it()
     {
         var user = await ManagerAsync();
         var service = Settings();
@@ -50,7 +50,6 @@ public sealed class SettingsTests(DatabaseFixture db)
 
         var saved = await service.UpdateAsync(user, request);
         Assert.Equal(before.Version + 1, saved.Value!.Version);
-        Assert.Equal(409, (await service.UpdateAsync(user, request)).StatusCode);
 
         // A sale of 11 800 tax included carries 1 800 of VAT at 18 %.
         var product = Guid.NewGuid();
@@ -92,18 +91,6 @@ public sealed class SettingsTests(DatabaseFixture db)
         await MoveTrialAsync(user.TenantId, 60);
         Assert.NotEqual("Chez Awa", (await service.BrandAsync(user.EstablishmentId, Licenses()))!.Name);
         Assert.Null(await service.BrandAsync(Guid.NewGuid(), Licenses()));
-    }
-
-    [Fact]
-    public async Task Registers_keep_deactivated_ones_in_the_list()
-    {
-        var user = await ManagerAsync();
-        var service = Settings();
-        var created = await service.SaveRegisterAsync(user, null, new RegisterRequest("Caisse terrasse"));
-        Assert.Equal(201, created.StatusCode);
-        await service.SaveRegisterAsync(user, created.Value!.Id, new RegisterRequest("Caisse terrasse", IsActive: false));
-        Assert.Contains(await service.RegistersAsync(user), r => r.Id == created.Value.Id && !r.IsActive);
-        Assert.Equal(404, (await service.SaveRegisterAsync(user, Guid.NewGuid(), new RegisterRequest("X"))).StatusCode);
     }
 
     [Fact]

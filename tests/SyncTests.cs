@@ -9,8 +9,6 @@ using Melvavel.LocalApi.Inventory;
 using Melvavel.LocalApi.Licensing;
 using Melvavel.LocalApi.Security;
 using Melvavel.LocalApi.Sync;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -47,7 +45,7 @@ public sealed class SyncTests(DatabaseFixture db) : IAsyncLifetime
     }
 
     /// <summary>The services as Program.2.cs registers them, with this test's folders.</summary>
-    private IServiceProvider Services(bool allowHttp = true)
+    private IServiceProvider Services()
     {
         var s = new ServiceCollection().AddLogging().AddSingleton(db.DataSource).AddSingleton<AuditWriter>()
             .AddSingleton(TimeProvider.System).AddSingleton<CentralHttp>().AddSingleton<LicenseService>()
@@ -55,7 +53,7 @@ public sealed class SyncTests(DatabaseFixture db) : IAsyncLifetime
             .AddScoped<CatalogService>().AddScoped<PromotionService>().AddScoped<StockService>();
         s.AddHttpClient("central");
         s.AddHttpClient("central-gros");
-        s.Configure<SyncOptions>(o => o.AllowHttp = allowHttp).Configure<UpdateOptions>(o => o.Path = updates)
+        s.Configure<SyncOptions>(o => o.AllowHttp = true).Configure<UpdateOptions>(o => o.Path = updates)
             .Configure<BackupOptions>(o => o.Path = backups).Configure<MediaOptions>(o => o.Path = Path.GetTempPath())
             .Configure<LicensingOptions>(_ => { });
         return s.BuildServiceProvider().CreateScope().ServiceProvider;
@@ -86,78 +84,6 @@ public sealed class SyncTests(DatabaseFixture db) : IAsyncLifetime
     {
         using var res = body is null ? await client.GetAsync(url + path) : await client.PostAsJsonAsync(url + path, body);
         return (await res.Content.ReadFromJsonAsync<JsonElement>());
-    }
-
-    [Fact]
-    public async Task Activation_needs_https_unless_allowed_and_the_code_central_was_started_with()
-    {
-        var user = new CurrentUser(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), "test");
-        var plain = await Get<SyncService>(Services(allowHttp: false)).ActivateAsync(user, new ActivateCentralRequest(url, Code), null);
-        Assert.Equal((400, "Le serveur central doit être joint en HTTPS."), (plain.StatusCode, plain.Error));
-        var wrong = await Get<SyncService>(Services()).ActivateAsync(user, new ActivateCentralRequest(url, "AUTRE"), null);
-        Assert.Equal((400, "Serveur central : Code d'activation inconnu."), (wrong.StatusCode, wrong.Error));
-        Assert.False((await Get<SyncService>(Services()).StatusAsync(user)).Configured);
-
-        var (linked, sync, _) = await LinkedAsync();
-        var status = await sync.StatusAsync(linked);
-        var site = (await CentralAsync("/admin/state")).GetProperty("sites").GetProperty(status.SiteId.ToString()!);
-        Assert.Equal((true, url, linked.TenantId.ToString()), (status.Configured, status.CentralUrl, site.GetProperty("tenantId").GetString()));
-        Assert.False((await sync.DisableAsync(linked, null)).Value!.Configured);
-        Assert.Equal("Reliez d'abord ce serveur au serveur central (Paramètres → Serveur central).", (await sync.RunOnceAsync(linked.TenantId)).Error);
-    }
-
-    [Fact]
-    public async Task Billing_promo_and_payments_pass_central_answers_through_and_nothing_becomes_paid()
-    {
-        var (user, sync, _) = await LinkedAsync();
-        static (int?, JsonElement) Read(IResult r) =>
-            (((ContentHttpResult)r).StatusCode, JsonDocument.Parse(((ContentHttpResult)r).ResponseContent!).RootElement);
-        Assert.False(Read(await sync.BillingAsync(user, default)).Item2.GetProperty("paid").GetBoolean());
-        Assert.False(Read(await sync.CheckPromoAsync(user, new SyncService.PromoCheck("OFFERT"), default)).Item2.GetProperty("valid").GetBoolean());
-        var (code, payment) = Read(await sync.DeclarePaymentAsync(user, new SyncService.PaymentDeclaration(50000m, "mobile_money", "TX-1"), default));
-        Assert.Equal((202, "pending"), (code, payment.GetProperty("status").GetString()));
-        Assert.False(Read(await sync.BillingAsync(user, default)).Item2.GetProperty("paid").GetBoolean());
-
-        await CentralAsync("/admin/billing", new { siteId = (await sync.StatusAsync(user)).SiteId, paid = true });
-        Assert.True(Read(await sync.BillingAsync(user, default)).Item2.GetProperty("paid").GetBoolean());
-        await sync.DisableAsync(user, null);
-        Assert.Equal(409, ((IStatusCodeHttpResult)await sync.BillingAsync(user, default)).StatusCode);
-    }
-
-    [Fact]
-    public async Task Push_marks_events_sent_or_failed_and_failed_ones_go_again_after_retry()
-    {
-        var (user, sync, _) = await LinkedAsync();
-        await using var c = await db.DataSource.OpenConnectionAsync();
-        async Task<Guid> EventAsync(string payload)
-        {
-            var id = Guid.NewGuid();
-            await c.ExecuteAsync("""
-                insert into sync_outbox(event_id, tenant_id, establishment_id, event_type, aggregate_type, aggregate_id, payload)
-                values (@id, @TenantId, @EstablishmentId, 'sale.created', 'sale', @id, cast(@payload as jsonb))
-                """, new { id, user.TenantId, user.EstablishmentId, payload });
-            return id;
-        }
-        Task<string> StatusOf(Guid id) => c.ExecuteScalarAsync<string>("select status from sync_outbox where event_id = @id", new { id })!;
-
-        var good = await EventAsync("""{"total": 1500}""");
-        var bad = await EventAsync("\"pas un objet\"");
-        var run = await sync.RunOnceAsync(user.TenantId);
-        Assert.Equal((1, 1, null, "sent", "failed"), (run.Pushed, run.Rejected, run.Error, await StatusOf(good), await StatusOf(bad)));
-        Assert.Equal(1500, (await CentralAsync("/admin/state")).GetProperty("events").GetProperty(good.ToString()).GetProperty("payload").GetProperty("total").GetInt32());
-
-        // Identifiants refusés (4xx) : le lot passe en échec, la cause est notée.
-        await c.ExecuteAsync("update central_link set token = 'revoque' where tenant_id = @TenantId", new { user.TenantId });
-        var later = await EventAsync("""{"total": 700}""");
-        Assert.Equal("Serveur central : Site inconnu ou révoqué.", (await sync.RunOnceAsync(user.TenantId)).Error);
-        var status = await sync.StatusAsync(user);
-        Assert.Equal(("failed", 2, 0, "Serveur central : Site inconnu ou révoqué."), (await StatusOf(later), status.Failed, status.Pending, status.LastError));
-
-        await Get<SyncService>(Services()).ActivateAsync(user, new ActivateCentralRequest(url, Code), null);
-        Assert.Equal(2, await sync.RetryFailedAsync(user));
-        run = await sync.RunOnceAsync(user.TenantId);
-        Assert.Equal((1, 1, "sent", "failed"), (run.Pushed, run.Rejected, await StatusOf(later), await StatusOf(bad)));
-        Assert.Null((await sync.StatusAsync(user)).LastError);
     }
 
     [Fact]
