@@ -23,7 +23,7 @@ public sealed class CentralApiFixture : ApiFixture
         Directory.CreateDirectory(Releases);
         var host = Environment.GetEnvironmentVariable("MELVAVEL_TEST_CENTRAL_HOST") ?? "localhost";
         central = Process.Start(new ProcessStartInfo("python3", [Path.Combine(root, "stubs", "central", "central.py"),
-            "--code", Code, "--host", host, "--port", "0", "--releases", Releases, "--data", Path.Combine(DataPath, "central")])
+            "--code", Code, "--host", host, "--port", "0", "--releases", Releases, "--data", Path.Combine(DataPath, "central"), "--test-billing"])
             { RedirectStandardOutput = true })!;
         CentralUrl = $"http://{host}:{(await central.StandardOutput.ReadLineAsync())!.Split(' ')[^1]}";
         Settings["Sync:AllowHttp"] = "true";

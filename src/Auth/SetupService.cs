@@ -6,7 +6,7 @@ using Melvavel.LocalApi.Data;
 
 namespace Melvavel.LocalApi.Auth;
 
-/// <summary>Section "Setup" : les valeurs par défaut du premier établissement.</summary>
+/// <summary>Section "Setup" : le fuseau horaire et la devise du premier établissement.</summary>
 public sealed class SetupOptions
 {
     public string Timezone { get; set; } = "Africa/Abidjan";

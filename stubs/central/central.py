@@ -2,7 +2,7 @@
 """Stand-in for the central server (not the real one): a small Python 3 stdlib HTTP server that answers the calls
 SyncService and UpdateService make. State lives in memory; backups are written under --data.
 
-Start:  python3 stubs/central/central.py --code CODE [--host localhost] [--port 8787] [--releases DIR] [--data DIR]
+Start:  python3 stubs/central/central.py --code CODE [--host localhost] [--port 8787] [--releases DIR] [--data DIR] [--test-billing]
 It prints "listening on PORT" once ready (--port 0 picks a free port).
 
 Paths and bodies (JSON, camelCase). Every /api/ path but activate needs "Authorization: Bearer <token>", else 401.
@@ -19,12 +19,12 @@ Paths and bodies (JSON, camelCase). Every /api/ path but activate needs "Authori
                             read from DIR/releases.json ([{component, version, fileName, notes?, sha256?}]); size and a
                             missing sha256 are computed from DIR/fileName
   GET  /api/releases/{id}/file -> the file's bytes
-  GET  /api/billing         -> {siteId, paid, plan}: unpaid unless a test's own call to /admin/billing set it
+  GET  /api/billing         -> {siteId, paid, plan}: always unpaid, unless a test's own call to /admin/billing set it
   POST /api/promo           {code} -> {code, valid:false, message}: recorded, never a payment
   POST /api/payments        {amount, method, reference} -> 202 {id, status:"pending"}: recorded, never a payment
-It never issues a licence. Operator side (tests and people):
+It never issues a licence. Operator side, for the tests:
   POST /admin/commands      {siteId, establishmentId, kind, payload, createdBy?, id?, seq?} -> {id, seq} (a known id is queued again)
-  POST /admin/billing       {siteId, paid}
+  POST /admin/billing       {siteId, paid}: only with --test-billing, which the tests pass; without it 404, billing stays unpaid
   GET  /admin/state         -> sites, events, commands, results, snapshots, backups, promos, payments
 """
 import argparse, hashlib, json, os, re, secrets, tempfile, threading, uuid
@@ -173,7 +173,7 @@ class Handler(BaseHTTPRequestHandler):
         b = self.json()
         if b.get("siteId") not in state["sites"]:
             return self.reply(404, {"error": "Site inconnu."})
-        if (method, p) == ("POST", "/admin/billing"):
+        if (method, p) == ("POST", "/admin/billing") and args.test_billing:
             state["sites"][b["siteId"]]["paid"] = bool(b.get("paid"))
             return self.reply(200, {"paid": state["sites"][b["siteId"]]["paid"]})
         if (method, p) == ("POST", "/admin/commands"):
@@ -194,6 +194,7 @@ if __name__ == "__main__":
     ap.add_argument("--port", type=int, default=8787)
     ap.add_argument("--releases")
     ap.add_argument("--data", default=os.path.join(tempfile.gettempdir(), "central-stand-in"))
+    ap.add_argument("--test-billing", action="store_true")
     args = ap.parse_args()
     server = ThreadingHTTPServer((args.host, args.port), Handler)
     print("listening on", server.server_address[1], flush=True)
