@@ -137,7 +137,7 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
         var owner = await api.AsAsync("owner");
         var settings = await owner.GetFromJsonAsync<JsonElement>("/api/v1/settings");
         await Call(owner.PutAsJsonAsync("/api/v1/settings", new { name = S(settings, "name"), businessType = S(settings, "businessType"),
-            receipt = new { template = "Bienvenue\n{name}" }, preparationAutoPrint = settings.GetProperty("preparationAutoPrint").GetBoolean(),
+            receipt = new { template = "Bienvenue\n{name}", phone = "" }, preparationAutoPrint = settings.GetProperty("preparationAutoPrint").GetBoolean(),
             expectedVersion = settings.GetProperty("version").GetInt64() }));
         var sale = await Call(cashier.PostAsJsonAsync("/api/v1/sales",
             new { idempotencyKey = U("s"), items = new[] { new { productId = await DishAsync("none"), quantity = 1 } } }), HttpStatusCode.Created);
@@ -146,6 +146,7 @@ public sealed class ApiOrdersTests(ApiFixture api) : IClassFixture<ApiFixture>
         Assert.Equal($"/api/v1/print-jobs/{Id(job)}", printed.Headers.Location?.OriginalString);
         Assert.Equal(("browser", 1), (S(job, "connection"), job.GetProperty("copyNumber").GetInt32()));
         Find(await cashier.GetFromJsonAsync<JsonElement>("/api/v1/print-jobs?status=pending"), Id(job));
+        Assert.Empty(job.GetProperty("ticket").GetProperty("header").EnumerateArray());
 
         var bytes = await cashier.GetAsync($"/api/v1/print-jobs/{Id(job)}/escpos?width=58&drawer=true");
         Assert.Equal("application/octet-stream", bytes.Content.Headers.ContentType?.MediaType);

@@ -122,7 +122,7 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
             Title = sale.Name, Number = sale.DocumentNumber, Date = sale.Date, By = sale.ServedBy,
             Template = sale.Template?.Replace("{name}", sale.Name).Replace("{address}", sale.Address).Replace("{phone}", sale.Phone),
             Customer = sale.Customer, Duplicate = copyNumber > 1, Lines = lines.ToList(), Totals = totals, Payments = paid,
-            Header = [.. new[] { sale.Address, sale.Phone is null ? null : "Tél. " + sale.Phone }.OfType<string>().Where(s => s.Trim() != "")],
+            Header = [.. new[] { sale.Address, string.IsNullOrWhiteSpace(sale.Phone) ? null : "Tél. " + sale.Phone }.OfType<string>().Where(s => s.Trim() != "")],
             Footer = [.. new[] { sale.Footer, options.Value.LegalNotice }.OfType<string>().Where(s => s.Trim() != "")],
         };
         var id = Guid.NewGuid();
