@@ -120,11 +120,10 @@ public sealed class PrintService(NpgsqlDataSource dataSource, IOptions<PrintingO
         var ticket = new Ticket
         {
             Title = sale.Name, Number = sale.DocumentNumber, Date = sale.Date, By = sale.ServedBy,
-            Template = sale.Template?.Replace("{name}", sale.Name).Replace("{address}", sale.Address).Replace("{phone}", sale.Phone),
             Customer = sale.Customer, Duplicate = copyNumber > 1, Lines = lines.ToList(), Totals = totals, Payments = paid,
-            Header = [.. new[] { sale.Address, string.IsNullOrWhiteSpace(sale.Phone) ? null : "Tél. " + sale.Phone }.OfType<string>().Where(s => s.Trim() != "")],
             Footer = [.. new[] { sale.Footer, options.Value.LegalNotice }.OfType<string>().Where(s => s.Trim() != "")],
         };
+        ticket.SetHead(sale.Address, sale.Phone, sale.Template);
         var id = Guid.NewGuid();
         await db.ExecuteAsync(InsertJob, new
         {

@@ -24,6 +24,16 @@ public sealed class Ticket
     public List<TicketAmount> Payments { get; set; } = [];
     public List<string> Footer { get; set; } = [];
 
+    /// <summary>
+    /// L'en-tête d'un reçu : le modèle, ses {name}, {address} et {phone} remplis, sinon l'adresse et le téléphone
+    /// (s'il n'est pas vide) sous le titre.
+    /// </summary>
+    public void SetHead(string? address, string? phone, string? template)
+    {
+        Template = template?.Replace("{name}", Title).Replace("{address}", address).Replace("{phone}", phone);
+        Header = [.. new[] { address, string.IsNullOrWhiteSpace(phone) ? null : "Tél. " + phone }.OfType<string>().Where(s => s.Trim() != "")];
+    }
+
     /// <summary>Au chargement : page de code PC858 disponible.</summary>
     [ModuleInitializer]
     internal static void Register() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);

@@ -163,12 +163,11 @@ public sealed partial class SettingsService(NpgsqlDataSource dataSource, IOption
         var sample = new Printing.Ticket
         {
             Title = r.Name ?? "", Number = "000001", Date = DateTime.Now.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture),
-            Template = r.Template?.Replace("{name}", r.Name).Replace("{address}", r.Address).Replace("{phone}", r.Phone),
-            Header = [.. new[] { r.Address, string.IsNullOrWhiteSpace(r.Phone) ? null : "Tél. " + r.Phone }.OfType<string>().Where(s => s.Trim() != "")],
             Lines = [new("Article", 2, 1500, 3000), new("Autre article", 1, 1500, 1500)],
             Totals = [new("TOTAL", 4500)],
             Footer = [.. new[] { r.Footer }.OfType<string>().Where(s => s.Trim() != "")],
         };
+        sample.SetHead(r.Address, r.Phone, r.Template);
         return Outcome<string>.Ok(sample.ToText(Printing.Ticket.Columns(r.PaperWidth)));
     }
 
