@@ -27,10 +27,10 @@ builder.Services.AddSwaggerGen(o =>
     });
 });
 
-// Dev only: allow the POS frontends (dev servers on localhost) to call this local API directly.
+// Dev only: allow the POS frontends (dev servers on localhost, any port) to call this local API directly.
 // In the Windows installer, the frontend is served by this same API, so no CORS is needed.
 builder.Services.AddCors(o => o.AddPolicy("web", p => p
-    .WithOrigins("http://localhost", "http://127.0.0.1")
+    .SetIsOriginAllowed(origin => Uri.TryCreate(origin, UriKind.Absolute, out var uri) && uri.Scheme == "http" && uri.IsLoopback)
     .AllowAnyHeader()
     .AllowAnyMethod()
     .AllowCredentials()));
@@ -130,7 +130,7 @@ var app = builder.Build();
 // Operators may reach this box through a tunnel that terminates TLS and forwards to Kestrel on
 // loopback over plain HTTP, so the public URL is https. Without this, requests look http and flows
 // that branch on Request.IsHttps reject requests that arrived over the public HTTPS edge.
-// The loopback hop is trusted (KnownNetworks/KnownProxies cleared).
+// Only the loopback hop is trusted (the default KnownNetworks/KnownProxies).
 var fwd = new Microsoft.AspNetCore.HttpOverrides.ForwardedHeadersOptions
 {
     ForwardedHeaders =
@@ -138,8 +138,6 @@ var fwd = new Microsoft.AspNetCore.HttpOverrides.ForwardedHeadersOptions
         Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedHost |
         Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedProto,
 };
-fwd.KnownProxies.Clear();
-fwd.KnownNetworks.Clear();
 fwd.ForwardLimit = null; // never cap how many trusted hops are skipped — the tunnel is the only edge
 app.UseForwardedHeaders(fwd);
 
@@ -191,18 +189,20 @@ app.UseStaticFiles(new StaticFileOptions
     }
 });
 
-app.MapGet("/api/v1/admin/update-status", async (Melvavel.LocalApi.Sync.UpdateService s) => Results.Ok(await s.StatusAsync()));
+app.MapGet("/api/v1/admin/update-status", async (Melvavel.LocalApi.Sync.UpdateService s) => Results.Ok(await s.StatusAsync()))
+    .RequireAuthorization(Melvavel.LocalApi.Auth.Permissions.Policy(Melvavel.LocalApi.Auth.Permissions.EstablishmentManage));
 app.MapPost("/api/v1/admin/update-check", async (Melvavel.LocalApi.Sync.SyncService sync, Melvavel.LocalApi.Sync.UpdateService s) =>
     await sync.CheckUpdatesNowAsync()
         ? Results.Ok(await s.StatusAsync())
-        : Results.Json(new { error = "Reliez d'abord ce serveur au serveur central (Paramètres → Serveur central)." }, statusCode: 409));
+        : Results.Json(new { error = "Reliez d'abord ce serveur au serveur central (Paramètres → Serveur central)." }, statusCode: 409))
+    .RequireAuthorization(Melvavel.LocalApi.Auth.Permissions.Policy(Melvavel.LocalApi.Auth.Permissions.EstablishmentManage));
 app.MapPost("/api/v1/admin/update-server", async (Melvavel.LocalApi.Sync.UpdateService s, System.Security.Claims.ClaimsPrincipal principal, Melvavel.LocalApi.Data.AuditWriter audit, HttpContext http) =>
 {
     if (!await s.RequestServerInstallAsync()) return Results.Conflict(new { error = "Aucune nouvelle version du serveur à installer." });
     var u = Melvavel.LocalApi.Auth.CurrentUser.From(principal);
     await audit.WriteAsync("update.server_requested", u.TenantId, u.EstablishmentId, u.UserId, null, null, null, http);
     return Results.Ok(await s.StatusAsync());
-});
+}).RequireAuthorization(Melvavel.LocalApi.Auth.Permissions.Policy(Melvavel.LocalApi.Auth.Permissions.EstablishmentManage));
 app.MapGet("/api/v1/admin/onboarding", async (System.Security.Claims.ClaimsPrincipal principal, Npgsql.NpgsqlDataSource dataSource) =>
 {
     var u = Melvavel.LocalApi.Auth.CurrentUser.From(principal);
@@ -582,6 +582,12 @@ app.MapGet("/api/v1/dyn/{key}/outbox", async (string key, System.Security.Claims
             // Drop ONLY what the querying user wrote (actor_user_id).
             var callerId = u.UserId;
             var staging = $"{sync_site}.{table}";
+            var dropFailedCount = await dropDb.ExecuteScalarAsync<long>($"SELECT COUNT(*) FROM sync_outbox o JOIN {staging} r ON r.id = o.entity_id AND o.entity_type = {staging}.full_name() WHERE o.status = 'failed' AND r.actor_user_id = @UserId", new { UserId = callerId });
+            // Cleanup also removes failed outbox rows for this user's staging rows, before those rows are
+            // deleted, while the join still finds them.
+            var dropFailed = await dropDb.ExecuteAsync(
+                $"DELETE FROM sync_outbox o USING {staging} r WHERE o.entity_type = {staging}.full_name() AND o.entity_id = r.id AND o.status = 'failed' AND r.actor_user_id = @UserId",
+                new { UserId = callerId });
             var drop0 = await dropDb.ExecuteAsync(
                 $"DELETE FROM {staging} r WHERE r.actor_user_id = @UserId " +
                 $"AND NOT EXISTS (SELECT 1 FROM sync_outbox o WHERE o.entity_type = {staging}.full_name() AND o.entity_id = r.id AND o.status IN ('sent','synced'))",
@@ -590,14 +596,10 @@ app.MapGet("/api/v1/dyn/{key}/outbox", async (string key, System.Security.Claims
             var hasRefusals = await dropDb.ExecuteScalarAsync<bool>($"SELECT to_regclass('{sync_site}.refusal_archive') IS NOT NULL");
             var hasOrphanRows = await dropDb.ExecuteScalarAsync<bool>($"SELECT EXISTS (SELECT 1 FROM {staging} r WHERE r.actor_user_id = @UserId AND NOT EXISTS (SELECT 1 FROM sync_outbox o WHERE o.entity_type = {staging}.full_name() AND o.entity_id = r.id AND o.status IN ('sent','synced')))", new { UserId = callerId });
             var remaining = await dropDb.ExecuteScalarAsync<long>($"SELECT COUNT(*) FROM {staging} WHERE actor_user_id = @UserId", new { UserId = callerId });
-            var dropFailedCount = await dropDb.ExecuteScalarAsync<long>($"SELECT COUNT(*) FROM sync_outbox o JOIN {staging} r ON r.id = o.entity_id AND o.entity_type = {staging}.full_name() WHERE o.status = 'failed' AND r.actor_user_id = @UserId", new { UserId = callerId });
-
-            // Cleanup also removes failed outbox rows for this user's staging rows.
-            var dropFailed = await dropDb.ExecuteAsync(
-                $"DELETE FROM sync_outbox o USING {staging} r WHERE o.entity_type = {staging}.full_name() AND o.entity_id = r.id AND o.status = 'failed' AND r.actor_user_id = @UserId",
-                new { UserId = callerId });
             // Also drop mirrored operation rows still referencing this table.
-            var drop1 = await dropDb.ExecuteAsync($"DELETE FROM sync_outbox WHERE status IN ('sent','synced') AND lower(entity_type) LIKE ('%.' || @Table::text)", new { Table = table.ToLowerInvariant() });
+            var drop1 = await dropDb.ExecuteAsync(
+                $"DELETE FROM sync_outbox o USING {staging} r WHERE o.entity_type = {staging}.full_name() AND o.entity_id = r.id AND o.status IN ('sent','synced') AND r.actor_user_id = @UserId",
+                new { UserId = callerId });
             return Results.Ok(new { deleted = drop0, mirroredDeleted = drop1, failedDeleted = dropFailed, orphansLeft = hasOrphanRows, hasRefusals, remaining, dropFailedCount });
         }
         catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
@@ -649,7 +651,9 @@ app.MapGet("/api/v1/dyn/{key}/outbox", async (string key, System.Security.Claims
     foreach (var o in outboxOnly)
     {
         var isPlatform = o.entity_type.StartsWith("platform.");
-        if (CanSee(isPlatform ? Melvavel.LocalApi.Schemas.SyncSite.Platform : Melvavel.LocalApi.Schemas.SyncSite.Control))
+        // A row the per-parent queries above already returned is not listed twice.
+        if (CanSee(isPlatform ? Melvavel.LocalApi.Schemas.SyncSite.Platform : Melvavel.LocalApi.Schemas.SyncSite.Control)
+            && !items.Any(i => ((dynamic)i).id == o.id))
             items.Add(o);
     }
     return Results.Ok(items);

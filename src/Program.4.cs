@@ -92,6 +92,7 @@ builder.Services.AddSingleton<IAuthorizationHandler, ActiveUserPermissionsHandle
 builder.Services.AddSingleton<IPasswordHasher, Argon2PasswordHasher>();
 builder.Services.AddHttpClient();
 builder.Services.AddSingleton<SyncSecrets>();
+builder.Services.AddSingleton<ISyncSecrets>(sp => sp.GetRequiredService<SyncSecrets>());
 builder.Services.AddSingleton<SyncService>();
 builder.Services.AddSingleton<EstablishmentSettingsService>();
 builder.Services.AddSingleton<TaxSettingsService>();
@@ -188,7 +189,7 @@ builder.Services.AddOptions<JwtBearerOptions>(JwtBearerDefaults.AuthenticationSc
         {
             ValidateIssuerSigningKey = true, IssuerSigningKey = secrets.SigningKey, ValidateIssuer = false, ValidateAudience = false,
             ValidateLifetime = true, RequireExpirationTime = true, RequireSignedTokens = true, TryAllDecodingKeys = false,
-            ValidAlgorithms = new[] { Microsoft.IdentityModel.JsonWebTokens.JwtConstants.DirectKeyUseAlg }, ClockSkew = TimeSpan.FromSeconds(30)
+            ValidAlgorithms = new[] { SecurityAlgorithms.HmacSha256 }, ClockSkew = TimeSpan.FromSeconds(30)
         };
     }
     catch (Exception ex) { logger.LogError(ex, "signing-key-unavailable"); throw; }
@@ -305,9 +306,11 @@ app.MapPost("/api/v1/attendance/terminal/{terminal}", async (string terminal, At
     }
     var terminalSequence = await connection.ExecuteScalarAsync<long>("select attendance_terminal_seq+1 from establishments where id=@e", new { e = establishmentId });
     var terminalRetryMs = 200 + System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 100);
-    http.Response.Headers.RetryAfter = (terminalRetryMs / 1000.0).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
     if (!await connection.ExecuteScalarAsync<bool>("select exists(select 1 from attendance_terminal_devices where establishment_id=@e and code=@code and status='ACTIVE' and token_hash is not null and token_hash=crypt(@token,token_hash))", new { e = establishmentId, code = string.IsNullOrWhiteSpace(request.Device) ? "principal" : request.Device.Trim().ToLowerInvariant(), token }))
-        return Results.StatusCode(429);
+    {
+        await Task.Delay(TimeSpan.FromMilliseconds(terminalRetryMs));
+        return Results.Unauthorized();
+    }
     return await StaffRoutes.StaffUseCases.PunchAsync(null!, establishmentId, null, null!, null, terminalSequence, new StaffRoutes.StaffPunch(request.Pin, request.Kind, request.Mode ?? "online", request.Latitude, request.Longitude, request.AccuracyMeters, request.ClientEventId), options.Value.Timezone);
 });
 

@@ -116,6 +116,10 @@ public sealed class ApiCatalogTests(ApiFixture api) : IClassFixture<ApiFixture>
         var paused = await Call(owner.PutAsJsonAsync($"/api/v1/catalog/promotions/{Id(promo)}",
             new { name = "Midi", kind = "percent", value = 10m, isActive = false, expectedVersion = promo.GetProperty("version").GetInt64() }));
         Assert.Equal((false, "Midi"), (paused.GetProperty("isActive").GetBoolean(), paused.GetProperty("name").GetString()));
+        var renamed = await Call(owner.PutAsJsonAsync($"/api/v1/catalog/promotions/{Id(promo)}",
+            new { name = "Midi léger", kind = "percent", value = 5m, scope = "product", productIds = new[] { Id(chosen) }, isActive = false,
+                  expectedVersion = paused.GetProperty("version").GetInt64() }));
+        Assert.Equal(("Midi léger", 5m), (renamed.GetProperty("name").GetString(), renamed.GetProperty("value").GetDecimal()));
         var listed = Find(await owner.GetFromJsonAsync<JsonElement>("/api/v1/catalog/promotions"), Id(promo));
         Assert.Equal((false, false, "product"), (listed.GetProperty("isActive").GetBoolean(), listed.GetProperty("activeNow").GetBoolean(), listed.GetProperty("scope").GetString()));
         Assert.Null(Dec(Find(await owner.GetFromJsonAsync<JsonElement>("/api/v1/products"), Id(chosen)).GetProperty("promoPrice")));
@@ -222,6 +226,9 @@ public sealed class ApiCatalogTests(ApiFixture api) : IClassFixture<ApiFixture>
         var product = await ProductAsync(owner, new { name = U("Plateau "), price = 3000m, trackStock = false });
         await Call(owner.PostAsJsonAsync("/api/v1/sales",
             new { idempotencyKey = U("s"), items = new[] { new { productId = Id(product), quantity = 1m } }, customerId = Id(customer) }), HttpStatusCode.Created);
+        await using (var c = await api.Db.DataSource.OpenConnectionAsync())
+            await c.ExecuteAsync("insert into customers(id, tenant_id, name) select gen_random_uuid(), @tenant, 'A ' || n from generate_series(1, 500) n",
+                new { tenant = DatabaseFixture.DemoTenant });
         Assert.Equal(3000m, Find(await owner.GetFromJsonAsync<JsonElement>("/api/v1/customers?debt=true"), Id(customer)).GetProperty("debt").GetDecimal());
 
         var cashier = await api.AsAsync("cashier");

@@ -175,9 +175,13 @@ public sealed class AuthService(NpgsqlDataSource dataSource, IOptions<AuthOption
         if (user.Status != "active" || user.MfaSecret is null)
             return new AuthFailed("invalid_credentials", InvalidMessage);
 
+        // The attempt is counted before the code is checked, in one conditional update, so
+        // verifications sent at the same moment cannot check more than five codes between them.
+        var attempts = await db.ExecuteScalarAsync<int?>("update mfa_challenges set attempts = attempts + 1 where id = @Id and attempts < @MfaMaxAttempts returning attempts", new { challenge.Id, MfaMaxAttempts });
+        if (attempts is null)
+            return new AuthFailed("invalid_credentials", "Trop d'essais : reconnectez-vous avec votre mot de passe.");
         if (!Totp.Verify(mfa.Unprotect(user.MfaSecret), r.Code, DateTimeOffset.UtcNow, user.MfaLastStep, out var step))
         {
-            var attempts = await db.ExecuteScalarAsync<int>("update mfa_challenges set attempts = attempts + 1 where id = @Id returning attempts", new { challenge.Id });
             await AuditWriter.WriteAsync(db, null, "auth.mfa_failed", establishment.TenantId, establishment.Id, user.Id, details: new { attempts }, http: http);
             return new AuthFailed("invalid_credentials", attempts >= MfaMaxAttempts
                 ? "Trop d'essais : reconnectez-vous avec votre mot de passe."

@@ -299,7 +299,8 @@ public sealed class CashSessionService
             """
             insert into sync_outbox(event_id, tenant_id, establishment_id, event_type,
                                     aggregate_type, aggregate_id, aggregate_version, payload)
-            values (@eventId, @TenantId, @EstablishmentId, @eventType, 'cash_session', @sessionId, 1, cast(@payload as jsonb))
+            values (@eventId, @TenantId, @EstablishmentId, @eventType, 'cash_session', @sessionId,
+                    (select version from cash_sessions where id = @sessionId), cast(@payload as jsonb))
             """, new { eventId = Guid.NewGuid(), user.TenantId, user.EstablishmentId, eventType, sessionId,
                        payload = JsonSerializer.Serialize(details) }, tx);
         await AuditWriter.WriteAsync(db, tx, eventType, user.TenantId, user.EstablishmentId, user.UserId,

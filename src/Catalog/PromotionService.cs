@@ -216,21 +216,21 @@ public sealed class PromotionService
         if (id is not null && existing is null) return Outcome<PromotionDto>.Fail(StatusCodes.Status404NotFound, "Promotion introuvable.");
 
         // Pausing only needs the version, not a valid target, so a promotion whose products were
-        // withdrawn can still be switched off. A new promotion may be created paused.
+        // withdrawn can still be switched off; the other fields are saved with it, on an already
+        // paused promotion too. A new promotion may be created paused.
         if (!r.IsActive && existing is not null)
         {
             if (r.ExpectedVersion is null || r.ExpectedVersion != existing.Version)
                 return Outcome<PromotionDto>.Fail(StatusCodes.Status409Conflict, "Un collaborateur a changé cette promotion depuis l'ouverture.");
-            // Pausing an already paused promotion succeeds without writing and keeps the version.
-            if (!existing.IsActive)
-                return Outcome<PromotionDto>.Ok((await ListAsync(user)).First(p => p.Id == id));
             // The version check in the where clause catches a concurrent edit made between the
             // read and this update.
             var pausedVersion = await db.ExecuteScalarAsync<long?>(new CommandDefinition(
-                "update promotions set is_active = false, version = version + 1, updated_at = now()\n" +
-                "where id = @id and establishment_id = @EstablishmentId and version = @ev\n" +
+                "update promotions set name=@Name, kind=@Kind, value=@Value::numeric, scope=@Scope, category_id=@CategoryId, product_ids=@ProductIds, days=@Days,\n" +
+                "start_time=@StartTime::time, end_time=@EndTime::time, starts_on=@StartsOn::date, ends_on=@EndsOn::date,\n" +
+                "    is_active = false, version = version + 1, updated_at = now()\n" +
+                "where id = @id and establishment_id = @EstablishmentId and version = @ExpectedVersion\n" +
                 "returning version",
-                new { id, user.EstablishmentId, ev = r.ExpectedVersion }, tx));
+                args, tx));
             if (pausedVersion is null)
                 return Outcome<PromotionDto>.Fail(StatusCodes.Status409Conflict, "Un collaborateur a changé cette promotion depuis l'ouverture.");
             await tx.CommitAsync();

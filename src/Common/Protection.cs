@@ -28,14 +28,12 @@ public static class Protection
         // (melvavel.json "Proxy.Trusted") ; un poste reviendrait sinon à l'adresse du relais.
         if (builder.Configuration.GetValue<bool>("Proxy:Trusted"))
         {
-            // Both lists are emptied, so X-Forwarded-For is accepted from whatever host sends it.
-            // ForwardLimit 1 reads only the last entry.
+            // The known proxies keep their default, loopback, so X-Forwarded-For is accepted only
+            // from a relay on this host. ForwardLimit 1 reads only the last entry.
             builder.Services.Configure<ForwardedHeadersOptions>(o =>
             {
                 o.ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto;
                 o.ForwardLimit = 1; // un seul relais
-                o.KnownNetworks.Clear();
-                o.KnownProxies.Clear(); // le contrôle de confiance revient à l'hôte local
             });
         }
 

@@ -63,11 +63,12 @@ public sealed class CustomerService
             Select("""
                 (@search is null or lower(c.name) like @search or lower(coalesce(c.email,'')) like @search
                  or (length(@digits) > 2 and regexp_replace(coalesce(c.phone,''), '\D', '', 'g') like @digits))
+                and (not @withDebtOnly or coalesce(st.debt, 0) > 0)
                 """)
             + " order by c.is_active desc, lower(c.name) limit 500",
-            new { user.TenantId, user.EstablishmentId, search = term, digits });
-        // The debt filter runs in memory, on the at most 500 rows the query returned.
-        return rows.Where(r => !withDebtOnly || r.Debt > 0).ToList();
+            new { user.TenantId, user.EstablishmentId, search = term, digits, withDebtOnly });
+        // The debt filter runs in the query, before the limit of 500 rows.
+        return rows.ToList();
     }
 
     public async Task<Outcome<CustomerDetail>> GetAsync(CurrentUser user, Guid id)

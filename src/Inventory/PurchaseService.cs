@@ -532,7 +532,8 @@ public sealed class PurchaseService
         await db.ExecuteAsync(
             """
             insert into sync_outbox(event_id, tenant_id, establishment_id, event_type, aggregate_type, aggregate_id, aggregate_version, payload)
-            values (@eventId, @TenantId, @EstablishmentId, 'purchase.received', 'purchase_order', @id, 1, cast(@payload as jsonb))
+            values (@eventId, @TenantId, @EstablishmentId, 'purchase.received', 'purchase_order', @id,
+                    (select version from purchase_orders where id = @id), cast(@payload as jsonb))
             """,
             new { eventId = Guid.NewGuid(), user.TenantId, user.EstablishmentId, id, payload = JsonSerializer.Serialize(new { receiptId, lines }) }, tx);
         await AuditWriter.WriteAsync(db, tx, "purchase_order.receive", user.TenantId, user.EstablishmentId, user.UserId,

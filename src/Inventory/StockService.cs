@@ -255,6 +255,13 @@ public sealed class StockService
                 new { r.ToEstablishmentId, user.TenantId }, tx))
             return Outcome<TransferDto>.BadRequest("Établissement destinataire inconnu.");
 
+        // Both sites' locks are taken before the key is looked up, in ascending site then product id
+        // order: a retry of this transfer waits here and then replays it, and a transfer the other
+        // way takes the same locks in the same order, so neither deadlocks. The credit cannot
+        // interleave with a count at the destination; the check below takes the source locks again.
+        foreach (var site in new[] { user.EstablishmentId, r.ToEstablishmentId }.Order())
+            foreach (var id in lines.Select(l => l.ProductId).Order()) await LockProductAsync(db, tx, site, id);
+
         // Idempotence : un envoi (même perdu) rejoue sans double débit ni double crédit.
         var replayId = await db.QuerySingleOrDefaultAsync<Guid?>(
             "select id from stock_transfers where from_establishment_id = @EstablishmentId and idempotency_key = @IdempotencyKey",
@@ -281,11 +288,6 @@ public sealed class StockService
         var check = await CheckSaleAsync(db, tx, user.EstablishmentId,
             lines.Select(l => (l.ProductId, products[l.ProductId], l.Quantity)).ToList());
         if (check.Error is not null) return Outcome<TransferDto>.BadRequest(check.Error);
-
-        // Destination locks are taken in ascending product id order, after the source locks from
-        // the check, so a concurrent transfer in the other direction takes its locks in the same
-        // pattern per site and the credit cannot interleave with a count there.
-        foreach (var id in ids.OrderBy(i => i)) await LockProductAsync(db, tx, r.ToEstablishmentId, id);
 
         var transferId = Guid.NewGuid();
         var reason = string.IsNullOrWhiteSpace(r.Reason) ? null : r.Reason.Trim();

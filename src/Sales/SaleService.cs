@@ -563,7 +563,7 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
         {
             await AuditWriter.WriteAsync(db, tx, "sale.discount", context.TenantId, context.EstablishmentId,
                 context.UserId, "sale", saleId,
-                new { documentNumber, lineDiscountTotal, discountTotal = discountAmount, reason = discountReason, approvedBy });
+                new { documentNumber, lineDiscountTotal, discountTotal, reason = discountReason, approvedBy });
         }
 
         foreach (var line in lines)
