@@ -215,6 +215,14 @@ public sealed class PromotionService
             new { id, er = user.EstablishmentId }, tx))).FirstOrDefault();
         if (id is not null && existing is null) return Outcome<PromotionDto>.Fail(StatusCodes.Status404NotFound, "Promotion introuvable.");
 
+        // One update for a pause and an edit alike; IsActive is false when pausing.
+        const string UpdateSql =
+            "update promotions set name=@Name, kind=@Kind, value=@Value::numeric, scope=@Scope, category_id=@CategoryId, product_ids=@ProductIds, days=@Days,\n" +
+            "start_time=@StartTime::time, end_time=@EndTime::time, starts_on=@StartsOn::date, ends_on=@EndsOn::date, is_active=@IsActive,\n" +
+            "    version=version+1, updated_at=now()\n" +
+            "where id=@id and establishment_id=@EstablishmentId and tenant_id=@TenantId and version=@ExpectedVersion\n" +
+            "returning version";
+
         // Pausing only needs the version, not a valid target, so a promotion whose products were
         // withdrawn can still be switched off; the other fields are saved with it, on an already
         // paused promotion too. A new promotion may be created paused.
@@ -224,13 +232,7 @@ public sealed class PromotionService
                 return Outcome<PromotionDto>.Fail(StatusCodes.Status409Conflict, "Un collaborateur a changé cette promotion depuis l'ouverture.");
             // The version check in the where clause catches a concurrent edit made between the
             // read and this update.
-            var pausedVersion = await db.ExecuteScalarAsync<long?>(new CommandDefinition(
-                "update promotions set name=@Name, kind=@Kind, value=@Value::numeric, scope=@Scope, category_id=@CategoryId, product_ids=@ProductIds, days=@Days,\n" +
-                "start_time=@StartTime::time, end_time=@EndTime::time, starts_on=@StartsOn::date, ends_on=@EndsOn::date,\n" +
-                "    is_active = false, version = version + 1, updated_at = now()\n" +
-                "where id = @id and establishment_id = @EstablishmentId and version = @ExpectedVersion\n" +
-                "returning version",
-                args, tx));
+            var pausedVersion = await db.ExecuteScalarAsync<long?>(new CommandDefinition(UpdateSql, args, tx));
             if (pausedVersion is null)
                 return Outcome<PromotionDto>.Fail(StatusCodes.Status409Conflict, "Un collaborateur a changé cette promotion depuis l'ouverture.");
             await tx.CommitAsync();
@@ -267,12 +269,7 @@ public sealed class PromotionService
             if (r.ExpectedVersion is null || r.ExpectedVersion != existing.Version)
                 return Outcome<PromotionDto>.Fail(StatusCodes.Status409Conflict, "Un collaborateur a changé cette promotion depuis l'ouverture.");
             var vErr = await CheckTargetAsync(); if (vErr is not null) return vErr;
-            var newVersion = await db.ExecuteScalarAsync<long?>(new CommandDefinition(
-                "update promotions set name=@Name, kind=@Kind, value=@Value::numeric, scope=@Scope, category_id=@CategoryId, product_ids=@ProductIds, days=@Days,\n" +
-                "start_time=@StartTime::time, end_time=@EndTime::time, starts_on=@StartsOn::date, ends_on=@EndsOn::date, is_active=@IsActive,\n" +
-                "    version=version+1, updated_at=now()\n" +
-                "where id=@id and establishment_id=@EstablishmentId and tenant_id=@TenantId and version=@ExpectedVersion\n" +
-                "returning version", args, tx));
+            var newVersion = await db.ExecuteScalarAsync<long?>(new CommandDefinition(UpdateSql, args, tx));
             // No row returned means the version moved after the read.
             if (newVersion is null)
                 return Outcome<PromotionDto>.Fail(StatusCodes.Status409Conflict, "Un collaborateur a changé cette promotion depuis l'ouverture.");
