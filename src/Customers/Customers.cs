@@ -3,7 +3,7 @@ using Dapper;
 namespace Melvavel.LocalApi.Customers;
 
 // ═════════════════════════════════════════════════════
-// [T56-6] FIDELIDAD (puntos) + CUPONES de descuento.
+// FIDELIDAD (puntos) + CUPONES de descuento.
 // ═════════════════════════════════════════════════════
 
 // Reglas de fidelidad. PointValue = pesos de descuento por 1 punto CANJEADO.

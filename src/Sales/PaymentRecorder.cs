@@ -4,9 +4,9 @@ using Npgsql;
 namespace Melvavel.LocalApi.Sales;
 
 /// <summary>
-/// M13.3 — Enregistrement d'un paiement sur une vente.
+/// Enregistrement d'un paiement sur une vente.
 /// Espèces  : session de caisse requise (encaissement immédiat 'confirmed' + mouvement 'sale_cash' + totaux vente).
-/// Non-espèces : paiement 'pending' (confirmation manuelle) ; les agrégats ne changent qu'à la confirmation (M13.4).
+/// Non-espèces : paiement 'pending' (confirmation manuelle) ; les agrégats ne changent qu'à la confirmation.
 /// Le montant est stocké tel quel, sans arrondi.
 /// </summary>
 public sealed record PaymentInput(string Method, decimal Amount,
@@ -51,7 +51,7 @@ internal static class PaymentRecorder
         return null;
     }
 
-    /// La session de caisse doit appartenir à l'utilisateur appelant et être ouverte (RULE-RBAC-003).
+    /// La session de caisse doit appartenir à l'utilisateur appelant et être ouverte.
     /// Verrou de partage (FOR SHARE) posé sur la session, tenu jusqu'à la fin de la transaction.
     public static async Task<string?> EnsureOpenSessionAsync(NpgsqlConnection db, NpgsqlTransaction tx,
         Guid sessionId, Guid establishmentId, Guid userId)

@@ -4,7 +4,7 @@ namespace Melvavel.LocalApi.Settings;
 
 /// <summary>
 /// Cuerpo de <c>PUT /api/settings</c>. <see cref="ExpectedVersion"/> hace cumplir el
-/// control optimista de DT-18 contra el <c>version</c> de N1.
+/// control optimista contra el <c>version</c>.
 /// </summary>
 public sealed record UpdateSettingsRequest(
     string Name,
