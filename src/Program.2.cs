@@ -41,7 +41,7 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 builder.Host.UseWindowsService(options => options.ServiceName = "Melvavel Local API");
 
 // Configuration partagée avec l'UI d'administration (Windows), si elle existe.
-var adminConfig = Melvavel.LocalApi.Common.WindowsHosting.ConfigFile();
+var adminConfig = WindowsHosting.ConfigFile();
 if (adminConfig is not null)
 {
     // This file is added after the default sources, so its keys override appsettings, environment
@@ -154,8 +154,8 @@ builder.Services.AddCors(options => options.AddPolicy("web", policy =>
                         || uri.Host == "127.0.0.1"
                         || uri.Host.EndsWith(".local", StringComparison.OrdinalIgnoreCase))
                     && (uri.HostNameType != UriHostNameType.IPv4
-                        || System.Net.IPAddress.TryParse(uri.Host, out var remote)
-                        && Melvavel.LocalApi.Common.LocalNetwork.IsPrivateOrLoopback(remote));
+                        || IPAddress.TryParse(uri.Host, out var remote)
+                        && LocalNetwork.IsPrivateOrLoopback(remote));
                 return isLocalAuthority
                     && (origin.Contains(":5173", StringComparison.OrdinalIgnoreCase)
                     || origin.Contains(":5174", StringComparison.OrdinalIgnoreCase)
@@ -239,7 +239,7 @@ builder.Services.AddAuthentication("Bearer")
 // The options name "Bearer" must match the scheme name passed to AddAuthentication, otherwise
 // these validation settings are never applied.
 builder.Services.AddOptions<Microsoft.AspNetCore.Authentication.JwtBearer.JwtBearerOptions>("Bearer")
-    .Configure<Microsoft.Extensions.Options.IOptions<AuthOptions>>((o, auth) =>
+    .Configure<IOptions<AuthOptions>>((o, auth) =>
     {
         // Keeps "sub", "tid" and the other short claim names that CurrentUser.From reads.
         o.MapInboundClaims = false;
@@ -277,7 +277,7 @@ var app = builder.Build();
 // before anything else handles them.
 app.UseMelvavelProtection();
 
-var authOptions = app.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<AuthOptions>>().Value;
+var authOptions = app.Services.GetRequiredService<IOptions<AuthOptions>>().Value;
 // Evaluated once at startup, before migrations and before any request is served.
 AuthService.SigningKey(authOptions);
 // Migration runs by default; demo data is opt-in. Startup awaits both, so the app does not listen
@@ -478,7 +478,7 @@ app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource db) =>
                     FROM etablissements WHERE id = @id
                     """, new { id });
             }
-            catch (Npgsql.PostgresException ex) when (ex.SqlState == "42703")
+            catch (PostgresException ex) when (ex.SqlState == "42703")
             {
                 // Base sans JSONB de marque.
                 (name, network, logoVersion) = await ds.QuerySingleAsync<(string, string?, string?)>(

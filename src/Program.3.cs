@@ -83,7 +83,7 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
             NameClaimType = "name",
             RoleClaimType = "role"
         };
-        jwt.Events = new Microsoft.AspNetCore.Authentication.JwtBearer.JwtBearerEvents
+        jwt.Events = new JwtBearerEvents
         {
             OnMessageReceived = ctx =>
             {
@@ -144,7 +144,7 @@ app.UseForwardedHeaders(fwd);
 // First boot: apply any pending database migrations, then seed the built-in roles and permissions and
 // QA users. If the database isn't ready yet, don't block startup — /health reports it and we retry
 // each minute from a background task so the service comes up cleanly regardless of start order.
-var startupLogger = app.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<Program>>();
+var startupLogger = app.Services.GetRequiredService<ILogger<Program>>();
 _ = Task.Run(async () =>
 {
     while (true)
@@ -439,7 +439,7 @@ app.MapGet("/api/v1/admin/me", (System.Security.Claims.ClaimsPrincipal principal
     Results.Ok(Melvavel.LocalApi.Auth.CurrentUser.From(principal)));
 
 // Readiness: the demo account personas. Read-only status for the UI.
-app.MapGet("/api/v1/admin/demo-status", (Microsoft.AspNetCore.Hosting.IWebHostEnvironment env) =>
+app.MapGet("/api/v1/admin/demo-status", (IWebHostEnvironment env) =>
 {
     var logins = new[]
     {
@@ -570,7 +570,7 @@ app.MapGet("/api/v1/dyn/{key}/outbox", async (string key, System.Security.Claims
             // Refuses non-staging tables.
             await Melvavel.LocalApi.Auth.DynamicSchemaApplyService.EnsureStagingAsync(dropDb, table);
             // Reject a sync_site mismatch so one site's rows are never dropped by a stale click.
-            var actualSite = await Dapper.SqlMapper.ExecuteScalarAsync<string>((System.Data.IDbConnection)dropDb,
+            var actualSite = await dropDb.ExecuteScalarAsync<string>(
                 "SELECT schema_name FROM schemas WHERE entity_key=@Key AND is_active LIMIT 1",
                 new { Key = key });
             if (actualSite is null)
@@ -670,7 +670,7 @@ app.MapHub<Melvavel.LocalApi.Realtime.SyncHub>("/hubs/sync");
 
 // Kitchen-call destinations for the caller's tenant.
 app.MapGet("/api/v1/kitchen-call/destinations",
-        async (System.Security.Claims.ClaimsPrincipal principal, Npgsql.NpgsqlDataSource ds, System.Threading.CancellationToken ct) =>
+        async (System.Security.Claims.ClaimsPrincipal principal, Npgsql.NpgsqlDataSource ds, CancellationToken ct) =>
     {
         var user = Melvavel.LocalApi.Auth.CurrentUser.From(principal);
         await using var conn = await ds.OpenConnectionAsync(ct);

@@ -126,7 +126,7 @@ else builder.Services.AddSingleton<IBridgeClient, BridgeStubClient>();
 bool IsPrivateHost(string host)
 {
     if (host.Equals("localhost", StringComparison.OrdinalIgnoreCase)) return true;
-    if (!System.Net.IPAddress.TryParse(host, out var ip)) return false;
+    if (!IPAddress.TryParse(host, out var ip)) return false;
     if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
         return ip.IsIPv6LinkLocal || ip.IsIPv6UniqueLocal || IPAddress.IsLoopback(ip);
     var bytes = ip.GetAddressBytes();

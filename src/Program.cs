@@ -1,24 +1,4 @@
-using System;
-using System.Linq;
-using System.Threading.Tasks;
-using System.Text.Json;
-using System.Security.Cryptography;
 using System.Security.Claims;
-using System.Collections.Concurrent;
-using Dapper;
-using Npgsql;
-using QRCoder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Server.Kestrel.Core;
-using Microsoft.AspNetCore.DataProtection;
-using Microsoft.AspNetCore.HttpOverrides;
-using Microsoft.AspNetCore.RateLimiting;
-using Microsoft.AspNetCore.SignalR;
-using Microsoft.Extensions.Options;
-using System.Threading.RateLimiting;
-using Konscious.Security.Cryptography;
 using Melvavel.LocalApi.Data;
 using Melvavel.LocalApi.Common;
 using Melvavel.LocalApi.Auth;
@@ -55,7 +35,7 @@ public partial class Program {
 
     // ---------- Helpers auth ----------
 
-    internal static System.Collections.Generic.IReadOnlyCollection<string> PermsOf(ClaimsPrincipal principal) =>
+    internal static IReadOnlyCollection<string> PermsOf(ClaimsPrincipal principal) =>
         principal.FindAll("perm").Select(c => c.Value).ToList();
 
     // ---------- Temps réel — salle + publication ----------

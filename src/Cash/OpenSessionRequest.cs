@@ -1,8 +1,3 @@
-using Dapper;
-using Npgsql;
-using Melvavel.LocalApi.Auth;
-using Melvavel.LocalApi.Common;
-
 namespace Melvavel.LocalApi.Cash;
 
 /// <summary>

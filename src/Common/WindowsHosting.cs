@@ -8,7 +8,7 @@ namespace Melvavel.LocalApi.Common;
 public static class WindowsHosting
 {
     // C:\ProgramData\MELVAVEL sous Windows ; ailleurs, le dossier commun de données de l'OS.
-    public static string ProgramData => System.IO.Path.Combine(
+    public static string ProgramData => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
         "MELVAVEL");
 
@@ -24,7 +24,7 @@ public static class WindowsHosting
         if (!OperatingSystem.IsWindows())
             return null;
 
-        return System.IO.Path.Combine(ProgramData, "config", "melvavel.json");
+        return Path.Combine(ProgramData, "config", "melvavel.json");
     }
 
     // Adresse LAN IPv4 privée du poste. Interfaces en service, hors tunnel et bouclage ;

@@ -480,7 +480,7 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
             // Only the part not covered by payments in this request is checked against the
             // customer's credit limit.
             var remaining = taxBase - (request.Payments ?? []).Sum(p => p.Amount);
-            var (warning, creditError) = await Melvavel.LocalApi.Customers.CustomerService.CheckCreditAsync(
+            var (warning, creditError) = await CustomerService.CheckCreditAsync(
                 db, tx, context.TenantId, context.EstablishmentId, billedCustomer, remaining);
             if (creditError is not null)
             {
@@ -518,7 +518,7 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
                 discountReason,
                 approvedBy,
                 taxLabel = tax is { Rate: > 0 } ? tax.Label ?? "TVA" : null,
-                taxRate = tax is { Rate: > 0 } ? tax.Rate : (decimal?)null,
+                taxRate = tax is { Rate: > 0 } ? tax.Rate : null,
                 taxIncluded = taxAmount,
                 couponAmount,
                 redeem = request.RedeemPoints ?? 0,
@@ -710,7 +710,7 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
         decimal? customerDebt = null;
         if (request.CustomerId is { } debtCustomer)
         {
-            customerDebt = await Melvavel.LocalApi.Customers.CustomerService.DebtAsync(
+            customerDebt = await CustomerService.DebtAsync(
                 db, tx, context.EstablishmentId, debtCustomer);
         }
 

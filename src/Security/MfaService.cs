@@ -30,9 +30,9 @@ public sealed class MfaService
     private readonly NpgsqlDataSource dataSource;
     // Nom d'émetteur ASCII pour le QR : certaines apps anciennes (FreeOTP) mangent l'accent.
     private const string Issuer = "THYRKA";
-    private readonly Microsoft.AspNetCore.DataProtection.IDataProtector protector;
+    private readonly IDataProtector protector;
 
-    public MfaService(NpgsqlDataSource dataSource, Microsoft.AspNetCore.DataProtection.IDataProtectionProvider protection)
+    public MfaService(NpgsqlDataSource dataSource, IDataProtectionProvider protection)
     {
         this.dataSource = dataSource;
         // The purpose string isolates these payloads. Changing it makes every stored secret fail

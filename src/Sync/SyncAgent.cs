@@ -1,4 +1,3 @@
-using Melvavel.LocalApi.Sync;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
