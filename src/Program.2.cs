@@ -67,7 +67,7 @@ var tls = TlsInfo.Disabled;
 // With no HTTPS port configured, TLS stays off and Kestrel keeps its default bindings. Everything
 // inside this block is skipped.
 var httpsPort = builder.Configuration.GetValue<int?>("Tls:HttpsPort");
-if (httpsPort is { } kioskHttpsPort)
+if (httpsPort is { } httpsListenPort)
 {
     var publicHost = builder.Configuration["Tls:PublicHost"];
     if (string.IsNullOrWhiteSpace(publicHost)
@@ -79,27 +79,27 @@ if (httpsPort is { } kioskHttpsPort)
     }
     var httpLoopbackOnly = builder.Configuration.GetValue<bool>("Tls:HttpLoopbackOnly");
     var certificate = TlsCertificate.LoadOrCreate(protectionPath, publicHost);
-    var kioskHttpPort = builder.Configuration.GetValue<int>("Tls:HttpPort", 8080);
+    var httpListenPort = builder.Configuration.GetValue<int>("Tls:HttpPort", 8080);
     builder.WebHost.ConfigureKestrel(kestrel =>
     {
         // With HttpLoopbackOnly set, plain HTTP listens on loopback only; the LAN gets HTTPS.
         if (httpLoopbackOnly)
         {
-            kestrel.ListenLocalhost(kioskHttpPort);
+            kestrel.ListenLocalhost(httpListenPort);
         }
         else
         {
-            kestrel.ListenAnyIP(kioskHttpPort);
+            kestrel.ListenAnyIP(httpListenPort);
         }
         // Explicit listeners take precedence over URL-based bindings. Once TLS is configured, only
         // the ports declared in this callback are served.
-        kestrel.ListenAnyIP(kioskHttpsPort, listen =>
+        kestrel.ListenAnyIP(httpsListenPort, listen =>
             listen.UseHttps(https => https.ServerCertificate = certificate));
     });
 
     // The port advertised to clients can differ from the listening port, for example when a
     // forwarder exposes 443 in front of 8443. It falls back to the listening port.
-    var publishedHttpsPort = builder.Configuration.GetValue<int?>("Tls:PublishedPort") ?? kioskHttpsPort;
+    var publishedHttpsPort = builder.Configuration.GetValue<int?>("Tls:PublishedPort") ?? httpsListenPort;
     // The fingerprint and SPKI pin are computed once from the loaded certificate. Replacing the
     // certificate file requires a restart before clients see the new values.
     tls = new TlsInfo(
@@ -448,7 +448,7 @@ app.MapPost("/api/v1/users/{id:guid}/mfa/reset", async (Guid id, ClaimsPrincipal
     (await svc.ResetAsync(CurrentUser.From(user), id, http)).ToResult()).WithTags("Auth").RequirePermission("user.manage");
 
 // ----- Infos serveur (endpoint public : identité et test de connexion) -----
-app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource db) =>
+app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource ds) =>
 {
     // L'identité d'un établissement est lue en base seulement pour
     // l'afficher, jamais pour bloquer les écrans de connexion.
@@ -457,10 +457,10 @@ app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource db) =>
     // identity.
     try
     {
-        await using var ds = await db.OpenConnectionAsync();
+        await using var db = await ds.OpenConnectionAsync();
         // Takes the establishment with the lowest id. An empty table yields null and no
         // establishment block.
-        var id = await ds.ExecuteScalarAsync<Guid?>("SELECT id FROM etablissements ORDER BY id LIMIT 1");
+        var id = await db.ExecuteScalarAsync<Guid?>("SELECT id FROM etablissements ORDER BY id LIMIT 1");
         if (id is not null)
         {
             string? name;
@@ -470,7 +470,7 @@ app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource db) =>
             // null for network and logo version.
             try
             {
-                (name, network, logoVersion) = await ds.QuerySingleAsync<(string, string?, string?)>(
+                (name, network, logoVersion) = await db.QuerySingleAsync<(string, string?, string?)>(
                     """
                     SELECT nom,
                            nullif(trim(brand_settings->>'network_code'), ''),
@@ -481,7 +481,7 @@ app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource db) =>
             catch (PostgresException ex) when (ex.SqlState == "42703")
             {
                 // Base sans JSONB de marque.
-                (name, network, logoVersion) = await ds.QuerySingleAsync<(string, string?, string?)>(
+                (name, network, logoVersion) = await db.QuerySingleAsync<(string, string?, string?)>(
                     "SELECT nom, NULL, NULL FROM etablissements WHERE id = @id", new { id });
             }
             establishment = new { id, name, network, logoVersion };
@@ -870,7 +870,7 @@ app.MapPost("/api/v1/sales", async (CreateSaleRequest request, ClaimsPrincipal u
     var u = CurrentUser.From(user);
     return await GuardTenant(u, request.TenantId, request.EstablishmentId, audit, http)
         ?? await LicenseGuard(licenses, u)
-        ?? ApiPublic(await svc.CreateAsync(
+        ?? ApiSale(await svc.CreateAsync(
             new SaleContext(u.TenantId, u.EstablishmentId, u.UserId, PermsOf(user).Contains("sale.discount")), request, ct));
 })
     .RequirePermission("sale.create").WithTags("Ventes");
@@ -996,7 +996,7 @@ orders.MapPost("/orders/{id:guid}/checkout", async (Guid id, CheckoutRequest req
             request.CustomerId, request.Discount, request.CouponCode, request.RedeemPoints, request.ItemIds), ct);
     if (result is SaleCreated)
         await live.PublishAsync(cu.EstablishmentId, new LiveEvent((await orderSvc.GetAsync(cu, id))?.Status == "closed" ? "order.closed" : "order.updated", id));
-    return ApiPublic(result);
+    return ApiSale(result);
 }).RequirePermission("sale.create");
 orders.MapPost("/order-items/{id:guid}/status", async (Guid id, ItemStatusRequest request, ClaimsPrincipal user,
         OrderService svc, LiveEvents live) =>

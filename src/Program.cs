@@ -8,7 +8,7 @@ using Melvavel.LocalApi.Licensing;
 
 public partial class Program {
     // Traduction d'un résultat métier en réponse HTTP (création, rejeu, rejet pour la caisse).
-    internal static IResult ApiPublic(SaleResult result) => result switch {
+    internal static IResult ApiSale(SaleResult result) => result switch {
         SaleCreated c => Results.Created($"/api/v1/sales/{c.SaleId}", new {
             c.SaleId, c.DocumentNumber, c.Total, c.Currency, c.AmountPaid, c.PaymentStatus,
             c.ChangeGiven, c.Payments, c.StockWarnings, c.CustomerName, c.CustomerDebt,
