@@ -17,8 +17,8 @@ namespace Melvavel.LocalApi.Cash;
 /// </summary>
 public sealed class ClosingService
 {
-    private readonly NpgsqlDataSource dla;
-    public ClosingService(NpgsqlDataSource dataSource) => dla = dataSource;
+    private readonly NpgsqlDataSource _dataSource;
+    public ClosingService(NpgsqlDataSource dataSource) => _dataSource = dataSource;
 
     private const string Select = """
         select id as Id, number as Number, period_start as PeriodStart, period_end as PeriodEnd, sales_count as SalesCount, gross as Gross,
@@ -134,7 +134,7 @@ public sealed class ClosingService
 
     public async Task<ClosingDto> PreviewAsync(CurrentUser user)
     {
-        await using var db = await dla.OpenConnectionAsync();
+        await using var db = await _dataSource.OpenConnectionAsync();
         // The preview runs without a transaction or lock, so its number and totals can differ from
         // the closing that is eventually recorded.
         var preview = await ComputeAsync(db, null, user, DateTime.UtcNow);
@@ -145,7 +145,7 @@ public sealed class ClosingService
     /// <summary>Close the day. Computing the summary, allocating Z n° and previous hash, sealing the hash and writing the row happen under one transaction.</summary>
     public async Task<Outcome<ClosingDto>> CloseAsync(CurrentUser user, ClosingRequest r)
     {
-        await using var db = await dla.OpenConnectionAsync();
+        await using var db = await _dataSource.OpenConnectionAsync();
         await using var tx = await db.BeginTransactionAsync();
 
         // This serializes closings per establishment, so two concurrent requests cannot both read
@@ -224,7 +224,7 @@ public sealed class ClosingService
 
     public async Task<List<ClosingDto>> ListAsync(CurrentUser user, int limit = 60)
     {
-        await using var db = await dla.OpenConnectionAsync();
+        await using var db = await _dataSource.OpenConnectionAsync();
         return (await db.QueryAsync<ClosingRow>(new CommandDefinition(
             Select + " where establishment_id = @EstablishmentId and tenant_id = @TenantId order by number desc limit @limit",
             new { EstablishmentId = user.EstablishmentId, user.TenantId, limit }))).Select(x => x.ToDto()).ToList();
@@ -233,7 +233,7 @@ public sealed class ClosingService
     /// <summary>A past closing, reprinted from its own snapshot — never recomputed, and flagged as a duplicate.</summary>
     public async Task<Outcome<ClosingDto>> GetAsync(CurrentUser user, Guid id)
     {
-        await using var db = await dla.OpenConnectionAsync();
+        await using var db = await _dataSource.OpenConnectionAsync();
         var row = await db.QuerySingleOrDefaultAsync<ClosingRow>(new CommandDefinition(
             Select + " where id = @id and establishment_id = @EstablishmentId and tenant_id = @TenantId",
             new { id, EstablishmentId = user.EstablishmentId, user.TenantId }));
@@ -251,7 +251,7 @@ public sealed class ClosingService
     /// </summary>
     public async Task<ChainCheck> VerifyAsync(CurrentUser user)
     {
-        await using var db = await dla.OpenConnectionAsync();
+        await using var db = await _dataSource.OpenConnectionAsync();
         var rows = (await db.QueryAsync<ClosingRow>(new CommandDefinition(
             Select + " where establishment_id = @EstablishmentId and tenant_id = @TenantId order by number",
             new { EstablishmentId = user.EstablishmentId, user.TenantId }))).Select(x => x.ToDto()).ToList();
@@ -324,7 +324,7 @@ public sealed class ClosingService
     {
         // Amounts are whole units with a space as thousands separator: 1234567.89 prints as "1 234
         // 568".
-        static string Fcfa(decimal ch) => ch.ToString("#,0", CultureInfo.InvariantCulture).Replace(',', ' ');
+        static string Fcfa(decimal amount) => amount.ToString("#,0", CultureInfo.InvariantCulture).Replace(',', ' ');
         static string Line(string left, string right)
         {
             var gap = 48 - left.Length - right.Length;
@@ -339,7 +339,7 @@ public sealed class ClosingService
         catch (Exception) { tz = TimeZoneInfo.Utc; }
         string Local(DateTime x) => TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(x, DateTimeKind.Utc), tz)
             .ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
-        string Center(string ct) => ct.Length < 48 ? new string(' ', (48 - ct.Length) / 2) + ct : ct;
+        string Center(string text) => text.Length < 48 ? new string(' ', (48 - text.Length) / 2) + text : text;
 
         string Dash = new string('-', 48);
         var sb = new StringBuilder();

@@ -61,8 +61,8 @@ public sealed class ActivePromotion
 /// </summary>
 public sealed class PromotionService
 {
-    private readonly NpgsqlDataSource _db;
-    public PromotionService(NpgsqlDataSource dataSource) => _db = dataSource;
+    private readonly NpgsqlDataSource _dataSource;
+    public PromotionService(NpgsqlDataSource dataSource) => _dataSource = dataSource;
 
     /// <summary>
     /// Allowed values checked by Validate; Apply treats any other kind or scope as not applying.
@@ -135,7 +135,7 @@ public sealed class PromotionService
     /// </summary>
     public async Task<List<PromotionDto>> ListAsync(CurrentUser user)
     {
-        await using var db = await _db.OpenConnectionAsync();
+        await using var db = await _dataSource.OpenConnectionAsync();
         var rows = await db.QueryAsync<PromotionDto>(
             "select p.id as Id, p.name as Name, p.kind as Kind, p.value as Value, p.scope as Scope, p.category_id as CategoryId,\n" +
             "       c.name as CategoryName, p.product_ids as ProductIds, p.days as Days,\n" +
@@ -205,7 +205,7 @@ public sealed class PromotionService
             StartsOn = r.StartsOn?.ToString("yyyy-MM-dd"), EndsOn = r.EndsOn?.ToString("yyyy-MM-dd"), r.IsActive, r.ExpectedVersion
         };
 
-        await using var db = await _db.OpenConnectionAsync();
+        await using var db = await _dataSource.OpenConnectionAsync();
         await using var tx = await db.BeginTransactionAsync();
 
         // The row is looked up by establishment only, so a foreign id behaves as not found.

@@ -20,18 +20,18 @@ public sealed class PurchaseService
     /// </summary>
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    private readonly NpgsqlDataSource ddt;
+    private readonly NpgsqlDataSource dataSource;
 
     public PurchaseService(NpgsqlDataSource dataSource)
     {
-        ddt = dataSource;
+        this.dataSource = dataSource;
     }
 
     // ─── Suppliers ────────────────────────────────────────────────
 
     public async Task<IReadOnlyList<SupplierDto>> SuppliersAsync(CurrentUser user)
     {
-        await using var db = await ddt.OpenConnectionAsync();
+        await using var db = await dataSource.OpenConnectionAsync();
         // OpenOrders counts only the caller's establishment, while suppliers are listed per
         // tenant. Inactive suppliers sort last.
         var rows = await db.QueryAsync<SupplierDto>(
@@ -64,7 +64,7 @@ public sealed class PurchaseService
             return Outcome<SupplierDto>.BadRequest("E-mail invalide.");
         }
 
-        await using var db = await ddt.OpenConnectionAsync();
+        await using var db = await dataSource.OpenConnectionAsync();
         await using var tx = await db.BeginTransactionAsync();
         var args = new
         {
@@ -144,7 +144,7 @@ public sealed class PurchaseService
 
     public async Task<IReadOnlyList<PurchaseOrderDto>> OrdersAsync(CurrentUser user)
     {
-        await using var db = await ddt.OpenConnectionAsync();
+        await using var db = await dataSource.OpenConnectionAsync();
         // Open orders come first (draft, sent, partially received), newest first within each
         // group. At most 200 rows are returned.
         const string sql = OrderSelect + "\n" + """
@@ -157,7 +157,7 @@ public sealed class PurchaseService
 
     public async Task<Outcome<PurchaseOrderDto>> OrderAsync(CurrentUser user, Guid id)
     {
-        await using var db = await ddt.OpenConnectionAsync();
+        await using var db = await dataSource.OpenConnectionAsync();
         var order = await LoadAsync(db, null, user, id);
         return order is null ? Outcome<PurchaseOrderDto>.NotFound("Bon de commande introuvable.")
             : Outcome<PurchaseOrderDto>.Ok(order);
@@ -236,7 +236,7 @@ public sealed class PurchaseService
             expectedOn = date.ToString("yyyy-MM-dd", Inv);
         }
 
-        await using var db = await ddt.OpenConnectionAsync();
+        await using var db = await dataSource.OpenConnectionAsync();
         await using var tx = await db.BeginTransactionAsync();
 
         var supplierOk = await db.ExecuteScalarAsync<bool>(
@@ -353,7 +353,7 @@ public sealed class PurchaseService
 
     public async Task<Outcome<PurchaseOrderDto>> ChangeStatusAsync(CurrentUser user, Guid id, string action, PurchaseActionInput r)
     {
-        await using var db = await ddt.OpenConnectionAsync();
+        await using var db = await dataSource.OpenConnectionAsync();
         await using var tx = await db.BeginTransactionAsync();
 
         var current = await LockAsync(db, tx, user, id);
@@ -431,7 +431,7 @@ public sealed class PurchaseService
             return Outcome<PurchaseOrderDto>.BadRequest("Un article apparaît deux fois.");
         }
 
-        await using var db = await ddt.OpenConnectionAsync();
+        await using var db = await dataSource.OpenConnectionAsync();
         await using var tx = await db.BeginTransactionAsync();
 
         var current = await LockAsync(db, tx, user, id);
@@ -468,8 +468,8 @@ public sealed class PurchaseService
             """;
         // Planned lines are keyed by product id, which the duplicate check on order lines keeps
         // unique per order.
-        var ordered = (await db.QueryAsync<(Guid, string Name, decimal Quantity, decimal Received, decimal UnitCost)>(
-            planSql, new { id }, tx)).ToDictionary(l => l.Item1);
+        var ordered = (await db.QueryAsync<(Guid ProductId, string Name, decimal Quantity, decimal Received, decimal UnitCost)>(
+            planSql, new { id }, tx)).ToDictionary(l => l.ProductId);
         foreach (var line in lines)
         {
             if (!ordered.TryGetValue(line.ProductId, out var planned))
