@@ -329,11 +329,11 @@ public sealed class CustomerService
             return Outcome<SettlementResult>.Ok(existing, 200);
         }
 
-        if (r.CashSessionId is { } sessionIdSt)
+        if (r.CashSessionId is { } sessionId)
         {
             // A session is checked only when one is given. A cash settlement also requires one, so
             // a non-cash settlement may have no session.
-            if (await PaymentRecorder.EnsureOpenSessionAsync(db, tx, sessionIdSt, user.EstablishmentId, user.UserId) is { } sessionErr)
+            if (await PaymentRecorder.EnsureOpenSessionAsync(db, tx, sessionId, user.EstablishmentId, user.UserId) is { } sessionErr)
                 return Outcome<SettlementResult>.BadRequest(sessionErr);
         }
         if (r.Method == "cash" && r.CashSessionId is null)
@@ -415,9 +415,9 @@ public sealed class CustomerService
 
         // The result is read inside the transaction so a first call and a replay return the same
         // shape. Replay is then forced to false for this first call.
-        var result2 = await FindSettlementAsync(db, tx, user, customerId, r.IdempotencyKey);
+        var result = await FindSettlementAsync(db, tx, user, customerId, r.IdempotencyKey);
         await tx.CommitAsync();
-        return Outcome<SettlementResult>.Ok(result2! with { Replay = false }, 201);
+        return Outcome<SettlementResult>.Ok(result! with { Replay = false }, 201);
     }
 
     private sealed class DueRow

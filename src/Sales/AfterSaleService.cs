@@ -347,9 +347,9 @@ public sealed class AfterSaleService(NpgsqlDataSource dataSource)
         // Non-cash methods pass without any check.
         if (method != "cash") return null;
         if (cashSessionId is null) return Outcome<SaleDetail>.BadRequest("Un remboursement en espèces exige votre session de caisse ouverte.");
-        var session = await PaymentRecorder.EnsureOpenSessionAsync(db, tx, cashSessionId.Value, user.EstablishmentId, user.UserId);
+        var sessionError = await PaymentRecorder.EnsureOpenSessionAsync(db, tx, cashSessionId.Value, user.EstablishmentId, user.UserId);
         // A non-null value is the error message explaining why the session cannot be used.
-        if (session is not null) return Outcome<SaleDetail>.BadRequest(session);
+        if (sessionError is not null) return Outcome<SaleDetail>.BadRequest(sessionError);
         var cash = await CashSessionService.ExpectedCashAsync(db, tx, cashSessionId.Value);
         if (amount > cash) return Outcome<SaleDetail>.BadRequest(Fmt($"Espèces insuffisantes en caisse ({cash:0.##} FCFA)."));
         return null;

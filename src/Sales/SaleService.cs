@@ -103,8 +103,8 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
             catch (PostgresException ex) when (ex.SqlState == "23505" && ex.ConstraintName == IdempotencyConstraint)
             {
                 // Rejeu concurrent : la vente déjà enregistrée sous cette clé est renvoyée.
-                await using var db2 = await dataSource.OpenConnectionAsync(ct);
-                var replayed = await FindExistingAsync(db2, null, context, request.IdempotencyKey);
+                await using var db = await dataSource.OpenConnectionAsync(ct);
+                var replayed = await FindExistingAsync(db, null, context, request.IdempotencyKey);
                 if (replayed is not null) return replayed;
                 throw;
             }
@@ -460,7 +460,7 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
         }
 
         // Net à payer : la taxe est incluse dans le montant.
-        var taxBase = subtotal - discountTotal + 0m;
+        var taxBase = subtotal - discountTotal;
 
         // Taxe applicable : le taux vient de la configuration de l'établissement, JAMAIS
         // du client. La vente porte et fige le taux au moment de l'encaissement.
@@ -474,19 +474,19 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
         var taxAmount = tax is { Rate: > 0 } ? decimal.Round(taxBase * tax.Rate!.Value / (100m + tax.Rate.Value), 0, MidpointRounding.AwayFromZero) : 0m;
 
         // Crédit client : le reste à payer doit tenir dans le plafond du client.
-        string? creditWarning = null;
+        string? customerName = null;
         if (request.CustomerId is { } billedCustomer)
         {
             // Only the part not covered by payments in this request is checked against the
             // customer's credit limit.
             var remaining = taxBase - (request.Payments ?? []).Sum(p => p.Amount);
-            var (warning, creditError) = await CustomerService.CheckCreditAsync(
+            var (name, creditError) = await CustomerService.CheckCreditAsync(
                 db, tx, context.TenantId, context.EstablishmentId, billedCustomer, remaining);
             if (creditError is not null)
             {
                 return new SaleRejected(creditError);
             }
-            creditWarning = warning;
+            customerName = name;
         }
 
         // 5) numérotation chronologique sûre — une seule ligne, dans cette transaction.
@@ -535,12 +535,12 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
         // 6b) fidélité : débit et crédit des points, dans la même transaction.
         var loyaltyEarned = 0;
         int? loyaltyBalance = null;
-        if (request.CustomerId is { } loyalCustomer2 && rules.Enabled)
+        if (request.CustomerId is { } loyaltyCustomer && rules.Enabled)
         {
             if (pointsToUse > 0)
             {
                 await LoyaltyService.AddMovementAsync(db, tx, context.TenantId, context.EstablishmentId,
-                    loyalCustomer2, -pointsToUse, "redeem", saleId, documentNumber, context.UserId);
+                    loyaltyCustomer, -pointsToUse, "redeem", saleId, documentNumber, context.UserId);
             }
             // Points earned are the net total divided by EarnPer, rounded down. For example, 12500
             // with EarnPer 1000 earns 12 points.
@@ -548,14 +548,14 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
             if (loyaltyEarned > 0)
             {
                 await LoyaltyService.AddMovementAsync(db, tx, context.TenantId, context.EstablishmentId,
-                    loyalCustomer2, loyaltyEarned, "earn", saleId, documentNumber, context.UserId);
+                    loyaltyCustomer, loyaltyEarned, "earn", saleId, documentNumber, context.UserId);
                 await db.ExecuteAsync(
                     "update sales set loyalty_points_earned = @loyaltyEarned where id = @saleId",
                     new { loyaltyEarned, saleId }, tx);
             }
             // The balance is read after both movements, so the till sees it after redeeming and
             // earning.
-            loyaltyBalance = await LoyaltyService.BalanceAsync(db, tx, context.TenantId, loyalCustomer2);
+            loyaltyBalance = await LoyaltyService.BalanceAsync(db, tx, context.TenantId, loyaltyCustomer);
         }
 
         // La remise est journalisée dans la même transaction.
@@ -716,7 +716,7 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
 
         await tx.CommitAsync(ct);
         // The currency is trimmed because the column may be padded to fixed width.
-        return new SaleCreated(saleId, documentNumber, taxBase, currency.Trim(), amountPaid, paymentStatus, changeGiven, payments, stock.Warnings, creditWarning, customerDebt, loyaltyEarned, loyaltyBalance);
+        return new SaleCreated(saleId, documentNumber, taxBase, currency.Trim(), amountPaid, paymentStatus, changeGiven, payments, stock.Warnings, customerName, customerDebt, loyaltyEarned, loyaltyBalance);
     }
 
     // Vente déjà portée par la clé d'idempotence dans CET établissement — donc ce tenant.

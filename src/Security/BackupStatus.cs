@@ -75,13 +75,13 @@ public sealed class BackupService
         }
         // Une erreur ne s'affiche que si elle est plus récente que la dernière sauvegarde réussie.
         if (lastError is not null && last is not null && last > lastError) error = null;
-        var offsited = SyncService.ReadOffsite(path);
+        var offsite = SyncService.ReadOffsite(path);
         // Count and TotalSize cover every matching file, while Files is capped at the 30 newest.
         return new BackupStatus(true, last, error, lastError,
             Pending: File.Exists(Path.Combine(path, RequestFile)),
             Overdue: last is null || last < DateTime.UtcNow.AddHours(-_options.Value.AlertHours),
             Count: files.Count, TotalSize: files.Sum(f => f.Size), Files: files.Take(30).ToList(),
-            OffsiteAt: offsited.LastSuccessAt, OffsiteFile: offsited.LastFile, OffsiteError: offsited.LastError);
+            OffsiteAt: offsite.LastSuccessAt, OffsiteFile: offsite.LastFile, OffsiteError: offsite.LastError);
     }
 
     /// <summary>Demande au service « backup » de lancer une sauvegarde immédiate (fichier-marqueur).</summary>

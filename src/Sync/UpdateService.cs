@@ -87,8 +87,8 @@ public sealed class UpdateService(IOptions<UpdateOptions> options, CentralHttp h
     {
         if (options.Value.Path is not { Length: > 0 } dir) return;
         Directory.CreateDirectory(dir);
-        using var list = Request(HttpMethod.Get, centralUrl + "/api/releases", token);
-        using var res = await http.Client().SendAsync(list, ct);
+        using var listRequest = Request(HttpMethod.Get, centralUrl + "/api/releases", token);
+        using var res = await http.Client().SendAsync(listRequest, ct);
         await SyncService.EnsureAsync(res, ct);
         var releases = await res.Content.ReadFromJsonAsync<List<ReleaseInfo>>(Json, ct) ?? [];
         var known = Downloaded();
@@ -99,14 +99,14 @@ public sealed class UpdateService(IOptions<UpdateOptions> options, CentralHttp h
             if (known.Any(u => u.ReleaseId == r.Id)) continue;
             var name = Path.GetFileName(r.FileName);
             var part = Path.Combine(dir, name + ".part");
-            using var get = Request(HttpMethod.Get, $"{centralUrl}/api/releases/{r.Id}/file", token);
-            using var file = await http.Large().SendAsync(get, HttpCompletionOption.ResponseHeadersRead, ct);
-            await SyncService.EnsureAsync(file, ct);
+            using var fileRequest = Request(HttpMethod.Get, $"{centralUrl}/api/releases/{r.Id}/file", token);
+            using var fileResponse = await http.Large().SendAsync(fileRequest, HttpCompletionOption.ResponseHeadersRead, ct);
+            await SyncService.EnsureAsync(fileResponse, ct);
             byte[] hash;
             long size;
             await using (var output = File.Create(part))
             {
-                await (await file.Content.ReadAsStreamAsync(ct)).CopyToAsync(output, ct);
+                await (await fileResponse.Content.ReadAsStreamAsync(ct)).CopyToAsync(output, ct);
                 size = output.Length;
                 output.Position = 0;
                 hash = await SHA256.HashDataAsync(output, ct);
