@@ -109,13 +109,11 @@ public sealed class DeliveryService(NpgsqlDataSource dataSource)
       // The key may belong to an order that is not a delivery: nothing to replay then.
       return replay is null ? Outcome<DeliveryDto>.Conflict("IdempotencyKey déjà utilisée par une autre commande.") : Outcome<DeliveryDto>.Ok(replay, 200);
     }
-    Guid customerId = default;
-    if (r.CustomerId.HasValue) customerId = r.CustomerId.Value;
     // A customer id from another tenant is refused as unknown, the same as an id that does not
     // exist. With no id given, no check runs and the delivery has no linked customer.
     var unknown = r.CustomerId.HasValue && !await db.ExecuteScalarAsync<bool>(
         "select exists(select 1 from customers where id = @customerId and tenant_id = @TenantId)",
-        new { customerId, user.TenantId }, tx);
+        new { customerId = r.CustomerId, user.TenantId }, tx);
     // Returning here disposes the transaction without a commit, so nothing has been written yet.
     if (unknown) return Outcome<DeliveryDto>.BadRequest("Client inconnu.");
     var (orderId, _) = await OrderService.InsertOrderAsync(

@@ -81,16 +81,13 @@ left join users u on u.id = r.created_by
         }
 
         // Table : doit exister, être active, et avoir une capacité maximum au moins égale à la taille du groupe.
-        Guid tableId = default, customerId = default;
-        if (r.TableId is { } tid)
+        if (r.TableId is { } tableId)
         {
-            tableId = tid;
             var problem = await CheckTableAsync(db, tx, user, tableId, id, r);
             if (problem is not null) return problem;
         }
-        if (r.CustomerId is { } cid)
+        if (r.CustomerId is { } customerId)
         {
-            customerId = cid;
             if (!await db.ExecuteScalarAsync<bool>("select exists(select 1 from customers where id = @customerId and tenant_id = @TenantId)", new { customerId, user.TenantId }, tx))
                 return Outcome<ReservationDto>.BadRequest("Client inconnu.");
         }
