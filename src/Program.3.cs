@@ -518,17 +518,17 @@ app.MapGet("/api/v1/dyn/{key}", async (string key, System.Security.Claims.Claims
     var rows = await Melvavel.LocalApi.Schemas.DynamicRecordService.ListV2Async(db, u, key, null);
     return Results.Ok(new { schema = entry, rows, schemaKey = key, hasQueue = key is "sale" or "restaurant_sale", notApplied = !entry.PhysicalExists });
 }).RequireAuthorization("lists.records.select");
-app.MapPost("/api/v1/dyn/{key}", async (string key, Melvavel.LocalApi.Auth.DinamycanData request, System.Security.Claims.ClaimsPrincipal principal, HttpContext http) =>
+app.MapPost("/api/v1/dyn/{key}", async (string key, Melvavel.LocalApi.Auth.DynamicData request, System.Security.Claims.ClaimsPrincipal principal, HttpContext http) =>
 {
     var u = Melvavel.LocalApi.Auth.CurrentUser.From(principal); using var _ = await Melvavel.LocalApi.Data.DbScope.OpenForAsync(http.RequestServices, u);
     return (await Melvavel.LocalApi.Schemas.DynamicRecordService.CreateV2Async(http.RequestServices, u, key, request.Data, http)).ToResult();
 }).RequireAuthorization("lists.records.insert");
-app.MapPost("/api/v1/dyn/{key}/bulk", async (string key, Melvavel.LocalApi.Auth.DinamycanBulkData request, System.Security.Claims.ClaimsPrincipal principal, HttpContext http) =>
+app.MapPost("/api/v1/dyn/{key}/bulk", async (string key, Melvavel.LocalApi.Auth.DynamicBulkData request, System.Security.Claims.ClaimsPrincipal principal, HttpContext http) =>
 {
     var u = Melvavel.LocalApi.Auth.CurrentUser.From(principal); using var _ = await Melvavel.LocalApi.Data.DbScope.OpenForAsync(http.RequestServices, u);
     return (await Melvavel.LocalApi.Schemas.DynamicRecordService.BulkInsertAsync(http.RequestServices, u, key, request.Records, http)).ToResult();
 }).RequireAuthorization("lists.records.insert");
-app.MapPost("/api/v1/dyn/{key}/{id:guid}/update", async (string key, Guid id, Melvavel.LocalApi.Auth.DinamycanData request, System.Security.Claims.ClaimsPrincipal principal, HttpContext http) =>
+app.MapPost("/api/v1/dyn/{key}/{id:guid}/update", async (string key, Guid id, Melvavel.LocalApi.Auth.DynamicData request, System.Security.Claims.ClaimsPrincipal principal, HttpContext http) =>
 {
     var u = Melvavel.LocalApi.Auth.CurrentUser.From(principal); using var _ = await Melvavel.LocalApi.Data.DbScope.OpenForAsync(http.RequestServices, u);
     return (await Melvavel.LocalApi.Schemas.DynamicRecordService.UpdateV2Async(http.RequestServices, u, key, id, request.Data, null, http)).ToResult();
@@ -576,8 +576,8 @@ app.MapGet("/api/v1/dyn/{key}/outbox", async (string key, System.Security.Claims
             if (actualSite is null)
                 return Results.BadRequest(new { error = $"Aucun schéma trouvé pour la table '{key}'." });
             var expected = sync_site == "platform" ? Melvavel.LocalApi.Schemas.SyncSite.Platform : Melvavel.LocalApi.Schemas.SyncSite.Control;
-            var siteMismatch = string.Equals(actualSite, expected, StringComparison.OrdinalIgnoreCase);
-            if (!siteMismatch)
+            var siteMatches = string.Equals(actualSite, expected, StringComparison.OrdinalIgnoreCase);
+            if (!siteMatches)
                 return Results.BadRequest(new { error = $"Le schéma '{key}' est {actualSite}, pas {sync_site} — le bouton 'Nettoyer' envoie la mauvaise table." });
             // Drop ONLY what the querying user wrote (actor_user_id).
             var callerId = u.UserId;
@@ -588,7 +588,7 @@ app.MapGet("/api/v1/dyn/{key}/outbox", async (string key, System.Security.Claims
             var dropFailed = await dropDb.ExecuteAsync(
                 $"DELETE FROM sync_outbox o USING {staging} r WHERE o.entity_type = {staging}.full_name() AND o.entity_id = r.id AND o.status = 'failed' AND r.actor_user_id = @UserId",
                 new { UserId = callerId });
-            var drop0 = await dropDb.ExecuteAsync(
+            var deleted = await dropDb.ExecuteAsync(
                 $"DELETE FROM {staging} r WHERE r.actor_user_id = @UserId " +
                 $"AND NOT EXISTS (SELECT 1 FROM sync_outbox o WHERE o.entity_type = {staging}.full_name() AND o.entity_id = r.id AND o.status IN ('sent','synced'))",
                 new { UserId = callerId });
@@ -597,10 +597,10 @@ app.MapGet("/api/v1/dyn/{key}/outbox", async (string key, System.Security.Claims
             var hasOrphanRows = await dropDb.ExecuteScalarAsync<bool>($"SELECT EXISTS (SELECT 1 FROM {staging} r WHERE r.actor_user_id = @UserId AND NOT EXISTS (SELECT 1 FROM sync_outbox o WHERE o.entity_type = {staging}.full_name() AND o.entity_id = r.id AND o.status IN ('sent','synced')))", new { UserId = callerId });
             var remaining = await dropDb.ExecuteScalarAsync<long>($"SELECT COUNT(*) FROM {staging} WHERE actor_user_id = @UserId", new { UserId = callerId });
             // Also drop mirrored operation rows still referencing this table.
-            var drop1 = await dropDb.ExecuteAsync(
+            var mirroredDeleted = await dropDb.ExecuteAsync(
                 $"DELETE FROM sync_outbox o USING {staging} r WHERE o.entity_type = {staging}.full_name() AND o.entity_id = r.id AND o.status IN ('sent','synced') AND r.actor_user_id = @UserId",
                 new { UserId = callerId });
-            return Results.Ok(new { deleted = drop0, mirroredDeleted = drop1, failedDeleted = dropFailed, orphansLeft = hasOrphanRows, hasRefusals, remaining, dropFailedCount });
+            return Results.Ok(new { deleted, mirroredDeleted, failedDeleted = dropFailed, orphansLeft = hasOrphanRows, hasRefusals, remaining, dropFailedCount });
         }
         catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
     }
@@ -643,10 +643,9 @@ app.MapGet("/api/v1/dyn/{key}/outbox", async (string key, System.Security.Claims
         items.AddRange(await db.QueryAsync(
             $"select o.id, o.entity_type, o.entity_id, o.operation_type, o.status, to_timestamp((o.created_at / 1000)::double precision) as created_at, left(o.error, 500) as error from sync_outbox o where o.entity_type = '{t}' and o.entity_id = @Id::uuid and o.status <> 'acked' order by o.created_at desc",
             new { Id = (string)p.id }));
-        var items2 = await db.QueryAsync(
+        items.AddRange(await db.QueryAsync(
             $"select o.id, o.entity_type, o.entity_id, o.operation_type, o.status, to_timestamp((o.created_at / 1000)::double precision) as created_at, left(o.error, 500) as error from sync_outbox o join {t} i on i.id::text = o.entity_id and i.{key}_id = @ParentId::uuid where o.status <> 'acked' order by o.created_at desc",
-            new { ParentId = (string)p.id });
-        items.AddRange(items2);
+            new { ParentId = (string)p.id }));
     }
     foreach (var o in outboxOnly)
     {

@@ -114,10 +114,9 @@ builder.Services.AddScoped<StockClosingService>();
 builder.Services.AddEndpointsApiExplorer();
 builder.Services.AddSwaggerGen();
 var bg = builder.Configuration.GetSection("Bridge");
-var bgMode = (bg["Mode"] ?? "stub").ToLowerInvariant();
-if (bgMode == "http" && (string.IsNullOrWhiteSpace(bg["Url"]) || string.IsNullOrWhiteSpace(bg["DbPath"])))
+var bridgeMode = (bg["Mode"] ?? "stub").ToLowerInvariant();
+if (bridgeMode == "http" && (string.IsNullOrWhiteSpace(bg["Url"]) || string.IsNullOrWhiteSpace(bg["DbPath"])))
     throw new InvalidOperationException("Modo http requiere Bridge:Url y Bridge:DbPath.");
-var bridgeMode = bgMode;
 var bgUrl = bg["Url"] ?? "";
 if (bgUrl != "" && !Uri.TryCreate(bgUrl, UriKind.Absolute, out _)) throw new InvalidOperationException("Bridge:Url debe ser una URL absoluta válida.");
 if (bridgeMode == "http")
@@ -157,8 +156,7 @@ builder.Services.AddRateLimiter(options =>
     {
         var path = http.Request.Path.Value?.ToLowerInvariant() ?? "";
         var remote = http.Connection.RemoteIpAddress is { } remoteIp && remoteIp.IsIPv4MappedToIPv6 ? remoteIp.MapToIPv4() : http.Connection.RemoteIpAddress;
-        IPAddress? effectiveRemote = remote;
-        IPAddress? ip = (effectiveRemote?.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? effectiveRemote.IsIPv6LinkLocal || effectiveRemote.IsIPv6UniqueLocal || IPAddress.IsLoopback(effectiveRemote) : effectiveRemote?.GetAddressBytes() is [var a, var b, ..] && (a == 127 || a == 10 || (a == 192 && b == 168) || (a == 172 && b is >= 16 and <= 31) || (a == 169 && b == 254))) ? effectiveRemote : null;
+        IPAddress? ip = (remote?.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? remote.IsIPv6LinkLocal || remote.IsIPv6UniqueLocal || IPAddress.IsLoopback(remote) : remote?.GetAddressBytes() is [var a, var b, ..] && (a == 127 || a == 10 || (a == 192 && b == 168) || (a == 172 && b is >= 16 and <= 31) || (a == 169 && b == 254))) ? remote : null;
         if (ip is null) return RateLimitPartition.GetNoLimiter<(string Bucket, IPAddress? Ip)>(("none", null));
         if (http.Request.Method == HttpMethods.Post && path is "/api/v1/auth/login" or "/api/v1/auth/login/multi")
             return RateLimitPartition.GetSlidingWindowLimiter(("login", ip), _ => new SlidingWindowRateLimiterOptions { PermitLimit = 60, Window = TimeSpan.FromMinutes(15), SegmentsPerWindow = 5, AutoReplenishment = true, QueueLimit = 0 });
@@ -179,7 +177,7 @@ builder.Services.AddRateLimiter(options =>
     options.AddPolicy("auth-login", _ => RateLimitPartition.GetNoLimiter("auth-login-unused"));
     options.AddPolicy("backup", _ => RateLimitPartition.GetNoLimiter("backup-unused"));
 });
-var authenticationBuilder = builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
+builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddJwtBearer();
 builder.Services.AddOptions<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme).Configure<ISyncSecrets, ILogger<JwtBearerOptions>>((options, secrets, logger) =>
 {
@@ -305,10 +303,10 @@ app.MapPost("/api/v1/attendance/terminal/{terminal}", async (string terminal, At
         return Results.Unauthorized();
     }
     var terminalSequence = await connection.ExecuteScalarAsync<long>("select attendance_terminal_seq+1 from establishments where id=@e", new { e = establishmentId });
-    var terminalRetryMs = 200 + System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 100);
+    var rejectDelayMs = 200 + System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 100);
     if (!await connection.ExecuteScalarAsync<bool>("select exists(select 1 from attendance_terminal_devices where establishment_id=@e and code=@code and status='ACTIVE' and token_hash is not null and token_hash=crypt(@token,token_hash))", new { e = establishmentId, code = string.IsNullOrWhiteSpace(request.Device) ? "principal" : request.Device.Trim().ToLowerInvariant(), token }))
     {
-        await Task.Delay(TimeSpan.FromMilliseconds(terminalRetryMs));
+        await Task.Delay(TimeSpan.FromMilliseconds(rejectDelayMs));
         return Results.Unauthorized();
     }
     return await StaffRoutes.StaffUseCases.PunchAsync(null!, establishmentId, null, null!, null, terminalSequence, new StaffRoutes.StaffPunch(request.Pin, request.Kind, request.Mode ?? "online", request.Latitude, request.Longitude, request.AccuracyMeters, request.ClientEventId), options.Value.Timezone);
