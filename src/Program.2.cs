@@ -478,7 +478,7 @@ app.MapGet("/api/v1/server-info", async (TlsInfo tls, NpgsqlDataSource ds) =>
                     FROM etablissements WHERE id = @id
                     """, new { id });
             }
-            catch (PostgresException ex) when (ex.SqlState == "42703")
+            catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UndefinedColumn)
             {
                 // Base sans JSONB de marque.
                 (name, network, logoVersion) = await db.QuerySingleAsync<(string, string?, string?)>(

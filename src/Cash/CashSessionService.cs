@@ -69,7 +69,7 @@ public sealed class CashSessionService
                 values (@sessionId, @TenantId, @EstablishmentId, @CashRegisterId, @UserId, @OpeningFloat)
                 """, new { sessionId, user.TenantId, user.EstablishmentId, r.CashRegisterId, user.UserId, r.OpeningFloat }, tx);
         }
-        catch (PostgresException pg) when (pg.SqlState == "23505")
+        catch (PostgresException pg) when (pg.SqlState == PostgresErrorCodes.UniqueViolation)
         {
             // Unique violation 23505 is mapped by constraint name. Only ux_cash_sessions_user_open
             // gets the "you already have a session" message; any other unique violation on this

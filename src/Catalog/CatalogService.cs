@@ -176,7 +176,7 @@ public sealed partial class CatalogService(NpgsqlDataSource dataSource, IOptions
             await SetPriceAsync(db, tx, user, productId, r.Price, r.AlertThreshold, setThreshold: true);
             await SetBarcodesAsync(db, tx, user, productId, NormalizeBarcodes(r.Barcodes));
         }
-        catch (PostgresException ex) when (ex.SqlState == "23505")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation)
         {
             return Outcome<AdminProduct>.Conflict(UniqueMessage(ex));
         }
@@ -220,7 +220,7 @@ public sealed partial class CatalogService(NpgsqlDataSource dataSource, IOptions
             await SetPriceAsync(db, tx, user, id, r.Price, r.AlertThreshold, setThreshold: true);
             await SetBarcodesAsync(db, tx, user, id, NormalizeBarcodes(r.Barcodes));
         }
-        catch (PostgresException ex) when (ex.SqlState == "23505")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation)
         {
             return Outcome<AdminProduct>.Conflict(UniqueMessage(ex));
         }

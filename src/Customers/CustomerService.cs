@@ -154,7 +154,7 @@ public sealed class CustomerService
                 r.CreditLimit, r.IsActive, user.UserId
             }, tx);
         }
-        catch (PostgresException ex) when (ex.SqlState == "23505")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation)
         {
             return Outcome<CustomerDto>.Conflict("Un client utilise déjà ce numéro de téléphone.");
         }
@@ -212,7 +212,7 @@ public sealed class CustomerService
                 notes = Clean(r.Notes), r.MarketingConsent, r.CreditLimit, r.IsActive
             }, tx);
         }
-        catch (PostgresException ex) when (ex.SqlState == "23505")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation)
         {
             return Outcome<CustomerDto>.Conflict("Un client utilise déjà ce numéro de téléphone.");
         }
@@ -297,7 +297,7 @@ public sealed class CustomerService
         {
             return await SettleOnceAsync(user, customerId, r);
         }
-        catch (PostgresException ex) when (ex.SqlState == "23505")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation)
         {
             await using var db = await _ds.OpenConnectionAsync();
             var replay = await FindSettlementAsync(db, null, user, customerId, r.IdempotencyKey);

@@ -114,7 +114,7 @@ public sealed class PurchaseService
                     """, args, tx);
             }
         }
-        catch (PostgresException e) when (e.SqlState == "23505")
+        catch (PostgresException e) when (e.SqlState == PostgresErrorCodes.UniqueViolation)
         {
             return Outcome<SupplierDto>.Conflict("Un fournisseur porte déjà ce nom.");
         }

@@ -599,8 +599,8 @@ public sealed class OrderService
                 values (@id, @TenantId, @EstablishmentId, @AreaId, @name, @Capacity, @SortOrder)
                 """, new { id, user.TenantId, user.EstablishmentId, r.AreaId, name = r.Name.Trim(), r.Capacity, r.SortOrder });
         }
-        catch (PostgresException ex) when (ex.SqlState == "23505") { return Outcome<Guid>.Conflict("Une table porte déjà ce nom."); }
-        catch (PostgresException ex) when (ex.SqlState == "23503") { return Outcome<Guid>.BadRequest("Salle inconnue."); }
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation) { return Outcome<Guid>.Conflict("Une table porte déjà ce nom."); }
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.ForeignKeyViolation) { return Outcome<Guid>.BadRequest("Salle inconnue."); }
         return Outcome<Guid>.Ok(id, 201);
     }
 

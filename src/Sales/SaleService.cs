@@ -100,7 +100,7 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
                 // Random jitter keeps two colliding requests from retrying in lockstep.
                 await Task.Delay(Random.Shared.Next(5, 25) * attempt, ct);
             }
-            catch (PostgresException ex) when (ex.SqlState == "23505" && ex.ConstraintName == IdempotencyConstraint)
+            catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation && ex.ConstraintName == IdempotencyConstraint)
             {
                 // Rejeu concurrent : la vente déjà enregistrée sous cette clé est renvoyée.
                 await using var db = await dataSource.OpenConnectionAsync(ct);
@@ -117,7 +117,7 @@ public sealed class SaleService(NpgsqlDataSource dataSource, ILogger<SaleService
     }
 
     private static bool IsTransient(PostgresException ex) =>
-        ex.SqlState is "40001" or "40P01"; // sérialisation, deadlock
+        ex.SqlState is PostgresErrorCodes.SerializationFailure or PostgresErrorCodes.DeadlockDetected; // sérialisation, deadlock
 
     // ------------------------------------------------------------------ validation
 
