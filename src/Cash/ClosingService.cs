@@ -166,7 +166,7 @@ public sealed class ClosingService
         // A 409 lets the caller retry with Force. A forced closing records its open-session count,
         // and the audit entry marks it as forced.
         if (z.OpenSessions > 0 && !r.Force)
-            return Outcome<ClosingDto>.Fail(409,
+            return Outcome<ClosingDto>.Conflict(
                 $"{z.OpenSessions} caisse(s) encore ouverte(s) : clôturez-les d'abord, ou confirmez la clôture de la journée quand même.");
 
         z.Id = Guid.NewGuid();
