@@ -256,10 +256,10 @@ app.Use(async (http, next) =>
     var plan = lic.Plan == LicensePlans.Tortilleria ? LicensePlans.Tortilleria : lic.Plan.ToLowerInvariant() switch { "starter" or "basic" => LicensePlans.Basico, "enterprise" or "business" or "busin" => LicensePlans.Empresa, _ => LicensePlans.Negocio };
     var rate = RateLimits.For(ApiRateLimiter.Basic(lic.Plan) ? ApiRateLimiter.Basic(plan) ? LicensePlans.Basico : plan : plan);
     var writing = http.Request.Method is "POST" or "PUT" or "PATCH" or "DELETE";
-    var lease2 = writing ? await limiter.AllowVendorWriteAsync($"{route}:{lic.EstablishmentId}:{key}", rate.VendorWritesPerMinute, http.RequestAborted) : await limiter.AllowReadAsync($"{route}:{lic.EstablishmentId}:{key}", rate.ReadsPerMinute, http.RequestAborted);
-    if (lease2.IsAcquired)
+    var rateLease = writing ? await limiter.AllowVendorWriteAsync($"{route}:{lic.EstablishmentId}:{key}", rate.VendorWritesPerMinute, http.RequestAborted) : await limiter.AllowReadAsync($"{route}:{lic.EstablishmentId}:{key}", rate.ReadsPerMinute, http.RequestAborted);
+    if (rateLease.IsAcquired)
     {
-        lease2.Dispose();
+        rateLease.Dispose();
         await next();
         return;
     }
